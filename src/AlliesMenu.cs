@@ -3,7 +3,6 @@ using System;
 using UnityEngine;
 using UnityEngine.UI;
 
-using HyperCasual.Core;
 using CotcSdk;
 
 namespace BraneBex

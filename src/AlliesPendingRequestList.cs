@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 
-using HyperCasual.Core;
 
 using I2.Loc;
 

@@ -383,7 +383,7 @@ namespace BraneBex
             // The evaluation popup is flagged only for rarity 4 drops, past the pet temple
             // tutorial step, at player level 10 or above.
             if (rarity == (int)Utility.Rarity.e_Rarity_4 &&
-                (int)TutorialManager.GetStep() >= (int)TutorialManager.Step.pet_temple_conversion &&
+                (int)TutorialManager.GetStep() >= (int)TutorialManager.eTUTO_STEP.pet_temple_conversion &&
                 Singleton<PersistentDatasManager>.Instance.mUserConfig.level >= 10)
             {
                 Singleton<GameManager>.Instance.willShowPopupEval = true;

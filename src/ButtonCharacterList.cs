@@ -8,7 +8,6 @@ using System;
 using System.Linq;
 using CotcSdk;
 using System.Collections.Generic;
-using Spine.Unity;
 
 namespace BraneBex
 {
@@ -408,7 +407,7 @@ namespace BraneBex
         /// and leaves state set to buttonState. On success the tile is always left active and
         /// pressable.
         /// </summary>
-        public void UpdateInfos(Mercenary _mercenary, bool infos2Lines, bool infos1Lines, bool inList, bool displayIcon, bool displayXP, int buttonState)
+        public void UpdateInfos(Mercenary _mercenary, bool infos2Lines = false, bool infos1Lines = false, bool inList = true, bool displayIcon = true, bool displayXP = false, int buttonState = 0)
         {
             mercenary = _mercenary;
             state = buttonState;
@@ -716,7 +715,7 @@ namespace BraneBex
             makeItActive = true;
         }
 
-        public void UpdateInfos(CastleBattleManager.CastleBattleOpponent opponent, int oppoTeamID, bool infos2Lines, bool infos1Lines, bool inList, bool displayIcon, bool displayXP, int buttonState)
+        public void UpdateInfos(CastleBattleManager.CastleBattleOpponent opponent, int oppoTeamID, bool infos2Lines = false, bool infos1Lines = false, bool inList = true, bool displayIcon = true, bool displayXP = false, int buttonState = 0)
         {
             if (opponent == null)
             {
@@ -823,7 +822,7 @@ namespace BraneBex
             zoneCostCentered.SetActive(false);
             zonePictoLocked.SetActive(false);
         }
-        public void UpdateInfos(Character character, bool infos2Lines, bool infos1Lines, bool inList, bool displayIcon, bool displayXP, int buttonState)
+        public void UpdateInfos(Character character, bool infos2Lines = false, bool infos1Lines = false, bool inList = true, bool displayIcon = true, bool displayXP = false, int buttonState = 0)
         {
             mercenary = new Mercenary();
             mercenary.isNew = 0;
@@ -848,7 +847,7 @@ namespace BraneBex
             }
         }
 
-        public void UpdateInfos(int userMercenaryId, bool infos2Lines, bool infos1Lines, bool inList, bool displayIcon, bool displayXP, int buttonState)
+        public void UpdateInfos(int userMercenaryId, bool infos2Lines = false, bool infos1Lines = false, bool inList = true, bool displayIcon = true, bool displayXP = false, int buttonState = 0)
         {
             // An id with no match yields null, and the base overload then clears the tile.
             mercenary = Singleton<PersistentDatasManager>.Instance.mUserMercenaries.Find(Item => Item.ID == userMercenaryId);

@@ -259,7 +259,7 @@ namespace BraneBex
         /// Clears any running match-skill blink first, even when the weapon is null, so a reused
         /// tile never keeps the old highlight.
         /// </summary>
-        public void UpdateInfos(PersistentDatasManager.Weapon _userWeapon, bool displayXP, bool displayInfo1Line, int buttonState)
+        public void UpdateInfos(PersistentDatasManager.Weapon _userWeapon, bool displayXP = false, bool displayInfo1Line = false, int buttonState = 0)
         {
             userWeapon = _userWeapon;
             MatchSkillActivate(0);
@@ -349,7 +349,7 @@ namespace BraneBex
             }
         }
 
-        public void UpdateInfos(WeaponsManager.Weapon weapon, bool displayXP, bool displayInfos1Line, int buttonState)
+        public void UpdateInfos(WeaponsManager.Weapon weapon, bool displayXP = false, bool displayInfos1Line = false, int buttonState = 0)
         {
             userWeapon = new PersistentDatasManager.Weapon();
             userWeapon.weaponID = weapon.weapon_id;
@@ -375,7 +375,7 @@ namespace BraneBex
         /// An id with no match yields null, and the main overload then returns after clearing the
         /// blink.
         /// </summary>
-        public void UpdateInfos(int userWeaponId, bool displayXP, bool displayInfos1Line, int buttonState)
+        public void UpdateInfos(int userWeaponId, bool displayXP = false, bool displayInfos1Line = false, int buttonState = 0)
         {
             userWeapon = Singleton<PersistentDatasManager>.Instance.mUserWeapons.Find(Item => Item.ID == userWeaponId);
             UpdateInfos(userWeapon, displayXP, displayInfos1Line, buttonState);

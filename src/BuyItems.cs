@@ -1,9 +1,7 @@
 using CotcSdk;
-using Facebook.Unity;
 using Fabric.Crashlytics;
 using I2.Loc;
 using LitJson;
-using media.tilllate.arabic;
 using System;
 using UnityEngine;
 using UnityEngine.UI;

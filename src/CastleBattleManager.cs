@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using LitJson;
-using Area730;
 using Area730.Notifications;
 using Area730.Notifications.IOS;
 using I2.Loc;
@@ -1564,7 +1563,7 @@ namespace BraneBex
 			if (Singleton<PersistentDatasManager>.Instance.userDatas != null
 			    && Singleton<PersistentDatasManager>.Instance.userDatas ["NOTIFICATION"] == 1
 				&& Singleton<EventManager>.Instance.mCastleBattle != null
-			    && (int)TutorialManager.GetStep() >= (int)Enumerators.TutorialSteps.BADGE)
+			    && (int)TutorialManager.GetStep() >= (int)TutorialManager.eTUTO_STEP.BADGE)
 			{
 				string title = LocalizationManager.GetTermTranslation ("Notifications/Rewards_Out");
 				string message = LocalizationManager.GetTermTranslation ("Notifications/Rewards_Out");
@@ -1597,7 +1596,7 @@ namespace BraneBex
 		{
 			// The hearts-full reminder is only worth scheduling while life is below max_life; at
 			// full life the condition fails and no reminder is set.
-			if ((int)TutorialManager.GetStep() >= (int)Enumerators.TutorialSteps.BADGE
+			if ((int)TutorialManager.GetStep() >= (int)TutorialManager.eTUTO_STEP.BADGE
 			    && Singleton<PersistentDatasManager>.Instance.userDatas != null
 			    && Singleton<PersistentDatasManager>.Instance.userDatas ["NOTIFICATION"] == 1 
 			    && Singleton<PersistentDatasManager>.Instance.mUserConfig != null && Singleton<PersistentDatasManager>.Instance.mUserConfig.life < Singleton<PersistentDatasManager>.Instance.mUserConfig.max_life)

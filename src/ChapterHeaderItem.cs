@@ -38,7 +38,7 @@ public class ChapterHeaderItem : MonoBehaviour
     public void OnPressed()
     {
         // Headers ignore input until the tutorial reaches the Captain_character step.
-        if ((int)TutorialManager.GetStep() < (int)TutorialManager.Step.Captain_character) return;
+        if ((int)TutorialManager.GetStep() < (int)TutorialManager.eTUTO_STEP.Captain_character) return;
 
 		// Order is important to avoid problem with size of layout
 		_container.OnStartTransition();
@@ -72,7 +72,7 @@ public class ChapterHeaderItem : MonoBehaviour
 
     public void OnLongPressed()
     {
-        if ((int)TutorialManager.GetStep() < (int)TutorialManager.Step.Captain_character) return;
+        if ((int)TutorialManager.GetStep() < (int)TutorialManager.eTUTO_STEP.Captain_character) return;
 
         // The static ID must be set before ShowMenu, since the page reads it on Enter.
         ChapterDescription.ID = chapterId;

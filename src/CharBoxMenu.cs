@@ -16,6 +16,8 @@ namespace BraneBex
 		/// 1 teams, 3 sell, 4 evolve.
 		/// </summary>
 		public static int menuStateCharactersList;
+		// menuStateCharactersList values of the team screen: one slot from the list (ButtonCharacterList state 1), the whole team from CharactersListSelect (state 6).
+		public static class menuCharactersListStateId { public const int AddToTeam = 1; public const int AddToTeamAtOnce = 6; }
 
 		public GameObject notifEvolve;
 		public Text nbEvolveReady;

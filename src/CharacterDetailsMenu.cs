@@ -4,7 +4,6 @@ using UnityEngine.UI;
 using System;
 using UnityEngine.EventSystems;
 using CotcSdk;
-using ArabicSupport;
 
 using I2.Loc;
 using TMPro;

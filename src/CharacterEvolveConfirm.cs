@@ -3,7 +3,6 @@ using UnityEngine.UI;
 using CotcSdk;
 using System;
 using System.Collections.Generic;
-using Spine.Unity;
 using I2.Loc;
 
 namespace BraneBex

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using LitJson;
 using CotcSdk;
 using System;
-using GUIAnimator;
 using BraneBex;
 using Fabric.Crashlytics;
 

@@ -1,13 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
-using frame8.ScrollRectItemsAdapter.Util;
 using System.Collections.Generic;
 using System;
-using anmar.SHUFFLE;
-using DarkTonic.MasterAudio;
-using frame8.Logic.Misc.Visual.UI.MyScrollView;
-using frame8.Logic.Misc.Visual.UI;
-using frame8.Logic.Misc.Other.Extensions;
 using frame8.Logic.Misc.Visual.UI.ScrollRectItemsAdapter;
 
 namespace BraneBex

@@ -2,11 +2,8 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using CotcSdk;
 using UnityEngine;
-using UnityEngine.Rendering;
-using Fabric.Answers;
 using System.Collections;
 using System.Collections.Generic;
-using DG.Tweening;
 
 namespace BraneBex
 {
@@ -293,7 +290,7 @@ public class CheckFileMenu : Page
 											// Players still before GIVE_MINIS in the tutorial skip
 											// the next bundles, which matches the "all" flag in
 											// PrepareMenu.
-											if (TutorialManager.GetStep() >= TutorialManager.Step.GIVE_MINIS)
+											if (TutorialManager.GetStep() >= TutorialManager.eTUTO_STEP.GIVE_MINIS)
 											{
 												ResourceManager.Instance.AddLoadFunctionToQueue(ResourceManager.Instance.loadNextAssetBundles);
 											}
@@ -407,7 +404,7 @@ public class CheckFileMenu : Page
 		float timeout = loadingBundleTimeOut;
 
 		// Before GIVE_MINIS only the starter bundles are awaited.
-		if (TutorialManager.GetStep()  < TutorialManager.Step.GIVE_MINIS)
+		if (TutorialManager.GetStep()  < TutorialManager.eTUTO_STEP.GIVE_MINIS)
 		{
 			all = false;
 			isStarter = true;

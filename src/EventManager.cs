@@ -7,7 +7,6 @@ using UnityEngine;
 using LitJson;
 using I2.Loc;
 using CotcSdk;
-using ArabicSupport;
 using Fabric.Crashlytics;
 
 namespace BraneBex

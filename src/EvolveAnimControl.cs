@@ -9,7 +9,7 @@ namespace BraneBex
 		/// </summary>
 		public void AnimEnded()
 		{
-			CharacterEvolveConfirm popup = (CharacterEvolveConfirm)((Popup)Singleton<MenuManager>.Instance.GetMenu(nameof(CharacterEvolveConfirm)));
+			CharacterEvolveConfirm popup = (CharacterEvolveConfirm)Singleton<MenuManager>.Instance.GetMenu(nameof(CharacterEvolveConfirm));
 			popup.AnimIsEnded();
 		}
 	}

@@ -6,7 +6,6 @@ using UnityEngine;
 using CotcSdk;
 using UnityEngine.UI;
 using TMPro;
-using ArabicSupport;
 
 namespace BraneBex
 {

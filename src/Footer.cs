@@ -2,7 +2,6 @@ using UnityEngine;
 using System.Collections;
 using UnityEngine.UI;
 using CotcSdk;
-using BraneBex.Specific.Tutorial;
 using static BraneBex.Utility;
 
 namespace BraneBex
@@ -95,7 +94,7 @@ namespace BraneBex
 
             // Pack flags are evaluated only from the GOTO_SHOP tutorial step on; before that the
             // pack flag keeps its Awake state (hidden).
-            if (TutorialManager.GetStep() >= TutoPart5TutoManagerV2.ETutoStep.GOTO_SHOP)
+            if (TutorialManager.GetStep() >= TutorialManager.eTUTO_STEP.GOTO_SHOP)
             {
                 // notification sur les packs
                 bool newPopup = false;
@@ -166,7 +165,7 @@ namespace BraneBex
 
             while (isReady)
             {
-                if (QuestManager.Instance.mUserQuests != null && TutorialManager.GetStep() >= TutoPart5TutoManagerV2.ETutoStep.GOTO_SHOP)
+                if (QuestManager.Instance.mUserQuests != null && TutorialManager.GetStep() >= TutorialManager.eTUTO_STEP.GOTO_SHOP)
                 {
                     int n = QuestManager.Instance.mUserQuests.Count;
                     QuestManager.UserQuestChapter chapter = null;
@@ -308,7 +307,7 @@ namespace BraneBex
                 if (RaidBossManager.Instance.mRaidBossEvent != null && PersistentDatasManager.Instance.mUserConfig.level >= RaidBossManager.Instance.mRaidBossEvent["level"].AsInt(0))
                 {
                     //if raid boss not started, show the join page
-                    if (RaidBossManager.Instance.mRaidBossConfig["state"].AsInt(0) != (int)RaidBossManager.STATE.STARTED)
+                    if (RaidBossManager.Instance.mRaidBossConfig["state"].AsInt(0) != (int)RaidBossManager.eRAID_BOSS_STATE.JOINED)
                     {
                         MenuManager.Instance.ShowMenu(typeof(RaidBossJoinPage).Name);
                     }

@@ -2,7 +2,6 @@ using System;
 using CotcSdk;
 using UnityEngine;
 using UnityEngine.UI;
-using HyperCasual.Core;
 using TMPro;
 using I2.Loc;
 

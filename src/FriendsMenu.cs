@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using HyperCasual.Core;
 using CotcSdk;
 using I2.Loc;
 using UnityEngine;

@@ -230,7 +230,7 @@ namespace BraneBex
                     allowSynchOnPage.Contains(MenuManager.Instance.CurrentMenu.nameID) &&
                     MenuManager.Instance.CurrentPopup == null &&
                     MenuManager.Instance.CurrentNotification==null &&
-                    TutorialManager.GetStep() >= TutorialManager.TutorialStep.PERSONALIZE_TEAM)
+                    TutorialManager.GetStep() >= TutorialManager.eTUTO_STEP.PERSONALIZE_TEAM)
                 {
                     waitSynch = false;
 

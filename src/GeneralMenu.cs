@@ -1,4 +1,3 @@
-using BraneBex.Specific.Tutorial;
 using UnityEngine;
 using UnityEngine.UI;
 using static BraneBex.Utility;

@@ -196,7 +196,7 @@ namespace BraneBex
         {
             if (Singleton<MenuManager>.Instance.CurrentMenu != null && Singleton<MenuManager>.Instance.CurrentMenu.nameID == typeof(ScoreAttackMain).Name)
             {
-                if ((int)Singleton<ScoreAttackManager>.Instance.mScoreAttackConfig["state"] == (int)ScoreAttackManager.ScoreAttackState.Started)
+                if ((int)Singleton<ScoreAttackManager>.Instance.mScoreAttackConfig["state"] == (int)ScoreAttackManager.eSCORE_ATTACK_STATE.STARTED)
                 {
                     Singleton<ScoreAttackManager>.Instance.WarningQuitScoreAttack(delegate
                     {

@@ -662,7 +662,7 @@ namespace BraneBex
             // Confetti and the new badge are shared by the hero pack and the specials shop. Either
             // one that is unseen turns them on, and both wait until the tutorial reaches the buy
             // menu page.
-            if (EventManager.Instance.mHeroPackFeatured != null && TutorialManager.GetStep() >= TUTORIAL_STEP.BUY_MENU_PAGE)
+            if (EventManager.Instance.mHeroPackFeatured != null && TutorialManager.GetStep() >= TutorialManager.eTUTO_STEP.BUY_MENU_PAGE)
             {
                 if (PersistentDatasManager.Instance.userDatas["hero_pack_featured_id"] != EventManager.Instance.mHeroPackFeatured.feat_pack_id)
                 {
@@ -677,7 +677,7 @@ namespace BraneBex
             }
 
             // logic hack who need to be smarter
-            if (EventManager.Instance.mSpecialsShop != null && TutorialManager.GetStep() >= TUTORIAL_STEP.BUY_MENU_PAGE) {
+            if (EventManager.Instance.mSpecialsShop != null && TutorialManager.GetStep() >= TutorialManager.eTUTO_STEP.BUY_MENU_PAGE) {
                 if (PersistentDatasManager.Instance.userDatas["special_id"] != (int)EventManager.Instance.mSpecialsShop["specials_id"]) {
                     confettisFX.SetActive(true);
                     newMercAvailable.SetActive(true);
@@ -689,7 +689,7 @@ namespace BraneBex
                 specialNewText.SetActive(false);
             }
 
-            if(EventManager.Instance.mHeroDay != null && TutorialManager.GetStep() >= TUTORIAL_STEP.BUY_MENU_PAGE)
+            if(EventManager.Instance.mHeroDay != null && TutorialManager.GetStep() >= TutorialManager.eTUTO_STEP.BUY_MENU_PAGE)
             {
                 // Milliseconds since the Unix epoch, matching the hero day dates, which are also
                 // treated as millisecond timestamps.

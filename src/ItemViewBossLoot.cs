@@ -1,4 +1,3 @@
-using Facebook.Unity;
 namespace BraneBex
 {
 	using CotcSdk;

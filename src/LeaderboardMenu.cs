@@ -159,7 +159,7 @@ public class LeaderboardMenu : Page
 	/// This is static so that rank, tier and score can be refreshed without this page. It also
 	/// stores the event that BackTrigger and ShowRewards later read.
 	/// </summary>
-	public static void GetLeaderboardInfos(int _eventID, string _eventType, Callback cbk)
+	public static void GetLeaderboardInfos(int _eventID, string _eventType, Callback cbk = null)
 	{
 		eventID = _eventID;
 		eventType = _eventType;
@@ -381,8 +381,8 @@ public class LeaderboardMenu : Page
 			MenuManager.Instance.ShowMenu(typeof(CastleBattleMenu).Name);
 		} else if(eventType == "tower_gates") {
 			if(TowerGatesManager.Instance.mTowerGatesConfig != null) {
-				if(TowerGatesManager.Instance.mTowerGatesConfig["state"] == TowerGatesManager.TowerGatesState.ONGOING ||
-					TowerGatesManager.Instance.mTowerGatesConfig["state"] == TowerGatesManager.TowerGatesState.CLOSED) {
+				if(TowerGatesManager.Instance.mTowerGatesConfig["state"] == (int)TowerGatesManager.eTOWER_GATES_STATE.STARTED ||
+					TowerGatesManager.Instance.mTowerGatesConfig["state"] == (int)TowerGatesManager.eTOWER_GATES_STATE.ENDED) {
 					if(TowerGatesManager.Instance.mTowerGatesConfig["ID"].AsInt(0) == TowerGatesManager.Instance.mTowerGatesEvent["event_id"].AsInt(0)) {
 						MenuManager.Instance.ShowMenu(typeof(TowerGatesMain).Name);
 					} else {
@@ -395,8 +395,8 @@ public class LeaderboardMenu : Page
 			}
 		} else if(eventType == "score_attack") {
 			if(ScoreAttackManager.Instance.mScoreAttackConfig != null) {
-				if(ScoreAttackManager.Instance.mScoreAttackConfig["state"] == ScoreAttackManager.ScoreAttackState.ONGOING ||
-					ScoreAttackManager.Instance.mScoreAttackConfig["state"] == ScoreAttackManager.ScoreAttackState.CLOSED) {
+				if(ScoreAttackManager.Instance.mScoreAttackConfig["state"] == (int)ScoreAttackManager.eSCORE_ATTACK_STATE.STARTED ||
+					ScoreAttackManager.Instance.mScoreAttackConfig["state"] == (int)ScoreAttackManager.eSCORE_ATTACK_STATE.ENDED) {
 					if(ScoreAttackManager.Instance.mScoreAttackConfig["ID"].AsInt(0) == ScoreAttackManager.Instance.mScoreAttackEvent["score_id"].AsInt(0)) {
 						MenuManager.Instance.ShowMenu(typeof(ScoreAttackMain).Name);
 					} else {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using frame8.Logic.Misc.Visual.UI;
 using frame8.Logic.Misc.Visual.UI.ScrollRectItemsAdapter;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,5 +1,3 @@
-using ChaosEngine;
-using BraneBex.Schema;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -1044,7 +1042,7 @@ namespace BraneBex
         /// in the overload below, where only cbk runs. With replaceAll, the other stacked popups
         /// close once this one is open. Otherwise they stay stacked and only lose focus.
         /// </summary>
-        public void ShowPopup(string menuName, bool replaceAll = true, Action cbk = null)
+        public void ShowPopup(string menuName, bool replaceAll = true, Action callback_close = null)
         {
             if (menuName == null)
             {
@@ -1057,7 +1055,7 @@ namespace BraneBex
             {
                 this.StartCoroutine(this.LoadSceneAndShowMenu(this.menuSceneMapping[menuName], () => 
                 {
-                    this.ShowPopup(this.GetMenu(menuName) as Popup, replaceAll, cbk);
+                    this.ShowPopup(this.GetMenu(menuName) as Popup, replaceAll, callback_close);
                 }));
             }
             else
@@ -1066,14 +1064,14 @@ namespace BraneBex
 
                 if (menu != null)
                 {
-                    this.ShowPopup(menu as Popup, replaceAll, cbk);
+                    this.ShowPopup(menu as Popup, replaceAll, callback_close);
                 }
                 else
                 {
                     Utility.LogError("Menu missing " + menuName);
-                    if (cbk != null)
+                    if (callback_close != null)
                     {
-                        cbk();
+                        callback_close();
                     }
                 }
             }

@@ -7,17 +7,17 @@ namespace BraneBex
 	/// <summary>
 	/// Simple Chat UI. IN DEVELOPMENT/BETA.
 	/// </summary>
-	[RequireComponent(typeof(ChatNewGui))]
+	[RequireComponent(typeof(ChatNewGui2))]
 	public class NamePickNewGui : MonoBehaviour
 	{
 		private const string UserNamePlayerPref = "NamePickUserName";
-		public ChatNewGui chatNewComponent;
+		public ChatNewGui2 chatNewComponent;
 		public InputField idInput;
 
 		public void Start()
 		{
 			// Found in the scene at start, replacing whatever the inspector assigned.
-			chatNewComponent = FindObjectOfType<ChatNewGui>();
+			chatNewComponent = FindObjectOfType<ChatNewGui2>();
 
 			string prefsName = Singleton<PersistentDatasManager>.Instance.user_name;
 			if (!string.IsNullOrEmpty(prefsName))
@@ -39,7 +39,7 @@ namespace BraneBex
 
 		public void StartChat()
 		{
-			ChatNewGui chatNewComponent = FindObjectOfType<ChatNewGui>();
+			ChatNewGui2 chatNewComponent = FindObjectOfType<ChatNewGui2>();
 			// Trimmed first, so surrounding spaces never reach the chat name.
 			chatNewComponent.UserName = this.idInput.text.Trim();
 			chatNewComponent.Connect();

@@ -2,7 +2,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using CotcSdk;
 using I2.Loc;
-using Fabric;
 using TMPro;
 using System;
 
@@ -163,12 +162,12 @@ namespace BraneBex
 		{
 			// Hidden until a raid event exists and the tutorial has reached the first recruit
 			// step.
-			if(Singleton<RaidBossManager>.Instance.mRaidBossEvent == null || TutorialManager.GetStep() < TutorialManager.TutorialSteps.GET_FIRST_RECRUIT)
+			if(Singleton<RaidBossManager>.Instance.mRaidBossEvent == null || TutorialManager.GetStep() < TutorialManager.eTUTO_STEP.GET_FIRST_RECRUIT)
 			{
 				gameObject.SetActive(false);
 				return;
 			}
-			else if(Singleton<RaidBossManager>.Instance.mRaidBossEvent != null || TutorialManager.GetStep() >= TutorialManager.TutorialSteps.GET_FIRST_RECRUIT)
+			else if(Singleton<RaidBossManager>.Instance.mRaidBossEvent != null || TutorialManager.GetStep() >= TutorialManager.eTUTO_STEP.GET_FIRST_RECRUIT)
 			{
 				gameObject.SetActive(true);
 			}

@@ -2,7 +2,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using CotcSdk;
 using I2.Loc;
-using Fabric;
 using TMPro;
 using System;
 

@@ -1,5 +1,4 @@
 using UnityEngine;
-using frame8.Logic.Misc.Visual.UI;
 using System.Collections.Generic;
 using System;
 using frame8.Logic.Misc.Visual.UI.ScrollRectItemsAdapter;

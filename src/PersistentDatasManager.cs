@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Text;
 using System.Collections.Generic;
 using CotcSdk;
-using Com.Ark.Tools;
 using LitJson;
 
 namespace BraneBex

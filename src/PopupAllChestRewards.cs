@@ -1,9 +1,7 @@
-using Facebook.Unity;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using CotcSdk;
-using Fabric.Answers;
 using TMPro;
 
 namespace BraneBex

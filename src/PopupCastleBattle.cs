@@ -194,7 +194,7 @@ public class PopupCastleBattle : Popup {
 
 			
 			
-			var pSkill = Bundle.Empty;
+			CotcSdk.Bundle pSkill = CotcSdk.Bundle.Empty;
 			for(int i = 0; i < weapon.pskill_id.Count; ++i) {
 				if (weapon.pskill_id[i] != 0) {
 					// Families map to slots: 1 to slot 0, 2 and 3 to slot 1, 4 to slot 2, 5 to 8

@@ -234,12 +234,12 @@ namespace BraneBex
 		/// </summary>
 		private void BuyLifeMini()
 		{
-			Singleton<MenuManager>.Instance.HidePopup(callbackHide: () => { Singleton<CastleBattleManager>.Instance.BuyLife(true); });
+			Singleton<MenuManager>.Instance.HidePopup(callback: () => { Singleton<CastleBattleManager>.Instance.BuyLife(true); });
 		}
 
 		private void BuyLifeDiamond()
 		{
-			Singleton<MenuManager>.Instance.HidePopup(callbackHide: () => { Singleton<CastleBattleManager>.Instance.BuyLife(false); });
+			Singleton<MenuManager>.Instance.HidePopup(callback: () => { Singleton<CastleBattleManager>.Instance.BuyLife(false); });
 		}
 
 		#endregion

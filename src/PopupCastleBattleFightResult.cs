@@ -1,4 +1,3 @@
-using Spine.Unity;
 using System;
 using System.Collections.Generic;
 using System.Reflection;

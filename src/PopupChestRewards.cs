@@ -8,7 +8,6 @@ using CotcSdk;
 using I2.Loc;
 using LitJson;
 using TMPro;
-using AdColony;
 
 namespace BraneBex{
 

@@ -45,7 +45,7 @@ namespace BraneBex
 
             // Before the auto-play tutorial step, auto mode is forced off and items are shown as
             // banned. The slot, ban and label setup below is skipped entirely.
-            if (TutorialManager.GetStep() < TutorialManager.STEP.AUTO_PLAY)
+            if (TutorialManager.GetStep() < TutorialManager.eTUTO_STEP.AUTO_PLAY)
             {
                 Singleton<QuestManager>.Instance.autoQuestMode = false;
                 autoQuestModeToggleOn.isOn = false;

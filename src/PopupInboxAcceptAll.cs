@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using CotcSdk;
 using UnityEngine;
-using UnityEngine.Assertions;
 using UnityEngine.UI;
 
 namespace BraneBex

@@ -5,7 +5,6 @@ using CotcSdk;
 using UnityEngine;
 using System.Linq;
 using I2.Loc;
-using BraneBex.Addon;
 
 namespace BraneBex
 {

@@ -6,7 +6,6 @@ using UnityEngine.Events;
 using UnityEngine.UI;
 using I2.Loc;
 using System.Collections.Generic;
-using Facebook.Unity;
 
 namespace BraneBex
 {

@@ -2,7 +2,6 @@ using UnityEngine;
 using CotcSdk;
 using UnityEngine.UI;
 using I2.Loc;
-using UnityEngine.UI.Extensions;
 
 namespace BraneBex
 {

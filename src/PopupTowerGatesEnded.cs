@@ -496,7 +496,7 @@ namespace BraneBex
 					Unlock();
 				}
 				else {
-					Singleton<TowerGatesManager>.Instance.ClosePopupToNewLoopOrHome(Singleton<TowerGatesManager>.Instance.mTowerGatesConfig["state"] == (int)TowerGatesManager.EventState.Gates, true);
+					Singleton<TowerGatesManager>.Instance.ClosePopupToNewLoopOrHome(Singleton<TowerGatesManager>.Instance.mTowerGatesConfig["state"] == (int)TowerGatesManager.eTOWER_GATES_STATE.CREATED, true);
 				}
 			});
 		}

@@ -104,7 +104,7 @@ namespace BraneBex
 				Utility.LogError("Failed : " + cotcEx.ErrorCode + " (" + cotcEx.HttpStatusCode + ")");
 				Singleton<GameManager>.Instance.WaitForConnection(() =>
 				{
-					var menu = Singleton<MenuManager>.Instance.ShowPopup(typeof(Support).Name);
+					Singleton<MenuManager>.Instance.ShowPopup(typeof(Support).Name);
 				});
 				Fabric.Crashlytics.Crashlytics.RecordCustomException(CotcSdk.CotcSettings.Instance.Environments[CotcSdk.CotcSettings.Instance.SelectedEnvironment].Name+" Increase Pack Level", ""+cotcEx.ErrorCode+" "+cotcEx.Message, cotcEx.StackTrace);				
 			}).Done(result =>

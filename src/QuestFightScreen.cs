@@ -2113,7 +2113,7 @@ namespace BraneBex
 				nbQuest = QuestManager.Instance.mUserQuests[nextChapterId].quests.Count;
 
 				QuestManager.eQuestState tmpEtat = QuestManager.Instance.GetQuestState(nextChapterId, nextQuestId);
-				if (tmpEtat == QuestManager.eQuestState.FINISHED || tmpEtat == QuestManager.eQuestState.CREATED)
+				if (tmpEtat == QuestManager.eQuestState.INITIAL || tmpEtat == QuestManager.eQuestState.CREATED)
 				{
 					isFree = true;
 				}
@@ -2140,7 +2140,7 @@ namespace BraneBex
 			{
 				QuestManager.Instance.SetChapterQuest(nextChapterId, nextQuestId);
 
-				if (QuestManager.Instance.GetQuestState(nextChapterId, nextQuestId) == QuestManager.eQuestState.FINISHED ||
+				if (QuestManager.Instance.GetQuestState(nextChapterId, nextQuestId) == QuestManager.eQuestState.INITIAL ||
 					QuestManager.Instance.GetQuestState(nextChapterId, nextQuestId) == QuestManager.eQuestState.ERROR)
 				{
 					QuestManager.Instance.NaviguateToQuestFightScreen();
@@ -2219,7 +2219,7 @@ namespace BraneBex
 				{
 					QuestManager.Instance.SetChapterQuest(team.chapterId, team.questId);
 
-					if (QuestManager.Instance.GetQuestState(team.chapterId, team.questId) == QuestManager.eQuestState.FINISHED ||
+					if (QuestManager.Instance.GetQuestState(team.chapterId, team.questId) == QuestManager.eQuestState.INITIAL ||
 						QuestManager.Instance.GetQuestState(team.chapterId, team.questId) == QuestManager.eQuestState.ERROR)
 					{
 						QuestManager.Instance.NaviguateToQuestFightScreen();
@@ -2252,7 +2252,7 @@ namespace BraneBex
 				{
 					QuestManager.Instance.SetChapterQuest(team.chapterId, team.questId);
 
-					if (QuestManager.Instance.GetQuestState(team.chapterId, team.questId) == QuestManager.eQuestState.FINISHED ||
+					if (QuestManager.Instance.GetQuestState(team.chapterId, team.questId) == QuestManager.eQuestState.INITIAL ||
 						QuestManager.Instance.GetQuestState(team.chapterId, team.questId) == QuestManager.eQuestState.ERROR)
 					{
 						QuestManager.Instance.NaviguateToQuestFightScreen();
@@ -2265,7 +2265,7 @@ namespace BraneBex
 				else
 				{
 					QuestManager.Instance.SetChapterQuest(firstChapterIdSelected, firstQuestIdSelected);
-					if (QuestManager.Instance.GetQuestState(firstChapterIdSelected, firstQuestIdSelected) == QuestManager.eQuestState.FINISHED ||
+					if (QuestManager.Instance.GetQuestState(firstChapterIdSelected, firstQuestIdSelected) == QuestManager.eQuestState.INITIAL ||
 						QuestManager.Instance.GetQuestState(firstChapterIdSelected, firstQuestIdSelected) == QuestManager.eQuestState.ERROR)
 					{
 						QuestManager.Instance.NaviguateToQuestFightScreen();
@@ -2318,7 +2318,7 @@ namespace BraneBex
 
 			QuestManager.Instance.SetChapterQuest(nextChapterId, nextQuestId);
 
-			if (QuestManager.Instance.GetQuestState(nextChapterId, nextQuestId) == QuestManager.eQuestState.FINISHED ||
+			if (QuestManager.Instance.GetQuestState(nextChapterId, nextQuestId) == QuestManager.eQuestState.INITIAL ||
 				QuestManager.Instance.GetQuestState(nextChapterId, nextQuestId) == QuestManager.eQuestState.ERROR)
 			{
 				QuestManager.Instance.NaviguateToQuestFightScreen();
@@ -2372,7 +2372,7 @@ namespace BraneBex
 			firstChapterIdSelected = nextChapterId;
 			firstQuestIdSelected = nextQuestId;
 			QuestManager.Instance.SetChapterQuest(nextChapterId, nextQuestId);
-			if (QuestManager.Instance.GetQuestState(nextChapterId, nextQuestId) == QuestManager.eQuestState.FINISHED ||
+			if (QuestManager.Instance.GetQuestState(nextChapterId, nextQuestId) == QuestManager.eQuestState.INITIAL ||
 				QuestManager.Instance.GetQuestState(nextChapterId, nextQuestId) == QuestManager.eQuestState.ERROR)
 			{
 				QuestManager.Instance.NaviguateToQuestFightScreen();

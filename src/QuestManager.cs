@@ -404,6 +404,10 @@ namespace BraneBex
             ERROR,
         };
 
+        // Values of ActualQuest.questMode, and of an enemy's position (2 is the boss, at the back).
+        public enum eQuestMode { MODE_NORMAL = 0, MODE_EXPERT = 1 }
+        public enum eENEMY_POSITION { POSITION_BACK = 2 }
+
         public override void Awake()
         {
             base.Awake();
@@ -654,7 +658,7 @@ namespace BraneBex
             else expertModeOn = true;
         }
 
-        public void NaviguateToQuestFightScreen(bool gotoChapterPresentation, Callback_load OnRestart = null)
+        public void NaviguateToQuestFightScreen(bool gotoChapterPresentation = false, Callback_load OnRestart = null)
         {
             MenuManager.Instance.LockMenu();
 
@@ -1058,7 +1062,7 @@ namespace BraneBex
                 // Nothing is scheduled until the tutorial has reached the quest-modes step, the
                 // NOTIFICATION setting equals 1, and the quest, actual-quest and team data are all
                 // loaded.
-                if (TutorialManager.GetStep() >= TutoSteps.DISCOVERY_QUEST_MODES_STEP && Singleton<PersistentDatasManager>.Instance.userDatas != null && Singleton<PersistentDatasManager>.Instance.userDatas["NOTIFICATION"] == 1 && mUserQuests != null && mActualQuest != null && Singleton<PersistentDatasManager>.Instance.mUserTeams != null)
+                if (TutorialManager.GetStep() >= TutorialManager.eTUTO_STEP.DISCOVERY_QUEST_MODES_STEP && Singleton<PersistentDatasManager>.Instance.userDatas != null && Singleton<PersistentDatasManager>.Instance.userDatas["NOTIFICATION"] == 1 && mUserQuests != null && mActualQuest != null && Singleton<PersistentDatasManager>.Instance.mUserTeams != null)
                 {
                     var notificationMsgTitle = I2.Loc.LocalizationManager.GetTermTranslation("Notifications/Quest_Finished");
                     var notificationMsgText = I2.Loc.LocalizationManager.GetTermTranslation("Notifications/Quest_Finished");
@@ -1772,7 +1776,7 @@ namespace BraneBex
         /// Speeds up the selected quest, or finishes it at once when instantFinish is set. The cost
         /// is charged server-side.
         /// </summary>
-        public void SpeedQuest(bool instantFinish, Callback_OperationDone cbk = null)
+        public void SpeedQuest(bool instantFinish = true, Callback_OperationDone cbk = null)
         {
             MenuManager.Instance.LockMenu();
 

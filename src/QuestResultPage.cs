@@ -235,7 +235,7 @@ public class QuestResultPage:Page
                     {
                         sliderXP.value = mtEndTime;
 
-						if(!slotLevelUp.activeSelf && TutorialManager.GetStep() >= EnumTutorials.ENERGY_QUEST_RESULT)
+						if(!slotLevelUp.activeSelf && TutorialManager.GetStep() >= TutorialManager.eTUTO_STEP.ENERGY_QUEST_RESULT)
 						{
 							// The random tip is shown only when no level-up panel is visible and
 							// the tutorial has reached the result-screen step.

@@ -5,7 +5,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using I2.Loc;
-using ArabicSupport;
 using TMPro;
 
 namespace BraneBex {

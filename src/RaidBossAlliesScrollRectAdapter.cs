@@ -1,11 +1,9 @@
 using UnityEngine;
-using frame8.Logic.Misc.Visual.UI;
 using UnityEngine.UI;
 using System.Collections.Generic;
 using System;
 using System.Linq;
 using System.Linq.Expressions;
-using ChaosSpine;
 using CotcSdk;
 
 

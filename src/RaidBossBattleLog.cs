@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using CotcSdk;
 using UnityEngine.UI;
 using UnityEngine;
-using ChaosSpine;
 
 namespace BraneBex
 {

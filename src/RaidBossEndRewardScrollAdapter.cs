@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using BraneBex.QuestDrop;
-using frame8.Logic.Misc.Visual.UI;
 using frame8.Logic.Misc.Visual.UI.ScrollRectItemsAdapter;
 using UnityEngine;
 
@@ -14,7 +13,7 @@ namespace BraneBex
 	public class RaidBossEndRewardScrollAdapter : MonoBehaviour
 	{
 		[Serializable]
-		public class MyItemParams : ScrollRectItemsAdapter.BaseParams
+		public class MyItemParams : BaseParams
 		{
 			public RectTransform lootCurrenciesPrefab;
 

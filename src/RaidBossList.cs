@@ -3,11 +3,8 @@ using System.Collections;
 using System;
 using System.Collections.Generic;
 using CotcSdk;
-using SpineStripper;
 using UnityEngine.UI;
-using Spine;
 using I2.Loc;
-using Spine.Unity;
 using TMPro;
 
 namespace BraneBex
@@ -397,7 +394,7 @@ namespace BraneBex
 					timeLeft.text = string.Format("{0}d, {1}h, {2:00}m, {3:00}s", tDelta.Days, tDelta.Hours, tDelta.Minutes, tDelta.Seconds);
 				}
 
-				if (QuestManager.Instance.mUserQuests != null && TutorialManager.GetStep() >= TUTO_STEP.Quest_FIRST_QUEST)
+				if (QuestManager.Instance.mUserQuests != null && TutorialManager.GetStep() >= TutorialManager.eTUTO_STEP.Quest_FIRST_QUEST)
 				{
 					int chap_count = QuestManager.Instance.mUserQuests.Count;
 					QuestManager.UserQuestChapter quchap = null;

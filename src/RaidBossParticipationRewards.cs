@@ -1,4 +1,3 @@
-using DynamicSizeList;
 using CotcSdk;
 using System.Collections.Generic;
 using System;
@@ -6,8 +5,6 @@ using UnityEngine;
 using I2.Loc;
 using TMPro;
 using UnityEngine.UI;
-using SpineStripper;
-using Spine;
 
 namespace BraneBex
 {

@@ -1,12 +1,9 @@
 using UnityEngine;
 using System.Collections.Generic;
-using frame8.Logic.Misc.Other.Extensions;
 using CotcSdk;
 using System;
 using frame8.Logic.Misc.Visual.UI.ScrollRectItemsAdapter;
 using UnityEngine.UI;
-using UnityEngine.UI.Extensions;
-using frame8.Logic.Misc.Visual.UI;
 using I2.Loc;
 
 namespace BraneBex

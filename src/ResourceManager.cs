@@ -481,7 +481,7 @@ namespace BraneBex
 			}
 		}
 
-		public int StartLoadFunctionQueue(Callback_OperationDone _checkServerFilesCbk)
+		public int StartLoadFunctionQueue(Callback_OperationDone _checkServerFilesCbk = null)
 		{
 			Singleton<MenuManager>.Instance.ShowLoadingSprite();
 			// The returned count is the number of steps the caller can expect in progress reports.
@@ -508,7 +508,7 @@ namespace BraneBex
 		/// Checks the asset bundles and reload the current scene if necessary
 		/// </summary>
 		/// <param name="cbk">Cbk.</param>
-		public void CheckAssetBundles(Callback_OperationDone cbk)
+		public void CheckAssetBundles(Callback_OperationDone cbk = null)
 		{
 			GameVersionData gameVersions = Resources.Load("GameVersionData", typeof(GameVersionData)) as GameVersionData;
 
@@ -1089,6 +1089,7 @@ namespace BraneBex
 		{
 			public CotcSdk.Bundle locJSONObject = null;
 			public string locJSONData = string.Empty;
+			public Callback_OperationDone cbk = null;
 			protected override bool Update()
 			{
 				if (locJSONData != string.Empty)

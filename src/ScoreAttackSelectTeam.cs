@@ -1,8 +1,6 @@
 using CotcSdk;
-using Facebook.Unity;
 using I2.Loc;
 using LitJson;
-using media.tilllate.arabic;
 using System;
 using UnityEngine;
 using UnityEngine.UI;

@@ -101,7 +101,7 @@ namespace BraneBex {
 				else {
 					// Before the tutorial reaches TutorialShopSpecials, the specials stay locked
 					// even when not yet bought.
-					if (TutorialManager.GetStep () < TutorialManager.TutorialSteps.TutorialShopSpecials) autoQuestItem.interactable = false;
+					if (TutorialManager.GetStep () < TutorialManager.eTUTO_STEP.TutorialShopSpecials) autoQuestItem.interactable = false;
 					else autoQuestItem.interactable = true;
 				
 					// The price shown is for the next level, looked up as "auto_quest_" plus level
@@ -117,7 +117,7 @@ namespace BraneBex {
 					autoHealCost.text = I2.Loc.LocalizationManager.GetTermTranslation ("UI/TEXT_PURCHASED");
 				}
 				else {
-					if (TutorialManager.GetStep () < TutorialManager.TutorialSteps.TutorialShopSpecials) autoHealItem.interactable = false;
+					if (TutorialManager.GetStep () < TutorialManager.eTUTO_STEP.TutorialShopSpecials) autoHealItem.interactable = false;
 					else autoHealItem.interactable = true;
 				
 					autoHealCost.text = string.Empty + Utility.Find (Singleton<GameManager>.Instance.mGameExpenses["ExpensesPrice"], "Item", "auto_heal")["Diamond"];
@@ -140,7 +140,7 @@ namespace BraneBex {
 					quickFightCost.text = I2.Loc.LocalizationManager.GetTermTranslation ("UI/TEXT_PURCHASED");
 				}
 				else {
-					if (TutorialManager.GetStep () < TutorialManager.TutorialSteps.TutorialShopSpecials) quickFightItem.interactable = false;
+					if (TutorialManager.GetStep () < TutorialManager.eTUTO_STEP.TutorialShopSpecials) quickFightItem.interactable = false;
 					else quickFightItem.interactable = true;
 				
 					quickFightCost.text = string.Empty + Utility.Find (Singleton<GameManager>.Instance.mGameExpenses["ExpensesPrice"], "Item", "quick_fight")["Diamond"];

@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
 using LitJson;
-using Spine.Unity;
 using CotcSdk;
 
 namespace BraneBex {

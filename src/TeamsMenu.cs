@@ -4,7 +4,6 @@ using System.Linq;
 using CotcSdk;
 using Fabric.Crashlytics;
 using I2.Loc;
-using MarchingBytes;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

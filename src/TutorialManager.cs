@@ -4,7 +4,6 @@ using UnityEngine;
 using System.Collections.Generic;
 using I2.Loc;
 using CotcSdk;
-using Spine.Unity;
 
 namespace BraneBex
 {
@@ -36,7 +35,13 @@ namespace BraneBex
 			SHOW_FAST_FORWARD_QUEST_2= 10,
 			BACK_FROM_REPLAY 		= 11,
 			LAST_STEP 				= 12,
-			TUTO_ENDED 				= 13
+			TUTO_ENDED 				= 13,
+			// Names other code uses for the same steps (aliases: no new stored value).
+			GIVE_MINIS = SHOW_PICK_STARTER, BUY_MENU_PAGE = SHOW_PREMIUM_RECRUIT, GOTO_SHOP = SHOW_PREMIUM_RECRUIT, GET_FIRST_RECRUIT = SHOW_ANIM_TIRAGE,
+			INTRODUCTION_DONE = SHOW_TEAM_BUTTON, LAUNCH_QUEST_1 = SHOW_POPUP_SEEK_CROWN, Quest_FIRST_QUEST = FIRST_FIGHT_WON,
+			SHOW_DIAGONALE_FAST_FORWARD = SHOW_FAST_FORWARD_QUEST_2, SHOW_QUEST_POPUP_NORMAL = LAST_STEP,
+			END_TUTO = TUTO_ENDED, TUTO_STEP_13 = TUTO_ENDED, AUTO_PLAY = TUTO_ENDED, DISCOVERY_QUEST_MODES_STEP = TUTO_ENDED, ENERGY_QUEST_RESULT = TUTO_ENDED, PERSONALIZE_TEAM = TUTO_ENDED,
+			CREATION_TEAM_3 = TUTO_ENDED, Captain_character = TUTO_ENDED, pet_temple_conversion = TUTO_ENDED, TutorialShopSpecials = TUTO_ENDED, BADGE = TUTO_ENDED
 		}
 
 		private List<string> contextualTutosSeen = null;

@@ -1,7 +1,5 @@
 using UnityEngine;
-using frame8.Logic.Misc.Visual.UI;
 using System;
-using frame8.Logic.Misc.Visual.UI.MonoBehaviours;
 using UnityEngine.UI;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-using ArabicSupport;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -427,7 +426,7 @@ namespace BraneBex
                 return;
 
             // Going back is blocked until the tutorial reaches team creation step 3.
-            if (TutorialManager.GetStep() < TutorialManager.TutoStep.CREATION_TEAM_3)
+            if (TutorialManager.GetStep() < TutorialManager.eTUTO_STEP.CREATION_TEAM_3)
                 return;
 
             MenuManager.Instance.ShowMenu(typeof(WeaponBoxMenu).Name);

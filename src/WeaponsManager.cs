@@ -4,12 +4,8 @@ using I2.Loc;
 using System.Linq;
 using System.Collections.Generic;
 using LitJson;
-using Facebook.Unity;
 using UnityEngine.UI;
-using UnityEngine.Networking;
-using Fabric;
 
-using Spine.Unity;
 
 using CotcSdk;
 using Fabric.Crashlytics;

@@ -11,7 +11,6 @@ using UnityEditor;
 #endif
 
 using UnityEngine;
-using UnityEngine.Networking;
 using UnityEngine.UI;
 
 

@@ -1,0 +1,43 @@
+// Stand-in for Unity's UnityEngine.Animator: no clips; parameters are kept and Play/SetTrigger move the current state name.
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+	public class Animator : Behaviour
+	{
+		readonly Dictionary<string, object> parameters = new Dictionary<string, object>();
+
+		// The state the animator is in: the last state played or trigger set.
+		public string currentState { get; private set; } = "";
+
+		public void Play(string stateName) { currentState = stateName; }
+		public void Play(string stateName, int layer) { currentState = stateName; }
+
+		public void SetTrigger(string name)
+		{
+			parameters[name] = true;
+			currentState = name;
+		}
+
+		public void ResetTrigger(string name) { parameters.Remove(name); }
+
+		public void SetBool(string name, bool value) { parameters[name] = value; }
+		public bool GetBool(string name) { return parameters.TryGetValue(name, out object v) && v is bool b && b; }
+		public void SetInteger(string name, int value) { parameters[name] = value; }
+		public int GetInteger(string name) { return parameters.TryGetValue(name, out object v) && v is int i ? i : 0; }
+		public void SetFloat(string name, float value) { parameters[name] = value; }
+		public float GetFloat(string name) { return parameters.TryGetValue(name, out object v) && v is float f ? f : 0f; }
+
+		public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) { return new AnimatorStateInfo(currentState); }
+		public bool IsInTransition(int layerIndex) { return false; }
+	}
+
+	public struct AnimatorStateInfo
+	{
+		readonly string state;
+		internal AnimatorStateInfo(string state) { this.state = state; }
+		public bool IsName(string name) { return state == name; }
+		public float length { get { return 0f; } }
+		public float normalizedTime { get { return 1f; } }
+	}
+}
