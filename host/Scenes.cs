@@ -29,6 +29,8 @@ namespace GameHost
 				.Select(t => t.FullName).Append(typeof(UnityEngine.EventSystems.EventSystem).FullName).ToArray();
 			SceneManager.sceneContents["principale"] = new[] { typeof(ScenePrincipaleInit).FullName };
 			SceneManager.sceneLoaded += Wire;
+			// A field that points at a screen links to the registered one: the scenes leave it unset.
+			Serialization.leftUnset = t => typeof(Menu).IsAssignableFrom(t);
 		}
 
 		static bool IsSingleton(Type t)
@@ -54,8 +56,6 @@ namespace GameHost
 			if (scene.name == "firstloading")
 			{
 				MenuManager menus = UnityEngine.Object.FindObjectOfType<MenuManager>();
-				menus.CurrentMenu = menus.CurrentHeader = menus.CurrentFooter = menus.CurrentNotification = null;
-				menus.CurrentPopup = null;
 				new GameObject("Main Camera").AddComponent<Camera>().transform.SetParent(menus.transform);
 				menus.menuSceneToLoad = Menus().Where(SceneBacked).Select(t => t.Name).ToArray();
 				NavigationManager navigation = UnityEngine.Object.FindObjectOfType<NavigationManager>();

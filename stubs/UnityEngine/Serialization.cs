@@ -8,7 +8,7 @@ using System.Reflection;
 #pragma warning disable SYSLIB0050 // Unity's own rules use [Serializable]/[NonSerialized]
 namespace UnityEngine
 {
-	internal static class Serialization
+	public static class Serialization
 	{
 		const int Levels = 2;   // placeholders stop two links away from the component the stand-in created
 
@@ -85,7 +85,7 @@ namespace UnityEngine
 				object value = f.GetValue(target);
 				if (value != null && !(value is Object o && o.destroyed)) continue;
 				if (t == typeof(string)) f.SetValue(target, "");
-				else if (t.IsArray) f.SetValue(target, Array.CreateInstance(t.GetElementType(), 0));
+				else if (t.IsArray) f.SetValue(target, Slots(t.GetElementType(), f.Name, owner, level));
 				else if (IsList(t)) f.SetValue(target, Activator.CreateInstance(t));
 				else if (typeof(Object).IsAssignableFrom(t))
 				{
@@ -102,6 +102,17 @@ namespace UnityEngine
 			}
 		}
 
+		// An array of parts: the scene's slots are not known, so one of placeholders as long as the game's
+		// usual rows (five, as a team); arrays of plain values stay empty.
+		const int SlotCount = 5;
+		static Array Slots(Type element, string name, GameObject owner, int level)
+		{
+			bool parts = typeof(Object).IsAssignableFrom(element) && level < Levels;
+			Array array = Array.CreateInstance(element, parts ? SlotCount : 0);
+			for (int i = 0; i < array.Length; i++) array.SetValue(Placeholder(element, name + "_" + i, owner, level + 1), i);
+			return array;
+		}
+
 		// A game component of that type on the owner or above it (a screen's parts point back to the screen).
 		static Object Above(GameObject owner, Type type, object self)
 		{
@@ -112,10 +123,13 @@ namespace UnityEngine
 			return null;
 		}
 
+		// Types whose fields the scene left unset rather than pointing at a part (set by the host: screens).
+		public static Func<Type, bool> leftUnset = t => false;
+
 		static Object Placeholder(Type type, string name, GameObject owner, int level)
 		{
 			Type t = Concrete(type);
-			if (t == null) return null;
+			if (t == null || leftUnset(t)) return null;
 			if (t == typeof(GameObject) || typeof(Component).IsAssignableFrom(t))
 			{
 				GameObject child = Child(owner, name);

@@ -414,7 +414,7 @@ namespace CotcSdk.Server {
 			return r;
 		}
 
-		/// <summary>The player's part of the raid (made, state 0, for another raid).</summary>
+		/// <summary>The player's part of the raid (made, state 0, for another raid; kept only for the running one).</summary>
 		Bundle RaidData(Player player, Bundle ev) {
 			Bundle data = player.Data["raid"];
 			if (data.Type == Bundle.DataType.Object && data["raid_id"].AsInt() == ev["raid_id"].AsInt()) return data;
@@ -431,7 +431,7 @@ namespace CotcSdk.Server {
 			data["accepted"] = Bundle.CreateArray();
 			data["collected"] = Bundle.CreateArray();
 			data["next_boss_id"] = 1;
-			if (!ev.IsEmpty) player.Data["raid"] = data;
+			if (!ev.IsEmpty && PlayerStore.RunningEvent(this, "raid_boss", Now())["raid_id"].AsInt() == ev["raid_id"].AsInt()) player.Data["raid"] = data;
 			return data;
 		}
 
