@@ -21,6 +21,7 @@ namespace GameHost
 			if (!booted)
 			{
 				Scenes.Register();
+				AnimationEvents.Register();
 				booted = true;
 			}
 			SceneManager.LoadScene("bootstrap");

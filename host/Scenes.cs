@@ -59,13 +59,35 @@ namespace GameHost
 				new GameObject("Main Camera").AddComponent<Camera>().transform.SetParent(menus.transform);
 				menus.menuSceneToLoad = Menus().Where(SceneBacked).Select(t => t.Name).ToArray();
 				NavigationManager navigation = UnityEngine.Object.FindObjectOfType<NavigationManager>();
+				navigation.gameObject.AddComponent<Animator>();   // the backgrounds' animator, BgTop's parent
 				navigation.menusContainer = new[] { Container(navigation.transform, Menus().Where(t => firstloadingMenus.Contains(t.Name))) };
+			}
+			else if (scene.name == HomeMenu.scene)
+			{
+				// Its three backgrounds, whose art is missing: blank names.
+				UnityEngine.Object.FindObjectOfType<HomeMenu>().BgNameToSwitch = new[] { "", "", "" };
 			}
 			else if (scene.name == "principale")
 			{
 				ScenePrincipaleInit init = UnityEngine.Object.FindObjectOfType<ScenePrincipaleInit>();
 				init.menusContainer = new[] { Container(init.transform, Menus().Where(t => !SceneBacked(t) && !firstloadingMenus.Contains(t.Name))) };
+				// The header and footer stay on screen over the game's pages: MenuManager's current ones.
+				MenuManager menus = UnityEngine.Object.FindObjectOfType<MenuManager>();
+				menus.CurrentHeader = init.GetComponentInChildren<Header>(true);
+				menus.CurrentFooter = init.GetComponentInChildren<Footer>(true);
+				menus.CurrentHeader.AlwaysActive = menus.CurrentFooter.AlwaysActive = true;
+				// The shop's hero and edge pack sliders are of those packs' own kinds.
+				BuyPackMenu packs = init.GetComponentInChildren<BuyPackMenu>(true);
+				packs.heroFeatSlider = Part<PackHeroGachaSlider>(packs, "heroFeatSlider");
+				packs.edgeFeatSlider = Part<PackEdgeGachaSlider>(packs, "edgeFeatSlider");
 			}
+		}
+
+		static T Part<T>(Component owner, string name) where T : Component
+		{
+			GameObject part = new GameObject(name) { placeholder = true };
+			part.transform.SetParent(owner.transform);
+			return part.AddComponent<T>();
 		}
 
 		// A container of menus, each on its own inactive child (the registering code switches them on).
@@ -75,7 +97,7 @@ namespace GameHost
 			container.SetParent(parent);
 			foreach (Type type in menus)
 			{
-				GameObject child = new GameObject(type.Name);
+				GameObject child = new GameObject(type.Name) { placeholder = true };
 				child.SetActive(false);
 				child.transform.SetParent(container);
 				child.AddComponent(type);

@@ -23,5 +23,20 @@ namespace Tests
 			Game.Wait();
 			return dataFolder;
 		}
+
+		// A new player at the home screen. For now the tutorial is marked done on the device before the start
+		// screen (the tutorial's own path is issue 8's to join): the player has no mercenary yet.
+		public static string AtHome()
+		{
+			string dataFolder = Start();
+			Game.Tap("Login.OnClickPlayAsGuest");
+			Game.Wait();
+			PlayerPrefs.SetInt("tuto_step", 13);
+			Game.Tap("CheckFileMenu.GotToHome");
+			Game.Wait();
+			Game.Tap("PopupLegals.Accept");
+			Game.Wait();
+			return dataFolder;
+		}
 	}
 }

@@ -10,20 +10,25 @@ namespace UnityEngine
 		// The state the animator is in: the last state played or trigger set.
 		public string currentState { get; private set; } = "";
 
-		public void Play(string stateName) { currentState = stateName; }
-		public void Play(string stateName, int layer) { currentState = stateName; }
+		// The clips' animation events are not there: the host hears what an animator is told to play
+		// (a state, trigger or parameter and its value) and sends the events those clips carried.
+		public static System.Action<Animator, string, object> played = (a, n, v) => { };
+
+		public void Play(string stateName) { currentState = stateName; played(this, stateName, null); }
+		public void Play(string stateName, int layer) { Play(stateName); }
 
 		public void SetTrigger(string name)
 		{
 			parameters[name] = true;
 			currentState = name;
+			played(this, name, true);
 		}
 
 		public void ResetTrigger(string name) { parameters.Remove(name); }
 
-		public void SetBool(string name, bool value) { parameters[name] = value; }
+		public void SetBool(string name, bool value) { parameters[name] = value; played(this, name, value); }
 		public bool GetBool(string name) { return parameters.TryGetValue(name, out object v) && v is bool b && b; }
-		public void SetInteger(string name, int value) { parameters[name] = value; }
+		public void SetInteger(string name, int value) { parameters[name] = value; played(this, name, value); }
 		public int GetInteger(string name) { return parameters.TryGetValue(name, out object v) && v is int i ? i : 0; }
 		public void SetFloat(string name, float value) { parameters[name] = value; }
 		public float GetFloat(string name) { return parameters.TryGetValue(name, out object v) && v is float f ? f : 0f; }

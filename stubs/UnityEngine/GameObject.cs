@@ -9,7 +9,7 @@ namespace UnityEngine
 	{
 		internal readonly List<Component> components = new List<Component>();
 		internal bool activeSelfFlag = true;
-		internal bool placeholder;     // stands for a prefab/scene object whose art is missing: GetComponent adds what it lacks
+		public bool placeholder;       // stands for a prefab/scene object whose art is missing: GetComponent adds what it lacks
 		internal bool asset;           // a loaded prefab (Resources): outside every scene, never active
 		internal bool dontDestroy;
 		internal string scene;         // the scene a root object belongs to
@@ -103,6 +103,9 @@ namespace UnityEngine
 		{
 			var list = new List<Component>();
 			Walk(this, type, includeInactive, list);
+			// A placeholder group answers with its slots, each carrying the component, as the real group did.
+			if (list.Count == 0 && placeholder && !destroyed && typeof(Component).IsAssignableFrom(type))
+				foreach (Transform slot in transform) list.Add(slot.gameObject.GetComponent(type));
 			return list.ToArray();
 		}
 

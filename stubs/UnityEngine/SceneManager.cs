@@ -107,7 +107,7 @@ namespace UnityEngine.SceneManagement
 			var roots = new List<GameObject>();
 			foreach (Type t in contents)
 			{
-				var go = new GameObject(t.Name) { scene = name };
+				var go = new GameObject(t.Name) { scene = name, placeholder = true };
 				Serialization.Add(go, t, 0);
 				roots.Add(go);
 			}

@@ -10,7 +10,7 @@ namespace UnityEngine
 {
 	public static class Serialization
 	{
-		const int Levels = 2;   // placeholders stop two links away from the component the stand-in created
+		const int Levels = 3;   // placeholders stop three links away from the component the stand-in created
 
 		static readonly Dictionary<Type, FieldInfo[]> fields = new Dictionary<Type, FieldInfo[]>();
 		static readonly Dictionary<Type, Type> concrete = new Dictionary<Type, Type>();

@@ -46,7 +46,16 @@ namespace UnityEngine
 			}
 		}
 
-		public int childCount { get { return children.Count; } }
+		public int childCount { get { Slots(); return children.Count; } }
+
+		// A placeholder that nothing has filled stands for a group of the scene's slots: five of them, as its arrays.
+		void Slots()
+		{
+			if (!gameObject.placeholder || slotsMade) return;
+			slotsMade = true;
+			while (children.Count < 5) Serialization.Child(gameObject, "Child" + children.Count);
+		}
+		bool slotsMade;
 
 		public void SetParent(Transform p) { SetParent(p, true); }
 
@@ -135,7 +144,7 @@ namespace UnityEngine
 			rotation = q * rotation;
 		}
 
-		public IEnumerator GetEnumerator() { return children.ToArray().GetEnumerator(); }
+		public IEnumerator GetEnumerator() { Slots(); return children.ToArray().GetEnumerator(); }
 	}
 
 	public class RectTransform : Transform
