@@ -60,8 +60,19 @@ namespace GameHost
 		public static object Tap(string target, params string[] args)
 		{
 			int dot = target.LastIndexOf('.');
-			Type type = GameType(target.Substring(0, dot));
-			object obj = Find(type) ?? throw new InvalidOperationException("no " + type.Name + " in the scene");
+			// tap Class[field=value].Method: the object of that class whose field has that value (a tile of a list).
+			string[] pick = target.Substring(0, dot).Split('[', '=', ']');
+			Type type = GameType(pick[0]);
+			object obj = (pick.Length < 3 ? Find(type) : UnityEngine.Object.FindObjectsOfType(type)
+				.Where(o => string.Equals(type.GetField(pick[1])?.GetValue(o)?.ToString(), pick[2]))
+				.OrderBy(o => ((Component)o).gameObject.activeInHierarchy ? 0 : 1).FirstOrDefault())
+				?? throw new InvalidOperationException("no " + target.Substring(0, dot) + " in the scene");
+			// tap Class.buttonField: a tap on a button (or toggle) that object holds (e.g. PopupGeneral.buttonLeft).
+			if (type.GetField(target.Substring(dot + 1), BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(obj) is UnityEngine.EventSystems.IPointerClickHandler button)
+			{
+				button.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
+				return null;
+			}
 			MethodInfo method = type.GetMethods(BindingFlags.Public | BindingFlags.Instance)
 				.Where(m => m.Name == target.Substring(dot + 1) && m.GetParameters().Count(p => !p.IsOptional) <= args.Length && m.GetParameters().Length >= args.Length)
 				.OrderBy(m => m.GetParameters().Length).FirstOrDefault() ?? throw new ArgumentException("no handler " + target);
@@ -75,6 +86,13 @@ namespace GameHost
 			if (type.IsEnum) return Enum.Parse(type, text);
 			if (typeof(UnityEngine.Object).IsAssignableFrom(type)) return Find(type);
 			return System.Convert.ChangeType(text, type, System.Globalization.CultureInfo.InvariantCulture);
+		}
+
+		// touch: a tap anywhere on the screen (for the screens that wait on one), and the frame that sees it.
+		public static void Touch()
+		{
+			EngineLoop.Touch();
+			EngineLoop.RunFrame();
 		}
 
 		// type Class.field text: sets the text of an input field and fires its events.
@@ -120,6 +138,10 @@ namespace GameHost
 				if (!string.IsNullOrEmpty(text.text)) sb.AppendLine("  " + Path(text.transform, menu.transform) + " = " + text.text);
 			foreach (TMP_Text text in menu.GetComponentsInChildren<TMP_Text>())
 				if (!string.IsNullOrEmpty(text.text)) sb.AppendLine("  " + Path(text.transform, menu.transform) + " = " + text.text);
+			foreach (InputField input in menu.GetComponentsInChildren<InputField>())
+				if (!string.IsNullOrEmpty(input.text)) sb.AppendLine("  " + Path(input.transform, menu.transform) + " = " + input.text);
+			foreach (TMP_InputField input in menu.GetComponentsInChildren<TMP_InputField>())
+				if (!string.IsNullOrEmpty(input.text)) sb.AppendLine("  " + Path(input.transform, menu.transform) + " = " + input.text);
 		}
 
 		static string Path(Transform t, Transform root)
@@ -138,12 +160,13 @@ namespace GameHost
 			{
 				case "frames": Frames(int.Parse(words[1])); return null;
 				case "wait": Wait(); return null;
+				case "touch": Touch(); return null;
 				case "show": return Show();
 				case "type": Type(words[1], words.Length > 2 ? words[2] : ""); return null;
 				case "tap":
 					object result = Tap(words[1], words.Length > 2 ? words[2].Split(' ') : new string[0]);
 					return result == null ? null : "=> " + result;
-				default: return "unknown command " + words[0] + " (frames N, wait, tap Class.Method [args], type Class.field text, show)";
+				default: return "unknown command " + words[0] + " (frames N, wait, touch, tap Class.Method [args], type Class.field text, show)";
 			}
 		}
 	}

@@ -246,7 +246,7 @@ namespace BraneBex
 				Singleton<MenuManager>.Instance.UpdateContent();
 			}, code =>
 			{
-				// 404 unknown code, 405 own code, 406 already ally or requested, 407 list full,
+				// 409 unknown code, 405 own code, 406 already ally or requested, 407 list full,
 				// 408 blacklisted.
 				ShowInfo("PopUps/Allies_Search_Title", LocalizationManager.GetTermTranslation("PopUps/Allies_Search_Error_" + code));
 			});
@@ -268,7 +268,7 @@ namespace BraneBex
 				Singleton<MenuManager>.Instance.UpdateContent();
 			}, code =>
 			{
-				// 404 not in the lists, 407 allies list full.
+				// 409 not in the lists, 407 allies list full.
 				ShowInfo("PopUps/Allies_Title", LocalizationManager.GetTermTranslation("PopUps/Allies_Error_" + code));
 			});
 		}
@@ -307,7 +307,7 @@ namespace BraneBex
 				}));
 			}, code =>
 			{
-				// 404 not an ally, 406 already fought today.
+				// 409 not an ally, 406 already fought today, 500 a team is empty.
 				ShowInfo("PopUps/Friend_Fight_Title", LocalizationManager.GetTermTranslation("PopUps/Friend_Fight_Error_" + code));
 			});
 		}

@@ -95,7 +95,8 @@ namespace BraneBex
 			{
 				myTeamMercenaries.Add(new List<ButtonCharacterList>(TeamFromIndexes.teamSize));
 				Transform group = teamSlots_ContentRoot.GetChild(i);
-				myTeamMercenaries[i].AddRange(group.GetComponentsInChildren<ButtonCharacterList>());
+				// base.Start has registered the menu, which switched it off: the slots are inactive.
+				myTeamMercenaries[i].AddRange(group.GetComponentsInChildren<ButtonCharacterList>(true));
 			}
 		}
 

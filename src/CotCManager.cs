@@ -111,6 +111,8 @@ namespace BraneBex
 
                 PersistentDatasManager datas = Singleton<PersistentDatasManager>.Instance;
                 datas.user_secret = gamer.GamerSecret;
+                // The player's name is the account's, as the server knows it.
+                datas.user_name = gamer["profile"]["displayName"];
 
                 if (datas.user_login_network == LoginNetwork.Anonymous || datas.user_id == string.Empty)
                 {
@@ -194,7 +196,7 @@ namespace BraneBex
                 Utility.LogError("Failed to send the reset e-mail: " + ex.Message);
             }).Done(result =>
             {
-                Singleton<MenuManager>.Instance.ShowPopup(typeof(PopupRecover).Name, false);
+                Singleton<MenuManager>.Instance.ShowPopup(typeof(PopupRecover).Name);
             });
         }
 
@@ -215,15 +217,30 @@ namespace BraneBex
         public void Logout()
         {
             Gamer = null;
-            Singleton<PersistentDatasManager>.Instance.delete();
 
             MenuManager menus = Singleton<MenuManager>.Instance;
             menus.HideHeader();
             menus.HideFooter();
             menus.HidePopup(null, true, () =>
             {
-                menus.ShowMenu(typeof(Login).Name);
+                menus.ShowMenu(typeof(Login).Name, () =>
+                {
+                    // Once the game's pages are closed: they read the stored data as they get
+                    // the focus back or leave.
+                    Singleton<PersistentDatasManager>.Instance.delete();
+                    StartCoroutine(UnloadGameScene());
+                });
             });
+        }
+
+        /// <summary>
+        /// The next login loads the game's scene again, its header and footer with it, as a reload
+        /// does (ResourceManager.ForceReload); its menus are then registered anew.
+        /// </summary>
+        private IEnumerator UnloadGameScene()
+        {
+            yield return StartCoroutine(Singleton<ResourceManager>.Instance.UnloadScene(MenuManager.principalScene));
+            Singleton<MenuManager>.Instance.UnRegisterMenu(null);
         }
 
         /// <summary>

@@ -1541,7 +1541,7 @@ namespace BraneBex
 
                     // The local balance is set from the server result, so it matches the posted
                     // transaction and is not incremented locally.
-                    PersistentDatasManager.Instance.mUserConfig[rewardChoosed] = result.Balance[rewardChoosed];
+                    PersistentDatasManager.Instance.mUserConfig[rewardChoosed] = (int)result.Balance[rewardChoosed];
 
 
                 });

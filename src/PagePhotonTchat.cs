@@ -34,12 +34,21 @@ namespace BraneBex
 				{
 					chat.HistoryLengthToFetch = 20;
 				}
-				chat.Connect();
+				StartCoroutine(Connect());
 			}
 			else
 			{
 				chat.UpdateContent();
 			}
+		}
+
+		/// <summary>
+		/// The message list is set up first, so that the channels' messages have rows to go to.
+		/// </summary>
+		private System.Collections.IEnumerator Connect()
+		{
+			yield return StartCoroutine(chat.CreateListChat());
+			chat.Connect();
 		}
 	}
 }

@@ -533,6 +533,8 @@ public class PopupChestRewards : Popup
 			// A paid opening first asks for confirmation. XX in the text is the price shown and YY
 			// is the currency name.
 			PopupGeneral popupScript = Singleton<MenuManager>.Instance.GetMenu(MenuManager.POPUP_GENERAL) as PopupGeneral;
+			popupScript.buttonLeft.gameObject.SetActive(true);
+			popupScript.buttonRight.gameObject.SetActive(true);
 			popupScript.SetCallbackLeft(() => ConfirmOpenChest(type));
 			popupScript.SetCallbackRight(() => Singleton<MenuManager>.Instance.HidePopup(popupScript));
 			popupScript.textButtonLeft.text = LocalizationManager.GetTermTranslation("UI/BTN_OK");

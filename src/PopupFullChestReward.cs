@@ -111,10 +111,9 @@ public class PopupFullChestReward : Popup
 		}
 		else if(state == eRewardState.GOLD)
 		{
+			state = eRewardState.EMERALD;
 			if(emerald > 0)
 			{
-				state = eRewardState.EMERALD;
-				
 				iconReward.sprite = Singleton<ResourceManager>.Instance.GetSprite(Utility.iconSpriteMapping["emerald"]);
 				amountText.text = "" + emerald;
 

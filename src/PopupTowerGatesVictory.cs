@@ -60,7 +60,7 @@ namespace BraneBex
 
         /// <summary>
         /// Takes the round reward, then shows the tower with the new round; the popup hides once
-        /// the tower is shown.
+        /// the tower is shown, unless the tower replaced it meanwhile.
         /// </summary>
         public void Continue()
         {
@@ -74,7 +74,12 @@ namespace BraneBex
 
                 Singleton<MenuManager>.Instance.ShowMenu(typeof(TowerGatesMain).Name, () =>
                 {
-                    Singleton<MenuManager>.Instance.HidePopup(this);
+                    // After the last gate the tower has already replaced it with the ended popup
+                    // (and its scene is gone): hiding it then would hide that one.
+                    if (this != null)
+                    {
+                        Singleton<MenuManager>.Instance.HidePopup(this);
+                    }
                 });
             });
         }

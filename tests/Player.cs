@@ -24,19 +24,95 @@ namespace Tests
 			return dataFolder;
 		}
 
-		// A new player at the home screen. For now the tutorial is marked done on the device before the start
-		// screen (the tutorial's own path is issue 8's to join): the player has no mercenary yet.
+		// A new player at the home screen: a guest through the whole tutorial, as its screens lead (fights
+		// skipped, the draw and results tapped through). The player owns the starter and the tutorial's
+		// premium recruit, both in team 0; the first two quests are done.
 		public static string AtHome()
 		{
 			string dataFolder = Start();
 			Game.Tap("Login.OnClickPlayAsGuest");
 			Game.Wait();
-			PlayerPrefs.SetInt("tuto_step", 13);
 			Game.Tap("CheckFileMenu.GotToHome");
 			Game.Wait();
 			Game.Tap("PopupLegals.Accept");
 			Game.Wait();
+			// The intro, its lost fight, then the first of the three starters.
+			Game.Tap("Page_02_Pick_Starter.HideIntro");
+			Game.Wait();
+			Game.Tap("FightMenu2.SkipFight");
+			Game.Wait();
+			Game.Tap("Page_02_Pick_Starter.HideTuto");
+			Game.Tap("Page_02_Pick_Starter.ValidateSelectStarter");
+			Game.Wait();
+			// The team screen sends to the packs: the premium recruit, its draw, the recruit's sheet.
+			Game.Tap("Footer.GoToPack", "true");
+			Game.Wait();
+			Game.Tap("BuyPackMenu.OpenBuyHeroPackPopup");
+			Game.Wait();
+			Game.Tap("PopupGeneral.buttonRight");
+			Game.Wait();
+			Game.Touch();
+			Game.Wait();
+			Game.Touch();
+			Game.Wait();
+			Game.Tap("CharacterDetailsMenu.BackTrigger");
+			Game.Wait();
+			// The team button: the team is filled and goes on the first quest, whose fight ends it.
+			Game.Tap("Footer.GoToCharBox", "true");
+			Game.Wait();
+			Game.Tap("CharBoxMenu.NavToCharactersTeam");
+			Game.Wait();
+			Game.Tap("TeamsMenu.HideTuto");
+			Game.Tap("TeamsMenu.AutoAssignTeam");
+			Game.Wait();
+			Game.Tap("PopupGeneral.buttonRight");
+			Game.Wait();
+			Game.Tap("FightMenu2.SkipFight");
+			Game.Wait();
+			QuestResults();
+			Game.Tap("QuestResultPageDrop.Done");
+			Game.Wait();
+			// Quest 2, fast-forwarded, its results and the replay of its fight.
+			Game.Tap("QuestFightScreen.HideContextualTuto");
+			Game.Tap("QuestFightScreen.PrepareStartButton");
+			Game.Wait();
+			Game.Tap("QuestFightScreen.SpeedQuest");
+			Game.Wait();
+			Game.Tap("PopupGeneral.buttonRight");
+			Game.Wait();
+			QuestResults();
+			Game.Tap("QuestResultPageDrop.Replay");
+			Game.Wait();
+			Game.Tap("FightMenu2.SkipFight");
+			Game.Wait();
+			Game.Tap("QuestResultPageDrop.Done");
+			Game.Wait();
+			// Quest 3's hint ends the tutorial.
+			Game.Tap("QuestFightScreen.HideContextualTuto");
+			Game.Tap("QuestFightScreen.GotoHome");
+			Game.Wait();
 			return dataFolder;
+		}
+
+		// A quest's results: the stars and XP count up until a tap takes the rewards; the rewards page then
+		// opens the chests, and a new weapon shows full screen until a tap.
+		public static void QuestResults()
+		{
+			for (int i = 0; i < 20 && !Game.Show().Contains("menu: QuestResultPageDrop"); i++)
+			{
+				Game.Frames(30);
+				Game.Touch();
+				Game.Wait();
+			}
+			for (int i = 0; i < 15; i++)
+			{
+				Game.Frames(30);
+				if (Game.Show().Contains("popup: PopupFullWeapon"))
+				{
+					Game.Touch();
+					Game.Wait();
+				}
+			}
 		}
 	}
 }

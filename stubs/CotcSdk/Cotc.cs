@@ -227,9 +227,10 @@ namespace CotcSdk {
 	public class GamerProperties {
 		readonly string id;
 		public GamerProperties(string gamerId) { id = gamerId; }
-		/// <summary>Answers {"properties":{...}}.</summary>
+		/// <summary>The server answers {"properties":{...}}; the promise gives the properties themselves, as the
+		/// callers read them (the keys at the top, like refreshGameDatas' "properties").</summary>
 		public Promise<Bundle> GetAll() {
-			return Request.Send(() => GameServer.Instance.GetProperties(id), b => b);
+			return Request.Send(() => GameServer.Instance.GetProperties(id), b => b["properties"]);
 		}
 		public Promise<Done> SetKey(string key, Bundle value) {
 			Bundle v = value == null ? Bundle.Empty : value.Clone();

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using CotcSdk.Server;
 
 namespace CotcSdk {
-	public enum ErrorCode { Ok, NetworkError, ServerError, BadParameters, Canceled }
+	public enum ErrorCode { Ok = 0, NetworkError = 2000, ServerError = 2001, Canceled = 2005, BadParameters = 2104 }
 
 	public class CotcException : Exception {
 		public ErrorCode ErrorCode;

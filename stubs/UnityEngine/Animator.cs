@@ -14,6 +14,9 @@ namespace UnityEngine
 		// (a state, trigger or parameter and its value) and sends the events those clips carried.
 		public static System.Action<Animator, string, object> played = (a, n, v) => { };
 
+		// Unity restarts an animator's default state when its object comes on: heard as "Entry".
+		internal void Entered() { played(this, "Entry", null); }
+
 		public void Play(string stateName) { currentState = stateName; played(this, stateName, null); }
 		public void Play(string stateName, int layer) { Play(stateName); }
 

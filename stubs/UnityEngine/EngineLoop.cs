@@ -19,6 +19,9 @@ namespace UnityEngine
 		// Queues an action for the start of the next frame.
 		public static void Post(Action action) { lock (posted) posted.Add(action); }
 
+		// A finger tapping the screen: Input sees the button go down during the next frame.
+		public static void Touch() { Input.touchFrame = Frame + 1; }
+
 		internal const BindingFlags AnyInstance = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
 		static readonly List<Action> posted = new List<Action>();
@@ -88,6 +91,7 @@ namespace UnityEngine
 			foreach (GameObject go in objects.ToArray()) Guard(() => DestroyNow(go));
 			lock (posted) posted.Clear();
 			coroutines.Clear(); invokes.Clear(); operations.Clear(); toDestroy.Clear(); toStart.Clear();
+			Time.timeScale = 1f;
 			Purge();
 		}
 
@@ -161,6 +165,7 @@ namespace UnityEngine
 			{
 				c.live = true;
 				Send(c, "OnEnable");
+				if (c is Animator animator) animator.Entered();
 				if (c is MonoBehaviour mb && !mb.started) toStart.Add(mb);
 			}
 		}

@@ -105,7 +105,12 @@ namespace UnityEngine
 			Walk(this, type, includeInactive, list);
 			// A placeholder group answers with its slots, each carrying the component, as the real group did.
 			if (list.Count == 0 && placeholder && !destroyed && typeof(Component).IsAssignableFrom(type))
-				foreach (Transform slot in transform) list.Add(slot.gameObject.GetComponent(type));
+				foreach (Transform slot in transform)
+				{
+					// A slot the scene filled with a real object answers only if it has the component.
+					Component c = slot.gameObject.GetComponent(type);
+					if ((object)c != null) list.Add(c);
+				}
 			return list.ToArray();
 		}
 

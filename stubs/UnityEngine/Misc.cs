@@ -24,12 +24,15 @@ namespace UnityEngine
 
 	public enum KeyCode { None = 0, Return = 13, Escape = 27, A = 97, R = 114, KeypadEnter = 271 }
 
-	// No keyboard, mouse or touch screen here: the host calls the handlers directly.
+	// No keyboard or mouse here: the host calls the handlers directly. A tap on the screen (EngineLoop.Touch, the
+	// host's `touch`) is the left button going down during the next frame.
 	public static class Input
 	{
+		internal static int touchFrame = -1;
+
 		public static bool GetKey(KeyCode key) { return false; }
 		public static bool GetKeyDown(KeyCode key) { return false; }
-		public static bool GetMouseButtonDown(int button) { return false; }
+		public static bool GetMouseButtonDown(int button) { return button == 0 && EngineLoop.Frame == touchFrame; }
 		public static Vector3 mousePosition { get { return Vector3.zero; } }
 		public static int touchCount { get { return 0; } }
 	}

@@ -83,9 +83,13 @@ namespace UnityEngine
 			{
 				Type t = f.FieldType;
 				object value = f.GetValue(target);
+				// An array of parts the code sized itself (new Text[4]): the scene wired its slots, so the empty ones get placeholders.
+				if (value is Array sized && typeof(Object).IsAssignableFrom(t.GetElementType()) && level < Levels)
+					for (int i = 0; i < sized.Length; i++)
+						if (sized.GetValue(i) == null) sized.SetValue(Placeholder(t.GetElementType(), f.Name + "_" + i, owner, level + 1), i);
 				if (value != null && !(value is Object o && o.destroyed)) continue;
 				if (t == typeof(string)) f.SetValue(target, "");
-				else if (t.IsArray) f.SetValue(target, Slots(t.GetElementType(), f.Name, owner, level));
+				else if (t.IsArray) f.SetValue(target, Slots(t.GetElementType(), f.Name, owner, level, slotCount(f)));
 				else if (IsList(t)) f.SetValue(target, Activator.CreateInstance(t));
 				else if (typeof(Object).IsAssignableFrom(t))
 				{
@@ -105,10 +109,10 @@ namespace UnityEngine
 		// An array of parts: the scene's slots are not known, so one of placeholders as long as the game's
 		// usual rows (five, as a team); arrays of plain values stay empty.
 		const int SlotCount = 5;
-		static Array Slots(Type element, string name, GameObject owner, int level)
+		static Array Slots(Type element, string name, GameObject owner, int level, int count)
 		{
 			bool parts = typeof(Object).IsAssignableFrom(element) && level < Levels;
-			Array array = Array.CreateInstance(element, parts ? SlotCount : 0);
+			Array array = Array.CreateInstance(element, parts ? count : 0);
 			for (int i = 0; i < array.Length; i++) array.SetValue(Placeholder(element, name + "_" + i, owner, level + 1), i);
 			return array;
 		}
@@ -122,6 +126,9 @@ namespace UnityEngine
 					if (type.IsInstanceOfType(c) && c != self) return c;
 			return null;
 		}
+
+		// How many parts the scene wired in an array field (set by the host where a screen counts on more than five).
+		public static Func<FieldInfo, int> slotCount = f => SlotCount;
 
 		// Types whose fields the scene left unset rather than pointing at a part (set by the host: screens).
 		public static Func<Type, bool> leftUnset = t => false;

@@ -60,11 +60,24 @@ namespace frame8.Logic.Misc.Visual.UI.ScrollRectItemsAdapter
 				UpdateViewsHolder(vh);
 			}
 			Layout();
+			// The rows are bound again over the next two frames (as the layout pass and the scroll view's
+			// change event do), so what the caller sets on the models after the count change (states,
+			// selections, greyed entries) shows on the rows.
+			EngineLoop.Post(() => { Rebind(); EngineLoop.Post(Rebind); });
+		}
+
+		void Rebind()
+		{
+			foreach (TItemViewsHolder vh in _VisibleItems.ToArray())
+				if (vh.root != null)
+					UpdateViewsHolder(vh);
 		}
 
 		// Rows are bound again and placed anew for the new size.
 		public virtual void NotifyScrollViewSizeChanged()
 		{
+			// Not given its parameters yet (Init): no rows to place.
+			if (_Params == null) return;
 			foreach (TItemViewsHolder vh in _VisibleItems)
 				UpdateViewsHolder(vh);
 			Layout();

@@ -14,8 +14,10 @@ namespace CotcSdk.Server {
 		Bundle batch_refreshGameDatas(Player player, Bundle input) {
 			PlayerStore.Ensure(this, player);
 			long now = PlayerStore.Now();
+			Bundle dailyLogin = DailyLogin(player, now);
 			Bundle datas = Bundle.CreateObject();
 			datas["code"] = 200;
+			FriendsDailyFight(player);
 			datas["fs"] = player.Vfs.Clone();
 			datas["balance"] = player.Balance.Clone();
 			datas["properties"] = player.Properties.Clone();
@@ -28,9 +30,9 @@ namespace CotcSdk.Server {
 				if (GameVfs.Has(key)) kvs[key] = GameVfs[key].Clone();
 			datas["game_kvs"] = kvs;
 
-			Bundle rush = PlayerStore.RunningEvents(this, "daily_rush", now);
+			Bundle rush = batch_getQuestDailyRush(player, input);
 			if (rush.AsArray().Count > 0) datas["daily_rush"] = rush;
-			PutRunningEvent(datas, "daily_login", "daily_login", RunningDailyLogin(now));
+			PutRunningEvent(datas, "daily_login", "daily_login", dailyLogin);
 			PutRunningEvent(datas, "weapon_featured", "weapon_featured", PlayerStore.RunningEvent(this, "weapon_featured", now));
 			PutRunningEvent(datas, "special_shop", "specials", PlayerStore.RunningEvent(this, "specials", now));
 			PutRunningEvent(datas, "starter_promo", "starter_pack", PlayerStore.RunningEvent(this, "starter_pack", now));
@@ -48,20 +50,13 @@ namespace CotcSdk.Server {
 			Bundle castle = PlayerStore.RunningEvent(this, "castle_battle", now);
 			if (!castle.IsEmpty) datas["castle_battle"] = castle;
 			PutEventBlocks(player, datas, now);
+			datas["allies_friendship"] = AlliesFriendship(player);
 			datas["currentTime"] = now;
 			return Bundle.CreateObject("datas", datas);
 		}
 
 		static void PutRunningEvent(Bundle datas, string block, string key, Bundle ev) {
 			if (!ev.IsEmpty) datas[block] = Bundle.CreateObject(key, ev);
-		}
-
-		/// <summary>The running daily-login event, with day_id the day of the event (1 = its first day).</summary>
-		Bundle RunningDailyLogin(long now) {
-			Bundle ev = PlayerStore.RunningEvent(this, "daily_login", now);
-			if (ev.IsEmpty) return ev;
-			ev["day_id"] = (int)((now - ev["dl_start_date"].AsLong()) / PlayerStore.DayMs) + 1;
-			return ev;
 		}
 
 		Bundle batch_checkNews(Player player, Bundle input) {
@@ -71,7 +66,8 @@ namespace CotcSdk.Server {
 			return r;
 		}
 
-		/// <summary>Grants the rewards of the given messages (currencies, a mercenary, a weapon) and deletes them.</summary>
+		/// <summary>Grants the given messages (InboxRules.Accept: their currencies, the mercenary or weapon they hold)
+		/// and deletes them; one whose mercenary or weapon finds the barrack or chest full stays.</summary>
 		Bundle batch_acceptInboxMessage(Player player, Bundle input) {
 			PlayerStore.Ensure(this, player);
 			List<int> ids = new List<int>();
@@ -82,16 +78,12 @@ namespace CotcSdk.Server {
 			Bundle mercs = PlayerStore.Mercs(player);
 			Bundle weapons = PlayerStore.Weapons(player);
 			Bundle kept = Bundle.CreateArray();
-			foreach (Bundle msg in inbox.AsArray()) {
-				if (!ids.Contains(msg["ID"].AsInt())) { kept.Add(msg); continue; }
-				if (msg["rewards"].Type == Bundle.DataType.Object)
-					foreach (var kv in msg["rewards"].AsDictionary()) PlayerStore.Credit(player, kv.Key, kv.Value.AsInt());
-				if (msg["mercenary_id"].AsInt(-1) > 0) mercs.Add(PlayerStore.NewMerc(this, player, msg["mercenary_id"].AsInt(), "inbox"));
-				if (msg["weapon_id"].AsInt(-1) > 0) weapons.Add(PlayerStore.NewWeapon(this, player, msg["weapon_id"].AsInt()));
-			}
+			foreach (Bundle msg in inbox.AsArray())
+				if (!ids.Contains(msg["ID"].AsInt()) || !InboxRules.Accept(player, msg, mercs, weapons)) kept.Add(msg);
 			player.Data["inbox"] = kept;
 			PlayerStore.SetMercs(player, mercs);
 			PlayerStore.SetWeapons(player, weapons);
+			PlayerStore.UpdateAchievements(this, player);
 
 			Bundle r = PlayerStore.Code(200);
 			r["inbox"] = Bundle.CreateObject("messages", kept.Clone());
@@ -189,15 +181,18 @@ namespace CotcSdk.Server {
 			return StoreTeamSlots(player, teams, team, slots);
 		}
 
-		/// <summary>Fills the team with the strongest mercenaries whose total cost fits max_team_cost.</summary>
+		/// <summary>Fills the team with the strongest mercenaries whose total cost fits max_team_cost, leaving out
+		/// the ones the client would refuse: another team's leader and the members of a team on a quest.</summary>
 		Bundle batch_autoSelectMercenariesForTeam(Player player, Bundle input) {
 			PlayerStore.Ensure(this, player);
 			Bundle teams = PlayerStore.Teams(player);
 			Bundle team = teams[input["teamId"].AsInt(-1)];
 			if (team.IsEmpty) return PlayerStore.Code(500);
 			int maxCost = player.Properties["max_team_cost"].AsInt(20), cost = 0;
+			HashSet<int> refused = ItemRules.MercsOnQuest(teams);
+			foreach (Bundle t in teams.AsArray()) if (t["ID"].AsInt() != team["ID"].AsInt()) refused.Add(t["slots"][0].AsInt(-1));
 			List<int> slots = new List<int>();
-			foreach (Bundle m in PlayerStore.Mercs(player).AsArray().Where(m => m["isActivated"].AsBool())
+			foreach (Bundle m in PlayerStore.Mercs(player).AsArray().Where(m => m["isActivated"].AsBool() && !refused.Contains(m["ID"].AsInt()))
 				.OrderByDescending(m => m["ATK"].AsLong() * 10 + m["HP"].AsLong())) {
 				int c = PlayerStore.Character(this, m["characterID"].AsInt())["merc_cost"].AsInt();
 				if (slots.Count == 5 || cost + c > maxCost) continue;
@@ -239,7 +234,7 @@ namespace CotcSdk.Server {
 			return PlayerStore.Code(200);
 		}
 
-		/// <summary>Draws characters from the pack (recruit: gold, hero: diamonds) and adds them as new mercenaries.</summary>
+		/// <summary>Draws characters from the pack (recruit: gold, hero: diamonds, the tutorial's first free) and adds them as new mercenaries.</summary>
 		Bundle batch_buyCharacter(Player player, Bundle input) {
 			PlayerStore.Ensure(this, player);
 			string pack = input["pack"].AsString("");
@@ -247,7 +242,9 @@ namespace CotcSdk.Server {
 			Bundle pool = Seed["packs"][pack];
 			if (pool.AsArray().Count == 0) return PlayerStore.Code(500);
 			Bundle price = PlayerStore.Expense(this, pack == "hero" ? "Hero Pack x1" : "Recruit Pack x1");
-			int code = PlayerStore.Pay(player, price, nbPacks);
+			// The tutorial's premium recruit (its step 5, SHOW_ANIM_TIRAGE) is on the house, as its speed-ups are.
+			bool tutorialRecruit = pack == "hero" && nbPacks == 1 && player.Properties["tuto_step"].AsInt() == 5;
+			int code = tutorialRecruit ? 200 : PlayerStore.Pay(player, price, nbPacks);
 			if (code != 200) return PlayerStore.Code(code);
 
 			Bundle mercs = PlayerStore.Mercs(player);
@@ -258,7 +255,7 @@ namespace CotcSdk.Server {
 				ids.Add(characterId);
 				seenFlags.Add(seen.Contains(characterId) ? 1 : 0);
 				seen.Add(characterId);
-				mercs.Add(PlayerStore.NewMerc(this, player, characterId, pack));
+				InboxRules.GiveMerc(this, player, mercs, characterId, pack);
 			}
 			PlayerStore.SetMercs(player, mercs);
 			Bundle r = PlayerStore.Code(200);
@@ -447,9 +444,9 @@ namespace CotcSdk.Server {
 			PlayerStore.AddPlayerXp(this, player, loots["player_xp"].AsLong());
 			if (win) PlayerStore.Credit(player, counter, 1);
 			PlayerStore.UpdateAchievements(this, player);
-			PlayerStore.Credit(player, "small_potion", actual["nbSmallPotions"].AsInt() - PlayerStore.PotionsUsed(actual, 1));
-			PlayerStore.Credit(player, "big_potion", actual["nbBigPotions"].AsInt() - PlayerStore.PotionsUsed(actual, 2));
-			PlayerStore.Credit(player, "revive_potion", actual["nbRevivePotions"].AsInt() - PlayerStore.PotionsUsed(actual, 3));
+			PlayerStore.Credit(player, "small_potion", actual["nbSmallPotions"].AsInt() - PlayerStore.PotionsUsed(actual, 0));
+			PlayerStore.Credit(player, "big_potion", actual["nbBigPotions"].AsInt() - PlayerStore.PotionsUsed(actual, 1));
+			PlayerStore.Credit(player, "revive_potion", actual["nbRevivePotions"].AsInt() - PlayerStore.PotionsUsed(actual, 2));
 
 			Bundle mercs = PlayerStore.Mercs(player);
 			foreach (Bundle reward in loots["mercenaryRewards"].AsArray()) {
@@ -522,7 +519,7 @@ namespace CotcSdk.Server {
 
 		Bundle batch_getDailyLogin(Player player, Bundle input) {
 			Bundle r = PlayerStore.Code(200);
-			Bundle ev = RunningDailyLogin(PlayerStore.Now());
+			Bundle ev = DailyLogin(player, PlayerStore.Now());
 			if (!ev.IsEmpty) r["daily_login"] = ev;
 			return r;
 		}
@@ -622,7 +619,7 @@ namespace CotcSdk.Server {
 			t["internalID"] = InternalID;
 			t["isMercenary"] = IsMercenary;
 			t["HP"] = HP;
-			t["buffHP"] = 0;
+			t["buffHP"] = InitialHP;
 			t["ATK"] = ATK;
 			t["SPD"] = SPD;
 			t["lastDamage"] = LastDamage;
@@ -757,10 +754,11 @@ namespace CotcSdk.Server {
 		/// small (30%) potion for each one under half life, while potions are left.</summary>
 		static void Heal(List<Fighter> mercs, int[] left, Bundle heals) {
 			foreach (Fighter f in mercs) {
-				int type = f.HP <= 0 ? (left[2] > 0 ? 3 : 0) : f.HP * 2 < f.InitialHP ? (left[1] > 0 ? 2 : left[0] > 0 ? 1 : 0) : 0;
-				if (type == 0) continue;
-				left[type - 1]--;
-				double part = type == 3 ? 0.5 : type == 2 ? 0.6 : 0.3;
+				int type = f.HP <= 0 ? (left[2] > 0 ? 2 : -1) : f.HP * 2 < f.InitialHP ? (left[1] > 0 ? 1 : left[0] > 0 ? 0 : -1) : -1;
+				if (type < 0) continue;
+				left[type]--;
+				double part = type == 2 ? 0.5 : type == 1 ? 0.6 : 0.3;
+				long before = f.HP;
 				f.HP = Math.Min(f.InitialHP, f.HP + (long)(f.InitialHP * part));
 				Bundle h = Bundle.CreateObject();
 				h["ID"] = f.ID;
@@ -768,7 +766,8 @@ namespace CotcSdk.Server {
 				h["characterID"] = f.CharacterID;
 				h["potionType"] = type;
 				h["nbPotions"] = 1;
-				h["HP"] = (int)f.HP;
+				// What the potion gave: the client shows HP - this before the heal (QuestFightScreen.AutoHealMercenary).
+				h["HP"] = (int)(f.HP - before);
 				heals.Add(h);
 			}
 		}
@@ -936,12 +935,14 @@ namespace CotcSdk.Server {
 			return p.Data["inbox"];
 		}
 
-		/// <summary>Adds a message (InboxMsg fields) with a new ID, valid from now for the given time.</summary>
+		/// <summary>Adds a message (InboxMsg fields) with a new ID, valid from now for the given time. The client
+		/// shows it from its start on the device's clock, which the server's (virtual) clock runs ahead of: it
+		/// starts at the earlier of the two.</summary>
 		public static void AddInbox(Player p, Bundle msg, long now, long validFor) {
 			int id = p.Data["next_inbox_id"].AsInt(1);
 			p.Data["next_inbox_id"] = id + 1;
 			msg["ID"] = id;
-			msg["startDateTime"] = now;
+			msg["startDateTime"] = Math.Min(now, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
 			msg["endDateTime"] = now + validFor;
 			if (!msg.Has("mercenary_id")) msg["mercenary_id"] = -1;
 			if (!msg.Has("weapon_id")) msg["weapon_id"] = -1;
@@ -975,9 +976,10 @@ namespace CotcSdk.Server {
 			return 200;
 		}
 
-		/// <summary>Gives life back, one per life_refill_ms since the stored lost-life date.</summary>
+		/// <summary>Gives life back, one per time_battle_point minutes (the catalogue's, which the client counts
+		/// down) since the stored lost-life date.</summary>
 		public static void RefillLives(GameServer server, Player p) {
-			long refill = server.Seed["config"]["life_refill_ms"].AsLong(1800000), lost = p.Vfs["user_lost_life_date"].AsLong(), now = Now();
+			long refill = server.GameVfs["time_battle_point"].AsLong(12) * 60000, lost = p.Vfs["user_lost_life_date"].AsLong(), now = Now();
 			int life = p.Balance["life"].AsInt(), max = p.Balance["max_life"].AsInt();
 			if (life >= max || lost <= 0) return;
 			int gained = (int)Math.Min(max - life, (now - lost) / refill);
@@ -1016,7 +1018,10 @@ namespace CotcSdk.Server {
 				if (!p.Balance.Has(unit)) continue;
 				double progress = Math.Min(1.0, p.Balance[unit].AsDouble() / Math.Max(1, a["achiev_requirement"].AsInt()));
 				p.Achievements[name] = progress;
-				if (progress >= 1 && !p.Vfs["achvts_unlocked"].AsArray().Any(x => x.AsString() == name)) p.Vfs["achvts_unlocked"].Add(name);
+				if (progress >= 1 && !p.Vfs["achvts_unlocked"].AsArray().Any(x => x.AsString() == name)) {
+					p.Vfs["achvts_unlocked"].Add(name);
+					InboxRules.AchievementReached(p, a);
+				}
 			}
 		}
 
@@ -1141,7 +1146,7 @@ namespace CotcSdk.Server {
 			SetTeams(p, teams);
 		}
 
-		/// <summary>Potions of a type (1 small, 2 big, 3 revive) used by the auto heal of a run.</summary>
+		/// <summary>Potions of a type (the client's potion index: 0 small, 1 big, 2 revive) used by the auto heal of a run.</summary>
 		public static int PotionsUsed(Bundle actual, int type) {
 			return actual["questDescription"].AsArray().SelectMany(s => s["charactersHeal"].AsArray()).Where(h => h["potionType"].AsInt() == type).Sum(h => h["nbPotions"].AsInt());
 		}

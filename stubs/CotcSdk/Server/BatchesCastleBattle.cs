@@ -61,10 +61,21 @@ namespace CotcSdk.Server {
 				factor = 1 + 0.5 * Math.Max(1, price["Quantity"].AsInt());
 			}
 
+			// The win streak bonus the battle screen shows: from two wins within ten minutes, +5% ATK for each
+			// two wins, HP one step behind on an even count and level with ATK on an odd one.
+			int streakWins = now - cfg["winStreakStartTime"].AsLong() < CbStreakMs ? Math.Min(cfg["winStreakCountFightWin"].AsInt(), 8) : 0;
+			double atkBonus = 0, hpBonus = 0;
+			if (streakWins > 1) {
+				atkBonus = 0.05 * (streakWins / 2);
+				hpBonus = 0.05 * ((streakWins % 2 == 0 ? streakWins - 2 : streakWins - 1) / 2);
+			}
 			List<Fighter> fighters = new List<Fighter>();
 			for (int i = 0; i < slots.Count; i++) {
 				Bundle m = PlayerStore.ById(mercs, slots[i]);
-				if (m != null) fighters.Add(EventRun.MercFighter(this, player, m, i, true, i == 0, 1, factor));
+				if (m == null) continue;
+				Fighter f = EventRun.MercFighter(this, player, m, i, true, i == 0, 1, factor * (1 + atkBonus));
+				f.HP = f.InitialHP = (long)Math.Floor(f.InitialHP * (1 + hpBonus));
+				fighters.Add(f);
 			}
 			List<Fighter> enemies = new List<Fighter>();
 			int k = 0;
@@ -127,6 +138,7 @@ namespace CotcSdk.Server {
 			if (!fight.Has("ID") || fight["isInvalid"].AsBool() || fight["ID"].AsInt() != cfg["ID"].AsInt()) return PlayerStore.Code(CbRewardTimeout);
 			int eventId = cfg["ID"].AsInt();
 			string pointsKey = "cb_points_" + eventId;
+			bool reached = false;
 			if (fight["haveWin"].AsBool()) {
 				double mul = 1;
 				long points = 0;
@@ -136,7 +148,9 @@ namespace CotcSdk.Server {
 					EventRun.Credit(this, player, row);
 				}
 				points = (long)(points * mul * fight["pointBoostMultiplier"].AsDouble(1));
-				player.Data[pointsKey] = player.Data[pointsKey].AsLong() + points;
+				long before = player.Data[pointsKey].AsLong();
+				player.Data[pointsKey] = before + points;
+				reached = ParticipationRewards(player, eventId, before, before + points);
 				EventRun.PostScore(this, player, EventRun.Board("castle_battle", eventId), player.Data[pointsKey].AsLong());
 				PlayerStore.Credit(player, "CBFightWin", 1);
 				PlayerStore.UpdateAchievements(this, player);
@@ -156,8 +170,35 @@ namespace CotcSdk.Server {
 
 			Bundle r = PlayerStore.Code(CbNoError);
 			r["castleBattlePoints"] = player.Data[pointsKey].AsLong();
+			if (reached) r["inbox"] = Bundle.CreateObject("inbox", Bundle.CreateObject("messages", PlayerStore.Inbox(player).Clone()));
 			EventRun.PutScore(this, player, EventRun.Board("castle_battle", eventId), r);
 			return r;
+		}
+
+		/// <summary>Sends to the inbox each "Participation reward level N" row of the event's reward table whose
+		/// threshold (parameter) the points passed from before to after; true when there was one.</summary>
+		bool ParticipationRewards(Player player, int eventId, long before, long after) {
+			int rewardId = EventRun.EventById(this, "castle_battle", eventId)["cb_reward_id"].AsInt();
+			bool any = false;
+			foreach (Bundle row in EventRun.Table(this, "castle_battle_rewards")) {
+				if (row["category"].AsString("") != "Castle battle" || row["cb_reward_id"].AsInt() != rewardId
+					|| !row["name"].AsString("").StartsWith("Participation reward level ")) continue;
+				long threshold = (long)row["parameter"].AsDouble();
+				if (threshold <= before || threshold > after) continue;
+				Bundle rewards = Bundle.CreateObject();
+				foreach (string unit in EventRun.Currencies) if (row[unit].AsInt() > 0) rewards[unit] = row[unit].AsInt();
+				Bundle msg = Bundle.CreateObject("type", "NEWS");
+				msg["title"] = row["name"].AsString();
+				msg["desc"] = threshold + " castle battle points.";
+				msg["from"] = "BraneBex";
+				msg["link"] = "";
+				msg["mercenary_id"] = InboxRules.HeldMerc(this, player, row["merc_id"].AsInt(-1));
+				msg["weapon_id"] = InboxRules.HeldWeapon(this, player, row["weapon_id"].AsInt(-1));
+				msg["rewards"] = rewards;
+				PlayerStore.AddInbox(player, msg, Now(), 30 * PlayerStore.DayMs);
+				any = true;
+			}
+			return any;
 		}
 
 		/// <summary>Closes the player's battle (the next createCastleBattle makes a new one).</summary>
@@ -192,12 +233,15 @@ namespace CotcSdk.Server {
 		}
 
 		/// <summary>Eight opponent teams: other stored players' favourite teams (at random), the rest generated
-		/// from the catalogue around the player's level, stronger and worth more points further on.</summary>
+		/// from the catalogue around the player's level and team size (the first ones one member short and of the
+		/// lowest rarity), stronger and worth more points further on.</summary>
 		Bundle CastleTeams(Player player, int loop) {
 			List<Player> others = Players.Values.Where(p => p != player && FavouriteTeamMercs(p).Count > 0)
 				.OrderBy(p => PlayerStore.Rng.Next()).Take(8).ToList();
 			List<int> pool = EventRun.CommonCharacters(this);
 			int level = player.Balance["level"].AsInt(1);
+			Bundle mercs = PlayerStore.Mercs(player);
+			int size = PlayerStore.Teams(player).AsArray().Select(t => t["slots"].AsArray().Count(id => PlayerStore.ById(mercs, id.AsInt(-1)) != null)).DefaultIfEmpty(0).Max();
 			Bundle teams = Bundle.CreateArray();
 			for (int i = 0; i < 8; i++) {
 				Bundle t = Bundle.CreateObject();
@@ -227,8 +271,10 @@ namespace CotcSdk.Server {
 					t["level"] = lv;
 					t["playerName"] = "Mercenary band " + (i + 1);
 					t["customId"] = "";
-					for (int n = 0; n < Math.Min(5, 3 + i / 3); n++) {
-						Bundle e = EventRun.CatalogueMerc(this, pool[PlayerStore.Rng.Next(pool.Count)], lv);
+					List<int> band = pool.Where(id => (PlayerStore.Character(this, id) ?? Bundle.CreateObject())["merc_rarity"].AsInt(1) <= 1 + i / 2).ToList();
+					if (band.Count == 0) band = pool;
+					for (int n = 0; n < Math.Max(1, Math.Min(5, size - 1 + i / 3)); n++) {
+						Bundle e = EventRun.CatalogueMerc(this, band[PlayerStore.Rng.Next(band.Count)], lv);
 						e["ID"] = n + 1;
 						e["isLeader"] = n == 0;
 						Bundle we = Bundle.CreateObject("weaponID", -1);

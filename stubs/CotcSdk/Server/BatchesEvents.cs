@@ -53,8 +53,8 @@ namespace CotcSdk.Server {
 				msg["desc"] = "Rank " + rank + ", tier " + tier + ".";
 				msg["from"] = "BraneBex";
 				msg["link"] = "";
-				msg["mercenary_id"] = ev["merc_id_tier" + tier].AsInt(-1);
-				msg["weapon_id"] = ev["weapon_id_tier" + tier].AsInt(-1);
+				msg["mercenary_id"] = InboxRules.HeldMerc(this, player, ev["merc_id_tier" + tier].AsInt(-1));
+				msg["weapon_id"] = InboxRules.HeldWeapon(this, player, ev["weapon_id_tier" + tier].AsInt(-1));
 				msg["rewards"] = rewards;
 				PlayerStore.AddInbox(player, msg, now, 30 * PlayerStore.DayMs);
 				Bundle r = PlayerStore.Code(200);
@@ -346,7 +346,7 @@ namespace CotcSdk.Server {
 		static int EvolutionLine(GameServer server, int id) {
 			for (int i = 0; i < 10; i++) {
 				Bundle ch = PlayerStore.Character(server, id);
-				if (ch == null || ch["next_evo"].AsInt(id) == id) break;
+				if (ch == null || ch["next_evo"].AsInt(id) == id || ch["next_evo"].AsInt() <= 0) break;
 				id = ch["next_evo"].AsInt();
 			}
 			return id;

@@ -306,8 +306,6 @@ namespace CotcSdk.Server {
 		/// <summary>By the client's potion index (0 small, 1 big, 2 revive); heal parts as QuestRun's auto heal.</summary>
 		public static readonly string[] PotionUnits = { "small_potion", "big_potion", "revive_potion" };
 		public static readonly double[] PotionHeal = { 0.3, 0.6, 0.5 };
-		/// <summary>The potionType QuestRun writes in charactersHeal (and PlayerStore.PotionsUsed counts) per client index.</summary>
-		static readonly int[] healEntryType = { 1, 2, 3 };
 
 		public static Bundle Expenses(GameServer server) { return Bundle.FromJson(server.GameVfs["expenses"].AsString("{}")); }
 
@@ -462,7 +460,7 @@ namespace CotcSdk.Server {
 			Bundle description = Bundle.CreateArray(old.Take(from).Select(s => s.Clone()).ToArray());
 			Bundle spent = Bundle.CreateObject("questDescription", Bundle.CreateArray(description.AsArray().Concat(new[] { Bundle.CreateObject("charactersHeal", firstHeals) }).ToArray()));
 			int[] left = { actual["nbSmallPotions"].AsInt(), actual["nbBigPotions"].AsInt(), actual["nbRevivePotions"].AsInt() };
-			for (int i = 0; i < 3; i++) left[i] -= PlayerStore.PotionsUsed(spent, healEntryType[i]);
+			for (int i = 0; i < 3; i++) left[i] -= PlayerStore.PotionsUsed(spent, i);
 			Bundle lootConfig = Bundle.FromJson(server.GameVfs["loot_quest_config"].AsString("{}"));
 			List<Bundle> catalogue = Bundle.FromJson(server.GameVfs["weapons"].AsString("[]")).AsArray()
 				.Where(w => w["chapter_featured"].AsArray().Any(x => x.AsInt() == c + 1)).ToList();
@@ -510,14 +508,15 @@ namespace CotcSdk.Server {
 				int index = f.HP <= 0 ? (left[2] > 0 ? 2 : -1) : f.HP * 2 < f.InitialHP ? (left[1] > 0 ? 1 : left[0] > 0 ? 0 : -1) : -1;
 				if (index < 0) continue;
 				left[index]--;
-				f.HP = Math.Min(f.InitialHP, Math.Max(0, f.HP) + (long)(f.InitialHP * PotionHeal[index]));
+				long before = Math.Max(0, f.HP);
+				f.HP = Math.Min(f.InitialHP, before + (long)(f.InitialHP * PotionHeal[index]));
 				Bundle h = Bundle.CreateObject();
 				h["ID"] = f.ID;
 				h["internalID"] = f.InternalID;
 				h["characterID"] = f.CharacterID;
-				h["potionType"] = healEntryType[index];
+				h["potionType"] = index;
 				h["nbPotions"] = 1;
-				h["HP"] = (int)f.HP;
+				h["HP"] = (int)(f.HP - before);
 				heals.Add(h);
 			}
 		}

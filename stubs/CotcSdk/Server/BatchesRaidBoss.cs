@@ -47,8 +47,9 @@ namespace CotcSdk.Server {
 			return r;
 		}
 
-		/// <summary>Sets the raid teams ([[5 ids, -1 empty]...]) and the favourite one; 800 for the same character
-		/// twice in a team, 500 for a mercenary the player does not have.</summary>
+		/// <summary>Sets the raid teams ([[10 ids, -1 empty]...]; the same character may come twice: the raid's
+		/// team screen neither stops nor reports it) and the favourite one; 500 for a mercenary the player does
+		/// not have.</summary>
 		public Bundle batch_selectMercenariesForRaidBoss(Player player, Bundle input) {
 			PlayerStore.Ensure(this, player);
 			Bundle ev = PlayerStore.RunningEvent(this, "raid_boss", Now());
@@ -60,7 +61,6 @@ namespace CotcSdk.Server {
 				List<int> ids = t.AsArray().Select(b => b.AsInt(-1)).ToList();
 				List<Bundle> chosen = ids.Where(id => id != -1).Select(id => PlayerStore.ById(mercs, id)).ToList();
 				if (chosen.Any(m => m == null)) return PlayerStore.Code(500);
-				if (EventRun.RelatedMercs(this, chosen)) return PlayerStore.Code(800);
 				teams.Add(PlayerStore.IntArray(ids));
 			}
 			if (teams.AsArray().Count > 0) data["team"] = teams;
@@ -104,7 +104,8 @@ namespace CotcSdk.Server {
 		/// its combo bonus (combo half or full) and its rising-break bonus (break gauge filled); the combo grows
 		/// by combo_strength_N. The damage lowers the boss, adds to the
 		/// player's points (boards raid_boss_id and _hidden) and to the boss's leaderboard. {code, fightDescription,
-		/// currentTime, bossObject, user_lost_life_date, balance}; 602 no raid, 701 dead, 702 fled, 704 cannot pay.</summary>
+		/// currentTime, bossObject, user_lost_life_date, balance}; 602 no raid, 701 dead, 702 fled, 704 empty team,
+		/// 507 cannot pay.</summary>
 		public Bundle batch_startRaidBossFight(Player player, Bundle input) {
 			PlayerStore.Ensure(this, player);
 			PlayerStore.RefillLives(this, player);
@@ -120,7 +121,7 @@ namespace CotcSdk.Server {
 			int lives = new[] { 1, 3, 5 }[strength];
 			int fromLives = Math.Min(lives, Math.Max(0, player.Balance["life"].AsInt())), rest = lives - fromLives;
 			string payUnit = rest == 0 ? null : player.Balance["mini_diamonds"].AsInt() >= rest ? "mini_diamonds" : player.Balance["diamonds"].AsInt() >= 1 ? "diamonds" : "";
-			if (payUnit == "") return PlayerStore.Code(704);
+			if (payUnit == "") return PlayerStore.Code(507);
 
 			Bundle mercs = PlayerStore.Mercs(player);
 			int teamIndex = input["favouriteTeamIndex"].AsInt(data["favouriteRaidBossTeam"].AsInt());
@@ -129,7 +130,7 @@ namespace CotcSdk.Server {
 				Bundle fav = PlayerStore.Teams(player).AsArray().FirstOrDefault(t => t["isFavourite"].AsBool()) ?? PlayerStore.Teams(player)[0];
 				slots = fav["slots"].AsArray().Select(b => b.AsInt(-1)).ToList();
 			}
-			if (slots.All(id => PlayerStore.ById(mercs, id) == null)) return PlayerStore.Code(500);
+			if (slots.All(id => PlayerStore.ById(mercs, id) == null)) return PlayerStore.Code(704);
 
 			Bundle bonus = ev["bonus_config"];
 			double factor = bonus["strength_atk_bonus_" + (strength + 1)].AsDouble(lives);
@@ -198,9 +199,10 @@ namespace CotcSdk.Server {
 			return r;
 		}
 
-		/// <summary>The bonus of a dead boss the player fought: gold and player XP by its level, 5 diamonds to the
-		/// one who finished it. {code, rewards [CastleBattleFightRewards], lootWeaponID}; 502 alive or never fought,
-		/// 517 already collected, 701 no such boss.</summary>
+		/// <summary>The bonus of a dead boss the player fought: its points to the player's raid score (the hidden
+		/// "bossReward" row), gold and player XP by its level; the one who finished it gets the "Finisher Bonus"
+		/// row: the points x1.5 and 5 diamonds. {code, rewards [CastleBattleFightRewards], lootWeaponID};
+		/// 502 alive or never fought, 517 already collected, 701 no such boss.</summary>
 		public Bundle batch_collectRaidBossBonus(Player player, Bundle input) {
 			PlayerStore.Ensure(this, player);
 			Bundle ev = PlayerStore.RunningEvent(this, "raid_boss", Now());
@@ -211,19 +213,25 @@ namespace CotcSdk.Server {
 			if (boss["HP"].AsLong() > 0 || !boss["leaderboard"].AsArray().Any(e => e["gamerID"].AsString() == player.GamerId && e["damage"].AsLong() > 0))
 				return PlayerStore.Code(502);
 			int level = boss["level"].AsInt(1);
+			long points = boss["points"].AsLong();
+			double factor = 1;
 			Bundle rewards = Bundle.CreateArray();
-			Bundle row = EventRun.RewardRow("Boss defeated", 0, 100 * level);
+			Bundle row = EventRun.RewardRow("bossReward", points, 100 * level);
 			row["category"] = "Raid Boss";
 			row["player_xp"] = 10 * level;
 			rewards.Add(row);
 			if (boss["finisherGamerID"].AsString() == player.GamerId) {
-				Bundle fin = EventRun.RewardRow("Finisher", 0, 0);
+				Bundle fin = EventRun.RewardRow("Finisher Bonus", 0, 0);
 				fin["category"] = "Raid Boss";
+				fin["parameter"] = 1.5;
 				fin["diamonds"] = 5;
 				rewards.Add(fin);
+				factor = 1.5;
 			}
 			foreach (Bundle rw in rewards.AsArray()) EventRun.Credit(this, player, rw);
 			data["collected"].Add(BossKey(boss));
+			data["points"] = data["points"].AsLong() + (long)(points * factor);
+			PostRaidScore(player, ev, data);
 			Bundle r = PlayerStore.Code(200);
 			r["rewards"] = rewards;
 			r["lootWeaponID"] = -1;

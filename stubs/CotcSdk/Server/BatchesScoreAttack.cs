@@ -24,7 +24,7 @@ namespace CotcSdk.Server {
 			return r;
 		}
 
-		/// <summary>Starts a run with the team for the score_attack price (gold) and a life: state STARTED, round
+		/// <summary>Starts a run with the team for the score_attack price (gold, and its Battle_Point in lives): state STARTED, round
 		/// 0, ten minutes for the time bonus. {code, score_attack_config, life, lostLifeDate, server_time}; 501 no
 		/// gold, 504 no life, 602 no event.</summary>
 		public Bundle batch_createScoreAttack(Player player, Bundle input) {
@@ -39,9 +39,9 @@ namespace CotcSdk.Server {
 			if (members.Count == 0) return PlayerStore.Code(500);
 			Bundle price = PlayerStore.Expense(this, "score_attack");
 			if (player.Balance["gold"].AsInt() < price["Gold"].AsInt()) return PlayerStore.Code(501);
-			if (player.Balance["life"].AsInt() <= 0) return PlayerStore.Code(504);
+			if (player.Balance["life"].AsInt() < Math.Max(1, price["Battle_Point"].AsInt())) return PlayerStore.Code(504);
 			PlayerStore.Pay(player, price, 1);
-			EventRun.LoseLives(player, 1);
+			EventRun.LoseLives(player, price["Battle_Point"].AsInt());
 
 			Bundle cfg = NewScoreAttackConfig(ev);
 			cfg["state"] = SaStarted;
@@ -86,15 +86,18 @@ namespace CotcSdk.Server {
 				fighters.Add(f);
 				lives.Add(life);
 			}
+			// As many enemies as the team has members, of the lowest rarity first (one rarity more every three
+			// rounds); round 10's middle one is the boss (the pool's last character, two levels up, twice as strong).
 			List<int> pool = EventRun.CommonCharacters(this);
+			List<int> band = pool.Where(id => (PlayerStore.Character(this, id) ?? Bundle.CreateObject())["merc_rarity"].AsInt(1) <= 1 + (n - 1) / 3).ToList();
+			if (band.Count == 0) band = pool;
 			List<Fighter> enemies = new List<Fighter>();
-			if (n == 10) {
-				enemies.Add(EventRun.CatalogueFighter(this, pool[PlayerStore.Rng.Next(pool.Count)], n, 10, 1, 1, 1));
-				enemies.Add(EventRun.CatalogueFighter(this, pool[pool.Count - 1], n + 2, 11, 2, 2, 1));
-				enemies.Add(EventRun.CatalogueFighter(this, pool[PlayerStore.Rng.Next(pool.Count)], n, 12, 1, 1, 1));
+			int count = Math.Max(1, lives.Count);
+			for (int k = 0; k < count; k++) {
+				bool boss = n == 10 && k == count / 2;
+				enemies.Add(boss ? EventRun.CatalogueFighter(this, pool[pool.Count - 1], n + 2, 10 + k, 2, 2, 1)
+					: EventRun.CatalogueFighter(this, band[PlayerStore.Rng.Next(band.Count)], n, 10 + k, 1, 1, 1));
 			}
-			else
-				for (int k = 0; k < 3; k++) enemies.Add(EventRun.CatalogueFighter(this, pool[PlayerStore.Rng.Next(pool.Count)], n, 10 + k, 1, 1, 1));
 			Bundle fight = Fighter.Fight(fighters, enemies);
 			EventRun.UpdateLives(lives, fighters);
 

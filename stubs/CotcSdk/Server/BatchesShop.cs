@@ -28,7 +28,7 @@ namespace CotcSdk.Server {
 				ids.Add(characterId);
 				seenFlags.Add(seen.Contains(characterId) ? 1 : 0);
 				seen.Add(characterId);
-				mercs.Add(PlayerStore.NewMerc(this, player, characterId, "edge"));
+				InboxRules.GiveMerc(this, player, mercs, characterId, "edge");
 			}
 			PlayerStore.SetMercs(player, mercs);
 			Bundle r = PlayerStore.Code(200);
@@ -91,11 +91,11 @@ namespace CotcSdk.Server {
 			PlayerStore.Credit(player, "emerald", -cost);
 			if (merc) {
 				Bundle mercs = PlayerStore.Mercs(player);
-				mercs.Add(PlayerStore.NewMerc(this, player, id, "special"));
+				InboxRules.GiveMerc(this, player, mercs, id, "special");
 				PlayerStore.SetMercs(player, mercs);
 			} else {
 				Bundle weapons = PlayerStore.Weapons(player);
-				weapons.Add(PlayerStore.NewWeapon(this, player, id));
+				InboxRules.GiveWeapon(this, player, weapons, id);
 				PlayerStore.SetWeapons(player, weapons);
 			}
 			player.Data["specials_bought"].Add(key);
@@ -129,7 +129,10 @@ namespace CotcSdk.Server {
 			if (ev.IsEmpty) return PlayerStore.Code(505);
 			string stamp = "lastTimeOpen_" + (ads ? "wood_ads" : type) + "_chest";
 			long timer = ev["timer_" + type + "_chest"].AsLong() * 60000;
-			bool free = player.Data[stamp].AsLong() + timer <= now || player.Data["lastTimeOpen_" + type + "_chest"].AsLong() + timer <= now;
+			// A chest's timer runs from its last opening, or from when the client first showed the event (it
+			// stores that time in user_datas under the same name).
+			Func<string, long> lastOpen = key => Math.Max(player.Data[key].AsLong(), player.Vfs["user_datas"][key].AsLong());
+			bool free = lastOpen(stamp) + timer <= now || lastOpen("lastTimeOpen_" + type + "_chest") + timer <= now;
 			if (ads && !free) return PlayerStore.Code(500);
 
 			Bundle cost = Bundle.CreateObject("unit", type == "gold" ? "diamonds" : "gold");
@@ -165,11 +168,11 @@ namespace CotcSdk.Server {
 		}
 
 		/// <summary>Refills the castle-battle lives to max_life for the "refill_life" row's Diamond, or its
-		/// Mini-Diamond with useMiniDiamonds. 506 lives already full (LIFE_FULL), 507 not enough (mini) diamonds.</summary>
+		/// Mini-Diamond with useMiniDiamonds. 510 lives already full (LIFE_FULL), 507 not enough (mini) diamonds.</summary>
 		public Bundle batch_buyLifes(Player player, Bundle input) {
 			PlayerStore.Ensure(this, player);
 			PlayerStore.RefillLives(this, player);
-			if (player.Balance["life"].AsInt() >= player.Balance["max_life"].AsInt()) return PlayerStore.Code(506);
+			if (player.Balance["life"].AsInt() >= player.Balance["max_life"].AsInt()) return PlayerStore.Code(510);
 			bool mini = input["useMiniDiamonds"].AsBool();
 			string currency = mini ? "mini_diamonds" : "diamonds";
 			int cost = PlayerStore.Expense(this, "refill_life")[mini ? "Mini-Diamond" : "Diamond"].AsInt();

@@ -75,7 +75,8 @@ namespace CotcSdk.Server {
 		}
 
 		/// <summary>Borrows that player's leader (or the wandering hero) for the run; the friend can be picked
-		/// again a day later. A run that was not going starts its first loop (state NEWLOOP).</summary>
+		/// again a day later (the wandering hero, no player, at once). A run that was not going starts its first
+		/// loop (state NEWLOOP).</summary>
 		public Bundle batch_towerGates_selectFriend(Player player, Bundle input) {
 			PlayerStore.Ensure(this, player);
 			long now = Now();
@@ -86,7 +87,8 @@ namespace CotcSdk.Server {
 			string code = input["customId"].AsString("");
 			Player friend = FindPlayer(input["gamerId"].AsString()) ?? EventRun.FindByCode(this, code);
 			Bundle member;
-			if (friend != null && friend != player && FavouriteTeamMercs(friend).Count > 0) {
+			bool borrowed = friend != null && friend != player && FavouriteTeamMercs(friend).Count > 0;
+			if (borrowed) {
 				member = TowerGatesMember(friend, FavouriteTeamMercs(friend)[0]);
 				member["gamerId"] = friend.GamerId;
 				cfg["friendTeamLife"] = Bundle.CreateArray(EventRun.LifeEntry(friend, FavouriteTeamMercs(friend)[0]));
@@ -107,12 +109,14 @@ namespace CotcSdk.Server {
 			}
 			member["isLeader"] = false;
 			cfg["friendTeam"] = Bundle.CreateArray(member);
-			Bundle picks = Bundle.CreateArray();
-			foreach (Bundle p in cfg["friendsPicks"].AsArray()) if (p["customId"].AsString("") != code) picks.Add(p);
-			Bundle pick = Bundle.CreateObject("customId", code);
-			pick["nextPick"] = now + PlayerStore.DayMs;
-			picks.Add(pick);
-			cfg["friendsPicks"] = picks;
+			if (borrowed) {
+				Bundle picks = Bundle.CreateArray();
+				foreach (Bundle p in cfg["friendsPicks"].AsArray()) if (p["customId"].AsString("") != code) picks.Add(p);
+				Bundle pick = Bundle.CreateObject("customId", code);
+				pick["nextPick"] = now + PlayerStore.DayMs;
+				picks.Add(pick);
+				cfg["friendsPicks"] = picks;
+			}
 			if (cfg["state"].AsInt() == TgInitial || cfg["state"].AsInt() > TgDefeated) {
 				cfg["state"] = TgNewLoop;
 				cfg["loop"] = 1;

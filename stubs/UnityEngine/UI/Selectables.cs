@@ -33,9 +33,15 @@ namespace UnityEngine.UI
 		}
 	}
 
-	public class Toggle : Selectable
+	public class Toggle : Selectable, IPointerClickHandler
 	{
 		[Serializable] public class ToggleEvent : UnityEvent<bool> { }
+
+		// A tap: switches the toggle when it is active and interactable.
+		public virtual void OnPointerClick(PointerEventData eventData)
+		{
+			if (IsInteractable()) isOn = !isOn;
+		}
 
 		[SerializeField] bool m_IsOn;
 		[NonSerialized] ToggleGroup m_Group;

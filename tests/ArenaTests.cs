@@ -1,0 +1,157 @@
+// J36 (issue 15): the castle battle arena through its screens' handlers: opponents, a won fight and its rewards,
+// lost fights, retries and the lives refill.
+using System.Linq;
+using BraneBex;
+using CotcSdk;
+using CotcSdk.Server;
+using GameHost;
+using UnityEngine;
+using Xunit;
+using Game = GameHost.Game;
+using Gamer = CotcSdk.Server.Player;
+
+namespace Tests
+{
+	public class ArenaTests
+	{
+		// A new player at home whose starter (the first one, picked on the tutorial's first screen) is team 0's
+		// leader; the rest of the tutorial marked done, on the device and on the server, as its end does.
+		internal static Gamer StarterAtHome()
+		{
+			Player.Start();
+			Game.Tap("Login.OnClickPlayAsGuest");
+			Game.Wait();
+			Game.Tap("CheckFileMenu.GotToHome");
+			Game.Wait();
+			Game.Tap("PopupLegals.Accept");
+			Game.Wait();
+			Game.Tap("Page_02_Pick_Starter.OnShowCharacter1", "true");
+			Game.Tap("Page_02_Pick_Starter.ValidateSelectStarter");
+			Game.Wait();
+			Gamer gamer = GameServer.Instance.Players.Values.Single();
+			PlayerPrefs.SetInt("tuto_step", 13);
+			gamer.Properties["tuto_step"] = 13;
+			Game.Tap("Footer.GotoHomeScreen", "true");
+			Game.Wait();
+			return gamer;
+		}
+
+		static Gamer InTheArena()
+		{
+			Gamer gamer = StarterAtHome();
+			Game.Tap("HomeMenu.GotoArena");
+			Game.Wait();
+			Game.Tap("PopupGenericEvent.WantToStart");
+			Game.Wait();
+			return gamer;
+		}
+
+		static void FightAndSkip()
+		{
+			Game.Tap("CastleBattleMenu.Fight");
+			Game.Wait();
+			Game.Tap("FightMenu2.SkipFight");
+			Game.Wait();
+		}
+
+		static Bundle Config(Gamer gamer) { return Bundle.FromJson(gamer.Vfs["user_castle_battle_config"].AsString("{}")); }
+
+		[Fact]
+		public void AWonFightsPointsAndGoldAreTakenAndItsParticipationRewardsSent()
+		{
+			Gamer gamer = InTheArena();
+			string arena = Game.Show();
+			Assert.Contains("menu: CastleBattleMenu", arena);
+			Assert.Contains("opponentName = Mercenary band 1", arena);
+			Assert.Equal(8, Config(gamer)["teams"].AsArray().Count);
+			int gold = gamer.Balance["gold"].AsInt();
+
+			// The first band: one common mercenary of the starter's level, which the starter beats.
+			FightAndSkip();
+			string result = Game.Show();
+			Assert.Contains("popup: PopupCastleBattleFightResult", result);
+			Assert.Contains("totalPoints = 100", result);
+
+			Game.Tap("PopupCastleBattleFightResult.TakeRewards");
+			Game.Wait();
+			string participation = Game.Show();
+			Assert.Contains("popup: PopupParticipationRewards", participation);
+			Assert.Contains("rewards/points = 100", participation);
+			Assert.Equal(100, gamer.Data["cb_points_1"].AsLong());
+			Assert.Equal(100, gamer.Properties["castleBattlePoints"].AsLong());
+			Assert.Equal(100, GameServer.Instance.Scores["castleBattle_1"][gamer.GamerId]["score"].AsLong());
+			Assert.Equal(gold + 20, gamer.Balance["gold"].AsInt());
+			Assert.Equal(1, gamer.Balance["CBFightWin"].AsInt());
+			Assert.True(Config(gamer)["teams"][0]["isDefeated"].AsBool());
+			// The participation levels passed (level 1 at 10 points) wait in the inbox, one message each.
+			Assert.Contains("Participation reward level 1", gamer.Data["inbox"].AsArray().Select(m => m["title"].AsString()));
+
+			// A tap skips the popup's steps, the next one closes it.
+			for (int i = 0; i < 3 && Game.Show().Contains("popup: PopupParticipationRewards"); i++)
+			{
+				Game.Tap("PopupParticipationRewards.BackTrigger");
+				Game.Wait();
+			}
+			string next = Game.Show();
+			Assert.Contains("menu: CastleBattleMenu", next);
+			Assert.Contains("opponentName = Mercenary band 2", next);
+			Assert.Contains("cbPoints = 100", next);
+		}
+
+		[Fact]
+		public void LostFightsCostLivesUntilTheyAreRefilledAndGivingUpEndsTheStreak()
+		{
+			Gamer gamer = InTheArena();
+			// A swipe to the seventh band: two mercenaries two levels up, too strong for the starter alone.
+			UnityEngine.Object.FindObjectOfType<CastleBattleMenu>().opponentClampSlider.Select(6);
+			Game.Wait();
+			Assert.Contains("opponentName = Mercenary band 7", Game.Show());
+
+			FightAndSkip();
+			Assert.Contains("popup: PopupCastleBattleDefeated", Game.Show());
+			Assert.Equal(4, gamer.Balance["life"].AsInt());
+			Assert.Equal(7, Config(gamer)["revengeFightActivateAgainst"].AsInt());
+
+			// Retrying the same band until no life is left: the fifth retry asks for a refill.
+			for (int i = 0; i < 4; i++)
+			{
+				Game.Tap("PopupCastleBattleDefeated.Retry");
+				Game.Wait();
+				Assert.Contains("opponentName = Mercenary band 7", Game.Show());
+				FightAndSkip();
+				Assert.Contains("popup: PopupCastleBattleDefeated", Game.Show());
+			}
+			Assert.Equal(0, gamer.Balance["life"].AsInt());
+			Game.Tap("PopupCastleBattleDefeated.Retry");
+			Game.Wait();
+			Assert.Contains("title = Refill hearts", Game.Show());
+
+			int diamonds = gamer.Balance["diamonds"].AsInt();
+			Game.Tap("PopupGeneral.buttonRight");
+			Game.Wait();
+			Assert.Equal(5, gamer.Balance["life"].AsInt());
+			Assert.Equal(diamonds - 10, gamer.Balance["diamonds"].AsInt());
+			Assert.Equal(0, gamer.Vfs["user_lost_life_date"].AsLong());
+
+			FightAndSkip();
+			Game.Tap("PopupCastleBattleDefeated.WantQuit");
+			Game.Tap("PopupCastleBattleDefeated.Quit");
+			Game.Wait();
+			Assert.Contains("menu: CastleBattleMenu", Game.Show());
+			Assert.True(Bundle.FromJson(gamer.Vfs["user_castle_battle_fight"].AsString())["isInvalid"].AsBool());
+			Assert.Equal(0, Config(gamer)["winStreakCountFightWin"].AsInt());
+			Assert.Equal(0, gamer.Data["cb_points_1"].AsLong());
+		}
+
+		[Fact]
+		public void AQuickFightNeedsTheUpgrade()
+		{
+			Gamer gamer = InTheArena();
+			Game.Tap("CastleBattleMenu.Fight", "true");
+			Game.Wait();
+			Assert.Contains("title = Quick fight", Game.Show());
+			Assert.False(gamer.Vfs.Has("user_castle_battle_fight") && Bundle.FromJson(gamer.Vfs["user_castle_battle_fight"].AsString("{}")).Has("ID"));
+			Assert.Equal(5, gamer.Balance["life"].AsInt());
+		}
+	}
+}

@@ -1,0 +1,134 @@
+// J41 (issue 18): the score attack through its screens' handlers: a run with a team, its rounds and their rewards,
+// potions between rounds, the final result, and giving up.
+using System.Linq;
+using BraneBex;
+using CotcSdk;
+using CotcSdk.Server;
+using GameHost;
+using Xunit;
+using Game = GameHost.Game;
+using Gamer = CotcSdk.Server.Player;
+
+namespace Tests
+{
+	public class ScoreAttackTests
+	{
+		// The event's popup, opened from the events page.
+		static Gamer AtTheEvent()
+		{
+			Gamer gamer = ArenaTests.StarterAtHome();
+			Game.Tap("HomeMenu.GotoMoreEvents");
+			Game.Wait();
+			Game.Tap("EventsMenu.GotoScoreAttack");
+			Game.Wait();
+			Game.Tap("PopupGenericEvent.WantToStart");
+			Game.Wait();
+			return gamer;
+		}
+
+		static void FightAndSkip()
+		{
+			Game.Tap("ScoreAttackMain.Fight");
+			Game.Wait();
+			Game.Tap("FightMenu2.SkipFight");
+			Game.Wait();
+		}
+
+		static Bundle Run(Gamer gamer) { return gamer.Data["score_attack"]; }
+
+		[Fact]
+		public void ARoundsRewardIsTakenItsWoundsHealedAndTheRunGivenUp()
+		{
+			Gamer gamer = AtTheEvent();
+			Assert.Contains("costText = A score attack costs 1.", Game.Show());
+			Game.Tap("ScoreAttackSelectTeam.CreateScoreAttack");
+			Game.Wait();
+			Assert.Contains("menu: ScoreAttackMain", Game.Show());
+			Assert.Equal(2, Run(gamer)["state"].AsInt());
+			Assert.Equal(4, gamer.Balance["life"].AsInt());
+			int gold = gamer.Balance["gold"].AsInt();
+
+			// Round 1: one common mercenary of level 1 (as many as the team has), which the starter beats.
+			FightAndSkip();
+			string result = Game.Show();
+			Assert.Contains("popup: PopupScoreAttackResult", result);
+			Assert.Contains("totalPoints = 150", result);
+			Game.Tap("PopupScoreAttackResult.TakeRewards");
+			Game.Wait();
+			string map = Game.Show();
+			Assert.Contains("currentScore = 150", map);
+			Assert.Contains("currentBattleNumber = 2", map);
+			Assert.Equal(150, Run(gamer)["totalPoints"].AsLong());
+			Assert.True(Run(gamer)["rewardsTaken"][0].AsBool());
+			Assert.Equal(gold + 20, gamer.Balance["gold"].AsInt());
+			Assert.Equal(150, GameServer.Instance.Scores["score_attack_1"][gamer.GamerId]["score"].AsLong());
+
+			// The starter came out wounded: a small potion gives back 30% of its life.
+			double left = Run(gamer)["team"][0]["leftHP"].AsDouble();
+			Assert.True(left < 1);
+			int potions = gamer.Balance["small_potion"].AsInt();
+			Game.Tap("ScoreAttackMain.SelectPotion", "0");
+			Game.Tap("ScoreAttackMain.Heal", "0");
+			Game.Wait();
+			Assert.Equal(System.Math.Min(1, left + 0.3), Run(gamer)["team"][0]["leftHP"].AsDouble(), 6);
+			Assert.Equal(potions - 1, gamer.Balance["small_potion"].AsInt());
+			Assert.Contains("potionsNumbers_0 = " + (potions - 1), Game.Show());
+
+			Game.Tap("ScoreAttackMain.Abort");
+			Game.Wait();
+			Assert.Contains("title = Quit the score attack", Game.Show());
+			Game.Tap("PopupGeneral.buttonLeft");
+			Game.Wait();
+			Assert.Contains("menu: HomeMenu", Game.Show());
+			Assert.Equal(0, Run(gamer)["state"].AsInt());
+			Assert.Equal(1, Run(gamer)["haveQuit"].AsInt());
+			Assert.Equal(150, GameServer.Instance.Scores["score_attack_1"][gamer.GamerId]["score"].AsLong());
+		}
+
+		[Fact]
+		public void TenWonRoundsEndWithTheFinalResult()
+		{
+			Gamer gamer = AtTheEvent();
+			// A veteran's starter (the game's own way to one takes weeks of quests): every round is won.
+			Bundle mercs = Bundle.FromJson(gamer.Vfs["mercenaries"].AsString());
+			mercs["mercenaries"][0]["HP"] = 20000;
+			mercs["mercenaries"][0]["ATK"] = 3000;
+			gamer.Vfs["mercenaries"] = mercs.ToJson();
+			Game.Tap("ScoreAttackSelectTeam.CreateScoreAttack");
+			Game.Wait();
+
+			for (int round = 1; round <= 10; round++)
+			{
+				FightAndSkip();
+				Assert.Contains("popup: PopupScoreAttackResult", Game.Show());
+				Game.Tap("PopupScoreAttackResult.TakeRewards");
+				Game.Wait();
+			}
+			string final = Game.Show();
+			Assert.Contains("popup: ScoreAttackFinalResult", final);
+			// 100 points a round number, and 50 more for each round within the ten minutes.
+			Assert.Contains("totalPoints = 6,000", final);
+			Assert.Equal(3, Run(gamer)["state"].AsInt());
+
+			Game.Tap("ScoreAttackFinalResult.TakeRewards");
+			Game.Wait();
+			Assert.Contains("menu: LeaderboardMenu", Game.Show());
+			Assert.Equal(0, Run(gamer)["state"].AsInt());
+			Assert.Equal(6000, GameServer.Instance.Scores["score_attack_1"][gamer.GamerId]["score"].AsLong());
+		}
+
+		[Fact]
+		public void AnEmptyTeamStartsNoRun()
+		{
+			Gamer gamer = AtTheEvent();
+			// A swipe to team 2, which has no member.
+			UnityEngine.Object.FindObjectOfType<ScoreAttackSelectTeam>().clampSlider.Select(1);
+			Game.Wait();
+			Game.Tap("ScoreAttackSelectTeam.CreateScoreAttack");
+			Game.Wait();
+			Assert.Contains("title = Empty team", Game.Show());
+			Assert.NotEqual(2, Run(gamer)["state"].AsInt());
+			Assert.Equal(5, gamer.Balance["life"].AsInt());
+		}
+	}
+}
