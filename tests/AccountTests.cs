@@ -9,30 +9,12 @@ using UnityEngine;
 using Xunit;
 using Game = GameHost.Game;
 using Gamer = CotcSdk.Server.Player;
+using static Tests.Player;
 
 namespace Tests
 {
 	public class AccountTests
 	{
-		// A new player at home, the popups home opens by itself (daily login, events) closed as a finger would.
-		static Gamer Home()
-		{
-			Player.AtHome();
-			MenuManager menus = Singleton<MenuManager>.Instance;
-			for (int i = 0; i < 8 && menus.CurrentPopup != null; i++)
-			{
-				menus.CurrentPopup.BackTrigger();
-				Game.Wait();
-			}
-			return GameServer.Instance.Players.Values.Single();
-		}
-
-		static void Tap(string target, params string[] args)
-		{
-			Game.Tap(target, args);
-			Game.Wait();
-		}
-
 		static void Menu(string entry)
 		{
 			Tap("Header.OpenMenu");

@@ -12,42 +12,14 @@ using UnityEngine;
 using Xunit;
 using Game = GameHost.Game;
 using Gamer = CotcSdk.Server.Player;
+using static Tests.Player;
 
 namespace Tests
 {
 	public class AlliesTests
 	{
-		// A new player at home whose starter (Aldric: 900 HP, 120 ATK) leads team 0, picked on the tutorial's first
-		// screen; the rest of the tutorial marked done, on the device and on the server, as its end does.
-		static Gamer StarterAtHome()
-		{
-			Player.Start();
-			Game.Tap("Login.OnClickPlayAsGuest");
-			Game.Wait();
-			Game.Tap("CheckFileMenu.GotToHome");
-			Game.Wait();
-			Game.Tap("PopupLegals.Accept");
-			Game.Wait();
-			Game.Tap("Page_02_Pick_Starter.OnShowCharacter1", "true");
-			Game.Tap("Page_02_Pick_Starter.ValidateSelectStarter");
-			Game.Wait();
-			Gamer gamer = GameServer.Instance.Players.Values.Single();
-			PlayerPrefs.SetInt("tuto_step", 13);
-			gamer.Properties["tuto_step"] = 13;
-			Game.Tap("Footer.GotoHomeScreen", "true");
-			Game.Wait();
-			// The popups home opens by itself (daily login, events) closed as a finger would.
-			MenuManager menus = Singleton<MenuManager>.Instance;
-			for (int i = 0; i < 8 && menus.CurrentPopup != null; i++)
-			{
-				menus.CurrentPopup.BackTrigger();
-				Game.Wait();
-			}
-			return gamer;
-		}
-
 		// Another player (another device), made on the server: a name and a favourite team led by a mercenary of
-		// that character (5: 450 HP, 100 ATK, which the starter beats; 20: 30000 HP, 400 ATK, which beats it), or
+		// that character (5: 450 HP, 100 ATK, which the tutorial's team beats; 20: 30000 HP, 400 ATK, which beats it), or
 		// no team.
 		static Gamer Other(string name, int characterId = 5)
 		{
@@ -85,15 +57,17 @@ namespace Tests
 			Assert.Equal(200, Run(other, "changeAllyFriendship", Code(me), "accept"));
 		}
 
+		// Those players made my allies, and their list open.
+		static void ToFriendsList(Gamer me, params Gamer[] allies)
+		{
+			foreach (Gamer ally in allies) MakeAllies(me, ally);
+			Tap("HomeMenu.GotoAlliesMenu");
+			Tap("AlliesMenu.OpenFriendsList");
+		}
+
 		static List<string> Listed(Gamer p, string list)
 		{
 			return p.Data["allies"][list].AsArray().Select(b => b.AsString()).ToList();
-		}
-
-		static void Tap(string target, params string[] args)
-		{
-			Game.Tap(target, args);
-			Game.Wait();
 		}
 
 		// A finger on a button of the shown row of that player.
@@ -114,7 +88,7 @@ namespace Tests
 		[Fact]
 		public void J42_AskAlliesByCodeThenAcceptOneRequestAndDeclineAnother()
 		{
-			Gamer me = StarterAtHome();
+			Gamer me = Home();
 			Gamer bravo = Other("Bravo"), charlie = Other("Charlie"), delta = Other("Delta"), echo = Other("Echo");
 
 			Tap("HomeMenu.GotoAlliesMenu");
@@ -170,7 +144,7 @@ namespace Tests
 		[Fact]
 		public void J42_ASearchForAnUnknownOwnOrAlreadyAskedCodeIsRefused()
 		{
-			Gamer me = StarterAtHome();
+			Gamer me = Home();
 			Gamer bravo = Other("Bravo");
 			Tap("HomeMenu.GotoAlliesMenu");
 			Tap("AlliesMenu.OpenSearch");
@@ -194,12 +168,9 @@ namespace Tests
 		[Fact]
 		public void J42_RemoveOneAllyAndBlacklistAnother()
 		{
-			Gamer me = StarterAtHome();
+			Gamer me = Home();
 			Gamer bravo = Other("Bravo"), charlie = Other("Charlie");
-			MakeAllies(me, bravo);
-			MakeAllies(me, charlie);
-			Tap("HomeMenu.GotoAlliesMenu");
-			Tap("AlliesMenu.OpenFriendsList");
+			ToFriendsList(me, bravo, charlie);
 			Assert.Contains("nbFriends = 2", Game.Show());
 
 			// Each asks first; yes confirms.
@@ -241,12 +212,9 @@ namespace Tests
 		[Fact]
 		public void J43_AWonFriendFightGivesGoldOnceADay()
 		{
-			Gamer me = StarterAtHome();
+			Gamer me = Home();
 			Gamer bravo = Other("Bravo"), charlie = Other("Charlie");
-			MakeAllies(me, bravo);
-			MakeAllies(me, charlie);
-			Tap("HomeMenu.GotoAlliesMenu");
-			Tap("AlliesMenu.OpenFriendsList");
+			ToFriendsList(me, bravo, charlie);
 			int gold = me.Balance["gold"].AsInt();
 
 			FriendFight(bravo);
@@ -275,12 +243,9 @@ namespace Tests
 		[Fact]
 		public void J43_ALostFriendFightGivesNoGoldAndATeamlessAllyCannotBeFought()
 		{
-			Gamer me = StarterAtHome();
+			Gamer me = Home();
 			Gamer warlord = Other("Warlord", 20), nobody = Other("Nobody", 0);
-			MakeAllies(me, warlord);
-			MakeAllies(me, nobody);
-			Tap("HomeMenu.GotoAlliesMenu");
-			Tap("AlliesMenu.OpenFriendsList");
+			ToFriendsList(me, warlord, nobody);
 			int gold = me.Balance["gold"].AsInt();
 
 			FriendFight(warlord);
@@ -331,7 +296,7 @@ namespace Tests
 		[Fact]
 		public void J44_TheWorldChannelCarriesMessagesBothWays()
 		{
-			Gamer me = StarterAtHome();
+			Gamer me = Home();
 			Gamer bravo = Other("Bravo");
 			OtherChat other = new OtherChat(bravo);
 			other.Client.Subscribe(new[] { "Global" });
@@ -368,7 +333,7 @@ namespace Tests
 		[Fact]
 		public void J44_PrivateChatWithAnAllyAndItsUnreadBadges()
 		{
-			Gamer me = StarterAtHome();
+			Gamer me = Home();
 			Gamer bravo = Other("Bravo");
 			MakeAllies(me, bravo);
 			OtherChat other = new OtherChat(bravo);

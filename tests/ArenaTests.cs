@@ -7,6 +7,7 @@ using CotcSdk.Server;
 using GameHost;
 using UnityEngine;
 using Xunit;
+using static Tests.Player;
 using Game = GameHost.Game;
 using Gamer = CotcSdk.Server.Player;
 
@@ -14,44 +15,13 @@ namespace Tests
 {
 	public class ArenaTests
 	{
-		// A new player at home whose starter (the first one, picked on the tutorial's first screen) is team 0's
-		// leader; the rest of the tutorial marked done, on the device and on the server, as its end does.
-		internal static Gamer StarterAtHome()
-		{
-			Player.Start();
-			Game.Tap("Login.OnClickPlayAsGuest");
-			Game.Wait();
-			Game.Tap("CheckFileMenu.GotToHome");
-			Game.Wait();
-			Game.Tap("PopupLegals.Accept");
-			Game.Wait();
-			Game.Tap("Page_02_Pick_Starter.OnShowCharacter1", "true");
-			Game.Tap("Page_02_Pick_Starter.ValidateSelectStarter");
-			Game.Wait();
-			Gamer gamer = GameServer.Instance.Players.Values.Single();
-			PlayerPrefs.SetInt("tuto_step", 13);
-			gamer.Properties["tuto_step"] = 13;
-			Game.Tap("Footer.GotoHomeScreen", "true");
-			Game.Wait();
-			return gamer;
-		}
-
 		static Gamer InTheArena()
 		{
-			Gamer gamer = StarterAtHome();
-			Game.Tap("HomeMenu.GotoArena");
-			Game.Wait();
-			Game.Tap("PopupGenericEvent.WantToStart");
-			Game.Wait();
+			Player.AtHome();
+			Gamer gamer = Player.Me;
+			Tap("HomeMenu.GotoArena");
+			Tap("PopupGenericEvent.WantToStart");
 			return gamer;
-		}
-
-		static void FightAndSkip()
-		{
-			Game.Tap("CastleBattleMenu.Fight");
-			Game.Wait();
-			Game.Tap("FightMenu2.SkipFight");
-			Game.Wait();
 		}
 
 		static Bundle Config(Gamer gamer) { return Bundle.FromJson(gamer.Vfs["user_castle_battle_config"].AsString("{}")); }
@@ -66,14 +36,13 @@ namespace Tests
 			Assert.Equal(8, Config(gamer)["teams"].AsArray().Count);
 			int gold = gamer.Balance["gold"].AsInt();
 
-			// The first band: one common mercenary of the starter's level, which the starter beats.
-			FightAndSkip();
+			// The first band: one common mercenary of the starter's level, which the tutorial's team beats.
+			Fight("CastleBattleMenu.Fight");
 			string result = Game.Show();
 			Assert.Contains("popup: PopupCastleBattleFightResult", result);
 			Assert.Contains("totalPoints = 100", result);
 
-			Game.Tap("PopupCastleBattleFightResult.TakeRewards");
-			Game.Wait();
+			Tap("PopupCastleBattleFightResult.TakeRewards");
 			string participation = Game.Show();
 			Assert.Contains("popup: PopupParticipationRewards", participation);
 			Assert.Contains("rewards/points = 100", participation);
@@ -89,8 +58,7 @@ namespace Tests
 			// A tap skips the popup's steps, the next one closes it.
 			for (int i = 0; i < 3 && Game.Show().Contains("popup: PopupParticipationRewards"); i++)
 			{
-				Game.Tap("PopupParticipationRewards.BackTrigger");
-				Game.Wait();
+				Tap("PopupParticipationRewards.BackTrigger");
 			}
 			string next = Game.Show();
 			Assert.Contains("menu: CastleBattleMenu", next);
@@ -102,12 +70,12 @@ namespace Tests
 		public void LostFightsCostLivesUntilTheyAreRefilledAndGivingUpEndsTheStreak()
 		{
 			Gamer gamer = InTheArena();
-			// A swipe to the seventh band: two mercenaries two levels up, too strong for the starter alone.
+			// A swipe to the seventh band: two mercenaries two levels up, too strong for the tutorial's team.
 			UnityEngine.Object.FindObjectOfType<CastleBattleMenu>().opponentClampSlider.Select(6);
 			Game.Wait();
 			Assert.Contains("opponentName = Mercenary band 7", Game.Show());
 
-			FightAndSkip();
+			Fight("CastleBattleMenu.Fight");
 			Assert.Contains("popup: PopupCastleBattleDefeated", Game.Show());
 			Assert.Equal(4, gamer.Balance["life"].AsInt());
 			Assert.Equal(7, Config(gamer)["revengeFightActivateAgainst"].AsInt());
@@ -115,28 +83,24 @@ namespace Tests
 			// Retrying the same band until no life is left: the fifth retry asks for a refill.
 			for (int i = 0; i < 4; i++)
 			{
-				Game.Tap("PopupCastleBattleDefeated.Retry");
-				Game.Wait();
+				Tap("PopupCastleBattleDefeated.Retry");
 				Assert.Contains("opponentName = Mercenary band 7", Game.Show());
-				FightAndSkip();
+				Fight("CastleBattleMenu.Fight");
 				Assert.Contains("popup: PopupCastleBattleDefeated", Game.Show());
 			}
 			Assert.Equal(0, gamer.Balance["life"].AsInt());
-			Game.Tap("PopupCastleBattleDefeated.Retry");
-			Game.Wait();
+			Tap("PopupCastleBattleDefeated.Retry");
 			Assert.Contains("title = Refill hearts", Game.Show());
 
 			int diamonds = gamer.Balance["diamonds"].AsInt();
-			Game.Tap("PopupGeneral.buttonRight");
-			Game.Wait();
+			Tap("PopupGeneral.buttonRight");
 			Assert.Equal(5, gamer.Balance["life"].AsInt());
 			Assert.Equal(diamonds - 10, gamer.Balance["diamonds"].AsInt());
 			Assert.Equal(0, gamer.Vfs["user_lost_life_date"].AsLong());
 
-			FightAndSkip();
+			Fight("CastleBattleMenu.Fight");
 			Game.Tap("PopupCastleBattleDefeated.WantQuit");
-			Game.Tap("PopupCastleBattleDefeated.Quit");
-			Game.Wait();
+			Tap("PopupCastleBattleDefeated.Quit");
 			Assert.Contains("menu: CastleBattleMenu", Game.Show());
 			Assert.True(Bundle.FromJson(gamer.Vfs["user_castle_battle_fight"].AsString())["isInvalid"].AsBool());
 			Assert.Equal(0, Config(gamer)["winStreakCountFightWin"].AsInt());
@@ -147,8 +111,7 @@ namespace Tests
 		public void AQuickFightNeedsTheUpgrade()
 		{
 			Gamer gamer = InTheArena();
-			Game.Tap("CastleBattleMenu.Fight", "true");
-			Game.Wait();
+			Tap("CastleBattleMenu.Fight", "true");
 			Assert.Contains("title = Quick fight", Game.Show());
 			Assert.False(gamer.Vfs.Has("user_castle_battle_fight") && Bundle.FromJson(gamer.Vfs["user_castle_battle_fight"].AsString("{}")).Has("ID"));
 			Assert.Equal(5, gamer.Balance["life"].AsInt());

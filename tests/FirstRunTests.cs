@@ -10,24 +10,15 @@ using Bundle = CotcSdk.Bundle;
 using CotcSdk.Server;
 using GameHost;
 using Xunit;
+using static Tests.Player;
 
 namespace Tests
 {
 	public class FirstRunTests
 	{
-		static CotcSdk.Server.Player Me()
-		{
-			return GameServer.Instance.FindPlayer(CotCManager.Instance.Gamer.GamerId);
-		}
-
 		static List<Bundle> Mercenaries()
 		{
-			return Bundle.FromJson(Me().Vfs["mercenaries"].AsString())["mercenaries"].AsArray();
-		}
-
-		static string N(int value)
-		{
-			return value.ToString("N00", Utility.GetCurrentCultureInfo());
+			return Bundle.FromJson(Me.Vfs["mercenaries"].AsString())["mercenaries"].AsArray();
 		}
 
 		static bool StartButtonShown()
@@ -55,35 +46,25 @@ namespace Tests
 			Assert.StartsWith("menu: CheckFileMenu", start);
 			Assert.DoesNotContain("Progress = ", start);
 			Assert.Contains("displayName = Guest", start);
-			Assert.Contains("diamond = " + N(Me().Balance["diamonds"].AsInt()), start);
+			Assert.Contains("diamond = " + N(Me.Balance["diamonds"].AsInt()), start);
 			// The server made the guest's account and its game data.
 			Assert.Single(GameServer.Instance.Players);
-			Assert.True(Me().Vfs.Has("user_datas") && Me().Vfs.Has("teams") && Me().Properties.Has("start_date"));
+			Assert.True(Me.Vfs.Has("user_datas") && Me.Vfs.Has("teams") && Me.Properties.Has("start_date"));
 
 			// Start: the terms first, then the tutorial's first screen.
-			Game.Tap("CheckFileMenu.GotToHome");
-			Game.Wait();
+			Tap("CheckFileMenu.GotToHome");
 			Assert.Contains("popup: PopupLegals", Game.Show());
-			Game.Tap("PopupLegals.Accept");
-			Game.Wait();
+			Tap("PopupLegals.Accept");
 			Assert.StartsWith("menu: Page_02_Pick_Starter", Game.Show());
 		}
 
 		[Fact]
 		public void TheTutorialsStarterIsKeptOnceAndShownInTheTeam()
 		{
-			Player.Start();
-			Game.Tap("Login.OnClickPlayAsGuest");
-			Game.Wait();
-			Game.Tap("CheckFileMenu.GotToHome");
-			Game.Wait();
-			Game.Tap("PopupLegals.Accept");
-			Game.Wait();
-			Game.Tap("Page_02_Pick_Starter.HideIntro");
-			Game.Wait();
+			AtTutorial();
+			Tap("Page_02_Pick_Starter.HideIntro");
 			Assert.StartsWith("menu: FightMenu2", Game.Show());
-			Game.Tap("FightMenu2.SkipFight");
-			Game.Wait();
+			Tap("FightMenu2.SkipFight");
 			Game.Tap("Page_02_Pick_Starter.HideTuto");
 			Game.Tap("Page_02_Pick_Starter.OnShowCharacter3", "true");
 			Assert.Contains("mercName = Cael", Game.Show());
@@ -92,19 +73,18 @@ namespace Tests
 			// A double tap: the second pick is answered "already chosen" (508), which the screen takes as done.
 			Game.Tap("Page_02_Pick_Starter.ValidateSelectStarter");
 			Game.Tap("Page_02_Pick_Starter.OnShowCharacter3", "true");
-			Game.Tap("Page_02_Pick_Starter.ValidateSelectStarter");
-			Game.Wait();
+			Tap("Page_02_Pick_Starter.ValidateSelectStarter");
 
 			Bundle starter = Assert.Single(Mercenaries());
 			Assert.Equal(2, starter["characterID"].AsInt());
 			Assert.Equal("starter", starter["baseDrop"].AsString());
-			Assert.Equal(starter["ID"].AsInt(), Bundle.FromJson(Me().Vfs["teams"].AsString())[0]["slots"][0].AsInt());
+			Assert.Equal(starter["ID"].AsInt(), Bundle.FromJson(Me.Vfs["teams"].AsString())[0]["slots"][0].AsInt());
 			string team = Game.Show();
 			Assert.StartsWith("menu: TeamsMenu", team);
 			Assert.Contains("currentTeamHP = " + N(starter["HP"].AsInt()), team);
 			Assert.Contains("currentTeamATK = " + N(starter["ATK"].AsInt()), team);
 			// The team screen moved the tutorial on to the premium recruit (step 4), on the server too.
-			Assert.Equal(4, Me().Properties["tuto_step"].AsInt());
+			Assert.Equal(4, Me.Properties["tuto_step"].AsInt());
 		}
 
 		[Fact]
@@ -117,17 +97,17 @@ namespace Tests
 			Assert.Contains("level = 1", home);
 			Assert.Contains("gold = ", home);
 			// The premium recruit is the tutorial's gift: the starting diamonds are still there.
-			Assert.Contains("diamond = " + N(Me().Balance["diamonds"].AsInt()), home);
-			Assert.Equal(300, Me().Balance["diamonds"].AsInt());
+			Assert.Contains("diamond = " + N(Me.Balance["diamonds"].AsInt()), home);
+			Assert.Equal(300, Me.Balance["diamonds"].AsInt());
 			// The tutorial's end (step 13) is stored and posted.
-			Assert.Equal(13, Me().Properties["tuto_step"].AsInt());
-			Assert.Equal(1, Me().Balance["tutorial"].AsInt());
+			Assert.Equal(13, Me.Properties["tuto_step"].AsInt());
+			Assert.Equal(1, Me.Balance["tutorial"].AsInt());
 			// The starter and the recruit, both in team 0; quests 1 and 2 are done.
 			List<Bundle> mercenaries = Mercenaries();
 			Assert.Equal(new[] { "hero", "starter" }, mercenaries.Select(m => m["baseDrop"].AsString()).OrderBy(s => s));
-			Bundle slots = Bundle.FromJson(Me().Vfs["teams"].AsString())[0]["slots"];
+			Bundle slots = Bundle.FromJson(Me.Vfs["teams"].AsString())[0]["slots"];
 			Assert.All(mercenaries, m => Assert.Contains(m["ID"].AsInt(), slots.AsArray().Select(s => s.AsInt())));
-			Bundle quests = Bundle.FromJson(Me().Vfs["user_quest"].AsString())[0]["quests"];
+			Bundle quests = Bundle.FromJson(Me.Vfs["user_quest"].AsString())[0]["quests"];
 			Assert.True(quests[0]["isCompleted"].AsBool() && quests[1]["isCompleted"].AsBool());
 		}
 
@@ -141,21 +121,19 @@ namespace Tests
 			Assert.StartsWith("menu: CheckFileMenu", start);
 			Assert.Equal(gamerId, CotCManager.Instance.Gamer.GamerId);
 			Assert.Single(GameServer.Instance.Players);
-			Game.Tap("CheckFileMenu.GotToHome");
-			Game.Wait();
+			Tap("CheckFileMenu.GotToHome");
 			string home = Game.Show();
 			Assert.StartsWith("menu: HomeMenu", home);
 			Assert.Contains("displayName = Guest", home);
-			Assert.Contains("gold = " + N(Me().Balance["gold"].AsInt()), home);
-			Assert.Contains("diamond = " + N(Me().Balance["diamonds"].AsInt()), home);
+			Assert.Contains("gold = " + N(Me.Balance["gold"].AsInt()), home);
+			Assert.Contains("diamond = " + N(Me.Balance["diamonds"].AsInt()), home);
 		}
 
 		[Fact]
 		public void AStoredLoginTheServerRefusesShowsTheConnectionPopupThenLogin()
 		{
 			string data = Player.Start();
-			Game.Tap("Login.OnClickPlayAsGuest");
-			Game.Wait();
+			Tap("Login.OnClickPlayAsGuest");
 			// The server has lost the account (its state is gone): the device's stored login fails.
 			File.Delete(Path.Combine(data, "server.json"));
 			Player.Start(data);
@@ -164,8 +142,7 @@ namespace Tests
 			Assert.Contains("popup: PopupGeneral", popup);
 			Assert.DoesNotContain("menu: CheckFileMenu", popup);
 			Assert.Empty(GameServer.Instance.Players);
-			Game.Tap("PopupGeneral.closeButton");
-			Game.Wait();
+			Tap("PopupGeneral.closeButton");
 			Assert.StartsWith("menu: Login", Game.Show());
 		}
 	}

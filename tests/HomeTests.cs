@@ -7,35 +7,12 @@ using Bundle = CotcSdk.Bundle;
 using CotcSdk.Server;
 using GameHost;
 using Xunit;
+using static Tests.Player;
 
 namespace Tests
 {
 	public class HomeTests
 	{
-		static CotcSdk.Server.Player Me()
-		{
-			return GameServer.Instance.FindPlayer(CotCManager.Instance.Gamer.GamerId);
-		}
-
-		static int Balance(string unit)
-		{
-			return Me().Balance[unit].AsInt();
-		}
-
-		static string N(int value)
-		{
-			return value.ToString("N00", Utility.GetCurrentCultureInfo());
-		}
-
-		// The same device opened again (the server keeps what it stored): the player comes back to the home screen.
-		static void Reboot(string dataFolder)
-		{
-			GameServer.Instance.Save();
-			Player.Start(dataFolder);
-			Game.Tap("CheckFileMenu.GotToHome");
-			Game.Wait();
-		}
-
 		// A score on a leaderboard, as the event batches store it.
 		static Bundle Score(long score, int characterID, int level)
 		{
@@ -49,10 +26,8 @@ namespace Tests
 		// A new player closes the day's login reward and its calendar.
 		static void CloseDailyLogin()
 		{
-			Game.Tap("PopupDailyLogin.BackTrigger");
-			Game.Wait();
-			Game.Tap("PopupDailyLoginAll.BackTrigger");
-			Game.Wait();
+			Tap("PopupDailyLogin.BackTrigger");
+			Tap("PopupDailyLoginAll.BackTrigger");
 		}
 
 		[Fact]
@@ -66,25 +41,18 @@ namespace Tests
 			// The hero carousel shows the favourite team's mercenaries.
 			Assert.Contains("mercLevel = ", home);
 
-			Game.Tap("HomeMenu.GotoMoreEvents");
-			Game.Wait();
+			Tap("HomeMenu.GotoMoreEvents");
 			Assert.Contains("menu: EventsMenu", Game.Show());
-			Game.Tap("Footer.GotoHomeScreen", "true");
-			Game.Wait();
+			Tap("Footer.GotoHomeScreen", "true");
 			Assert.Contains("menu: HomeMenu", Game.Show());
-			Game.Tap("HomeMenu.GotoAchievements");
-			Game.Wait();
+			Tap("HomeMenu.GotoAchievements");
 			Assert.Contains("menu: AchievementsMenu", Game.Show());
-			Game.Tap("Footer.GoToCharBox", "true");
-			Game.Wait();
+			Tap("Footer.GoToCharBox", "true");
 			Assert.Contains("menu: CharBoxMenu", Game.Show());
-			Game.Tap("Footer.GotoHomeScreen", "true");
-			Game.Wait();
-			Game.Tap("Header.OpenMenu");
-			Game.Wait();
+			Tap("Footer.GotoHomeScreen", "true");
+			Tap("Header.OpenMenu");
 			Assert.Contains("popup: GeneralMenu", Game.Show());
-			Game.Tap("GeneralMenu.OpenOptions");
-			Game.Wait();
+			Tap("GeneralMenu.OpenOptions");
 			Assert.Contains("popup: OptionsMenu", Game.Show());
 		}
 
@@ -93,35 +61,28 @@ namespace Tests
 		{
 			Player.AtHome();
 			int gold = Balance("gold");
-			Game.Tap("HomeMenu.PlayVideoAds");
-			Game.Wait();
+			Tap("HomeMenu.PlayVideoAds");
 			Assert.Contains("content = You won 200 gold.", Game.Show());
 			Assert.Equal(gold + 200, Balance("gold"));
-			Game.Tap("PopupGeneral.buttonLeft");
-			Game.Wait();
+			Tap("PopupGeneral.buttonLeft");
 			Assert.Contains("gold = " + N(gold + 200), Game.Show());
 		}
 
 		[Fact]
 		public void VideoAdWithoutAVideoRewardGivesNothing()
 		{
-			// The catalogue has no "Video Watching" reward when this device starts the game.
-			Player.Start();
-			Bundle kept = Bundle.CreateArray();
-			foreach (Bundle row in Bundle.FromJson(GameServer.Instance.GameVfs["castle_battle_rewards"].AsString()).AsArray())
-				if (row["category"].AsString() != "Video") kept.Add(row);
-			GameServer.Instance.GameVfs["castle_battle_rewards"] = kept.ToJson();
-			Game.Tap("Login.OnClickPlayAsGuest");
-			Game.Wait();
-			UnityEngine.PlayerPrefs.SetInt("tuto_step", 13);
-			Game.Tap("CheckFileMenu.GotToHome");
-			Game.Wait();
-			Game.Tap("PopupLegals.Accept");
-			Game.Wait();
-			CloseDailyLogin();
+			// The catalogue has no "Video Watching" reward when this device starts the game again.
+			Player.AtHome();
+			Restart(() =>
+			{
+				Bundle kept = Bundle.CreateArray();
+				foreach (Bundle row in Bundle.FromJson(GameServer.Instance.GameVfs["castle_battle_rewards"].AsString()).AsArray())
+					if (row["category"].AsString() != "Video") kept.Add(row);
+				GameServer.Instance.GameVfs["castle_battle_rewards"] = kept.ToJson();
+			});
+			ClosePopups();
 			int gold = Balance("gold");
-			Game.Tap("HomeMenu.PlayVideoAds");
-			Game.Wait();
+			Tap("HomeMenu.PlayVideoAds");
 			Assert.DoesNotContain("You won", Game.Show());
 			Assert.Equal(gold, Balance("gold"));
 		}
@@ -129,27 +90,26 @@ namespace Tests
 		[Fact]
 		public void DailyLoginGivesOneRewardADay()
 		{
-			string data = Player.AtHome();
+			Player.AtHome();
 			Assert.Contains("popup: PopupDailyLogin", Game.Show());
 			Assert.Contains("slotDailyBonus/quantity = x300", Game.Show());
-			Assert.Equal("{\"current_day_id\":1}", Me().Vfs["user_daily_login_success"].AsString());
-			Game.Tap("PopupDailyLogin.BackTrigger");
-			Game.Wait();
+			Assert.Equal("{\"current_day_id\":1}", Me.Vfs["user_daily_login_success"].AsString());
+			Tap("PopupDailyLogin.BackTrigger");
 			string calendar = Game.Show();
 			Assert.Contains("popup: PopupDailyLoginAll", calendar);
 			Assert.Contains("bonusContainer/Child4/quantity = x50", calendar);
 
 			// Back the same day: no second reward.
-			Reboot(data);
+			Restart();
 			Assert.DoesNotContain("PopupDailyLogin", Game.Show());
-			Assert.Equal("{\"current_day_id\":1}", Me().Vfs["user_daily_login_success"].AsString());
+			Assert.Equal("{\"current_day_id\":1}", Me.Vfs["user_daily_login_success"].AsString());
 
 			// The next day: the second day's reward.
 			int potions = Balance("small_potion");
-			Me().Data["daily_login"]["day"] = Me().Data["daily_login"]["day"].AsLong() - 1;
-			Reboot(data);
+			Me.Data["daily_login"]["day"] = Me.Data["daily_login"]["day"].AsLong() - 1;
+			Restart();
 			Assert.Contains("slotDailyBonus/quantity = x2", Game.Show());
-			Assert.Equal("{\"current_day_id\":2}", Me().Vfs["user_daily_login_success"].AsString());
+			Assert.Equal("{\"current_day_id\":2}", Me.Vfs["user_daily_login_success"].AsString());
 			Assert.Equal(potions + 2, Balance("small_potion"));
 		}
 
@@ -158,23 +118,18 @@ namespace Tests
 		{
 			Player.AtHome();
 			CloseDailyLogin();
-			Game.Tap("HomeMenu.OpenDailyRush");
-			Game.Wait();
+			Tap("HomeMenu.OpenDailyRush");
 			string rush = Game.Show();
 			Assert.Contains("popup: PopupDailyRush", rush);
 			Assert.Contains("dailyRushRegularDropChanceText = x2.0", rush);
 			Assert.Contains("nextDailyRushGoldIncreaseText = x3.0", rush);
-			Assert.Equal(1, Me().Vfs["user_datas"]["daily_rush_id"].AsInt());
+			Assert.Equal(1, Me.Vfs["user_datas"]["daily_rush_id"].AsInt());
 
-			Game.Tap("PopupDailyRush.BackTrigger");
-			Game.Wait();
-			Game.Tap("Footer.GotoHomeScreen", "true");
-			Game.Wait();
-			Game.Tap("HomeMenu.OpenPromoList");
-			Game.Wait();
+			Tap("PopupDailyRush.BackTrigger");
+			Tap("Footer.GotoHomeScreen", "true");
+			Tap("HomeMenu.OpenPromoList");
 			Assert.Contains("popup: PopupPromoList", Game.Show());
-			Game.Tap("PopupPromoList.OpenDailyDetails");
-			Game.Wait();
+			Tap("PopupPromoList.OpenDailyDetails");
 			Assert.Contains("popup: PopupDailyLoginAll", Game.Show());
 		}
 
@@ -185,19 +140,16 @@ namespace Tests
 			CloseDailyLogin();
 			// The first unseen running event is announced on its own.
 			Assert.Contains("textTitle = Castle battle", Game.Show());
-			Assert.Equal(1, Me().Vfs["user_datas"]["castle_battle_Viewed_ID"].AsInt());
+			Assert.Equal(1, Me.Vfs["user_datas"]["castle_battle_Viewed_ID"].AsInt());
 
-			Game.Tap("PopupGenericEvent.BackTrigger");
-			Game.Wait();
-			Game.Tap("HomeMenu.GotoMoreEvents");
-			Game.Wait();
+			Tap("PopupGenericEvent.BackTrigger");
+			Tap("HomeMenu.GotoMoreEvents");
 			string events = Game.Show();
 			Assert.Contains("towerGates/textEnd = Ends in", events);
 			Assert.Contains("questDrop/textEnd = No event running", events);
-			Game.Tap("EventsMenu.GotoTowerGates");
-			Game.Wait();
+			Tap("EventsMenu.GotoTowerGates");
 			Assert.Contains("textTitle = Tower gates", Game.Show());
-			Assert.Equal(1, Me().Vfs["user_datas"]["tower_gates_Viewed_ID"].AsInt());
+			Assert.Equal(1, Me.Vfs["user_datas"]["tower_gates_Viewed_ID"].AsInt());
 		}
 
 		[Fact]
@@ -205,43 +157,40 @@ namespace Tests
 		{
 			Player.AtHome();
 			CloseDailyLogin();
-			Game.Tap("HomeMenu.GotoMoreEvents");
-			Game.Wait();
-			Game.Tap("EventsMenu.OpenQuestDrop");
-			Game.Wait();
+			Tap("HomeMenu.GotoMoreEvents");
+			Tap("EventsMenu.OpenQuestDrop");
 			Assert.Contains("title = No event", Game.Show());
 		}
 
 		[Fact]
 		public void EndedEventRewardsAreGrantedAndShownOnce()
 		{
-			string data = Player.AtHome();
+			Player.AtHome();
 			CloseDailyLogin();
 			// The player had the best score of the ended castle battle 9 (seed), ahead of another player.
 			CotcSdk.Server.Player rival = GameServer.Instance.NewPlayer();
 			Bundle board = Bundle.CreateObject();
-			board[Me().GamerId] = Score(1500, 9, 1);
+			board[Me.GamerId] = Score(1500, 9, 1);
 			board[rival.GamerId] = Score(900, 8, 1);
 			GameServer.Instance.Scores["castleBattle_9"] = board;
 
-			Reboot(data);
+			Restart();
 			string popup = Game.Show();
 			Assert.Contains("popup: PopupCastleBattleEndRewards", popup);
 			Assert.Contains("textRank = 1", popup);
 			Assert.Contains("textScore = 1,500", popup);
 			Assert.Contains("gold x2000", popup);
-			Bundle message = Me().Data["inbox"].AsArray().Single(m => m["title"].AsString() == "Event rewards");
+			Bundle message = Me.Data["inbox"].AsArray().Single(m => m["title"].AsString() == "Event rewards");
 			Assert.Equal(2000, message["rewards"]["gold"].AsInt());
-			Assert.Equal(9, Me().Vfs["user_datas"]["castle_battle_EndViewed_ID"].AsInt());
+			Assert.Equal(9, Me.Vfs["user_datas"]["castle_battle_EndViewed_ID"].AsInt());
 
-			Game.Tap("PopupCastleBattleEndRewards.GotoLeaderboard");
-			Game.Wait();
+			Tap("PopupCastleBattleEndRewards.GotoLeaderboard");
 			Assert.Contains("menu: LeaderboardMenu", Game.Show());
 
 			// Seen: not again, and not granted twice.
-			Reboot(data);
+			Restart();
 			Assert.DoesNotContain("PopupCastleBattleEndRewards", Game.Show());
-			Assert.Single(Me().Data["inbox"].AsArray(), m => m["title"].AsString() == "Event rewards");
+			Assert.Single(Me.Data["inbox"].AsArray(), m => m["title"].AsString() == "Event rewards");
 		}
 
 		[Fact]
@@ -249,44 +198,34 @@ namespace Tests
 		{
 			Player.AtHome();
 			CloseDailyLogin();
-			Game.Tap("HomeMenu.OpenWeaponFeatured");
-			Game.Wait();
+			Tap("HomeMenu.OpenWeaponFeatured");
 			string chests = Game.Show();
 			Assert.Contains("weaponName = Dragon bow", chests);
 			Assert.Contains("costWoodChest = 500", chests);
 			Assert.Contains("costGoldChest = 50", chests);
 
-			int gold = Balance("gold"), diamonds = Balance("diamonds"), owned = PlayerStore.Weapons(Me()).AsArray().Count;
-			Game.Tap("PopupChestRewards.OpenChest", "wood");
-			Game.Wait();
+			int gold = Balance("gold"), diamonds = Balance("diamonds"), owned = PlayerStore.Weapons(Me).AsArray().Count;
+			Tap("PopupChestRewards.OpenChest", "wood");
 			Assert.Contains("content = Open it now for 500 gold?", Game.Show());
-			Game.Tap("PopupGeneral.buttonLeft");
-			Game.Wait();
+			Tap("PopupGeneral.buttonLeft");
 			Assert.Contains("popup: PopupFullChestReward", Game.Show());
 			Assert.Equal(gold - 500 + 200, Balance("gold"));
-			Assert.Equal(1, Me().Balance["OpenWoodChests"].AsInt());
-			Assert.Equal(owned + 1, PlayerStore.Weapons(Me()).AsArray().Count);
-			Game.Tap("PopupFullChestReward.BackTrigger");
-			Game.Wait();
-			Game.Tap("PopupFullChestReward.BackTrigger");
-			Game.Wait();
+			Assert.Equal(1, Me.Balance["OpenWoodChests"].AsInt());
+			Assert.Equal(owned + 1, PlayerStore.Weapons(Me).AsArray().Count);
+			Tap("PopupFullChestReward.BackTrigger");
+			Tap("PopupFullChestReward.BackTrigger");
 			Assert.Contains("amountGoldText = 200", Game.Show());
-			Game.Tap("PopupAllChestRewards.BackTrigger");
-			Game.Wait();
+			Tap("PopupAllChestRewards.BackTrigger");
 			Assert.Contains("gold = " + N(gold - 300), Game.Show());
 
 			// Back home (the refresh announced the next event meanwhile).
-			Game.Tap("Footer.GotoHomeScreen", "true");
-			Game.Wait();
-			Game.Tap("HomeMenu.OpenWeaponFeatured");
-			Game.Wait();
-			Game.Tap("PopupChestRewards.OpenChest", "gold");
-			Game.Wait();
-			Game.Tap("PopupGeneral.buttonLeft");
-			Game.Wait();
+			Tap("Footer.GotoHomeScreen", "true");
+			Tap("HomeMenu.OpenWeaponFeatured");
+			Tap("PopupChestRewards.OpenChest", "gold");
+			Tap("PopupGeneral.buttonLeft");
 			Assert.Equal(diamonds - 50, Balance("diamonds"));
 			Assert.Equal(5, Balance("emerald"));
-			Assert.Contains(PlayerStore.Weapons(Me()).AsArray(), w => w["weaponID"].AsInt() == 6);
+			Assert.Contains(PlayerStore.Weapons(Me).AsArray(), w => w["weaponID"].AsInt() == 6);
 		}
 
 		[Fact]
@@ -294,17 +233,14 @@ namespace Tests
 		{
 			Player.AtHome();
 			CloseDailyLogin();
-			Me().Balance["diamonds"] = 20;
-			int owned = PlayerStore.Weapons(Me()).AsArray().Count;
-			Game.Tap("HomeMenu.OpenWeaponFeatured");
-			Game.Wait();
-			Game.Tap("PopupChestRewards.OpenChest", "gold");
-			Game.Wait();
-			Game.Tap("PopupGeneral.buttonLeft");
-			Game.Wait();
+			Me.Balance["diamonds"] = 20;
+			int owned = PlayerStore.Weapons(Me).AsArray().Count;
+			Tap("HomeMenu.OpenWeaponFeatured");
+			Tap("PopupChestRewards.OpenChest", "gold");
+			Tap("PopupGeneral.buttonLeft");
 			Assert.Contains("title = Not enough diamonds", Game.Show());
 			Assert.Equal(20, Balance("diamonds"));
-			Assert.Equal(owned, PlayerStore.Weapons(Me()).AsArray().Count);
+			Assert.Equal(owned, PlayerStore.Weapons(Me).AsArray().Count);
 		}
 
 		[Fact]
@@ -313,7 +249,7 @@ namespace Tests
 			Player.AtHome();
 			CloseDailyLogin();
 			Bundle board = Bundle.CreateObject();
-			board[Me().GamerId] = Score(1200, 9, 3);
+			board[Me.GamerId] = Score(1200, 9, 3);
 			foreach (var (name, score) in new[] { ("Rival Ana", 2500L), ("Rival Bo", 800L) })
 			{
 				CotcSdk.Server.Player rival = GameServer.Instance.NewPlayer();
@@ -322,10 +258,8 @@ namespace Tests
 			}
 			GameServer.Instance.Scores["castleBattle_1"] = board;
 
-			Game.Tap("HomeMenu.GotoArena");
-			Game.Wait();
-			Game.Tap("PopupGenericEvent.GotoLeaderboard");
-			Game.Wait();
+			Tap("HomeMenu.GotoArena");
+			Tap("PopupGenericEvent.GotoLeaderboard");
 			string leaderboard = Game.Show();
 			Assert.Contains("menu: LeaderboardMenu", leaderboard);
 			Assert.Contains("rank = 2", leaderboard);
@@ -333,35 +267,30 @@ namespace Tests
 			Assert.Contains("leaderboard/Child2/VALUE_PTS = 1,200", leaderboard);
 			Assert.Contains("leaderboard/Child3/BASE_NAME/TEXT = Rival Bo", leaderboard);
 
-			Game.Tap("LeaderboardMenu.ShowRewards");
-			Game.Wait();
+			Tap("LeaderboardMenu.ShowRewards");
 			string tiers = Game.Show();
 			Assert.Contains("menu: CastleBattleRewardsList", tiers);
 			Assert.Contains("list/Child7/GameObject/ICON_REWARD/TEXT_QTY = x400", tiers);
-			Game.Tap("CastleBattleRewardsList.ShowParticipationRewards");
-			Game.Wait();
+			Tap("CastleBattleRewardsList.ShowParticipationRewards");
 			Assert.Contains("popup: PopupToNextLevel", Game.Show());
 		}
 
 		[Fact]
 		public void LivesRefillForDiamonds()
 		{
-			string data = Player.AtHome();
+			Player.AtHome();
 			CloseDailyLogin();
-			Game.Tap("Header.OpenPopupLife");
-			Game.Wait();
+			Tap("Header.OpenPopupLife");
 			Assert.Contains("content = Your hearts are already full.", Game.Show());
 
-			Me().Balance["life"] = 2;
-			Me().Vfs["user_lost_life_date"] = GameServer.Now();
-			Reboot(data);
+			Me.Balance["life"] = 2;
+			Me.Vfs["user_lost_life_date"] = GameServer.Now();
+			Restart();
 			int diamonds = Balance("diamonds");
 			Assert.Contains("refillLivesTime = ", Game.Show());
-			Game.Tap("Header.OpenPopupLife");
-			Game.Wait();
+			Tap("Header.OpenPopupLife");
 			Assert.Contains("content = Refill all your hearts? You have " + diamonds + " diamonds and 0 mini diamonds.", Game.Show());
-			Game.Tap("PopupGeneral.buttonRight");
-			Game.Wait();
+			Tap("PopupGeneral.buttonRight");
 			Assert.Equal(5, Balance("life"));
 			Assert.Equal(diamonds - 10, Balance("diamonds"));
 			string header = Game.Show();
@@ -372,17 +301,15 @@ namespace Tests
 		[Fact]
 		public void LivesWithoutDiamondsLeadToTheShop()
 		{
-			string data = Player.AtHome();
+			Player.AtHome();
 			CloseDailyLogin();
-			Me().Balance["life"] = 2;
-			Me().Balance["diamonds"] = 0;
-			Me().Vfs["user_lost_life_date"] = GameServer.Now();
-			Reboot(data);
-			Game.Tap("Header.OpenPopupLife");
-			Game.Wait();
+			Me.Balance["life"] = 2;
+			Me.Balance["diamonds"] = 0;
+			Me.Vfs["user_lost_life_date"] = GameServer.Now();
+			Restart();
+			Tap("Header.OpenPopupLife");
 			Assert.Contains("textButtonRight = Get diamonds", Game.Show());
-			Game.Tap("PopupGeneral.buttonRight");
-			Game.Wait();
+			Tap("PopupGeneral.buttonRight");
 			Assert.Contains("popup: BuyDiamonds", Game.Show());
 			Assert.Equal(2, Balance("life"));
 		}
@@ -393,28 +320,21 @@ namespace Tests
 			Player.AtHome();
 			CloseDailyLogin();
 			int diamonds = Balance("diamonds"), weapons = Balance("max_weapons"), mercenaries = Balance("max_mercenaries");
-			Game.Tap("Header.OpenMenu");
-			Game.Wait();
-			Game.Tap("GeneralMenu.OpenPopupIncreaseChest");
-			Game.Wait();
+			Tap("Header.OpenMenu");
+			Tap("GeneralMenu.OpenPopupIncreaseChest");
 			Assert.Contains("title = Weapon chest", Game.Show());
-			Game.Tap("PopupGeneral.buttonLeft");
-			Game.Wait();
+			Tap("PopupGeneral.buttonLeft");
 			Assert.Equal(weapons + 5, Balance("max_weapons"));
 			Assert.Equal(diamonds - 50, Balance("diamonds"));
 			Assert.Contains("diamond = " + N(diamonds - 50), Game.Show());
 
-			Game.Tap("Header.OpenMenu");
-			Game.Wait();
-			Game.Tap("GeneralMenu.OpenPopupIncreaseBarrack");
-			Game.Wait();
-			Game.Tap("PopupGeneral.buttonLeft");
-			Game.Wait();
+			Tap("Header.OpenMenu");
+			Tap("GeneralMenu.OpenPopupIncreaseBarrack");
+			Tap("PopupGeneral.buttonLeft");
 			Assert.Equal(mercenaries + 5, Balance("max_mercenaries"));
 			Assert.Equal(diamonds - 100, Balance("diamonds"));
-			Game.Tap("Header.OpenProfil");
-			Game.Wait();
-			Assert.Contains("nbWeapons = " + PlayerStore.Weapons(Me()).AsArray().Count + "/" + (weapons + 5), Game.Show());
+			Tap("Header.OpenProfil");
+			Assert.Contains("nbWeapons = " + PlayerStore.Weapons(Me).AsArray().Count + "/" + (weapons + 5), Game.Show());
 		}
 
 		[Fact]
@@ -423,13 +343,10 @@ namespace Tests
 			Player.AtHome();
 			CloseDailyLogin();
 			int weapons = Balance("max_weapons");
-			Me().Balance["diamonds"] = 20;
-			Game.Tap("Header.OpenMenu");
-			Game.Wait();
-			Game.Tap("GeneralMenu.OpenPopupIncreaseChest");
-			Game.Wait();
-			Game.Tap("PopupGeneral.buttonLeft");
-			Game.Wait();
+			Me.Balance["diamonds"] = 20;
+			Tap("Header.OpenMenu");
+			Tap("GeneralMenu.OpenPopupIncreaseChest");
+			Tap("PopupGeneral.buttonLeft");
 			Assert.Contains("title = Not enough diamonds", Game.Show());
 			Assert.Equal(weapons, Balance("max_weapons"));
 			Assert.Equal(20, Balance("diamonds"));

@@ -9,47 +9,22 @@ using CotcSdk.Server;
 using GameHost;
 using Xunit;
 using Game = GameHost.Game;
+using static Tests.Player;
 
 namespace Tests
 {
 	public class InboxTests
 	{
-		static CotcSdk.Server.Player Stored() { return GameServer.Instance.Players.Values.Single(); }
-		static int Balance(string unit) { return Stored().Balance[unit].AsInt(); }
 		static string T(string term) { return I2.Loc.LocalizationManager.GetTermTranslation(term); }
-
-		static void Tap(string target, params string[] args) { Game.Tap(target, args); Game.Wait(); }
-
-		static Bundle Message(string type, string rewardsJson)
-		{
-			Bundle msg = Bundle.CreateObject("type", type);
-			msg["title"] = "WELCOME";
-			msg["desc"] = "WELCOME_DESC";
-			msg["from"] = "Support";
-			msg["link"] = "";
-			if (rewardsJson != null) msg["rewards"] = Bundle.FromJson(rewardsJson);
-			return msg;
-		}
-
-		static void Send(Bundle msg) { PlayerStore.AddInbox(Stored(), msg, PlayerStore.Now(), PlayerStore.DayMs); }
 
 		static void AtHome()
 		{
-			Player.AtHome();
-			for (int i = 0; i < 5 && Game.Show().Contains("popup: PopupDailyLogin"); i++) { Game.Touch(); Game.Wait(); }
+			Home();
 			PopupInboxFilter.sortActif = "ALL";
 			AchievementsFilterPopup.sortActif.Clear();
 		}
 
-		// Into the inbox, past the overview of new achievement rewards and the first-visit tip.
-		static void OpenInbox()
-		{
-			Tap("HomeMenu.GotoInbox");
-			if (UnityEngine.Object.FindObjectOfType<InboxMenuList>().rewardOverviewPopup.activeSelf) Tap("InboxMenuList.HidePopupRewardOverview");
-			if (Game.Show().Contains("title = " + T("UI/TITLE_PAGE_HELP_TIPS"))) Tap("PopupGeneral.buttonRight");
-		}
-
-		static int Messages() { return PlayerStore.Inbox(Stored()).AsArray().Count; }
+		static int Messages() { return PlayerStore.Inbox(Me).AsArray().Count; }
 
 		static ButtonInboxPrefab Row(int messageId)
 		{
@@ -71,7 +46,7 @@ namespace Tests
 			Send(Message("NEWS", "{\"diamonds\":50}"));
 			Send(Message("NEWS", "{\"red_star\":2}"));
 			int gold = Balance("gold"), stars = Balance("red_star");
-			int diamonds = Balance("diamonds") + PlayerStore.Inbox(Stored()).AsArray().Sum(m => m["rewards"]["diamonds"].AsInt());
+			int diamonds = Balance("diamonds") + PlayerStore.Inbox(Me).AsArray().Sum(m => m["rewards"]["diamonds"].AsInt());
 			OpenInbox();
 			Assert.Contains("nbTotal = " + known, Game.Show());
 			Assert.Contains("title = " + T("News/WELCOME"), Game.Show());
@@ -91,7 +66,7 @@ namespace Tests
 			Assert.Contains("nbTotal = 0", Game.Show());
 			Assert.Equal(diamonds, Balance("diamonds"));
 			Assert.Equal(stars + 2, Balance("red_star"));
-			Assert.Empty(PlayerStore.Inbox(Stored()).AsArray());
+			Assert.Empty(PlayerStore.Inbox(Me).AsArray());
 		}
 
 		[Fact]
@@ -99,7 +74,7 @@ namespace Tests
 		{
 			AtHome();
 			Bundle weapon = Message("WEAPONS", null);
-			weapon["weapon_id"] = InboxRules.HeldWeapon(GameServer.Instance, Stored(), 5);
+			weapon["weapon_id"] = InboxRules.HeldWeapon(GameServer.Instance, Me, 5);
 			Send(weapon);
 			Send(Message("NEWS", "{\"gold\":100}"));
 			try
@@ -124,14 +99,14 @@ namespace Tests
 		{
 			AtHome();
 			// A barrack with no room left (stored state): the mercenary recruited waits in the inbox.
-			Stored().Balance["max_mercenaries"] = PlayerStore.Mercs(Stored()).AsArray().Count(m => m["isActivated"].AsBool());
+			Me.Balance["max_mercenaries"] = PlayerStore.Mercs(Me).AsArray().Count(m => m["isActivated"].AsBool());
 			Tap("HomeMenu.GotoPack");
 			Tap("BuyPackMenu.OpenBuyRecruitPackPopup");
 			Tap("PopupGeneral.buttonRight");
-			for (int i = 0; i < 10 && Game.Show().StartsWith("menu: PackDrawAnim"); i++) { Game.Touch(); Game.Wait(); }
-			Bundle hero = PlayerStore.Mercs(Stored()).AsArray().Last();
+			WatchDraw();
+			Bundle hero = PlayerStore.Mercs(Me).AsArray().Last();
 			Assert.False(hero["isActivated"].AsBool());
-			Bundle held = PlayerStore.Inbox(Stored()).AsArray().Single(m => m["type"].AsString() == "CHARACTERS");
+			Bundle held = PlayerStore.Inbox(Me).AsArray().Single(m => m["type"].AsString() == "CHARACTERS");
 			Assert.Equal(hero["ID"].AsInt(), held["mercenary_id"].AsInt());
 
 			Tap("NavigationManager.GotoHomeScreen");
@@ -139,14 +114,14 @@ namespace Tests
 			Assert.Contains("title = " + T("Mercenaries/merc_name_" + hero["characterID"].AsInt().ToString("D2")), Game.Show());
 			Row(held["ID"].AsInt()).Accept(); Game.Wait();
 			Assert.Contains("title = " + T("PopUps/Barrack_Full_Warning_Title"), Game.Show());
-			Assert.False(PlayerStore.Mercs(Stored()).AsArray().Last()["isActivated"].AsBool());
+			Assert.False(PlayerStore.Mercs(Me).AsArray().Last()["isActivated"].AsBool());
 
 			// Room made (more slots for diamonds, from the warning): accepted, the mercenary joins the barrack.
 			Tap("PopupGeneral.buttonLeft");
 			Tap("PopupGeneral.buttonLeft");
 			Row(held["ID"].AsInt()).Accept(); Game.Wait();
-			Assert.True(PlayerStore.Mercs(Stored()).AsArray().Last()["isActivated"].AsBool());
-			Assert.DoesNotContain(PlayerStore.Inbox(Stored()).AsArray(), m => m["type"].AsString() == "CHARACTERS");
+			Assert.True(PlayerStore.Mercs(Me).AsArray().Last()["isActivated"].AsBool());
+			Assert.DoesNotContain(PlayerStore.Inbox(Me).AsArray(), m => m["type"].AsString() == "CHARACTERS");
 		}
 
 		[Fact]
@@ -154,10 +129,10 @@ namespace Tests
 		{
 			AtHome();
 			Bundle weapon = Message("WEAPONS", null);
-			weapon["weapon_id"] = InboxRules.HeldWeapon(GameServer.Instance, Stored(), 5);
+			weapon["weapon_id"] = InboxRules.HeldWeapon(GameServer.Instance, Me, 5);
 			Send(weapon);
 			Send(Message("NEWS", "{\"gold\":100}"));
-			Stored().Balance["max_weapons"] = 0;
+			Me.Balance["max_weapons"] = 0;
 			OpenInbox();
 			AcceptWelcome();
 			Row(weapon["ID"].AsInt()).Accept(); Game.Wait();
@@ -168,7 +143,7 @@ namespace Tests
 			Tap("InboxMenuList.AcceptAll");
 			Tap("PopupInboxAcceptAll.AcceptAll");
 			Assert.Equal(gold + 100, Balance("gold"));
-			Assert.Equal(weapon["ID"].AsInt(), PlayerStore.Inbox(Stored()).AsArray().Single()["ID"].AsInt());
+			Assert.Equal(weapon["ID"].AsInt(), PlayerStore.Inbox(Me).AsArray().Single()["ID"].AsInt());
 			Assert.Contains("nbTotal = 1", Game.Show());
 		}
 
@@ -181,7 +156,7 @@ namespace Tests
 			OpenInbox();
 			Tap("InboxMenuList.AcceptAll");
 			Tap("PopupInboxAcceptAll.AcceptAll");
-			Assert.Equal("news", PlayerStore.Inbox(Stored()).AsArray().Single()["type"].AsString());
+			Assert.Equal("news", PlayerStore.Inbox(Me).AsArray().Single()["type"].AsString());
 			Tap("InboxMenuList.AcceptAll");
 			Assert.DoesNotContain("popup: PopupInboxAcceptAll", Game.Show());
 			Assert.Equal(1, Messages());
@@ -209,11 +184,11 @@ namespace Tests
 			finally { AchievementsFilterPopup.sortActif.Clear(); }
 
 			// Four chests opened before (stored state); the fifth, with an ad, reaches the achievement.
-			Stored().Balance["OpenWoodChests"] = 4;
+			Me.Balance["OpenWoodChests"] = 4;
 			Tap("NavigationManager.GotoHomeScreen");
 			Tap("HomeMenu.OpenWeaponFeatured");
 			Tap("PopupChestRewards.OpenChestWithAds", "wood");
-			Bundle reward = PlayerStore.Inbox(Stored()).AsArray().Single(m => m["title"].AsString() == "open_wood_chest_5");
+			Bundle reward = PlayerStore.Inbox(Me).AsArray().Single(m => m["title"].AsString() == "open_wood_chest_5");
 			Assert.Equal("ACHIEVEMENTS", reward["type"].AsString());
 
 			int emerald = Balance("emerald");

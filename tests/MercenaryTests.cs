@@ -7,62 +7,35 @@ using GameHost;
 using Game = GameHost.Game;
 using UnityEngine;
 using Xunit;
+using static Tests.Player;
 
 namespace Tests
 {
-	// What the mercenary and weapon tests share: gifts through the inbox, the stored player, tile taps.
+	// What the mercenary and weapon tests share: gifts through the inbox, the stored lists, tile taps.
 	static class Items
 	{
-		static string device;
-
-		public static CotcSdk.Server.Player Stored { get { return GameServer.Instance.Players.Values.Single(); } }
-		public static Bundle Mercs { get { return PlayerStore.Mercs(Stored); } }
-		public static Bundle Weapons { get { return PlayerStore.Weapons(Stored); } }
-		public static Bundle Teams { get { return PlayerStore.Teams(Stored); } }
-		public static int Gold { get { return Stored.Balance["gold"].AsInt(); } }
+		public static Bundle Mercs { get { return PlayerStore.Mercs(Player.Me); } }
+		public static Bundle Weapons { get { return PlayerStore.Weapons(Player.Me); } }
+		public static Bundle Teams { get { return PlayerStore.Teams(Player.Me); } }
 
 		// A new player at home who accepted inbox gifts, stored by the server as messages:
 		// "merc:<character id>", "weapon:<weapon id>" or "<currency>:<amount>".
 		public static void AtHomeWith(params string[] gifts)
 		{
-			device = Player.AtHome();
+			Player.AtHome();
 			foreach (string gift in gifts)
 			{
 				string[] kv = gift.Split(':');
-				Bundle msg = Bundle.CreateObject();
-				msg["type"] = kv[0] == "merc" ? "CHARACTERS" : kv[0] == "weapon" ? "WEAPONS" : "NEWS";
-				msg["title"] = "Gift";
-				msg["desc"] = "A gift";
-				msg["from"] = "BraneBex";
-				msg["link"] = "";
+				bool item = kv[0] == "merc" || kv[0] == "weapon";
+				Bundle msg = Player.Message(kv[0] == "merc" ? "CHARACTERS" : kv[0] == "weapon" ? "WEAPONS" : "NEWS", item ? "{}" : "{\"" + kv[0] + "\":" + kv[1] + "}");
 				// The mercenary or weapon a message gives waits, inactive, in the player's lists.
-				msg["mercenary_id"] = InboxRules.HeldMerc(GameServer.Instance, Stored, kv[0] == "merc" ? int.Parse(kv[1]) : -1);
-				msg["weapon_id"] = InboxRules.HeldWeapon(GameServer.Instance, Stored, kv[0] == "weapon" ? int.Parse(kv[1]) : -1);
-				msg["rewards"] = kv[0] == "merc" || kv[0] == "weapon" ? Bundle.CreateObject() : Bundle.CreateObject(kv[0], int.Parse(kv[1]));
-				PlayerStore.AddInbox(Stored, msg, PlayerStore.Now(), PlayerStore.DayMs);
+				msg["mercenary_id"] = InboxRules.HeldMerc(GameServer.Instance, Player.Me, kv[0] == "merc" ? int.Parse(kv[1]) : -1);
+				msg["weapon_id"] = InboxRules.HeldWeapon(GameServer.Instance, Player.Me, kv[0] == "weapon" ? int.Parse(kv[1]) : -1);
+				Player.Send(msg);
 			}
-			Restart();
-			Game.Tap("HomeMenu.GotoInbox");
-			Game.Wait();
-			// Past the overview of the tutorial's achievement reward, then the first-visit tip.
-			Game.Tap("InboxMenuList.HidePopupRewardOverview");
-			Game.Wait();
-			Game.Tap("PopupGeneral.buttonRight");
-			Game.Wait();
-			Game.Tap("InboxMenuList.AcceptAll");
-			Game.Wait();
-			Game.Tap("PopupInboxAcceptAll.AcceptAll");
-			Game.Wait();
-		}
-
-		// The game opened again on the same device: it reads what the server stored meanwhile.
-		public static void Restart()
-		{
-			Stored.Properties["tuto_step"] = 13;   // the tutorial stays done, as its end stores
-			GameServer.Instance.Save();
-			Player.Start(device);
-			Game.Tap("CheckFileMenu.GotToHome");
-			Game.Wait();
+			// The game opened again reads the held items the server stored meanwhile.
+			Player.Restart();
+			Player.AcceptAllInbox();
 		}
 
 		// The ID of the newest owned mercenary of that character (a gift rather than the tutorial's).
@@ -91,24 +64,13 @@ namespace Tests
 		// A finger on the listed tile of that mercenary / weapon.
 		public static void TapMercTile(int mercId)
 		{
-			Game.Tap("ButtonCharacterList[user_mercenary_id=" + mercId + "].OnPressed");
-			Game.Wait();
+			Tap("ButtonCharacterList[user_mercenary_id=" + mercId + "].OnPressed");
 		}
 
 		public static void TapWeaponTile(int weaponId)
 		{
-			Game.Tap("ButtonWeaponList[user_weapon_id=" + weaponId + "].OnPressed");
-			Game.Wait();
+			Tap("ButtonWeaponList[user_weapon_id=" + weaponId + "].OnPressed");
 		}
-
-		public static void Tap(string target, params string[] args)
-		{
-			Game.Tap(target, args);
-			Game.Wait();
-		}
-
-		// A number as the screens write it.
-		public static string N(int value) { return value.ToString("N0", System.Globalization.CultureInfo.InvariantCulture); }
 
 		// A part of the shown screen of that (game-internal) class.
 		public static object Part(string screen, string field)
@@ -131,25 +93,25 @@ namespace Tests
 		{
 			Items.AtHomeWith("merc:1", "merc:2", "merc:4");
 			int owned = Items.Mercs.AsArray().Count(m => m["isActivated"].AsBool());
-			Items.Tap("Footer.GoToCharBox", "true");
-			Items.Tap("CharBoxMenu.NavToCharactersList");
+			Player.Tap("Footer.GoToCharBox", "true");
+			Player.Tap("CharBoxMenu.NavToCharactersList");
 			Assert.Contains("nbMercVisible = " + owned, Game.Show());
 
 			// Rarity 1 only (the common one), then a sort and a profession chosen in the filter panel.
-			Items.Tap("CharactersListMenu.ApplyFilter", "1");
+			Player.Tap("CharactersListMenu.ApplyFilter", "1");
 			Assert.Contains("nbMercVisible = " + Items.Mercs.AsArray().Count(m => m["characterID"].AsInt() == 4), Game.Show());
-			Items.Tap("CharactersListMenu.ApplyFilter", "-1");
-			Items.Tap("CharactersListMenu.OpenFilter");
+			Player.Tap("CharactersListMenu.ApplyFilter", "-1");
+			Player.Tap("CharactersListMenu.OpenFilter");
 			Assert.Contains("popup: PopupCharactersFilter", Game.Show());
 			Game.Tap("PopupCharactersFilter.ActiveSort", "LV");
 			Game.Tap("PopupCharactersFilter.SetProfessionOn", "2");
-			Items.Tap("PopupCharactersFilter.Validate");
+			Player.Tap("PopupCharactersFilter.Validate");
 			Assert.Contains("filter = Level", Game.Show());
 			// Mages come first; the others are greyed out and a tap on them does nothing.
 			Assert.False(UnityEngine.Object.FindObjectsOfType<ButtonCharacterList>().First(b => b.user_mercenary_id == Items.MercOf(1) && b.gameObject.activeInHierarchy).makeItActive);
-			Items.Tap("CharactersListMenu.OpenFilter");
+			Player.Tap("CharactersListMenu.OpenFilter");
 			Game.Tap("PopupCharactersFilter.Reset");
-			Items.Tap("PopupCharactersFilter.Validate");
+			Player.Tap("PopupCharactersFilter.Validate");
 
 			int bryn = Items.MercOf(2);
 			Items.TapMercTile(bryn);
@@ -159,10 +121,10 @@ namespace Tests
 			Assert.Contains("rarityText = Rare", details);
 			Assert.Contains("textProfession = Mage", details);
 
-			Items.Tap("CharacterDetailsMenu.LockUnlockMercenary");
+			Player.Tap("CharacterDetailsMenu.LockUnlockMercenary");
 			Assert.True(Items.Merc(bryn)["isLocked"].AsBool());
 			Assert.True(Items.Shown<CharacterDetailsMenu>().locked.isOn);
-			Items.Tap("CharacterDetailsMenu.LockUnlockMercenary");
+			Player.Tap("CharacterDetailsMenu.LockUnlockMercenary");
 			Assert.False(Items.Merc(bryn)["isLocked"].AsBool());
 		}
 
@@ -171,26 +133,26 @@ namespace Tests
 		{
 			Items.AtHomeWith("merc:4", "merc:5", "merc:7", "merc:1");
 			int[] sold = { Items.MercOf(4), Items.MercOf(5), Items.MercOf(7) };
-			int owned = Items.Mercs.AsArray().Count(m => m["isActivated"].AsBool()), gold = Items.Gold;
-			Items.Tap("Footer.GoToCharBox", "true");
-			Items.Tap("CharBoxMenu.NavToCharactersSell");
+			int owned = Items.Mercs.AsArray().Count(m => m["isActivated"].AsBool()), gold = Player.Balance("gold");
+			Player.Tap("Footer.GoToCharBox", "true");
+			Player.Tap("CharBoxMenu.NavToCharactersSell");
 			foreach (int id in sold) Items.TapMercTile(id);
 
 			// The screen's quote is the server's.
 			Bundle quote = Bundle.CreateObject("sellIt", false);
 			quote["mercenariesIDs"] = PlayerStore.IntArray(sold);
-			int price = GameServer.Instance.batch_sellMercenary(Items.Stored, quote)["price"].AsInt();
+			int price = GameServer.Instance.batch_sellMercenary(Player.Me, quote)["price"].AsInt();
 			string shown = Game.Show();
 			Assert.Contains("nbSelected = 3/" + owned, shown);
-			Assert.Contains("costGold = " + Items.N(price), shown);
+			Assert.Contains("costGold = " + Player.N(price), shown);
 
-			Items.Tap("CharactersListSellMenu.Sell");
-			Assert.Contains("content = Sell them for " + Items.N(price) + " gold", Game.Show());
-			Items.Tap("PopupGeneral.buttonLeft");
+			Player.Tap("CharactersListSellMenu.Sell");
+			Assert.Contains("content = Sell them for " + Player.N(price) + " gold", Game.Show());
+			Player.Tap("PopupGeneral.buttonLeft");
 			shown = Game.Show();
 			Assert.Contains("nbMercVisible = " + (owned - 3), shown);
-			Assert.Contains("gold = " + Items.N(gold + price), shown);
-			Assert.Equal(gold + price, Items.Gold);
+			Assert.Contains("gold = " + Player.N(gold + price), shown);
+			Assert.Equal(gold + price, Player.Balance("gold"));
 			Assert.DoesNotContain(Items.Mercs.AsArray(), m => sold.Contains(m["ID"].AsInt()));
 		}
 
@@ -200,33 +162,33 @@ namespace Tests
 			Items.AtHomeWith("merc:4", "merc:5", "merc:6", "merc:7");
 			int locked = Items.MercOf(6), free = Items.MercOf(7);
 			// Two more in the tutorial's team; its first slot leads it.
-			Items.Tap("Footer.GoToCharBox", "true");
-			Items.Tap("CharBoxMenu.NavToCharactersTeam");
-			Items.Tap("TeamsMenu.SelectAtOnce");
+			Player.Tap("Footer.GoToCharBox", "true");
+			Player.Tap("CharBoxMenu.NavToCharactersTeam");
+			Player.Tap("TeamsMenu.SelectAtOnce");
 			Items.TapMercTile(Items.MercOf(4));
 			Items.TapMercTile(Items.MercOf(5));
-			Items.Tap("CharactersListSelect.ConfirmTeam");
+			Player.Tap("CharactersListSelect.ConfirmTeam");
 			int[] team = Items.Slots(0).Where(id => id != -1).ToArray();
 			int leader = team[0];
 			Assert.Contains(Items.MercOf(4), team);
 			Assert.Contains(Items.MercOf(5), team);
-			Items.Tap("Footer.GoToCharBox", "true");
-			Items.Tap("CharBoxMenu.NavToCharactersList");
+			Player.Tap("Footer.GoToCharBox", "true");
+			Player.Tap("CharBoxMenu.NavToCharactersList");
 			Items.TapMercTile(locked);
-			Items.Tap("CharacterDetailsMenu.LockUnlockMercenary");
+			Player.Tap("CharacterDetailsMenu.LockUnlockMercenary");
 
-			Items.Tap("Footer.GoToCharBox", "true");
-			Items.Tap("CharBoxMenu.NavToCharactersSell");
+			Player.Tap("Footer.GoToCharBox", "true");
+			Player.Tap("CharBoxMenu.NavToCharactersSell");
 			Assert.False(Items.Shown<CharactersListSellMenu>().sellButton.interactable);
 			Items.TapMercTile(leader);
 			Assert.Contains("title = Team leader", Game.Show());
 			Assert.Contains("nbSelected = 0/", Game.Show());
-			Items.Tap("PopupGeneral.buttonLeft");
+			Player.Tap("PopupGeneral.buttonLeft");
 
-			Items.Tap("CharactersListSellMenu.SelectAll");
+			Player.Tap("CharactersListSellMenu.SelectAll");
 			Assert.Contains("nbSelected = 1/", Game.Show());
-			Items.Tap("CharactersListSellMenu.Sell");
-			Items.Tap("PopupGeneral.buttonLeft");
+			Player.Tap("CharactersListSellMenu.Sell");
+			Player.Tap("PopupGeneral.buttonLeft");
 			Assert.Null(Items.Merc(free));
 			Assert.All(team, id => Assert.NotNull(Items.Merc(id)));
 			Assert.NotNull(Items.Merc(locked));
@@ -237,40 +199,39 @@ namespace Tests
 		{
 			Items.AtHomeWith("merc:1");
 			int aldric = Items.MercOf(1);
-			Items.Tap("Footer.GoToCharBox", "true");
-			Items.Tap("CharBoxMenu.NavToCharactersEvolve");
+			Player.Tap("Footer.GoToCharBox", "true");
+			Player.Tap("CharBoxMenu.NavToCharactersEvolve");
 			Items.TapMercTile(aldric);
 			Assert.Contains("menu: CharacterEvolveConfirm", Game.Show());
 			Assert.Contains("goldCost = 1,000", Game.Show());
 			// Level 1: refused before any server call.
-			Items.Tap("CharacterEvolveConfirm.WantEvolve");
+			Player.Tap("CharacterEvolveConfirm.WantEvolve");
 			Assert.Contains("content = Only a mercenary of level 10 or more", Game.Show());
-			Items.Tap("PopupGeneral.buttonLeft");
+			Player.Tap("PopupGeneral.buttonLeft");
 			Assert.Equal(1, Items.Merc(aldric)["characterID"].AsInt());
 
 			// Quests brought it to level 10 meanwhile (stored on the server).
 			Bundle mercs = Items.Mercs;
 			PlayerStore.GiveMercXp(GameServer.Instance, PlayerStore.ById(mercs, aldric), 1000);
-			PlayerStore.SetMercs(Items.Stored, mercs);
+			PlayerStore.SetMercs(Player.Me, mercs);
 			Assert.Equal(10, Items.Merc(aldric)["level"].AsInt());
-			Items.Restart();
-			int gold = Items.Gold;
+			Player.Restart();
+			int gold = Player.Balance("gold");
 
-			Items.Tap("Footer.GoToCharBox", "true");
-			Items.Tap("CharBoxMenu.NavToCharactersList");
+			Player.Tap("Footer.GoToCharBox", "true");
+			Player.Tap("CharBoxMenu.NavToCharactersList");
 			Items.TapMercTile(aldric);
-			Items.Tap("CharacterDetailsMenu.GotoEvo");
-			Items.Tap("CharacterEvolveConfirm.WantEvolve");
+			Player.Tap("CharacterDetailsMenu.GotoEvo");
+			Player.Tap("CharacterEvolveConfirm.WantEvolve");
 			Assert.Contains("content = Evolve Aldric?", Game.Show());
-			Items.Tap("PopupGeneral.buttonLeft");
-			Game.Touch();
-			Game.Wait();
+			Player.Tap("PopupGeneral.buttonLeft");
+			Touch();
 			string shown = Game.Show();
 			Assert.Contains("menu: CharacterDetailsMenu", shown);
 			Assert.Contains("Name = Aldric the Bold", shown);
 			Assert.Contains("evo = 2", shown);
 			Assert.Equal(11, Items.Merc(aldric)["characterID"].AsInt());
-			Assert.Equal(gold - 1000, Items.Gold);
+			Assert.Equal(gold - 1000, Player.Balance("gold"));
 		}
 
 		[Fact]
@@ -278,48 +239,48 @@ namespace Tests
 		{
 			Items.AtHomeWith("merc:1", "merc:2", "merc:4", "merc:5", "merc:6");
 			int bryn = Items.MercOf(2), dorn = Items.MercOf(4), elia = Items.MercOf(5);
-			Items.Tap("Footer.GoToCharBox", "true");
-			Items.Tap("CharBoxMenu.NavToCharactersTeam");
+			Player.Tap("Footer.GoToCharBox", "true");
+			Player.Tap("CharBoxMenu.NavToCharactersTeam");
 			Assert.Contains("navCurrentIndex = 1 / 3", Game.Show());
 
 			// Team 1 (the tutorial's): several more at once.
 			int[] before = Items.Slots(0).Where(id => id != -1).ToArray();
 			int[] after = before.Concat(new[] { dorn, elia }).ToArray();
-			Items.Tap("TeamsMenu.SelectAtOnce");
+			Player.Tap("TeamsMenu.SelectAtOnce");
 			Items.TapMercTile(dorn);
 			Items.TapMercTile(elia);
 			Assert.Contains("teamCost = " + Items.Cost(after), Game.Show());
-			Items.Tap("CharactersListSelect.ConfirmTeam");
+			Player.Tap("CharactersListSelect.ConfirmTeam");
 			Assert.Contains("menu: TeamsMenu", Game.Show());
 			Assert.Equal(after.Concat(Enumerable.Repeat(-1, 5 - after.Length)), Items.Slots(0));
 			int leader = after[0];
 
 			// Team 2: one slot; another team's leader is refused.
-			Items.Tap("TeamsMenu.NextTeam");
+			Player.Tap("TeamsMenu.NextTeam");
 			Assert.Contains("navCurrentIndex = 2 / 3", Game.Show());
-			Items.Tap("TeamsMenu.SelectOneMercenary", "0");
+			Player.Tap("TeamsMenu.SelectOneMercenary", "0");
 			Items.TapMercTile(leader);
 			Assert.Contains("title = Team leader", Game.Show());
-			Items.Tap("PopupGeneral.buttonLeft");
+			Player.Tap("PopupGeneral.buttonLeft");
 			Items.TapMercTile(bryn);
 			Assert.Equal(bryn, Items.Teams[1]["slots"][0].AsInt());
 
 			// Team 3: automatic (no other team's leader), favourite, then cleared.
-			Items.Tap("TeamsMenu.NextTeam");
-			Items.Tap("TeamsMenu.SelectTeamSlot");
+			Player.Tap("TeamsMenu.NextTeam");
+			Player.Tap("TeamsMenu.SelectTeamSlot");
 			Assert.Contains("title = Team leader", Game.Show());
-			Items.Tap("PopupGeneral.buttonLeft");
-			Items.Tap("TeamsMenu.AutoAssignTeam");
+			Player.Tap("PopupGeneral.buttonLeft");
+			Player.Tap("TeamsMenu.AutoAssignTeam");
 			int[] auto = Items.Teams[2]["slots"].AsArray().Select(b => b.AsInt()).Where(id => id != -1).ToArray();
 			Assert.NotEmpty(auto);
 			Assert.DoesNotContain(leader, auto);
 			Assert.DoesNotContain(bryn, auto);
 			Assert.True(Items.Cost(auto) <= 20);
-			Items.Tap("TeamsMenu.SelectTeamSlot");
+			Player.Tap("TeamsMenu.SelectTeamSlot");
 			Assert.True(Items.Teams[2]["isFavourite"].AsBool());
 			Assert.False(Items.Teams[0]["isFavourite"].AsBool());
 			Assert.True(Items.Merc(auto[0])["isLeader"].AsBool());
-			Items.Tap("TeamsMenu.ClearTeam");
+			Player.Tap("TeamsMenu.ClearTeam");
 			Assert.All(Items.Teams[2]["slots"].AsArray(), b => Assert.Equal(-1, b.AsInt()));
 			Assert.Contains("teamCost = 0", Game.Show());
 		}

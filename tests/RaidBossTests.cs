@@ -9,29 +9,20 @@ using UnityEngine;
 using Xunit;
 using Game = GameHost.Game;
 using Gamer = CotcSdk.Server.Player;
+using static Tests.Player;
 
 namespace Tests
 {
 	public class RaidBossTests
 	{
-		// A new player at home with his starter (picked on the tutorial's first screen, the rest of the tutorial
-		// marked done on the device and the server, as its end does) and the mercenaries of two recruit packs.
+		// A new player at home with the tutorial's team and the mercenaries of two recruit packs.
 		internal static Gamer AtHomeWithMercenaries()
 		{
-			Player.Start();
-			Tap("Login.OnClickPlayAsGuest");
-			Tap("CheckFileMenu.GotToHome");
-			Tap("PopupLegals.Accept");
-			Game.Tap("Page_02_Pick_Starter.OnShowCharacter1", "true");
-			Tap("Page_02_Pick_Starter.ValidateSelectStarter");
-			Gamer me = GameServer.Instance.Players.Values.Single();
-			PlayerPrefs.SetInt("tuto_step", 13);
-			me.Properties["tuto_step"] = 13;
-			Tap("NavigationManager.GotoHomeScreen");
+			Player.AtHome();
 			Tap("HomeMenu.GotoPack");
 			Tap("BuyPackMenu.BuyTenRecruit");
 			Tap("NavigationManager.GotoHomeScreen");
-			return me;
+			return Player.Me;
 		}
 
 		// Joined through the join page, every mercenary in the first raid team: the boss list.
@@ -56,12 +47,6 @@ namespace Tests
 			server.RunBatch(other.GamerId, "selectStarter", Bundle.CreateObject("characterID", 2));
 			server.RunBatch(other.GamerId, "joinRaidBoss", Bundle.CreateObject());
 			return other;
-		}
-
-		static void Tap(string target, params string[] args)
-		{
-			Game.Tap(target, args);
-			Game.Wait();
 		}
 
 		static Bundle Boss(Gamer owner)
@@ -99,8 +84,10 @@ namespace Tests
 			Game.Tap("CharactersListRaidBossSelect.ClearTeam");
 			Tap("CharactersListRaidBossSelect.ConfirmTeam");
 			Assert.Contains("A team needs a leader in its first slot.", Game.Show());
-			// Still the team joining gave: the favourite team, the starter alone.
-			Assert.Equal(new[] { 1 }, me.Data["raid"]["team"][0].AsArray().Select(b => b.AsInt()).Where(id => id != -1).ToArray());
+			// Still the team joining gave: the favourite team, the tutorial's.
+			int[] favourite = PlayerStore.Teams(me)[0]["slots"].AsArray().Select(b => b.AsInt()).Where(id => id != -1).ToArray();
+			Assert.Equal(2, favourite.Length);
+			Assert.Equal(favourite, me.Data["raid"]["team"][0].AsArray().Select(b => b.AsInt()).Where(id => id != -1).ToArray());
 
 			Tap("PopupGeneral.buttonLeft");
 			int[] ids = PersistentDatasManager.Instance.mUserMercenaries.Select(m => m.ID).Reverse().ToArray();

@@ -6,6 +6,7 @@ using CotcSdk;
 using CotcSdk.Server;
 using GameHost;
 using Xunit;
+using static Tests.Player;
 using Game = GameHost.Game;
 using Gamer = CotcSdk.Server.Player;
 
@@ -16,22 +17,12 @@ namespace Tests
 		// The event's popup, opened from the events page.
 		static Gamer AtTheEvent()
 		{
-			Gamer gamer = ArenaTests.StarterAtHome();
-			Game.Tap("HomeMenu.GotoMoreEvents");
-			Game.Wait();
-			Game.Tap("EventsMenu.GotoScoreAttack");
-			Game.Wait();
-			Game.Tap("PopupGenericEvent.WantToStart");
-			Game.Wait();
+			Player.AtHome();
+			Gamer gamer = Player.Me;
+			Tap("HomeMenu.GotoMoreEvents");
+			Tap("EventsMenu.GotoScoreAttack");
+			Tap("PopupGenericEvent.WantToStart");
 			return gamer;
-		}
-
-		static void FightAndSkip()
-		{
-			Game.Tap("ScoreAttackMain.Fight");
-			Game.Wait();
-			Game.Tap("FightMenu2.SkipFight");
-			Game.Wait();
 		}
 
 		static Bundle Run(Gamer gamer) { return gamer.Data["score_attack"]; }
@@ -41,20 +32,18 @@ namespace Tests
 		{
 			Gamer gamer = AtTheEvent();
 			Assert.Contains("costText = A score attack costs 1.", Game.Show());
-			Game.Tap("ScoreAttackSelectTeam.CreateScoreAttack");
-			Game.Wait();
+			Tap("ScoreAttackSelectTeam.CreateScoreAttack");
 			Assert.Contains("menu: ScoreAttackMain", Game.Show());
 			Assert.Equal(2, Run(gamer)["state"].AsInt());
 			Assert.Equal(4, gamer.Balance["life"].AsInt());
 			int gold = gamer.Balance["gold"].AsInt();
 
-			// Round 1: one common mercenary of level 1 (as many as the team has), which the starter beats.
-			FightAndSkip();
+			// Round 1: one common mercenary of level 1 (as many as the team has), which the tutorial's team beats.
+			Fight("ScoreAttackMain.Fight");
 			string result = Game.Show();
 			Assert.Contains("popup: PopupScoreAttackResult", result);
 			Assert.Contains("totalPoints = 150", result);
-			Game.Tap("PopupScoreAttackResult.TakeRewards");
-			Game.Wait();
+			Tap("PopupScoreAttackResult.TakeRewards");
 			string map = Game.Show();
 			Assert.Contains("currentScore = 150", map);
 			Assert.Contains("currentBattleNumber = 2", map);
@@ -68,17 +57,14 @@ namespace Tests
 			Assert.True(left < 1);
 			int potions = gamer.Balance["small_potion"].AsInt();
 			Game.Tap("ScoreAttackMain.SelectPotion", "0");
-			Game.Tap("ScoreAttackMain.Heal", "0");
-			Game.Wait();
+			Tap("ScoreAttackMain.Heal", "0");
 			Assert.Equal(System.Math.Min(1, left + 0.3), Run(gamer)["team"][0]["leftHP"].AsDouble(), 6);
 			Assert.Equal(potions - 1, gamer.Balance["small_potion"].AsInt());
 			Assert.Contains("potionsNumbers_0 = " + (potions - 1), Game.Show());
 
-			Game.Tap("ScoreAttackMain.Abort");
-			Game.Wait();
+			Tap("ScoreAttackMain.Abort");
 			Assert.Contains("title = Quit the score attack", Game.Show());
-			Game.Tap("PopupGeneral.buttonLeft");
-			Game.Wait();
+			Tap("PopupGeneral.buttonLeft");
 			Assert.Contains("menu: HomeMenu", Game.Show());
 			Assert.Equal(0, Run(gamer)["state"].AsInt());
 			Assert.Equal(1, Run(gamer)["haveQuit"].AsInt());
@@ -94,15 +80,13 @@ namespace Tests
 			mercs["mercenaries"][0]["HP"] = 20000;
 			mercs["mercenaries"][0]["ATK"] = 3000;
 			gamer.Vfs["mercenaries"] = mercs.ToJson();
-			Game.Tap("ScoreAttackSelectTeam.CreateScoreAttack");
-			Game.Wait();
+			Tap("ScoreAttackSelectTeam.CreateScoreAttack");
 
 			for (int round = 1; round <= 10; round++)
 			{
-				FightAndSkip();
+				Fight("ScoreAttackMain.Fight");
 				Assert.Contains("popup: PopupScoreAttackResult", Game.Show());
-				Game.Tap("PopupScoreAttackResult.TakeRewards");
-				Game.Wait();
+				Tap("PopupScoreAttackResult.TakeRewards");
 			}
 			string final = Game.Show();
 			Assert.Contains("popup: ScoreAttackFinalResult", final);
@@ -110,8 +94,7 @@ namespace Tests
 			Assert.Contains("totalPoints = 6,000", final);
 			Assert.Equal(3, Run(gamer)["state"].AsInt());
 
-			Game.Tap("ScoreAttackFinalResult.TakeRewards");
-			Game.Wait();
+			Tap("ScoreAttackFinalResult.TakeRewards");
 			Assert.Contains("menu: LeaderboardMenu", Game.Show());
 			Assert.Equal(0, Run(gamer)["state"].AsInt());
 			Assert.Equal(6000, GameServer.Instance.Scores["score_attack_1"][gamer.GamerId]["score"].AsLong());
@@ -124,8 +107,7 @@ namespace Tests
 			// A swipe to team 2, which has no member.
 			UnityEngine.Object.FindObjectOfType<ScoreAttackSelectTeam>().clampSlider.Select(1);
 			Game.Wait();
-			Game.Tap("ScoreAttackSelectTeam.CreateScoreAttack");
-			Game.Wait();
+			Tap("ScoreAttackSelectTeam.CreateScoreAttack");
 			Assert.Contains("title = Empty team", Game.Show());
 			Assert.NotEqual(2, Run(gamer)["state"].AsInt());
 			Assert.Equal(5, gamer.Balance["life"].AsInt());

@@ -6,62 +6,20 @@ using CotcSdk.Server;
 using GameHost;
 using Xunit;
 using Game = GameHost.Game;
+using static Tests.Player;
 
 namespace Tests
 {
 	public class ShopTests
 	{
-		static CotcSdk.Server.Player Stored() { return GameServer.Instance.Players.Values.Single(); }
-		static int Balance(string unit) { return Stored().Balance[unit].AsInt(); }
-		static Bundle Mercs() { return PlayerStore.Mercs(Stored()); }
+		static Bundle Mercs() { return PlayerStore.Mercs(Me); }
 
-		static void Tap(string target, params string[] args) { Game.Tap(target, args); Game.Wait(); }
-
-		// At home past the daily login's popups (a tap each), then into the shop.
+		// At home, the popups closed, then into the shop.
 		static void AtShop()
 		{
-			Player.AtHome();
-			for (int i = 0; i < 5 && Game.Show().Contains("popup: PopupDailyLogin"); i++) { Game.Touch(); Game.Wait(); }
+			Home();
 			BuyPackMenu.sectionToDisplay = BuyPackMenu.eSECTION.ITEM_GACHA;
 			Tap("HomeMenu.GotoPack");
-		}
-
-		// The draw animation: a tap on the screen after each reveal, until the page leaves.
-		static void WatchDraw()
-		{
-			for (int i = 0; i < 20 && Game.Show().StartsWith("menu: PackDrawAnim"); i++)
-			{
-				Game.Touch();
-				Game.Wait();
-			}
-		}
-
-		// A message from another sender, as the server's inbox holds it, for the player to accept in the inbox.
-		static void Gift(string rewardsJson)
-		{
-			Bundle msg = Bundle.CreateObject("type", "NEWS");
-			msg["title"] = "WELCOME";
-			msg["desc"] = "WELCOME_DESC";
-			msg["from"] = "Support";
-			msg["link"] = "";
-			msg["rewards"] = Bundle.FromJson(rewardsJson);
-			PlayerStore.AddInbox(Stored(), msg, PlayerStore.Now(), PlayerStore.DayMs);
-		}
-
-		// Accept all until the server's inbox is empty (the client sees a message put in the stored state when its
-		// inbox comes back from an acceptance).
-		static void AcceptAllInbox()
-		{
-			PopupInboxFilter.sortActif = "ALL";
-			Tap("NavigationManager.GotoHomeScreen");
-			Tap("HomeMenu.GotoInbox");
-			for (int i = 0; i < 3 && PlayerStore.Inbox(Stored()).AsArray().Count > 0; i++)
-			{
-				// The overview of achievement rewards that came hides the header and footer until closed.
-				if (UnityEngine.Object.FindObjectOfType<InboxMenuList>().rewardOverviewPopup.activeSelf) Tap("InboxMenuList.HidePopupRewardOverview");
-				Tap("InboxMenuList.AcceptAll");
-				Tap("PopupInboxAcceptAll.AcceptAll");
-			}
 		}
 
 		[Fact]
@@ -133,7 +91,7 @@ namespace Tests
 		public void PackLevelIsRaisedWithStars()
 		{
 			AtShop();
-			Gift("{\"red_star\":2}");
+			Send(Message("NEWS", "{\"red_star\":2}"));
 			AcceptAllInbox();
 			Tap("Footer.GoToPack", "true");
 			Tap("BuyPackMenu.OpenRedStar");
@@ -149,7 +107,7 @@ namespace Tests
 			Tap("PopupUseStars.Use");
 			Assert.Contains("content = " + I2.Loc.LocalizationManager.GetTermTranslation("PopUps/Shop_Item_Success"), Game.Show());
 			Assert.Contains("heroLevel = 3", Game.Show());
-			Assert.Equal(3, Stored().Properties["hero_pack_level"].AsInt());
+			Assert.Equal(3, Me.Properties["hero_pack_level"].AsInt());
 			Assert.Equal(0, Balance("red_star"));
 		}
 
@@ -184,7 +142,7 @@ namespace Tests
 		public void SpecialsAreBoughtOncePerOffer()
 		{
 			AtShop();
-			Gift("{\"emerald\":200}");
+			Send(Message("NEWS", "{\"emerald\":200}"));
 			AcceptAllInbox();
 			Tap("Footer.GoToPack", "true");
 			Tap("BuyPackMenu.SwitchSpecials", "true");
@@ -196,7 +154,8 @@ namespace Tests
 			Tap("PopupGeneral.buttonLeft");
 			Assert.Contains("content = " + I2.Loc.LocalizationManager.GetTermTranslation("PopUps/Shop_Item_Success"), Game.Show());
 			Assert.Equal(160, Balance("emerald"));
-			Assert.Equal("special", Mercs().AsArray().Single(m => m["characterID"].AsInt() == 8)["baseDrop"].AsString());
+			// (The tutorial's hero pack may have drawn another of that character.)
+			Assert.Equal(8, Mercs().AsArray().Single(m => m["baseDrop"].AsString() == "special")["characterID"].AsInt());
 
 			// The same offer a second time: refused.
 			Tap("PopupGeneral.buttonLeft");
@@ -218,12 +177,12 @@ namespace Tests
 			// The billing stand-in answers unpaid: refused, nothing credited.
 			Tap("BuyDiamonds.Buy", "crown_diamonds_2");
 			Assert.Equal(diamonds, Balance("diamonds"));
-			Assert.Empty(Stored().Purchases.AsArray());
+			Assert.Empty(Me.Purchases.AsArray());
 
 			GameServer.MarkPaid("crown_diamonds_2");
 			Tap("BuyDiamonds.Buy", "crown_diamonds_2");
 			Assert.Equal(diamonds + 130, Balance("diamonds"));
-			Assert.Equal("crown_diamonds_2", Stored().Purchases[0]["productId"].AsString());
+			Assert.Equal("crown_diamonds_2", Me.Purchases[0]["productId"].AsString());
 		}
 
 		[Fact]
@@ -234,10 +193,9 @@ namespace Tests
 			GameServer.MarkPaid("crown_diamonds_1");
 			Game.Tap("BuyPackMenu.OpenBuyDiamonds");
 			for (int i = 0; i < 100 && UnityEngine.Object.FindObjectOfType<BuyDiamonds>() == null; i++) Game.Frames(1);
-			Game.Tap("BuyDiamonds.Buy", "crown_diamonds_1");
-			Game.Wait();
+			Tap("BuyDiamonds.Buy", "crown_diamonds_1");
 			Assert.Equal(diamonds, Balance("diamonds"));
-			Assert.Empty(Stored().Purchases.AsArray());
+			Assert.Empty(Me.Purchases.AsArray());
 		}
 	}
 }

@@ -8,6 +8,7 @@ using CotcSdk.Server;
 using Xunit;
 using Game = GameHost.Game;
 using Gamer = CotcSdk.Server.Player;
+using static Tests.Player;
 
 namespace Tests
 {
@@ -26,12 +27,6 @@ namespace Tests
 			foreach (string key in new[] { "level", "HP", "ATK" }) mercs[0][key] = grown[key];
 			PlayerStore.SetMercs(other, mercs);
 			return other;
-		}
-
-		static void Tap(string target, params string[] args)
-		{
-			Game.Tap(target, args);
-			Game.Wait();
 		}
 
 		static Bundle Run(Gamer me) { return me.Data["tower_gates"]; }

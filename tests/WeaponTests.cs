@@ -5,6 +5,7 @@ using CotcSdk.Server;
 using GameHost;
 using Game = GameHost.Game;
 using Xunit;
+using static Tests.Player;
 
 namespace Tests
 {
@@ -16,8 +17,8 @@ namespace Tests
 			Items.AtHomeWith("merc:2", "weapon:2", "weapon:1");
 			int bryn = Items.MercOf(2), staff = Items.WeaponsOf(2)[0];
 			int owned = Items.Weapons.AsArray().Count(w => w["isActivated"].AsBool());
-			Items.Tap("Footer.GoToWeapBox", "true");
-			Items.Tap("WeaponBoxMenu.NavToWeaponsList");
+			Player.Tap("Footer.GoToWeapBox", "true");
+			Player.Tap("WeaponBoxMenu.NavToWeaponsList");
 			Assert.Contains("nbWeaponVisible = " + owned, Game.Show());
 
 			Items.TapWeaponTile(staff);
@@ -25,27 +26,27 @@ namespace Tests
 			Assert.Contains("menu: WeaponDetailsMenu", shown);
 			Assert.Contains("Name = Oak staff", shown);
 			Assert.Contains("ATK = 25", shown);
-			Items.Tap("WeaponDetailsMenu.LockUnlockWeapon");
+			Player.Tap("WeaponDetailsMenu.LockUnlockWeapon");
 			Assert.True(Items.Weapon(staff)["isLocked"].AsBool());
 			Assert.True(Items.Shown<WeaponDetailsMenu>().locked.isOn);
-			Items.Tap("WeaponDetailsMenu.LockUnlockWeapon");
+			Player.Tap("WeaponDetailsMenu.LockUnlockWeapon");
 			Assert.False(Items.Weapon(staff)["isLocked"].AsBool());
 
 			// The owner is picked in the mercenaries list (only the staff's class can hold it).
-			Items.Tap("WeaponDetailsMenu.ShowSelectOwner");
+			Player.Tap("WeaponDetailsMenu.ShowSelectOwner");
 			Items.TapMercTile(bryn);
 			Assert.Contains("menu: WeaponDetailsMenu", Game.Show());
 			Assert.Equal(staff, Items.Merc(bryn)["userWeaponID"].AsInt());
 			Assert.Equal(bryn, Items.Shown<WeaponDetailsMenu>().owner.user_mercenary_id);
 
 			// From the mercenary's details: its weapon shows, and is taken off in the weapons list.
-			Items.Tap("Footer.GoToCharBox", "true");
-			Items.Tap("CharBoxMenu.NavToCharactersList");
+			Player.Tap("Footer.GoToCharBox", "true");
+			Player.Tap("CharBoxMenu.NavToCharactersList");
 			Items.TapMercTile(bryn);
 			Assert.Contains("weaponATK = +25", Game.Show());
-			Items.Tap("CharacterDetailsMenu.ShowWeaponsList");
-			Items.Tap("WeaponsListMenu.RemoveWeapon");
-			Items.Tap("WeaponsListMenu.ConfirmWeaponSelection");
+			Player.Tap("CharacterDetailsMenu.ShowWeaponsList");
+			Player.Tap("WeaponsListMenu.RemoveWeapon");
+			Player.Tap("WeaponsListMenu.ConfirmWeaponSelection");
 			Assert.Contains("menu: CharacterDetailsMenu", Game.Show());
 			Assert.Equal(-1, Items.Merc(bryn)["userWeaponID"].AsInt());
 		}
@@ -54,15 +55,13 @@ namespace Tests
 		public void AMercenaryFreshFromAPackTakesNoWeapon()
 		{
 			Player.AtHome();
-			Items.Tap("Footer.GoToPack", "true");
-			Items.Tap("BuyPackMenu.OpenBuyRecruitPackPopup");
-			Items.Tap("BuyPackMenu.BuyOneRecruit");
-			Game.Touch();
-			Game.Wait();
-			Game.Touch();
-			Game.Wait();
+			Player.Tap("Footer.GoToPack", "true");
+			Player.Tap("BuyPackMenu.OpenBuyRecruitPackPopup");
+			Player.Tap("BuyPackMenu.BuyOneRecruit");
+			Touch();
+			Touch();
 			Assert.Contains("menu: CharacterDetailsMenu", Game.Show());
-			Items.Tap("CharacterDetailsMenu.ShowWeaponsList");
+			Player.Tap("CharacterDetailsMenu.ShowWeaponsList");
 			Assert.Contains("title = Mercenary not active", Game.Show());
 			Assert.Contains("menu: CharacterDetailsMenu", Game.Show());
 		}
@@ -77,21 +76,21 @@ namespace Tests
 			// Select all takes common and rare ones only (the tutorial may have dropped a rarer one).
 			int rarer = Items.Weapons.AsArray().Count(w => w["isActivated"].AsBool() && ItemRules.WeaponRarity(ItemRules.Weapon(GameServer.Instance, w["weaponID"].AsInt())) > 2);
 			// One sword locked, one held by Aldric: Select all leaves them out.
-			Items.Tap("Footer.GoToWeapBox", "true");
-			Items.Tap("WeaponBoxMenu.NavToWeaponsList");
+			Player.Tap("Footer.GoToWeapBox", "true");
+			Player.Tap("WeaponBoxMenu.NavToWeaponsList");
 			Items.TapWeaponTile(swords[0]);
-			Items.Tap("WeaponDetailsMenu.LockUnlockWeapon");
-			Items.Tap("WeaponDetailsMenu.BackTrigger");
+			Player.Tap("WeaponDetailsMenu.LockUnlockWeapon");
+			Player.Tap("WeaponDetailsMenu.BackTrigger");
 			Items.TapWeaponTile(swords[1]);
-			Items.Tap("WeaponDetailsMenu.ShowSelectOwner");
+			Player.Tap("WeaponDetailsMenu.ShowSelectOwner");
 			Items.TapMercTile(aldric);
 
-			Items.Tap("Footer.GoToWeapBox", "true");
-			Items.Tap("WeaponBoxMenu.NavToWeaponsSell");
+			Player.Tap("Footer.GoToWeapBox", "true");
+			Player.Tap("WeaponBoxMenu.NavToWeaponsSell");
 			Assert.False(((UnityEngine.UI.Button)Items.Part("WeaponsListSell", "sellButton")).interactable);
-			Items.Tap("WeaponsListSell.SelectAll");
+			Player.Tap("WeaponsListSell.SelectAll");
 			Assert.Contains("nbSelected = " + (owned - 2 - rarer) + "/" + owned, Game.Show());
-			Items.Tap("WeaponsListSell.Clear");
+			Player.Tap("WeaponsListSell.Clear");
 			// The locked and the held swords are greyed out: a tap on them selects nothing.
 			Items.TapWeaponTile(swords[0]);
 			Items.TapWeaponTile(swords[1]);
@@ -101,15 +100,15 @@ namespace Tests
 			foreach (int id in sold) Items.TapWeaponTile(id);
 			Bundle quote = Bundle.CreateObject("sellIt", false);
 			quote["weaponsIDs"] = PlayerStore.IntArray(sold);
-			int price = GameServer.Instance.batch_sellWeapon(Items.Stored, quote)["price"].AsInt(), gold = Items.Gold;
-			Assert.Contains("costGold = " + Items.N(price), Game.Show());
-			Items.Tap("WeaponsListSell.Sell");
-			Assert.Contains("content = Sell them for " + Items.N(price) + " gold?", Game.Show());
-			Items.Tap("PopupGeneral.buttonLeft");
+			int price = GameServer.Instance.batch_sellWeapon(Player.Me, quote)["price"].AsInt(), gold = Player.Balance("gold");
+			Assert.Contains("costGold = " + Player.N(price), Game.Show());
+			Player.Tap("WeaponsListSell.Sell");
+			Assert.Contains("content = Sell them for " + Player.N(price) + " gold?", Game.Show());
+			Player.Tap("PopupGeneral.buttonLeft");
 			string shown = Game.Show();
 			Assert.Contains("nbWeaponVisible = " + (owned - 2), shown);
-			Assert.Contains("gold = " + Items.N(gold + price), shown);
-			Assert.Equal(gold + price, Items.Gold);
+			Assert.Contains("gold = " + Player.N(gold + price), shown);
+			Assert.Equal(gold + price, Player.Balance("gold"));
 			Assert.DoesNotContain(Items.Weapons.AsArray(), w => sold.Contains(w["ID"].AsInt()));
 		}
 
@@ -119,19 +118,18 @@ namespace Tests
 			Items.AtHomeWith("weapon:1", "weapon:1", "weapon:1", "weapon:3", "ore_bronze:2");
 			int target = Items.WeaponsOf(1)[0];
 			int[] consumed = { Items.WeaponsOf(1)[1], Items.WeaponsOf(1)[2], Items.WeaponsOf(3)[0] };
-			int gold = Items.Gold, bronze = Items.Stored.Balance["ore_bronze"].AsInt();
-			Items.Tap("Footer.GoToWeapBox", "true");
-			Items.Tap("WeaponBoxMenu.NavToWeaponsFusion");
+			int gold = Player.Balance("gold"), bronze = Player.Me.Balance["ore_bronze"].AsInt();
+			Player.Tap("Footer.GoToWeapBox", "true");
+			Player.Tap("WeaponBoxMenu.NavToWeaponsFusion");
 			Items.TapWeaponTile(target);
 			Assert.Contains("menu: ForgeMenu", Game.Show());
 			Assert.False(Items.Shown<ForgeMenu>().buttonForge.interactable);
 
-			Items.Tap("ForgeMenu.SelectWeaponsForFusion");
+			Player.Tap("ForgeMenu.SelectWeaponsForFusion");
 			foreach (int id in consumed) Items.TapWeaponTile(id);
-			Items.Tap("WeaponsListSelectMenu.ConfirmSelection");
+			Player.Tap("WeaponsListSelectMenu.ConfirmSelection");
 			// Ores stop at the stock.
-			for (int i = 0; i < bronze + 2; i++) Game.Tap("ForgeMenu.AddOre", "1");
-			Game.Wait();
+			for (int i = 0; i < bronze + 2; i++) Tap("ForgeMenu.AddOre", "1");
 			Assert.True(Items.Shown<ForgeMenu>().buttonForge.interactable);
 			// Three level 1 weapons (100 each) and the bronze ores (25 each).
 			int price = 300 + 25 * bronze;
@@ -141,18 +139,17 @@ namespace Tests
 			Assert.Contains("nbOresHold_1 = 0", shown);
 			Assert.Contains("gold = " + price, shown);
 
-			Items.Tap("ForgeMenu.WantForgeWeapon");
+			Player.Tap("ForgeMenu.WantForgeWeapon");
 			Assert.Contains("popup: PopupForgeConfirm", Game.Show());
 			Assert.Contains("goldCost = " + price, Game.Show());
-			Items.Tap("PopupForgeConfirm.Forge");
-			Items.Tap("ForgeMenu.SkipAnimLevelUp");
-			Game.Touch();
-			Game.Wait();
+			Player.Tap("PopupForgeConfirm.Forge");
+			Player.Tap("ForgeMenu.SkipAnimLevelUp");
+			Touch();
 			shown = Game.Show();
 			Assert.Contains("header: Header", shown);
-			Assert.Contains("gold = " + Items.N(gold - price), shown);
-			Assert.Equal(gold - price, Items.Gold);
-			Assert.Equal(0, Items.Stored.Balance["ore_bronze"].AsInt());
+			Assert.Contains("gold = " + Player.N(gold - price), shown);
+			Assert.Equal(gold - price, Player.Balance("gold"));
+			Assert.Equal(0, Player.Me.Balance["ore_bronze"].AsInt());
 			Assert.DoesNotContain(Items.Weapons.AsArray(), w => consumed.Contains(w["ID"].AsInt()));
 			// XP of the three (10 each); proc rate +1 for each identical sword.
 			Assert.Equal(30, Items.Weapon(target)["XP"].AsInt());
@@ -164,23 +161,23 @@ namespace Tests
 		{
 			Items.AtHomeWith("weapon:1", "weapon:6", "weapon:6", "weapon:6", "weapon:6");
 			// Recruit packs take the gold down below a thousand.
-			Items.Tap("Footer.GoToPack", "true");
-			Items.Tap("BuyPackMenu.OpenBuyRecruitPackPopup");
-			Items.Tap("BuyPackMenu.BuyTenRecruit");
-			int gold = Items.Gold;
+			Player.Tap("Footer.GoToPack", "true");
+			Player.Tap("BuyPackMenu.OpenBuyRecruitPackPopup");
+			Player.Tap("BuyPackMenu.BuyTenRecruit");
+			int gold = Player.Balance("gold");
 			Assert.True(gold < 1200);
 
-			Items.Tap("Footer.GoToWeapBox", "true");
-			Items.Tap("WeaponBoxMenu.NavToWeaponsFusion");
+			Player.Tap("Footer.GoToWeapBox", "true");
+			Player.Tap("WeaponBoxMenu.NavToWeaponsFusion");
 			Items.TapWeaponTile(Items.WeaponsOf(1)[0]);
-			Items.Tap("ForgeMenu.SelectWeaponsForFusion");
+			Player.Tap("ForgeMenu.SelectWeaponsForFusion");
 			int sixes = Items.WeaponsOf(6).Length;
 			foreach (int id in Items.WeaponsOf(6).Take(4)) Items.TapWeaponTile(id);
-			Items.Tap("WeaponsListSelectMenu.ConfirmSelection");
+			Player.Tap("WeaponsListSelectMenu.ConfirmSelection");
 			Assert.Contains("gold = 1200", Game.Show());
-			Items.Tap("ForgeMenu.WantForgeWeapon");
+			Player.Tap("ForgeMenu.WantForgeWeapon");
 			Assert.Contains("title = Not enough gold", Game.Show());
-			Assert.Equal(gold, Items.Gold);
+			Assert.Equal(gold, Player.Balance("gold"));
 			Assert.Equal(sixes, Items.WeaponsOf(6).Length);
 		}
 	}

@@ -632,6 +632,22 @@ namespace CotcSdk.Server {
 		}
 
 		/// <summary>One fight (ActualSubQuest fields characters..haveWin, without duration and loot).</summary>
+		/// <summary>The enemies of a quest's fight (a sub-quest's "enemies"), from the catalogue.</summary>
+		public static List<Fighter> Enemies(GameServer server, Bundle sub) {
+			List<Fighter> enemies = new List<Fighter>();
+			int k = 0;
+			foreach (Bundle e in sub["enemies"].AsArray()) {
+				Bundle ch = PlayerStore.Character(server, e["characterID"].AsInt());
+				enemies.Add(new Fighter {
+					InternalID = 5 + k++, CharacterID = e["characterID"].AsInt(), ID = e["ID"].AsInt(), EnemyID = e["enemyID"].AsInt(),
+					HP = e["HP"].AsLong(), InitialHP = e["HP"].AsLong(), ATK = e["ATK"].AsInt(), SPD = e["SPD"].AsInt(),
+					Rarity = ch["merc_rarity"].AsInt(), Profession = ch["class_id"].AsInt(), Faction = ch["faction"].AsInt(),
+					WeaponCode = ch["weapon_code"].AsString(""), EnemyXp = e["enemy_xp"].AsDouble(),
+				});
+			}
+			return enemies;
+		}
+
 		public static Bundle Fight(List<Fighter> mercs, List<Fighter> enemies) {
 			Bundle fight = Bundle.CreateObject();
 			Bundle characters = Bundle.CreateArray();
@@ -710,17 +726,7 @@ namespace CotcSdk.Server {
 			for (int i = 0; i < subs.Count && win; i++) {
 				Bundle heals = Bundle.CreateArray();
 				if (autoHeal && i > 0) Heal(mercs, left, heals);
-				List<Fighter> enemies = new List<Fighter>();
-				int k = 0;
-				foreach (Bundle e in subs[i]["enemies"].AsArray()) {
-					Bundle ch = PlayerStore.Character(server, e["characterID"].AsInt());
-					enemies.Add(new Fighter {
-						InternalID = 5 + k++, CharacterID = e["characterID"].AsInt(), ID = e["ID"].AsInt(), EnemyID = e["enemyID"].AsInt(),
-						HP = e["HP"].AsLong(), InitialHP = e["HP"].AsLong(), ATK = e["ATK"].AsInt(), SPD = e["SPD"].AsInt(),
-						Rarity = ch["merc_rarity"].AsInt(), Profession = ch["class_id"].AsInt(), Faction = ch["faction"].AsInt(),
-						WeaponCode = ch["weapon_code"].AsString(""), EnemyXp = e["enemy_xp"].AsDouble(),
-					});
-				}
+				List<Fighter> enemies = Fighter.Enemies(server, subs[i]);
 				Bundle sub = Fighter.Fight(mercs, enemies);
 				long d = i < subs.Count - 1 ? duration / subs.Count : duration - elapsed;
 				elapsed += d;

@@ -469,18 +469,7 @@ namespace CotcSdk.Server {
 			for (int i = from; i < subs.Count && win; i++) {
 				Bundle heals = i == from ? firstHeals.Clone() : Bundle.CreateArray();
 				if (i > from && actual["autoHeal"].AsInt() == 1) AutoHeal(mercs, left, heals);
-				List<Fighter> enemies = new List<Fighter>();
-				int k = 0;
-				foreach (Bundle e in subs[i]["enemies"].AsArray()) {
-					Bundle ch = PlayerStore.Character(server, e["characterID"].AsInt());
-					enemies.Add(new Fighter {
-						InternalID = 5 + k++, CharacterID = e["characterID"].AsInt(), ID = e["ID"].AsInt(), EnemyID = e["enemyID"].AsInt(),
-						HP = e["HP"].AsLong(), InitialHP = e["HP"].AsLong(), ATK = e["ATK"].AsInt(), SPD = e["SPD"].AsInt(),
-						Rarity = ch["merc_rarity"].AsInt(), Profession = ch["class_id"].AsInt(), Faction = ch["faction"].AsInt(),
-						WeaponCode = ch["weapon_code"].AsString(""), EnemyXp = e["enemy_xp"].AsDouble(),
-					});
-				}
-				Bundle sub = Fighter.Fight(mercs, enemies);
+				Bundle sub = Fighter.Fight(mercs, Fighter.Enemies(server, subs[i]));
 				win = sub["haveWin"].AsBool();
 				sub["duration"] = i < subs.Count - 1 ? duration / subs.Count : duration - (subs.Count - 1) * (duration / subs.Count);
 				sub["charactersHeal"] = heals;
