@@ -126,7 +126,30 @@ namespace Tests
 		public static void Fight(string handler)
 		{
 			Tap(handler);
+			// The fight opens once the server has answered and its page is shown: the skip waits for it.
+			for (int i = 0; i < 20 && !(MenuManager.Instance.CurrentMenu is FightMenu2 && MenuManager.Instance.CurrentMenu.isReady); i++) Game.Frames(15);
 			Tap("FightMenu2.SkipFight");
+			// A skip tapped while the page still settles is lost, as a finger's would be: tap again.
+			for (int i = 0; i < 3 && MenuManager.Instance.CurrentMenu is FightMenu2 && MenuManager.Instance.CurrentPopup == null; i++)
+			{
+				Game.Frames(30);
+				Tap("FightMenu2.SkipFight");
+			}
+		}
+
+		// Frames on a running quest's screen: each fight that opens by itself as the team reaches it is skipped to
+		// its result, which leaves it for the quest's screen again.
+		public static void WatchQuest(int frames)
+		{
+			int end = EngineLoop.Frame + frames;
+			while (EngineLoop.Frame < end)
+			{
+				Game.Frames(Math.Min(30, end - EngineLoop.Frame));
+				if (MenuManager.Instance.CurrentMenu is FightMenu2) Tap("FightMenu2.SkipFight");
+			}
+			// A fight that was opening as the time ran out.
+			Game.Wait();
+			if (MenuManager.Instance.CurrentMenu is FightMenu2) Tap("FightMenu2.SkipFight");
 		}
 
 		// A finger on the screen, and the frames until its answers have come.

@@ -278,7 +278,7 @@ namespace Tests
 			Player.StarterAtHome();
 			OpenQuest(0, 0);
 			StartQuest();
-			Game.Frames(1900);
+			WatchQuest(1900);
 			Tap("QuestFightScreen.CheckStatus");
 			string shown = Show();
 			Assert.StartsWith("menu: QuestResultPage", shown);
@@ -323,7 +323,7 @@ namespace Tests
 			Player.StarterAtHome();
 			OpenQuest(0, 0);
 			StartQuest();
-			Game.Frames(1900);
+			WatchQuest(1900);
 			ToRewards();
 			Tap("QuestResultPageDrop.Done");
 			// Quest 1.2 is too much for the starter alone: fast forward to the defeat.
@@ -359,12 +359,12 @@ namespace Tests
 			Tap("QuestFightScreen.SpeedQuest");
 			Assert.Contains("title = Not enough diamonds", Show());
 			Tap("PopupGeneral.buttonRight");
-			Game.Frames(1900);
+			WatchQuest(1900);
 			ToRewards();
 			Tap("QuestResultPageDrop.Done");
 			// Quest 1.2, lost: its retry asks for a diamond.
 			StartQuest();
-			Game.Frames(3700);
+			WatchQuest(3700);
 			ToRewards();
 			Tap("QuestResultPageDrop.Retry");
 			Tap("PopupGeneral.buttonRight");
@@ -382,11 +382,11 @@ namespace Tests
 			Game.Tap("PopupConfirmQuest.autoQuestModeToggleOn");
 			Tap("PopupConfirmQuest.StartQuest");
 			Assert.Equal(1, ActualQuest(0, 0)["autoQuest"].AsInt());
-			Game.Frames(1900);
-			// One loop at level 1: the quest ends after it, its count shown on the quest screen.
+			WatchQuest(1900);
+			// One loop at level 1: the quest ends after it.
 			string shown = Show();
-			Assert.Contains("nbQuestWin = 1", shown);
 			Assert.Contains("autoLoopMax = 1", shown);
+			Assert.True(ActualQuest(0, 0)["isInvalid"].AsBool());
 			Tap("QuestFightScreen.CheckStatus");
 			Assert.Contains("defeatOrVictoryTitle = Victory", Show());
 			TapOnToRewards();
@@ -396,6 +396,37 @@ namespace Tests
 			Tap("AutoQuestResultPageDrop.Done");
 			Assert.Contains("HeaderQuestId = 1.2", Show());
 			Assert.True(Vfs("user_quest")[0]["quests"][0]["isCompleted"].AsBool());
+		}
+
+		[Fact]
+		public void AnAutoQuestAtLevel4RunsTwoLoops()
+		{
+			Player.StarterAtHome();
+			// Quests elsewhere brought the player to level 4 (stored on the server): two loops allowed.
+			PlayerStore.AddPlayerXp(GameServer.Instance, Player.Me, 450);
+			Player.Restart();
+			OpenQuest(0, 0);
+			BuyFromConfirm("auto_quest");
+			Tap("QuestFightScreen.PrepareStartButton");
+			Game.Tap("PopupConfirmQuest.autoQuestModeToggleOn");
+			Tap("PopupConfirmQuest.StartQuest");
+			WatchQuest(1900);
+			// The first loop over, the run goes on with the second.
+			string shown = Show();
+			Assert.Contains("nbQuest = 1", shown);
+			Assert.Contains("autoLoopMax = 2", shown);
+			Assert.True(ActualQuest(0, 0)["isRunning"].AsBool());
+			WatchQuest(1900);
+			Tap("QuestFightScreen.CheckStatus");
+			Assert.Contains("defeatOrVictoryTitle = Victory", Show());
+			TapOnToRewards();
+			shown = Show();
+			Assert.StartsWith("menu: AutoQuestResultPageDrop", shown);
+			Assert.Contains("VICTORIES = 2/2", shown);
+			// The two loops' gold together.
+			int gold = Player.Balance("gold");
+			Tap("AutoQuestResultPageDrop.Done");
+			Assert.Equal(gold + 80, Player.Balance("gold"));
 		}
 	}
 }

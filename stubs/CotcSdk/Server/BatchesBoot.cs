@@ -275,7 +275,7 @@ namespace CotcSdk.Server {
 			for (int c = 0; c < 10; c++) {
 				Bundle a = Bundle.CreateArray(), l = Bundle.CreateArray();
 				for (int q = 0; q < 5; q++) {
-					a.Add(PlayerStore.ActualQuest(player, c, q));
+					a.Add(QuestRun.NextLoops(this, player, c, q));
 					l.Add(PlayerStore.Loots(player, c, q));
 				}
 				actual.Add(Bundle.CreateObject("actualQuests", a));
@@ -351,6 +351,11 @@ namespace CotcSdk.Server {
 			actual["nbBigPotions"] = big;
 			actual["nbRevivePotions"] = revive;
 			actual["redTonic"] = tonic;
+			if (actual["autoQuest"].AsInt() == 1) {
+				// Loop zero: no loop done nor won yet.
+				actual["nbQuest"] = 0;
+				actual["nbQuestWin"] = 0;
+			}
 
 			team["isUsedForQuest"] = true;
 			team["chapterId"] = c;
@@ -406,9 +411,16 @@ namespace CotcSdk.Server {
 		Bundle batch_invalidateQuest(Player player, Bundle input) {
 			PlayerStore.Ensure(this, player);
 			int c = input["chapterId"].AsInt(-1), q = input["questId"].AsInt(-1);
-			Bundle actual = PlayerStore.ActualQuest(player, c, q);
+			Bundle actual = QuestRun.NextLoops(this, player, c, q);
 			Bundle r;
-			if (actual["isRunning"].AsBool() && actual["realEndTime"].AsLong() <= PlayerStore.Now()) {
+			if (actual["isRunning"].AsBool() && input["stopAutoQuest"].AsBool() && actual["nbQuest"].AsInt() > 0) {
+				// An auto run stopped after some loops: their loots (stored) are the result.
+				actual["isRunning"] = false;
+				actual["isInvalid"] = true;
+				PlayerStore.SetActualQuest(player, c, q, actual);
+				r = PlayerStore.Code(200);
+			}
+			else if (actual["isRunning"].AsBool() && actual["realEndTime"].AsLong() <= PlayerStore.Now()) {
 				PlayerStore.SetLoots(player, c, q, QuestRun.Loots(this, player, c, q, actual));
 				actual["isRunning"] = false;
 				actual["isInvalid"] = true;
@@ -429,7 +441,7 @@ namespace CotcSdk.Server {
 			Bundle actual = PlayerStore.ActualQuest(player, c, q);
 			if (!actual["isInvalid"].AsBool()) return PlayerStore.Code(508);
 			Bundle loots = PlayerStore.Loots(player, c, q);
-			bool win = actual["haveWin"].AsBool();
+			bool win = actual["haveWin"].AsBool() || actual["autoQuest"].AsInt() == 1 && actual["nbQuestWin"].AsInt() > 0;
 			int mode = actual["questMode"].AsInt();
 			string counter = mode == 1 ? "ClearQuestExpert" : "ClearQuest";
 
@@ -477,17 +489,18 @@ namespace CotcSdk.Server {
 			return r;
 		}
 
-		/// <summary>Stops a quest. A manual quest goes back to CREATED with its potions returned; an auto quest
-		/// is ended as by invalidateQuest (its loots and state are sent back).</summary>
+		/// <summary>Stops a quest. A manual quest, or an auto quest before its first loop is done, goes back to
+		/// CREATED with its potions returned; an auto quest with loops done is ended with their loots (the loop
+		/// under way is dropped), its loots and state sent back.</summary>
 		Bundle batch_abortQuest(Player player, Bundle input) {
 			PlayerStore.Ensure(this, player);
 			int c = input["chapterId"].AsInt(-1), q = input["questId"].AsInt(-1);
-			Bundle actual = PlayerStore.ActualQuest(player, c, q);
-			if (!actual["isRunning"].AsBool()) return PlayerStore.Code(508);
+			Bundle actual = QuestRun.NextLoops(this, player, c, q);
+			bool auto = actual["autoQuest"].AsInt() == 1 && actual["nbQuest"].AsInt() > 0;
+			if (!actual["isRunning"].AsBool() && !(auto && actual["isInvalid"].AsBool())) return PlayerStore.Code(508);
 			Bundle r = PlayerStore.Code(200);
-			if (actual["autoQuest"].AsInt() == 1) {
+			if (auto) {
 				actual["realEndTime"] = Math.Min(actual["realEndTime"].AsLong(), PlayerStore.Now());
-				PlayerStore.SetLoots(player, c, q, QuestRun.Loots(this, player, c, q, actual));
 				actual["isRunning"] = false;
 				actual["isInvalid"] = true;
 				PlayerStore.SetActualQuest(player, c, q, actual);
@@ -806,25 +819,86 @@ namespace CotcSdk.Server {
 			List<Bundle> result = actual["resultCharacters"].AsArray();
 			foreach (Bundle rc in result) {
 				Bundle m = PlayerStore.ById(mercs, rc["ID"].AsInt());
-				if (m == null) continue;
-				Bundle after = m.Clone();
-				PlayerStore.GiveMercXp(server, after, enemyXp);
-				Bundle r = Bundle.CreateObject();
-				r["ID"] = m["ID"].AsInt();
-				r["levelUp"] = after["level"].AsInt() - m["level"].AsInt();
-				r["ATK"] = after["ATK"].AsInt();
-				r["HP"] = after["HP"].AsInt();
-				r["SPD"] = after["SPD"].AsInt();
-				r["XP"] = enemyXp;
-				r["XPPreviousLevelUp"] = after["XPPreviousLevelUp"].AsInt();
-				r["XPNextLevelUp"] = after["XPNextLevelUp"].AsInt();
-				rewards.Add(r);
+				if (m != null) rewards.Add(MercReward(server, m, enemyXp));
 			}
 			loots["mercenaryRewards"] = rewards;
 			loots["totalMercenaryXP"] = enemyXp * rewards.AsArray().Count;
 			int alive = result.Count(rc => rc["HP"].AsLong() > 0);
 			loots["stars"] = !actual["haveWin"].AsBool() ? 0 : alive == result.Count ? 3 : alive * 2 >= result.Count ? 2 : 1;
 			return loots;
+		}
+
+		/// <summary>What the given XP makes of a mercenary (its level ups and stats after them).</summary>
+		static Bundle MercReward(GameServer server, Bundle m, double xp) {
+			Bundle after = m.Clone();
+			PlayerStore.GiveMercXp(server, after, xp);
+			Bundle r = Bundle.CreateObject();
+			r["ID"] = m["ID"].AsInt();
+			r["levelUp"] = after["level"].AsInt() - m["level"].AsInt();
+			r["ATK"] = after["ATK"].AsInt();
+			r["HP"] = after["HP"].AsInt();
+			r["SPD"] = after["SPD"].AsInt();
+			r["XP"] = xp;
+			r["XPPreviousLevelUp"] = after["XPPreviousLevelUp"].AsInt();
+			r["XPNextLevelUp"] = after["XPNextLevelUp"].AsInt();
+			return r;
+		}
+
+		/// <summary>The auto run of a quest, brought up to now: each loop over is counted (nbQuest, nbQuestWin)
+		/// and its loots added to the stored ones; the run starts again at the loop's end (same enemies, with
+		/// the potions and red tonics left) while the player's level allows more loops (nb_auto_quest of
+		/// player_xp_level_up, as the client reads it), else it ends, waiting for takeRewardQuest.</summary>
+		public static Bundle NextLoops(GameServer server, Player player, int c, int q) {
+			Bundle actual = PlayerStore.ActualQuest(player, c, q);
+			if (actual["autoQuest"].AsInt() != 1 || !actual["isRunning"].AsBool() || actual["realEndTime"].AsLong() > PlayerStore.Now()) return actual;
+			Bundle levels = Bundle.FromJson(server.GameVfs["player_xp_level_up"].AsString("[]"));
+			int loops = levels[player.Balance["level"].AsInt(1) - 1]["nb_auto_quest"].AsInt(1);
+			Bundle quest = PlayerStore.UserQuests(player)[c]["quests"][q];
+			Bundle team = PlayerStore.Teams(player)[player.Data["quest_team_" + c + "_" + q].AsInt()];
+			Bundle mercs = PlayerStore.Mercs(player);
+			List<Bundle> members = team["slots"].AsArray().Select(id => PlayerStore.ById(mercs, id.AsInt())).Where(m => m != null).ToList();
+			while (actual["isRunning"].AsBool() && actual["realEndTime"].AsLong() <= PlayerStore.Now()) {
+				PlayerStore.SetLoots(player, c, q, AddLoots(server, player, PlayerStore.Loots(player, c, q), Loots(server, player, c, q, actual)));
+				actual["nbQuest"] = actual["nbQuest"].AsInt() + 1;
+				actual["nbQuestWin"] = actual["nbQuestWin"].AsInt() + (actual["haveWin"].AsBool() ? 1 : 0);
+				if (actual["nbQuest"].AsInt() >= loops) {
+					actual["isRunning"] = false;
+					actual["isInvalid"] = true;
+					break;
+				}
+				int[] left = { actual["nbSmallPotions"].AsInt() - PlayerStore.PotionsUsed(actual, 0),
+					actual["nbBigPotions"].AsInt() - PlayerStore.PotionsUsed(actual, 1), actual["nbRevivePotions"].AsInt() - PlayerStore.PotionsUsed(actual, 2) };
+				int tonics = Math.Max(0, actual["redTonic"].AsInt() - 1);
+				Bundle next = Play(server, player, team, members, quest["subQuestMode"][actual["questMode"].AsInt()], quest["questDuration"].AsLong(), c,
+					actual["autoHeal"].AsInt() == 1, left, tonics > 0, actual["realEndTime"].AsLong());
+				foreach (string k in new[] { "firstStartTime", "questMode", "autoQuest", "autoHeal", "nbQuest", "nbQuestWin" }) next[k] = actual[k];
+				next["nbSmallPotions"] = left[0];
+				next["nbBigPotions"] = left[1];
+				next["nbRevivePotions"] = left[2];
+				next["redTonic"] = tonics;
+				actual = next;
+			}
+			PlayerStore.SetActualQuest(player, c, q, actual);
+			return actual;
+		}
+
+		/// <summary>The loots of one more loop added to those of the loops before: gold, XP (and the levels it
+		/// makes), weapons, mercenary XP (their level ups worked out on the sum), the best stars.</summary>
+		static Bundle AddLoots(GameServer server, Player player, Bundle total, Bundle more) {
+			more["gold"] = total["gold"].AsInt() + more["gold"].AsInt();
+			more["player_xp"] = total["player_xp"].AsLong() + more["player_xp"].AsLong();
+			more["level"] = PlayerStore.PlayerLevel(server, player.Balance["player_xp"].AsLong() + more["player_xp"].AsLong()) - player.Balance["level"].AsInt(1);
+			more["stars"] = Math.Max(total["stars"].AsInt(), more["stars"].AsInt());
+			more["totalMercenaryXP"] = total["totalMercenaryXP"].AsDouble() + more["totalMercenaryXP"].AsDouble();
+			foreach (string k in new[] { "weaponIDs", "oneMoreATKs", "oneMoreHPs" })
+				more[k] = Bundle.CreateArray(total[k].AsArray().Concat(more[k].AsArray()).ToArray());
+			Bundle mercs = PlayerStore.Mercs(player), rewards = Bundle.CreateArray();
+			foreach (Bundle r in more["mercenaryRewards"].AsArray()) {
+				Bundle before = PlayerStore.ById(total["mercenaryRewards"], r["ID"].AsInt());
+				rewards.Add(MercReward(server, PlayerStore.ById(mercs, r["ID"].AsInt()), r["XP"].AsDouble() + (before == null ? 0 : before["XP"].AsDouble())));
+			}
+			more["mercenaryRewards"] = rewards;
+			return more;
 		}
 	}
 
@@ -857,6 +931,8 @@ namespace CotcSdk.Server {
 			if (!vfs.Has("user_datas")) {
 				Bundle ud = Bundle.CreateObject();
 				ud["last_day"] = DateTime.UtcNow.Day;
+				ud["SILENT_QUEST"] = 0;     // quest fights open as the team reaches them
+				ud["NOTIFICATION"] = 1;     // local notifications on
 				foreach (string k in new[] { "inboxSeen", "achievementSeen", "achievementUnlocked", "mercenariesNotNew", "weaponsNotNew", "lastAlliesPending" })
 					ud[k] = Bundle.CreateArray();
 				vfs["user_datas"] = ud;
