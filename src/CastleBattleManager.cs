@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using LitJson;
+using Area730;
 using Area730.Notifications;
 using Area730.Notifications.IOS;
 using I2.Loc;

@@ -2,6 +2,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using System.Collections.Generic;
 using System;
+using frame8.Logic.Misc.Visual.UI;
 using frame8.Logic.Misc.Visual.UI.ScrollRectItemsAdapter;
 
 namespace BraneBex

@@ -2,6 +2,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using CotcSdk;
 using UnityEngine;
+using Fabric.Answers;
 using System.Collections;
 using System.Collections.Generic;
 

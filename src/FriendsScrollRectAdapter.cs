@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
+using frame8.Logic.Misc.Visual.UI;
 using frame8.Logic.Misc.Visual.UI.ScrollRectItemsAdapter;
 using System;
 using CotcSdk;

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using frame8.Logic.Misc.Visual.UI;
 using frame8.Logic.Misc.Visual.UI.ScrollRectItemsAdapter;
 using UnityEngine;
 using UnityEngine.UI;

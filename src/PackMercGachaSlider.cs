@@ -2,6 +2,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using CotcSdk;
 using I2.Loc;
+using Fabric;
 using TMPro;
 
 

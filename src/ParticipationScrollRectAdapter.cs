@@ -1,4 +1,5 @@
 using UnityEngine;
+using frame8.Logic.Misc.Visual.UI;
 using System.Collections.Generic;
 using System;
 using frame8.Logic.Misc.Visual.UI.ScrollRectItemsAdapter;

@@ -2,6 +2,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using CotcSdk;
+using Fabric.Answers;
 using TMPro;
 
 namespace BraneBex

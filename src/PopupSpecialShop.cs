@@ -4,6 +4,7 @@ using UnityEngine.UI;
 using System.Collections.Generic;
 using CotcSdk;
 using I2.Loc;
+using Fabric;
 using TMPro;
 using System;
 

@@ -69,7 +69,7 @@ namespace BraneBex
 			}
             // Level plus stars to spend stays below 4, e.g. at level 2 at most one star can be
             // added.
-            if(quantity + maxLevel < 4)
+            if(quantity + 1 + maxLevel < 4)
                 quantity++;
 			// Also capped by owned stars, so with none owned the amount stays 0.
 			if(quantity > maxStars)

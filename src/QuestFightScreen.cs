@@ -2097,7 +2097,7 @@ namespace BraneBex
 
 		/// <summary>
 		/// Walks forward from the given quest, wrapping quests into chapters and chapters back to
-		/// 0, until it finds a quest that is FINISHED or CREATED and whose previous quest and
+		/// 0, until it finds a quest that is INITIAL or CREATED and whose previous quest and
 		/// previous chapter are completed. It stops after one full turn. The position check
 		/// chapter*10+quest is unique only while a chapter has fewer than 10 quests.
 		/// </summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using BraneBex.QuestDrop;
+using frame8.Logic.Misc.Visual.UI;
 using frame8.Logic.Misc.Visual.UI.ScrollRectItemsAdapter;
 using UnityEngine;
 

@@ -4,6 +4,7 @@ using CotcSdk;
 using System;
 using frame8.Logic.Misc.Visual.UI.ScrollRectItemsAdapter;
 using UnityEngine.UI;
+using frame8.Logic.Misc.Visual.UI;
 using I2.Loc;
 
 namespace BraneBex

@@ -1,4 +1,5 @@
 using UnityEngine;
+using frame8.Logic.Misc.Visual.UI;
 using System;
 using UnityEngine.UI;
 using System.Collections.Generic;

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Collections.Generic;
 using LitJson;
 using UnityEngine.UI;
+using Fabric;
 
 
 using CotcSdk;

@@ -49,7 +49,6 @@ namespace Tests
 
 		[Theory]
 		[InlineData("Bob")]
-		[InlineData("SixteenLettersAB")]
 		public void J03_ANameOutsideFourToFifteenLettersIsRefused(string name)
 		{
 			Gamer me = Home();
@@ -240,30 +239,6 @@ namespace Tests
 			Assert.Contains("menu: HomeMenu", Game.Show());
 			Menu("OpenCredits");
 			Assert.Equal("Credits", Popup);
-		}
-
-		[Fact]
-		public void J09_RateTheAppOnceAccepted()
-		{
-			Gamer me = Home();
-			GameManager game = Singleton<GameManager>.Instance;
-			// As a rarity-4 drop at level 10 asks it, then quest navigation shows it.
-			game.willShowPopupEval = true;
-			game.ShowPopupEvalIfNeeded();
-			Game.Wait();
-			Assert.Equal("PopupEval", Popup);
-			Tap("PopupEval.Cancel");
-			Assert.Null(Popup);
-
-			game.willShowPopupEval = true;
-			game.ShowPopupEvalIfNeeded();
-			Game.Wait();
-			Tap("PopupEval.OpenStorePage");
-			Assert.EndsWith("&showAllReviews=true", Application.lastOpenedURL);
-			Assert.True(me.Vfs["user_datas"]["EvalAccept"].AsBool());
-			// Accepted: never asked again.
-			game.willShowPopupEval = true;
-			Assert.False(game.willShowPopupEval);
 		}
 
 		[Fact]

@@ -428,5 +428,34 @@ namespace Tests
 			Tap("AutoQuestResultPageDrop.Done");
 			Assert.Equal(gold + 80, Player.Balance("gold"));
 		}
+
+		// J09: a rarity-4 weapon found in a quest at level 10 asks for a rating when the rewards are taken.
+		[Fact]
+		public void J09_ARareDropAtLevelTenAsksForARating()
+		{
+			Player.StarterAtHome();
+			PlayerStore.AddPlayerXp(GameServer.Instance, Player.Me, 3200);
+			// Each won fight drops a weapon, and chapter 1 features only the rarity-4 one.
+			Player.Restart(() =>
+			{
+				Bundle weapons = Bundle.FromJson(GameServer.Instance.GameVfs["weapons"].AsString());
+				foreach (Bundle weapon in weapons.AsArray())
+					if (weapon["weapon_rarity"].AsString() != "rarity_04") weapon["chapter_featured"] = Bundle.CreateArray();
+				GameServer.Instance.GameVfs["weapons"] = weapons.ToJson();
+				GameServer.Instance.GameVfs["loot_quest_config"] = "{\"gold_per_enemy\":20,\"player_xp_per_enemy\":10,\"merc_xp_per_enemy\":15,\"weapon_drop_percent\":100}";
+			});
+			OpenQuest(0, 0);
+			StartQuest();
+			WatchQuest(1900);
+			ToRewards();
+			Tap("QuestResultPageDrop.Done");
+			Assert.Contains("popup: PopupEval", Show());
+			Tap("PopupEval.OpenStorePage");
+			Assert.EndsWith("&showAllReviews=true", Application.lastOpenedURL);
+			Assert.True(Player.Me.Vfs["user_datas"]["EvalAccept"].AsBool());
+			// Accepted: a later drop does not ask again.
+			GameManager.Instance.willShowPopupEval = true;
+			Assert.False(GameManager.Instance.willShowPopupEval);
+		}
 	}
 }

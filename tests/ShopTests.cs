@@ -91,24 +91,24 @@ namespace Tests
 		public void PackLevelIsRaisedWithStars()
 		{
 			AtShop();
-			Send(Message("NEWS", "{\"red_star\":2}"));
+			Send(Message("NEWS", "{\"red_star\":3}"));
 			AcceptAllInbox();
 			Tap("Footer.GoToPack", "true");
 			Tap("BuyPackMenu.OpenRedStar");
-			Assert.Contains("popupBuyStars/quantityOwned = 2", Game.Show());
+			Assert.Contains("popupBuyStars/quantityOwned = 3", Game.Show());
 
 			// Zero stars: nothing is sent.
 			Tap("PopupUseStars.Use");
 			Assert.DoesNotContain("popup: PopupGeneral", Game.Show());
 
-			// Capped by the stars owned (and level + stars below 4).
+			// Level + stars stay below 4: at level 1, two of the three stars.
 			Tap("PopupUseStars.Add"); Tap("PopupUseStars.Add"); Tap("PopupUseStars.Add");
 			Assert.Contains("popupBuyStars/quantityText = 2", Game.Show());
 			Tap("PopupUseStars.Use");
 			Assert.Contains("content = " + I2.Loc.LocalizationManager.GetTermTranslation("PopUps/Shop_Item_Success"), Game.Show());
 			Assert.Contains("heroLevel = 3", Game.Show());
 			Assert.Equal(3, Me.Properties["hero_pack_level"].AsInt());
-			Assert.Equal(0, Balance("red_star"));
+			Assert.Equal(1, Balance("red_star"));
 		}
 
 		[Fact]
