@@ -27,14 +27,9 @@ namespace UnityEngine
 			played(this, name, true);
 		}
 
-		public void ResetTrigger(string name) { parameters.Remove(name); }
-
 		public void SetBool(string name, bool value) { parameters[name] = value; played(this, name, value); }
-		public bool GetBool(string name) { return parameters.TryGetValue(name, out object v) && v is bool b && b; }
 		public void SetInteger(string name, int value) { parameters[name] = value; played(this, name, value); }
 		public int GetInteger(string name) { return parameters.TryGetValue(name, out object v) && v is int i ? i : 0; }
-		public void SetFloat(string name, float value) { parameters[name] = value; }
-		public float GetFloat(string name) { return parameters.TryGetValue(name, out object v) && v is float f ? f : 0f; }
 
 		public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) { return new AnimatorStateInfo(currentState); }
 		public bool IsInTransition(int layerIndex) { return false; }

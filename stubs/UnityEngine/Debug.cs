@@ -18,9 +18,6 @@ namespace UnityEngine
 		public static void LogWarning(object message, Object context) { Write("[W] ", message); }
 		public static void LogError(object message) { Write("[E] ", message); }
 		public static void LogError(object message, Object context) { Write("[E] ", message); }
-		public static void LogFormat(string format, params object[] args) { Write("", string.Format(format, args)); }
-		public static void LogWarningFormat(string format, params object[] args) { Write("[W] ", string.Format(format, args)); }
-		public static void LogErrorFormat(string format, params object[] args) { Write("[E] ", string.Format(format, args)); }
 		public static void LogException(Exception exception) { Write("[E] ", exception); }
 		public static void LogException(Exception exception, Object context) { Write("[E] ", exception); }
 	}

@@ -296,10 +296,8 @@ namespace UnityEngine
 		public static float time { get; private set; }
 		public static float deltaTime { get; private set; }
 		public static float unscaledDeltaTime { get; private set; }
-		public static float unscaledTime { get { return (float)real; } }
 		public static float realtimeSinceStartup { get { return (float)real; } }
 		public static float timeScale { get; set; } = 1f;
-		public static int frameCount { get { return EngineLoop.Frame; } }
 
 		internal static void Advance(float frame)
 		{

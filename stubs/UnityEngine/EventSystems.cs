@@ -4,10 +4,7 @@ using System.Linq;
 
 namespace UnityEngine.EventSystems
 {
-	public abstract class UIBehaviour : MonoBehaviour
-	{
-		public virtual bool IsActive() { return isActiveAndEnabled; }
-	}
+	public abstract class UIBehaviour : MonoBehaviour { }
 
 	public interface IEventSystemHandler { }
 	public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
@@ -25,9 +22,7 @@ namespace UnityEngine.EventSystems
 
 	public class BaseEventData : AbstractEventData
 	{
-		public BaseEventData(EventSystem eventSystem) { currentInputModule = eventSystem; }
-		internal EventSystem currentInputModule;
-		public GameObject selectedObject { get { return currentInputModule == null ? null : currentInputModule.currentSelectedGameObject; } }
+		public BaseEventData(EventSystem eventSystem) { }
 	}
 
 	public class PointerEventData : BaseEventData

@@ -44,11 +44,6 @@ namespace UnityEngine
 		}
 
 		public void CancelInvoke() { EngineLoop.invokes.RemoveAll(i => (object)i.owner == this); }
-		public void CancelInvoke(string methodName) { EngineLoop.invokes.RemoveAll(i => (object)i.owner == this && i.method == methodName); }
-		public bool IsInvoking() { return EngineLoop.invokes.Any(i => (object)i.owner == this); }
-		public bool IsInvoking(string methodName) { return EngineLoop.invokes.Any(i => (object)i.owner == this && i.method == methodName); }
-
-		public static void print(object message) { Debug.Log(message); }
 	}
 
 	public class ScriptableObject : Object

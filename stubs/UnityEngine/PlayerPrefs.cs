@@ -46,19 +46,15 @@ namespace UnityEngine
 			File.WriteAllText(FilePath, data.ToJson());
 		}
 
-		public static bool HasKey(string key) { Load(); return ints.ContainsKey(key) || floats.ContainsKey(key) || strings.ContainsKey(key); }
 
 		public static int GetInt(string key) { return GetInt(key, 0); }
 		public static int GetInt(string key, int defaultValue) { Load(); return ints.TryGetValue(key, out int v) ? v : defaultValue; }
-		public static float GetFloat(string key) { return GetFloat(key, 0f); }
-		public static float GetFloat(string key, float defaultValue) { Load(); return floats.TryGetValue(key, out float v) ? v : defaultValue; }
 		public static string GetString(string key) { return GetString(key, ""); }
 		public static string GetString(string key, string defaultValue) { Load(); return strings.TryGetValue(key, out string v) ? v : defaultValue; }
 
 		static void Remove(string key) { ints.Remove(key); floats.Remove(key); strings.Remove(key); }
 
 		public static void SetInt(string key, int value) { Load(); Remove(key); ints[key] = value; Save(); }
-		public static void SetFloat(string key, float value) { Load(); Remove(key); floats[key] = value; Save(); }
 		public static void SetString(string key, string value) { Load(); Remove(key); strings[key] = value; Save(); }
 		public static void DeleteKey(string key) { Load(); Remove(key); Save(); }
 		public static void DeleteAll() { Load(); ints.Clear(); floats.Clear(); strings.Clear(); Save(); }

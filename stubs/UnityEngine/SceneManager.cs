@@ -30,7 +30,6 @@ namespace UnityEngine.SceneManagement
 		static Dictionary<string, Type> sceneTypes;
 
 		public static Scene GetSceneByName(string name) { return new Scene { name = name }; }
-		public static Scene GetActiveScene() { return new Scene { name = activeName }; }
 
 		public static void LoadScene(string name) { LoadScene(name, LoadSceneMode.Single); }
 

@@ -12,11 +12,8 @@ namespace UnityEngine
 		internal readonly List<Transform> children = new List<Transform>();
 		[SerializeField] Vector3 m_LocalPosition;
 		[SerializeField] Quaternion m_LocalRotation = Quaternion.identity;
-		[SerializeField] Vector3 m_LocalScale = Vector3.one;
 
 		public Vector3 localPosition { get { return m_LocalPosition; } set { m_LocalPosition = value; } }
-		public Quaternion localRotation { get { return m_LocalRotation; } set { m_LocalRotation = value; } }
-		public Vector3 localScale { get { return m_LocalScale; } set { m_LocalScale = value; } }
 
 		// World values ignore the parents' rotation and scale (nothing is drawn).
 		public Vector3 position
@@ -30,9 +27,6 @@ namespace UnityEngine
 			get { return (object)parentT == null ? m_LocalRotation : parentT.rotation * m_LocalRotation; }
 			set { m_LocalRotation = (object)parentT == null ? value : Quaternion.Inverse(parentT.rotation) * value; }
 		}
-
-		public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
-		public Vector3 localEulerAngles { get { return m_LocalRotation.eulerAngles; } set { m_LocalRotation = Quaternion.Euler(value); } }
 
 		public Transform parent { get { return parentT; } set { SetParent(value); } }
 
@@ -99,8 +93,6 @@ namespace UnityEngine
 			return t;
 		}
 
-		public Transform FindChild(string path) { return Find(path); }
-
 		public void DetachChildren()
 		{
 			foreach (Transform c in children.ToArray()) c.SetParent(null);
@@ -113,27 +105,6 @@ namespace UnityEngine
 		}
 
 		public int GetSiblingIndex() { return Siblings().IndexOf(this); }
-
-		public void SetSiblingIndex(int index)
-		{
-			if ((object)parentT == null) return;
-			MoveTo(Math.Max(0, Math.Min(index, parentT.children.Count - 1)));
-		}
-
-		void MoveTo(int index)
-		{
-			parentT.children.Remove(this);
-			parentT.children.Insert(index, this);
-		}
-
-		public void SetAsFirstSibling() { SetSiblingIndex(0); }
-		public void SetAsLastSibling() { if ((object)parentT != null) MoveTo(parentT.children.Count - 1); }
-
-		public bool IsChildOf(Transform p)
-		{
-			for (Transform t = this; (object)t != null; t = t.parentT) if (t == p) return true;
-			return false;
-		}
 
 		public void Translate(Vector3 translation) { position += rotation * translation; }
 
@@ -150,8 +121,6 @@ namespace UnityEngine
 	public class RectTransform : Transform
 	{
 		[SerializeField] Vector2 m_SizeDelta = new Vector2(100f, 100f);
-		[SerializeField] Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f);
-		[SerializeField] Vector2 m_AnchorMax = new Vector2(0.5f, 0.5f);
 		[SerializeField] Vector2 m_Pivot = new Vector2(0.5f, 0.5f);
 
 		public Vector2 anchoredPosition
@@ -161,9 +130,6 @@ namespace UnityEngine
 		}
 
 		public Vector2 sizeDelta { get { return m_SizeDelta; } set { m_SizeDelta = value; } }
-		public Vector2 anchorMin { get { return m_AnchorMin; } set { m_AnchorMin = value; } }
-		public Vector2 anchorMax { get { return m_AnchorMax; } set { m_AnchorMax = value; } }
-		public Vector2 pivot { get { return m_Pivot; } set { m_Pivot = value; } }
 
 		public Rect rect { get { return new Rect(-m_SizeDelta.x * m_Pivot.x, -m_SizeDelta.y * m_Pivot.y, m_SizeDelta.x, m_SizeDelta.y); } }
 	}

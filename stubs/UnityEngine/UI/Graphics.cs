@@ -9,21 +9,16 @@ namespace UnityEngine.UI
 		[SerializeField] bool m_RaycastTarget = true;
 		public virtual Color color { get { return m_Color; } set { m_Color = value; } }
 		public virtual bool raycastTarget { get { return m_RaycastTarget; } set { m_RaycastTarget = value; } }
-		public RectTransform rectTransform { get { return (RectTransform)transform; } }
 	}
 
 	public abstract class MaskableGraphic : Graphic
 	{
-		[SerializeField] bool m_Maskable = true;
-		public bool maskable { get { return m_Maskable; } set { m_Maskable = value; } }
 	}
 
 	public class Text : MaskableGraphic
 	{
 		[SerializeField] string m_Text = "";
-		[SerializeField] int m_FontSize = 14;
 		public virtual string text { get { return m_Text; } set { m_Text = value ?? ""; } }
-		public int fontSize { get { return m_FontSize; } set { m_FontSize = value; } }
 	}
 
 	public class Image : MaskableGraphic, ICanvasRaycastFilter

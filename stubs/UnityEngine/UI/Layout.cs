@@ -29,7 +29,6 @@ namespace UnityEngine.UI
 			}
 		}
 
-		public float horizontalNormalizedPosition { get { return m_NormalizedPosition.x; } set { normalizedPosition = new Vector2(value, m_NormalizedPosition.y); } }
 		public float verticalNormalizedPosition { get { return m_NormalizedPosition.y; } set { normalizedPosition = new Vector2(m_NormalizedPosition.x, value); } }
 
 		public void StopMovement() { velocity = Vector2.zero; }
@@ -51,10 +50,5 @@ namespace UnityEngine.UI
 
 	public class ContentSizeFitter : UIBehaviour
 	{
-		public enum FitMode { Unconstrained, MinSize, PreferredSize }
-		[SerializeField] FitMode m_HorizontalFit;
-		[SerializeField] FitMode m_VerticalFit;
-		public FitMode horizontalFit { get { return m_HorizontalFit; } set { m_HorizontalFit = value; } }
-		public FitMode verticalFit { get { return m_VerticalFit; } set { m_VerticalFit = value; } }
 	}
 }

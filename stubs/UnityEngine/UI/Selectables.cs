@@ -90,36 +90,23 @@ namespace UnityEngine.UI
 				if (t != toggle && t != null && t.isOn) t.isOn = false;
 		}
 
-		public bool AnyTogglesOn() { return toggles.Any(t => t != null && t.isOn); }
-		public IEnumerable<Toggle> ActiveToggles() { return toggles.Where(t => t != null && t.isOn); }
-		public void SetAllTogglesOff() { bool keep = m_AllowSwitchOff; m_AllowSwitchOff = true; foreach (Toggle t in toggles.ToArray()) if (t != null) t.isOn = false; m_AllowSwitchOff = keep; }
 	}
 
 	public class Slider : Selectable, IDragHandler
 	{
 		[Serializable] public class SliderEvent : UnityEvent<float> { }
 
-		[SerializeField] float m_MinValue;
 		[SerializeField] float m_MaxValue = 1f;
-		[SerializeField] bool m_WholeNumbers;
 		[SerializeField] float m_Value;
 		public RectTransform fillRect;
 		public SliderEvent onValueChanged = new SliderEvent();
 
-		public float minValue { get { return m_MinValue; } set { m_MinValue = value; Set(m_Value); } }
 		public float maxValue { get { return m_MaxValue; } set { m_MaxValue = value; Set(m_Value); } }
-		public bool wholeNumbers { get { return m_WholeNumbers; } set { m_WholeNumbers = value; Set(m_Value); } }
 		public float value { get { return m_Value; } set { Set(value); } }
-		public float normalizedValue
-		{
-			get { return m_MaxValue == m_MinValue ? 0f : (m_Value - m_MinValue) / (m_MaxValue - m_MinValue); }
-			set { Set(m_MinValue + (m_MaxValue - m_MinValue) * value); }
-		}
 
 		void Set(float input)
 		{
-			float v = Mathf.Clamp(input, Math.Min(m_MinValue, m_MaxValue), Math.Max(m_MinValue, m_MaxValue));
-			if (m_WholeNumbers) v = (float)Math.Round(v);
+			float v = Mathf.Clamp(input, Math.Min(0f, m_MaxValue), Math.Max(0f, m_MaxValue));
 			if (v == m_Value) return;
 			m_Value = v;
 			onValueChanged.Invoke(v);
@@ -134,12 +121,10 @@ namespace UnityEngine.UI
 		[Serializable] public class OnChangeEvent : UnityEvent<string> { }
 
 		[SerializeField] string m_Text = "";
-		[SerializeField] int m_CharacterLimit;
 		public SubmitEvent onEndEdit = new SubmitEvent();
 		public OnChangeEvent onValueChanged = new OnChangeEvent();
 
 		public bool isFocused { get; private set; }
-		public int characterLimit { get { return m_CharacterLimit; } set { m_CharacterLimit = value; text = m_Text; } }
 
 		public string text
 		{
@@ -147,7 +132,6 @@ namespace UnityEngine.UI
 			set
 			{
 				string v = value ?? "";
-				if (m_CharacterLimit > 0 && v.Length > m_CharacterLimit) v = v.Substring(0, m_CharacterLimit);
 				if (v == m_Text) return;
 				m_Text = v;
 				onValueChanged.Invoke(v);
@@ -155,7 +139,6 @@ namespace UnityEngine.UI
 		}
 
 		public void ActivateInputField() { isFocused = true; Select(); }
-		public void DeactivateInputField() { isFocused = false; }
 		public virtual void OnBeginDrag(PointerEventData eventData) { }
 		public virtual void OnDrag(PointerEventData eventData) { }
 		public virtual void OnEndDrag(PointerEventData eventData) { }
