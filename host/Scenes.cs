@@ -38,13 +38,17 @@ namespace GameHost
 			Serialization.leftUnset = t => typeof(Menu).IsAssignableFrom(t);
 			// Rows longer than five: a circle for each of the castle battle run's eight battles, and a circle and
 			// replay button (with its icons) for each of the score attack's ten rounds.
-			Serialization.slotCount = f => f.DeclaringType == typeof(CastleBattleMenu) && f.Name == "currentBattleCircleState" ? 8
+			Serialization.slotCount = (type, f) => f.DeclaringType == typeof(CastleBattleMenu) && f.Name == "currentBattleCircleState" ? 8
 				: f.DeclaringType == typeof(ScoreAttackMain) && new[] { "currentBattleCircleState", "replayButtons", "replayIcons", "unknowIcons", "exclamIcons" }.Contains(f.Name) ? 10
 				// The tower gates' ten gates of a loop: circle, replay button, its icons and the player's figure.
 				: f.DeclaringType == typeof(TowerGatesMain) && new[] { "currentBattleCircleState", "replayButtons", "replayIcons", "unknowIcons", "exclamIcons", "animPersoMan", "animPersoWoman" }.Contains(f.Name) ? 10
 				// The mercenaries filter's four profession toggles.
 				: f.DeclaringType == typeof(PopupCharactersFilter) && f.Name == "filterProfession" ? 4
+				// The tower gates fight's six fighters (and their effects): the friend's leader beside the five.
+				: type == typeof(TowerGatesFight) && (f.Name == "groupMercenaries" || f.Name == "groupFXMercenaries") ? 6
 				: 5;
+			// The chat's player card (its leader's icon among its parts) is a prefab of its own.
+			Serialization.ownPrefab = f => f.DeclaringType == typeof(ChatNewGui2) && f.Name == "popupInfosPlayer";
 		}
 
 		// The help pages' names and the help category (terms "Help/<category>_Title_NN") each one opens.

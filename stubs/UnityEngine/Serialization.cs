@@ -89,13 +89,19 @@ namespace UnityEngine
 						if (sized.GetValue(i) == null) sized.SetValue(Placeholder(t.GetElementType(), f.Name + "_" + i, owner, level + 1), i);
 				if (value != null && !(value is Object o && o.destroyed)) continue;
 				if (t == typeof(string)) f.SetValue(target, "");
-				else if (t.IsArray) f.SetValue(target, Slots(t.GetElementType(), f.Name, owner, level, slotCount(f)));
+				else if (t.IsArray) f.SetValue(target, Slots(t.GetElementType(), f.Name, owner, level, slotCount(target.GetType(), f)));
 				else if (IsList(t)) f.SetValue(target, Activator.CreateInstance(t));
 				else if (typeof(Object).IsAssignableFrom(t))
 				{
 					Object above = Above(owner, t, target);
 					if ((object)above != null) f.SetValue(target, above);
-					else if (level < Levels) f.SetValue(target, Placeholder(t, f.Name, owner, level + 1));
+					else if (level < Levels)
+					{
+						Object part = Placeholder(t, f.Name, owner, ownPrefab(f) ? 0 : level + 1);
+						f.SetValue(target, part);
+						// A group of more slots than five: as many as the scene wired (slotCount).
+						if (part is GameObject group && slotCount(target.GetType(), f) > SlotCount) group.transform.GetChild(slotCount(target.GetType(), f) - 1);
+					}
 				}
 				else if (!t.IsValueType && nesting < 5 && !t.IsAbstract && t.GetConstructor(EngineLoop.AnyInstance, null, Type.EmptyTypes, null) != null)
 				{
@@ -127,8 +133,13 @@ namespace UnityEngine
 			return null;
 		}
 
-		// How many parts the scene wired in an array field (set by the host where a screen counts on more than five).
-		public static Func<FieldInfo, int> slotCount = f => SlotCount;
+		// How many parts the scene wired in an array field, or slots in a group, of an object of that type (set by the
+		// host where a screen counts on more than five).
+		public static Func<Type, FieldInfo, int> slotCount = (type, f) => SlotCount;
+
+		// Fields that point at a part that is a prefab of its own, wired as deep as a scene (set by the host): its
+		// placeholders start over at the first level.
+		public static Func<FieldInfo, bool> ownPrefab = f => false;
 
 		// Types whose fields the scene left unset rather than pointing at a part (set by the host: screens).
 		public static Func<Type, bool> leftUnset = t => false;
