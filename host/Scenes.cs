@@ -77,7 +77,12 @@ namespace GameHost
 		// What the Inspector wired in each scene.
 		static void Wire(Scene scene, LoadSceneMode mode)
 		{
-			if (scene.name == "firstloading")
+			if (scene.name == "bootstrap")
+			{
+				// The build loads its asset bundles at start.
+				UnityEngine.Object.FindObjectOfType<ResourceManager>().bootstrapLoading = true;
+			}
+			else if (scene.name == "firstloading")
 			{
 				MenuManager menus = UnityEngine.Object.FindObjectOfType<MenuManager>();
 				new GameObject("Main Camera").AddComponent<Camera>().transform.SetParent(menus.transform);
@@ -99,6 +104,12 @@ namespace GameHost
 				ClampSlider opponents = UnityEngine.Object.FindObjectOfType<CastleBattleMenu>().opponentClampSlider;
 				opponents.listContainer.GetChild(7);
 				opponents.max = 8;
+			}
+			else if (scene.name == QuestFightScreen.scene)
+			{
+				// The quest screen's hints (prefabs whose art is missing): a new quest's start, the tutorial's last
+				// step, the loot, the starter and the auto quest.
+				UnityEngine.Object.FindObjectOfType<QuestFightScreen>().multiContextualTutorial.prefabObj = new[] { "TUTO_QUEST_START", "TUTO_QUEST_LAST_STEP", "TUTO_QUEST_LOOT", "TUTO_QUEST_STARTER", "TUTO_QUEST_AUTO" };
 			}
 			else if (scene.name == TowerGatesMain.scene)
 			{
