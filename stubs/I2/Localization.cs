@@ -1,5 +1,5 @@
-// Stand-in for I2 Localization (namespace I2.Loc): a language source filled from the spreadsheet CSV
-// the game downloads, and term lookup in the current language.
+// Stand-in for I2 Localization (namespace I2.Loc): a language source loaded from its resource and filled from the
+// spreadsheet CSV the game downloads, and term lookup in the current language.
 using System.Collections.Generic;
 using System.Text;
 using UnityEngine;
@@ -136,7 +136,15 @@ namespace I2.Loc
 	{
 		// The global source (the "I2Languages" asset in the game) is there from the start.
 		public static string[] GlobalSources = { "I2Languages" };
-		public static List<LanguageSource> Sources = new List<LanguageSource> { new LanguageSource() };
+		public static List<LanguageSource> Sources = new List<LanguageSource> { GlobalSource() };
+
+		// Loaded as the library loads its asset: here the resource of that name, a CSV of terms of no category.
+		static LanguageSource GlobalSource()
+		{
+			LanguageSource source = new LanguageSource();
+			source.Import_CSV(LanguageSource.EmptyCategory, Resources.Load<TextAsset>(GlobalSources[0]).text);
+			return source;
+		}
 
 		static string currentLanguage;
 
