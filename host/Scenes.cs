@@ -38,13 +38,17 @@ namespace GameHost
 			Serialization.leftUnset = t => typeof(Menu).IsAssignableFrom(t);
 			// Rows longer than five: a circle for each of the castle battle run's eight battles, and a circle and
 			// replay button (with its icons) for each of the score attack's ten rounds.
-			Serialization.slotCount = f => f.DeclaringType == typeof(CastleBattleMenu) && f.Name == "currentBattleCircleState" ? 8
+			Serialization.slotCount = (type, f) => f.DeclaringType == typeof(CastleBattleMenu) && f.Name == "currentBattleCircleState" ? 8
 				: f.DeclaringType == typeof(ScoreAttackMain) && new[] { "currentBattleCircleState", "replayButtons", "replayIcons", "unknowIcons", "exclamIcons" }.Contains(f.Name) ? 10
 				// The tower gates' ten gates of a loop: circle, replay button, its icons and the player's figure.
 				: f.DeclaringType == typeof(TowerGatesMain) && new[] { "currentBattleCircleState", "replayButtons", "replayIcons", "unknowIcons", "exclamIcons", "animPersoMan", "animPersoWoman" }.Contains(f.Name) ? 10
 				// The mercenaries filter's four profession toggles.
 				: f.DeclaringType == typeof(PopupCharactersFilter) && f.Name == "filterProfession" ? 4
+				// The tower gates fight's six fighters (and their effects): the friend's leader beside the five.
+				: type == typeof(TowerGatesFight) && (f.Name == "groupMercenaries" || f.Name == "groupFXMercenaries") ? 6
 				: 5;
+			// The chat's player card (its leader's icon among its parts) is a prefab of its own.
+			Serialization.ownPrefab = f => f.DeclaringType == typeof(ChatNewGui2) && f.Name == "popupInfosPlayer";
 		}
 
 		// The help pages' names and the help category (terms "Help/<category>_Title_NN") each one opens.
@@ -73,7 +77,12 @@ namespace GameHost
 		// What the Inspector wired in each scene.
 		static void Wire(Scene scene, LoadSceneMode mode)
 		{
-			if (scene.name == "firstloading")
+			if (scene.name == "bootstrap")
+			{
+				// The build loads its asset bundles at start.
+				UnityEngine.Object.FindObjectOfType<ResourceManager>().bootstrapLoading = true;
+			}
+			else if (scene.name == "firstloading")
 			{
 				MenuManager menus = UnityEngine.Object.FindObjectOfType<MenuManager>();
 				new GameObject("Main Camera").AddComponent<Camera>().transform.SetParent(menus.transform);
@@ -95,6 +104,12 @@ namespace GameHost
 				ClampSlider opponents = UnityEngine.Object.FindObjectOfType<CastleBattleMenu>().opponentClampSlider;
 				opponents.listContainer.GetChild(7);
 				opponents.max = 8;
+			}
+			else if (scene.name == QuestFightScreen.scene)
+			{
+				// The quest screen's hints (prefabs whose art is missing): a new quest's start, the tutorial's last
+				// step, the loot, the starter and the auto quest.
+				UnityEngine.Object.FindObjectOfType<QuestFightScreen>().multiContextualTutorial.prefabObj = new[] { "TUTO_QUEST_START", "TUTO_QUEST_LAST_STEP", "TUTO_QUEST_LOOT", "TUTO_QUEST_STARTER", "TUTO_QUEST_AUTO" };
 			}
 			else if (scene.name == TowerGatesMain.scene)
 			{
