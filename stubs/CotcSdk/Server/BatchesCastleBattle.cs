@@ -171,7 +171,7 @@ namespace CotcSdk.Server {
 			Bundle r = PlayerStore.Code(CbNoError);
 			r["castleBattlePoints"] = player.Data[pointsKey].AsLong();
 			if (reached) r["inbox"] = Bundle.CreateObject("inbox", Bundle.CreateObject("messages", PlayerStore.Inbox(player).Clone()));
-			EventRun.PutScore(this, player, EventRun.Board("castle_battle", eventId), r);
+			EventRun.PutScore(this, player, "castle_battle", eventId, r);
 			return r;
 		}
 

@@ -14,7 +14,7 @@ namespace CotcSdk.Server {
 			string board = EventRun.Board(input["eventType"].AsString(""), input["eventID"].AsInt());
 			if (board == null) return PlayerStore.Code(505);
 			Bundle r = PlayerStore.Code(200);
-			EventRun.PutScore(this, player, board, r);
+			EventRun.PutScore(this, player, input["eventType"].AsString(""), input["eventID"].AsInt(), r);
 			return r;
 		}
 
@@ -43,7 +43,7 @@ namespace CotcSdk.Server {
 				if (rank == 0) continue;
 				if (player.Data["ended_granted"].Type != Bundle.DataType.Array) player.Data["ended_granted"] = Bundle.CreateArray();
 				player.Data["ended_granted"].Add(tag);
-				int tier = EventRun.Tier(rank, ranking.Count);
+				int tier = EventRun.Tier(this, type, ev, rank, ranking.Count);
 				Bundle rewards = Bundle.CreateObject();
 				Bundle row = EventRun.TierRow(this, type, ev, tier);
 				if (row != null)
@@ -141,9 +141,12 @@ namespace CotcSdk.Server {
 			return server.Seed["events"][type].AsArray().FirstOrDefault(e => e[keys[0]].AsInt() == id)?.Clone() ?? Bundle.Empty;
 		}
 
-		/// <summary>Tiers 1 (best) to 8 (Enumerators.CastleBattleTier.BRONZE), by eighths of the board.</summary>
-		public static int Tier(int rank, int total) {
-			return Math.Min(8, 1 + (rank - 1) * 8 / Math.Max(1, total));
+		/// <summary>The first tier k whose "rank tier #k" row covers the rank: ranks up to ceil(total x parameter / 100)
+		/// (CastleBattleRewardsList); 8 (Enumerators.CastleBattleTier.BRONZE) when none does.</summary>
+		public static int Tier(GameServer server, string type, Bundle ev, int rank, int total) {
+			for (int k = 1; k < 8; k++)
+				if (Math.Ceiling(total * ((TierRow(server, type, ev, k)?["parameter"].AsFloat() ?? 0) / 100)) >= rank) return k;
+			return 8;
 		}
 
 		/// <summary>The "rank tier #N" reward row of the event's reward table, or null.</summary>
@@ -162,8 +165,8 @@ namespace CotcSdk.Server {
 
 		/// <summary>Puts userScore {score, rank} (empty when unranked), tier (8 when unranked), friendsInTop
 		/// (raid teammates ranked above) and nbPlayersTotal of a board into r.</summary>
-		public static void PutScore(GameServer server, Player player, string board, Bundle r) {
-			List<Bundle> ranking = server.Ranking(board);
+		public static void PutScore(GameServer server, Player player, string type, int id, Bundle r) {
+			List<Bundle> ranking = server.Ranking(Board(type, id));
 			int rank = ranking.FindIndex(e => e["gamer_id"].AsString() == player.GamerId) + 1;
 			Bundle score = Bundle.CreateObject();
 			if (rank > 0) {
@@ -172,7 +175,8 @@ namespace CotcSdk.Server {
 			}
 			HashSet<string> mates = new HashSet<string>(GameServer.RaidTeamMates(server, player).Select(p => p.GamerId));
 			r["userScore"] = score;
-			r["tier"] = rank > 0 ? Tier(rank, ranking.Count) : 8;
+			type = type.Replace("_hidden", "");
+			r["tier"] = rank > 0 ? Tier(server, type, EventById(server, type, id), rank, ranking.Count) : 8;
 			r["friendsInTop"] = rank > 0 ? ranking.Take(rank - 1).Count(e => mates.Contains(e["gamer_id"].AsString())) : 0;
 			r["nbPlayersTotal"] = ranking.Count;
 		}

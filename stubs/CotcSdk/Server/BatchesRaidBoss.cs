@@ -249,14 +249,14 @@ namespace CotcSdk.Server {
 			long gain = 0;
 			foreach (Player mate in RaidTeamMates(this, player).Where(p => asked.Contains(p.GamerId))) {
 				long damage = mate.Data["raid"]["damage"].AsLong();
-				gain += (long)((damage - data["claimed"][mate.GamerId].AsLong()) * 0.1);
+				gain += Convert.ToInt64((damage - data["claimed"][mate.GamerId].AsLong()) * 0.1);
 				data["claimed"][mate.GamerId] = damage;
 			}
 			if (gain <= 0) return PlayerStore.Code(517);
 			data["points"] = data["points"].AsLong() + gain;
 			PostRaidScore(player, ev, data);
 			Bundle r = PlayerStore.Code(200);
-			EventRun.PutScore(this, player, EventRun.Board("raid_boss", ev["raid_id"].AsInt()), r);
+			EventRun.PutScore(this, player, "raid_boss", ev["raid_id"].AsInt(), r);
 			return r;
 		}
 

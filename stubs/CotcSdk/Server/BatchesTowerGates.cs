@@ -221,7 +221,7 @@ namespace CotcSdk.Server {
 			Bundle r = PlayerStore.Code(200);
 			r["tower_gates_config"] = cfg.Clone();
 			r["fightDescription"] = record.Clone();
-			EventRun.PutScore(this, player, EventRun.Board("tower_gates", cfg["ID"].AsInt()), r);
+			EventRun.PutScore(this, player, "tower_gates", cfg["ID"].AsInt(), r);
 			return r;
 		}
 
@@ -273,7 +273,7 @@ namespace CotcSdk.Server {
 			player.Data["tower_gates"] = cfg;
 			Bundle r = PlayerStore.Code(200);
 			r["tower_gates_config"] = cfg.Clone();
-			EventRun.PutScore(this, player, EventRun.Board("tower_gates", cfg["ID"].AsInt()), r);
+			EventRun.PutScore(this, player, "tower_gates", cfg["ID"].AsInt(), r);
 			return r;
 		}
 
