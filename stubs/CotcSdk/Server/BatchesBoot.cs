@@ -792,9 +792,11 @@ namespace CotcSdk.Server {
 		}
 
 		/// <summary>The loots of a played quest: gold and player XP per enemy killed (times the enemy's level,
-		/// doubled in expert mode), the XP of the killed enemies for each mercenary, the dropped weapons, stars.</summary>
+		/// doubled in expert mode), the XP of the killed enemies for each mercenary, the dropped weapons, stars;
+		/// with a red tonic, the XP times red_tonic_config's playerXPMultiplier and mercXPMultiplier.</summary>
 		public static Bundle Loots(GameServer server, Player player, int c, int q, Bundle actual) {
 			Bundle config = Bundle.FromJson(server.GameVfs["loot_quest_config"].AsString("{}"));
+			Bundle tonic = actual["redTonic"].AsInt() > 0 ? Bundle.FromJson(server.GameVfs["red_tonic_config"].AsString("{}")) : Bundle.CreateObject();
 			Bundle quest = server.Seed["quests"][c]["quests"][q];
 			int level = quest["level"].AsInt(1) * (actual["questMode"].AsInt() == 1 ? config["expert_multiplier"].AsInt(2) : 1);
 			int killed = actual["nbKilled"].AsInt();
@@ -808,7 +810,8 @@ namespace CotcSdk.Server {
 					loots["oneMoreHPs"].Add(0);
 				}
 			}
-			long xp = (long)config["player_xp_per_enemy"].AsInt() * level * killed;
+			enemyXp *= tonic["mercXPMultiplier"].AsInt(1);
+			long xp = (long)config["player_xp_per_enemy"].AsInt() * level * killed * tonic["playerXPMultiplier"].AsInt(1);
 			loots["gold"] = config["gold_per_enemy"].AsInt() * level * killed;
 			loots["player_xp"] = xp;
 			loots["level"] = PlayerStore.PlayerLevel(server, player.Balance["player_xp"].AsLong() + xp) - player.Balance["level"].AsInt(1);
