@@ -29,7 +29,7 @@ namespace CotcSdk.Server {
 		public Bundle Scores = Bundle.CreateObject();
 		/// <summary>Free server-wide state for batches (saved).</summary>
 		public Bundle State = Bundle.CreateObject();
-		/// <summary>Receipts marked paid by MarkPaid and not yet validated.</summary>
+		/// <summary>Receipts marked paid by MarkPaid and not yet validated (in memory only, never in server.json).</summary>
 		public Bundle PaidReceipts = Bundle.CreateArray();
 
 		public static string DataFolder {
@@ -54,7 +54,7 @@ namespace CotcSdk.Server {
 				if (!st["game_vfs"].IsEmpty) s.GameVfs = st["game_vfs"];
 				if (!st["scores"].IsEmpty) s.Scores = st["scores"];
 				if (!st["state"].IsEmpty) s.State = st["state"];
-				if (!st["paid_receipts"].IsEmpty) s.PaidReceipts = st["paid_receipts"];
+				startedAt += Math.Max(0, st["now"].AsLong() - Now());
 			}
 			foreach (var kv in s.Seed["game_vfs"].AsDictionary()) s.GameVfs[kv.Key] = kv.Value.Clone();
 			return s;
@@ -69,14 +69,15 @@ namespace CotcSdk.Server {
 			st["game_vfs"] = GameVfs;
 			st["scores"] = Scores;
 			st["state"] = State;
-			st["paid_receipts"] = PaidReceipts;
+			st["now"] = Now();
 			Directory.CreateDirectory(DataFolder);
 			File.WriteAllText(StatePath, st.ToJson());
 		}
 
 		/// <summary>Unix time in milliseconds.</summary>
-		// The server's clock follows the engine's virtual time from the moment the process started.
-		static readonly long startedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+		// The server's clock follows the engine's virtual time from the moment the process started, and never
+		// starts below the last time saved in server.json.
+		static long startedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 		public static long Now() { return startedAt + (long)(UnityEngine.Time.realtimeSinceStartup * 1000); }
 
 		static readonly Random random = new Random();
@@ -419,7 +420,6 @@ namespace CotcSdk.Server {
 		/// <summary>Test-only: marks a purchase paid. receipt = "<productId>" or "<productId>:<anything>".</summary>
 		public static void MarkPaid(string receipt) {
 			Instance.PaidReceipts.Add(receipt);
-			Instance.Save();
 		}
 
 		static string ReceiptProduct(string receipt) {
