@@ -195,7 +195,7 @@ namespace Tests
 			Assert.Equal(me.GamerId, other.Data["raid"]["teamOwnerId"].AsString());
 			GameServer.Instance.RunBatch(other.GamerId, "getRaidBossEvent", Bundle.CreateObject());
 			GameServer.Instance.RunBatch(other.GamerId, "startRaidBossFight", In("boss_id", 1, "owner_id", other.GamerId));
-			long damage = other.Data["raid"]["damage"].AsLong();
+			long damage = other.Data["raid"]["damage"].AsLong(), share = System.Convert.ToInt64(damage * 0.1);
 			Assert.True(damage > 0);
 
 			// Back home and to the boss list, which loads the raid again; her points show on the allies list
@@ -207,15 +207,15 @@ namespace Tests
 			Tap("RaidBossList.OpenAllies");
 			Tap("RaidBossAllies.SwitchPendingToRequest");
 			Tap("RaidBossAllies.SwitchPendingToRequest");
-			Assert.Contains("allyPointsToClaimed = " + (damage / 10).ToString("N0", System.Globalization.CultureInfo.InvariantCulture), Game.Show());
+			Assert.Contains("allyPointsToClaimed = " + share.ToString("N0", System.Globalization.CultureInfo.InvariantCulture), Game.Show());
 			long points = me.Data["raid"]["points"].AsLong();
 			Tap("RaidBossAllies.ClaimSharingPoints");
-			Assert.Equal(points + damage / 10, me.Data["raid"]["points"].AsLong());
+			Assert.Equal(points + share, me.Data["raid"]["points"].AsLong());
 			Assert.Equal(damage, me.Data["raid"]["claimed"][other.GamerId].AsLong());
 
 			// Nothing new to claim: the points stay.
 			GameServer.Instance.RunBatch(me.GamerId, "claimSharingPoints", In("allyGamerID", Bundle.CreateArray(other.GamerId)));
-			Assert.Equal(points + damage / 10, me.Data["raid"]["points"].AsLong());
+			Assert.Equal(points + share, me.Data["raid"]["points"].AsLong());
 
 			Tap("RaidBossAlliesItemPrefab.OnDelete");
 			Tap("PopupGeneral.buttonLeft");
