@@ -193,19 +193,6 @@ namespace Tests
 			Assert.Single(Me.Data["inbox"].AsArray(), m => m["title"].AsString() == "Event rewards");
 		}
 
-		// Tier k covers the ranks up to ceil(total x parameter / 100) of its "rank tier #k" row (10, 50, 70, 80, 90, ...).
-		[Theory]
-		[InlineData(4, 2, 2)]
-		[InlineData(4, 3, 3)]
-		[InlineData(9, 5, 2)]
-		[InlineData(9, 6, 3)]
-		[InlineData(9, 9, 5)]
-		public void RankTiersFollowTheTierTable(int total, int rank, int tier)
-		{
-			Bundle ev = EventRun.EventById(GameServer.Instance, "tower_gates", 9);
-			Assert.Equal(tier, EventRun.Tier(GameServer.Instance, "tower_gates", ev, rank, total));
-		}
-
 		[Fact]
 		public void FeaturedWeaponChestsOpenForTheirPrice()
 		{

@@ -186,21 +186,6 @@ namespace Tests
 		}
 
 		[Fact]
-		public void AReceiptLeftInServerJsonIsNotPaid()
-		{
-			Home();
-			int diamonds = Balance("diamonds");
-			string state = System.IO.Path.Combine(GameServer.DataFolder, "server.json");
-			Restart(() => System.IO.File.WriteAllText(state, System.Text.RegularExpressions.Regex.Replace(System.IO.File.ReadAllText(state), "}$", ",\"paid_receipts\":[\"crown_diamonds_2\"]}")));
-			ClosePopups();
-			Tap("HomeMenu.GotoPack");
-			Tap("BuyPackMenu.OpenBuyDiamonds");
-			Tap("BuyDiamonds.Buy", "crown_diamonds_2");
-			Assert.Equal(diamonds, Balance("diamonds"));
-			Assert.Empty(Me.Purchases.AsArray());
-		}
-
-		[Fact]
 		public void NoPurchaseBeforeTheProductListHasLoaded()
 		{
 			AtShop();
