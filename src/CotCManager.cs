@@ -81,6 +81,16 @@ namespace BraneBex
             else if (gamerId != string.Empty && datas.user_secret != string.Empty)
             {
                 login = Cloud.Login(LoginNetwork.Anonymous, gamerId, datas.user_secret);
+                // A session the server refuses is forgotten: the next guest login makes a new guest.
+                login.Catch(ex =>
+                {
+                    if (ex is CotcException && ((CotcException)ex).HttpStatusCode == 401)
+                    {
+                        PlayerPrefs.DeleteKey(gamerIdKey);
+                        datas.user_secret = string.Empty;
+                        datas.save();
+                    }
+                });
             }
             else
             {
