@@ -385,5 +385,33 @@ namespace Tests
 			Assert.Contains("MESSAGE = hello?", Game.Show());
 			Assert.False(Singleton<TchatManager>.Instance.HaveUnreadMessage());
 		}
+
+		[Fact]
+		public void J44_APrivateLineWaitsForAnAllyWhoIsAway()
+		{
+			Gamer me = Home();
+			Gamer bravo = Other("Bravo");
+			MakeAllies(me, bravo);
+			me.Email = "me@example.com";
+			me.Password = "secret";
+			Tap("Header.OpenMenu");
+			Tap("GeneralMenu.Logout");
+
+			// Sent while I am logged out: it reaches me when I log in again, unread.
+			new OtherChat(bravo).Client.SendPrivateMessage(me.GamerId, OtherChat.Message(bravo, "Fight at noon?"));
+			Game.Type("Login.email", "me@example.com");
+			Game.Type("Login.password", "secret");
+			Tap("Login.OnClickLogin");
+			Tap("CheckFileMenu.GotToHome");
+			Tap("PopupLegals.Accept");
+			ClosePopups();
+			Tap("HomeMenu.GotoAlliesMenu");
+			Assert.True(Object.FindObjectOfType<AlliesMenu>().notifFriendsMessage.activeSelf);
+			Tap("AlliesMenu.OpenFriendsList");
+			FriendItemScript row = Object.FindObjectsOfType<FriendItemScript>().First(r => r.gameObject.activeInHierarchy && r.allyCode == Code(bravo));
+			Assert.Equal("1", row.notifTchatCount.text);
+			TapRow(bravo, "OnTchat");
+			Assert.Contains("MESSAGE = Fight at noon?", Game.Show());
+		}
 	}
 }

@@ -79,6 +79,8 @@ namespace ExitGames.Client.Photon.Chat
 			public static readonly List<ChatClient> Clients = new List<ChatClient>();
 			public static readonly Dictionary<string, List<KeyValuePair<string, object>>> Channels = new Dictionary<string, List<KeyValuePair<string, object>>>();
 			public static readonly Dictionary<string, int> Status = new Dictionary<string, int>();
+			// Private lines whose addressee was not connected: addressee, sender, message as sent.
+			public static readonly List<Tuple<string, string, object>> Kept = new List<Tuple<string, string, object>>();
 
 			public static List<KeyValuePair<string, object>> Channel(string name)
 			{
@@ -121,6 +123,10 @@ namespace ExitGames.Client.Photon.Chat
 					Server.Clients.Add(this);
 				State = ChatState.ConnectedToFrontEnd;
 				listener.OnConnected();
+				// The private lines kept for this user while away.
+				foreach (Tuple<string, string, object> line in Server.Kept.FindAll(l => l.Item1 == UserId))
+					ReceivePrivate(line.Item2, line.Item2, line.Item3);
+				Server.Kept.RemoveAll(l => l.Item1 == UserId);
 			});
 			return true;
 		}
@@ -213,6 +219,9 @@ namespace ExitGames.Client.Photon.Chat
 			foreach (ChatClient client in Server.Clients)
 				if (client == this || client.UserId == target)
 					client.ReceivePrivate(UserId, client == this ? target : UserId, wire);
+			// An addressee who is not connected gets it when his client connects.
+			if (!Server.Clients.Exists(c => c.UserId == target))
+				Server.Kept.Add(Tuple.Create(target, UserId, wire));
 			return true;
 		}
 
