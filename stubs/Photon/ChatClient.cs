@@ -51,7 +51,6 @@ namespace ExitGames.Client.Photon.Chat
 		public readonly List<string> Senders = new List<string>();
 		public readonly List<object> Messages = new List<object>();
 		public bool IsPrivate { get; internal set; }
-		public int MessageCount { get { return Messages.Count; } }
 
 		public ChatChannel(string name)
 		{
