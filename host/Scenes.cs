@@ -199,6 +199,15 @@ namespace GameHost
 						frame.transform.SetParent(drop.transform);
 						part.transform.SetParent(frame.transform);
 					}
+				// A quest row is a button as a whole: its action is the Button on the row itself, which the chapters show
+				// and hide (ChapterItem's transitions). The game instantiates the row's prefab by name from its bundle.
+				GameObject questRow = Resources.Load<GameObject>(init.GetComponentInChildren<QuestListingMenu>(true).prefabItemArea.name);
+				QuestItem row = questRow.GetComponent<QuestItem>();
+				if (row.action.gameObject != questRow)
+				{
+					UnityEngine.Object.Destroy(row.action.gameObject);
+					row.action = questRow.AddComponent<UnityEngine.UI.Button>();
+				}
 			}
 		}
 
