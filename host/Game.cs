@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.SceneManagement;
@@ -44,10 +45,29 @@ namespace GameHost
 			}
 		}
 
+		// The object of that class that is shown (active in the hierarchy); null if there is none at all.
 		static UnityEngine.Object Find(Type type)
 		{
-			UnityEngine.Object[] all = UnityEngine.Object.FindObjectsOfType(type);
-			return all.FirstOrDefault(o => ((Component)o).gameObject.activeInHierarchy) ?? all.FirstOrDefault();
+			return Shown(UnityEngine.Object.FindObjectsOfType(type, true), type.Name);
+		}
+
+		// A finger only reaches what is shown: one of those objects that is active in the hierarchy, else an error
+		// if they are all hidden (null if there are none).
+		static UnityEngine.Object Shown(IEnumerable<UnityEngine.Object> found, string what)
+		{
+			UnityEngine.Object[] all = found.ToArray();
+			return all.FirstOrDefault(o => ((Component)o).gameObject.activeInHierarchy) ?? (all.Length == 0 ? null : throw Hidden(what));
+		}
+
+		static Exception Hidden(string what)
+		{
+			return new InvalidOperationException(what + " is not shown (not active in the hierarchy): a finger can't tap it");
+		}
+
+		// A field's value as the screen shows it: a text by its text, anything else by ToString().
+		static string Shows(object value)
+		{
+			return value is Text text ? text.text : value is TMP_Text tmp ? tmp.text : value?.ToString();
 		}
 
 		static Type GameType(string name)
@@ -60,16 +80,17 @@ namespace GameHost
 		public static object Tap(string target, params string[] args)
 		{
 			int dot = target.LastIndexOf('.');
-			// tap Class[field=value].Method: the object of that class whose field has that value (a tile of a list).
+			// tap Class[field=value].Method: the object of that class whose field has that value (a tile of a list); a
+			// text field compares by its text (tap QuestItem[questId=2].action).
 			string[] pick = target.Substring(0, dot).Split('[', '=', ']');
 			Type type = GameType(pick[0]);
-			object obj = (pick.Length < 3 ? Find(type) : UnityEngine.Object.FindObjectsOfType(type)
-				.Where(o => string.Equals(type.GetField(pick[1])?.GetValue(o)?.ToString(), pick[2]))
-				.OrderBy(o => ((Component)o).gameObject.activeInHierarchy ? 0 : 1).FirstOrDefault())
+			object obj = (pick.Length < 3 ? Find(type) : Shown(UnityEngine.Object.FindObjectsOfType(type, true)
+				.Where(o => string.Equals(Shows(type.GetField(pick[1])?.GetValue(o)), pick[2])), target.Substring(0, dot)))
 				?? throw new InvalidOperationException("no " + target.Substring(0, dot) + " in the scene");
 			// tap Class.buttonField: a tap on a button (or toggle) that object holds (e.g. PopupGeneral.buttonLeft).
 			if (type.GetField(target.Substring(dot + 1), BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(obj) is UnityEngine.EventSystems.IPointerClickHandler button)
 			{
+				if (!((Component)button).gameObject.activeInHierarchy) throw Hidden(target);
 				button.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current));
 				return null;
 			}
@@ -164,7 +185,9 @@ namespace GameHost
 				case "show": return Show();
 				case "type": Type(words[1], words.Length > 2 ? words[2] : ""); return null;
 				case "tap":
-					object result = Tap(words[1], words.Length > 2 ? words[2].Split(' ') : new string[0]);
+					// A picked value may hold spaces (tap SpecialShopItem[specialName=Storm staff].Buy): the target runs to its ']'.
+					Match tap = Regex.Match(line.Trim(), @"^tap\s+(\S*\[[^\]]*\]\S*|\S+)\s*(.*)$");
+					object result = Tap(tap.Groups[1].Value, tap.Groups[2].Length > 0 ? tap.Groups[2].Value.Split(' ') : new string[0]);
 					return result == null ? null : "=> " + result;
 				default: return "unknown command " + words[0] + " (frames N, wait, touch, tap Class.Method [args], type Class.field text, show)";
 			}

@@ -36,9 +36,9 @@ namespace Tests
 			return chapters[c].questItem[q];
 		}
 
-		// From home to the quest screen of chapter c quest q, as a player: the story list (its chapter
-		// presentation on the first visit), the chapter header opened, and the quest's button.
-		static void OpenQuest(int c, int q)
+		// From home to the quest screen of the first chapter's quest q, as a player: the story list (its chapter
+		// presentation on the first visit), the chapter header opened, and the button of the quest's row.
+		static void OpenQuest(int q)
 		{
 			Tap("HomeMenu.GotoStory");
 			if (MenuManager.Instance.CurrentMenu is ChapterDescription)
@@ -46,13 +46,7 @@ namespace Tests
 				Tap("ChapterDescription.BackTrigger");
 			}
 			Tap("ChapterHeaderItem.OnPressed");
-			// The opened chapter shows its quests when the list is drawn again: after its presentation.
-			Tap("ChapterHeaderItem.OnLongPressed");
-			Tap("ChapterDescription.BackTrigger");
-			QuestItem item = QuestButton(c, q);
-			Assert.True(item.gameObject.activeInHierarchy && item.action.interactable);
-			item.action.onClick.Invoke();
-			Game.Wait();
+			Tap("QuestItem[questId=" + (q + 1) + "].action");
 		}
 
 		// An upgrade bought in the shop, reached from the confirm popup of quest 1.1, then back to its screen.
@@ -65,8 +59,7 @@ namespace Tests
 			Tap("PopupGeneral.buttonLeft");
 			Assert.Equal(1, Player.Balance(item));
 			Tap("Footer.GotoStory", "true");
-			QuestButton(0, 0).action.onClick.Invoke();
-			Game.Wait();
+			Tap("QuestItem[questId=1].action");
 		}
 
 		static void StartQuest()
@@ -96,15 +89,15 @@ namespace Tests
 			Tap("ChapterDescription.BackTrigger");
 			Assert.StartsWith("menu: QuestListingMenu", Show());
 			Assert.False(QuestButton(0, 0).gameObject.activeInHierarchy);
+			// The opened chapter shows its first quest, new; the next ones stay locked.
 			Tap("ChapterHeaderItem.OnPressed");
+			Assert.True(QuestButton(0, 0).gameObject.activeInHierarchy && QuestButton(0, 0).notification.activeSelf);
+			Assert.False(QuestButton(0, 1).gameObject.activeInHierarchy);
+			// A long press presents the chapter.
 			Tap("ChapterHeaderItem.OnLongPressed");
 			Assert.Contains("chapterTitle = The borderlands", Show());
 			Tap("ChapterDescription.BackTrigger");
-			// The opened chapter shows its first quest, new; the next ones stay locked.
-			Assert.True(QuestButton(0, 0).gameObject.activeInHierarchy && QuestButton(0, 0).notification.activeSelf);
-			Assert.False(QuestButton(0, 1).gameObject.activeInHierarchy);
-			QuestButton(0, 0).action.onClick.Invoke();
-			Game.Wait();
+			Tap("QuestItem[questId=1].action");
 
 			string shown = Show();
 			Assert.StartsWith("menu: QuestFightScreen", shown);
@@ -119,7 +112,7 @@ namespace Tests
 		public void StartAQuestWithATeam()
 		{
 			Player.StarterAtHome();
-			OpenQuest(0, 0);
+			OpenQuest(0);
 			Tap("QuestFightScreen.PrepareStartButton");
 			string shown = Show();
 			Assert.Contains("popup: PopupConfirmQuest", shown);
@@ -141,7 +134,7 @@ namespace Tests
 		public void AnEmptyTeamCannotStartAQuest()
 		{
 			Player.StarterAtHome();
-			OpenQuest(0, 0);
+			OpenQuest(0);
 			// The team slider moves on to team 2 (empty): a start tapped while it slides is ignored.
 			Game.Tap("ClampSlider.Next");
 			Tap("QuestFightScreen.StartQuest");
@@ -159,7 +152,7 @@ namespace Tests
 		public void AutoQuestAndAutoHealNeedTheirUpgrade()
 		{
 			Player.StarterAtHome();
-			OpenQuest(0, 0);
+			OpenQuest(0);
 			Tap("QuestFightScreen.PrepareStartButton");
 			Tap("PopupConfirmQuest.ActiveAutoQuest", "true");
 			Assert.Contains("title = Not unlocked", Show());
@@ -174,7 +167,7 @@ namespace Tests
 		public void PotionsTakenAlongAreCappedByStockAndComeBackOnAbort()
 		{
 			Player.StarterAtHome();
-			OpenQuest(0, 0);
+			OpenQuest(0);
 			// Auto heal bought in the shop, reached from the confirm popup.
 			BuyFromConfirm("auto_heal");
 
@@ -209,7 +202,7 @@ namespace Tests
 		public void WatchHealAndSpeedUpARunningQuest()
 		{
 			Player.StarterAtHome();
-			OpenQuest(0, 0);
+			OpenQuest(0);
 			StartQuest();
 			// The first fight replays to its result, and again on Replay.
 			Tap("QuestFightScreen.ShowFight", "0");
@@ -276,7 +269,7 @@ namespace Tests
 		public void CollectAWonQuestAndGoOnToTheNext()
 		{
 			Player.StarterAtHome();
-			OpenQuest(0, 0);
+			OpenQuest(0);
 			StartQuest();
 			WatchQuest(1900);
 			Tap("QuestFightScreen.CheckStatus");
@@ -321,7 +314,7 @@ namespace Tests
 		public void RetryALostQuest()
 		{
 			Player.StarterAtHome();
-			OpenQuest(0, 0);
+			OpenQuest(0);
 			StartQuest();
 			WatchQuest(1900);
 			ToRewards();
@@ -354,7 +347,7 @@ namespace Tests
 			Player.StarterAtHome();
 			SpendDiamonds();
 			Assert.Equal(0, Player.Balance("diamonds"));
-			OpenQuest(0, 0);
+			OpenQuest(0);
 			StartQuest();
 			Tap("QuestFightScreen.SpeedQuest");
 			Assert.Contains("title = Not enough diamonds", Show());
@@ -376,7 +369,7 @@ namespace Tests
 		public void AnAutoQuestEndsOnItsOwnResultPage()
 		{
 			Player.StarterAtHome();
-			OpenQuest(0, 0);
+			OpenQuest(0);
 			BuyFromConfirm("auto_quest");
 			Tap("QuestFightScreen.PrepareStartButton");
 			Game.Tap("PopupConfirmQuest.autoQuestModeToggleOn");
@@ -405,7 +398,7 @@ namespace Tests
 			// Quests elsewhere brought the player to level 4 (stored on the server): two loops allowed.
 			PlayerStore.AddPlayerXp(GameServer.Instance, Player.Me, 450);
 			Player.Restart();
-			OpenQuest(0, 0);
+			OpenQuest(0);
 			BuyFromConfirm("auto_quest");
 			Tap("QuestFightScreen.PrepareStartButton");
 			Game.Tap("PopupConfirmQuest.autoQuestModeToggleOn");

@@ -120,10 +120,11 @@ namespace Tests
 			Assert.Contains("popupBuyItem/priceText = 100", Game.Show());
 			Tap("BuyItems.BuyItem");
 			Assert.Contains("content = " + I2.Loc.LocalizationManager.GetTermTranslation("PopUps/Shop_Item_Success"), Game.Show());
-			Tap("PopupGeneral.buttonLeft");
+			// The popup shows no OK button (an earlier popup hid it, and BuyItems leaves it so): it is closed.
+			Tap("PopupGeneral.closeButton");
 			Tap("BuyPackMenu.OpenBuyItems", "auto_quest");
 			Tap("BuyItems.BuyItem");
-			Tap("PopupGeneral.buttonLeft");
+			Tap("PopupGeneral.closeButton");
 			Assert.Equal(gold - 100, Balance("gold"));
 			Assert.Equal(potions + 1, Balance("small_potion"));
 			Assert.Equal(diamonds - 100, Balance("diamonds"));
@@ -148,9 +149,8 @@ namespace Tests
 			Tap("BuyPackMenu.SwitchSpecials", "true");
 			string hale = I2.Loc.LocalizationManager.GetTermTranslation("Mercenaries/merc_name_08");
 			Assert.Contains("specialName = " + hale, Game.Show());
-			SpecialShopItem offer = UnityEngine.Object.FindObjectsOfType<SpecialShopItem>().Single(s => s.gameObject.activeInHierarchy && s.specialName.text == hale);
 
-			offer.Buy(); Game.Wait();
+			Tap("SpecialShopItem[specialName=" + hale + "].Buy");
 			Tap("PopupGeneral.buttonLeft");
 			Assert.Contains("content = " + I2.Loc.LocalizationManager.GetTermTranslation("PopUps/Shop_Item_Success"), Game.Show());
 			Assert.Equal(160, Balance("emerald"));
@@ -159,7 +159,7 @@ namespace Tests
 
 			// The same offer a second time: refused.
 			Tap("PopupGeneral.buttonLeft");
-			offer.Buy(); Game.Wait();
+			Tap("SpecialShopItem[specialName=" + hale + "].Buy");
 			Tap("PopupGeneral.buttonLeft");
 			Assert.Contains("content = " + I2.Loc.LocalizationManager.GetTermTranslation("PopUps/Shop_Item_Failed"), Game.Show());
 			Assert.Equal(160, Balance("emerald"));
