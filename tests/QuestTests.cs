@@ -437,7 +437,7 @@ namespace Tests
 				GameServer.Instance.GameVfs["weapons"] = weapons.ToJson();
 				GameServer.Instance.GameVfs["loot_quest_config"] = "{\"gold_per_enemy\":20,\"player_xp_per_enemy\":10,\"merc_xp_per_enemy\":15,\"weapon_drop_percent\":100}";
 			});
-			OpenQuest(0, 0);
+			OpenQuest(0);
 			StartQuest();
 			WatchQuest(1900);
 			ToRewards();
