@@ -12,7 +12,6 @@ namespace UnityEngine
 	{
 		static string loadedFrom;
 		static Dictionary<string, int> ints;
-		static Dictionary<string, float> floats;
 		static Dictionary<string, string> strings;
 
 		static string FilePath { get { return Path.Combine(Application.persistentDataPath, "playerprefs.json"); } }
@@ -24,12 +23,10 @@ namespace UnityEngine
 			if (path == loadedFrom) return;
 			loadedFrom = path;
 			ints = new Dictionary<string, int>();
-			floats = new Dictionary<string, float>();
 			strings = new Dictionary<string, string>();
 			if (!File.Exists(path)) return;
 			JsonData data = JsonMapper.ToObject(File.ReadAllText(path));
 			foreach (string k in data["ints"].Keys) ints[k] = (int)data["ints"][k];
-			foreach (string k in data["floats"].Keys) floats[k] = float.Parse((string)data["floats"][k], CultureInfo.InvariantCulture);
 			foreach (string k in data["strings"].Keys) strings[k] = (string)data["strings"][k];
 		}
 
@@ -38,26 +35,23 @@ namespace UnityEngine
 			Load();
 			var data = new JsonData();
 			data["ints"] = new JsonData(); data["ints"].SetJsonType(JsonType.Object);
-			data["floats"] = new JsonData(); data["floats"].SetJsonType(JsonType.Object);
 			data["strings"] = new JsonData(); data["strings"].SetJsonType(JsonType.Object);
 			foreach (var p in ints) data["ints"][p.Key] = p.Value;
-			foreach (var p in floats) data["floats"][p.Key] = p.Value.ToString("R", CultureInfo.InvariantCulture);
 			foreach (var p in strings) data["strings"][p.Key] = p.Value;
 			File.WriteAllText(FilePath, data.ToJson());
 		}
-
 
 		public static int GetInt(string key) { return GetInt(key, 0); }
 		public static int GetInt(string key, int defaultValue) { Load(); return ints.TryGetValue(key, out int v) ? v : defaultValue; }
 		public static string GetString(string key) { return GetString(key, ""); }
 		public static string GetString(string key, string defaultValue) { Load(); return strings.TryGetValue(key, out string v) ? v : defaultValue; }
 
-		static void Remove(string key) { ints.Remove(key); floats.Remove(key); strings.Remove(key); }
+		static void Remove(string key) { ints.Remove(key); strings.Remove(key); }
 
 		public static void SetInt(string key, int value) { Load(); Remove(key); ints[key] = value; Save(); }
 		public static void SetString(string key, string value) { Load(); Remove(key); strings[key] = value; Save(); }
 		public static void DeleteKey(string key) { Load(); Remove(key); Save(); }
-		public static void DeleteAll() { Load(); ints.Clear(); floats.Clear(); strings.Clear(); Save(); }
+		public static void DeleteAll() { Load(); ints.Clear(); strings.Clear(); Save(); }
 	}
 
 	public static class Application

@@ -100,7 +100,8 @@ namespace UnityEngine
 						Object part = Placeholder(t, f.Name, owner, ownPrefab(f) ? 0 : level + 1);
 						f.SetValue(target, part);
 						// A group of more slots than five: as many as the scene wired (slotCount).
-						if (part is GameObject group && slotCount(target.GetType(), f) > SlotCount) group.transform.GetChild(slotCount(target.GetType(), f) - 1);
+						int slots = slotCount(target.GetType(), f);
+						if (part is GameObject group && slots > SlotCount) group.transform.GetChild(slots - 1);
 					}
 				}
 				else if (!t.IsValueType && nesting < 5 && !t.IsAbstract && t.GetConstructor(EngineLoop.AnyInstance, null, Type.EmptyTypes, null) != null)

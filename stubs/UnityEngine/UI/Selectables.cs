@@ -124,7 +124,6 @@ namespace UnityEngine.UI
 		public SubmitEvent onEndEdit = new SubmitEvent();
 		public OnChangeEvent onValueChanged = new OnChangeEvent();
 
-		public bool isFocused { get; private set; }
 
 		public string text
 		{
@@ -138,7 +137,7 @@ namespace UnityEngine.UI
 			}
 		}
 
-		public void ActivateInputField() { isFocused = true; Select(); }
+		public void ActivateInputField() { Select(); }
 		public virtual void OnBeginDrag(PointerEventData eventData) { }
 		public virtual void OnDrag(PointerEventData eventData) { }
 		public virtual void OnEndDrag(PointerEventData eventData) { }
