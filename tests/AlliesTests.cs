@@ -71,10 +71,15 @@ namespace Tests
 		}
 
 		// A finger on a button of the shown row of that player.
+		// The shown row of that ally in the allies list.
+		static FriendItemScript Row(Gamer p)
+		{
+			return Object.FindObjectsOfType<FriendItemScript>().First(r => r.gameObject.activeInHierarchy && r.allyCode == Code(p));
+		}
+
 		static void TapRow(Gamer p, string handler)
 		{
-			FriendItemScript row = Object.FindObjectsOfType<FriendItemScript>().First(r => r.gameObject.activeInHierarchy && r.allyCode == Code(p));
-			typeof(FriendItemScript).GetMethod(handler).Invoke(row, null);
+			typeof(FriendItemScript).GetMethod(handler).Invoke(Row(p), null);
 			Game.Wait();
 		}
 
@@ -375,7 +380,7 @@ namespace Tests
 			Tap("FriendsMenu.BackTrigger");
 			Assert.True(Object.FindObjectOfType<AlliesMenu>().notifFriendsMessage.activeSelf);
 			Tap("AlliesMenu.OpenFriendsList");
-			FriendItemScript row = Object.FindObjectsOfType<FriendItemScript>().First(r => r.gameObject.activeInHierarchy && r.allyCode == Code(bravo));
+			FriendItemScript row = Row(bravo);
 			Assert.True(row.notifTchat.activeSelf);
 			Assert.Equal("2", row.notifTchatCount.text);
 
@@ -408,7 +413,7 @@ namespace Tests
 			Tap("HomeMenu.GotoAlliesMenu");
 			Assert.True(Object.FindObjectOfType<AlliesMenu>().notifFriendsMessage.activeSelf);
 			Tap("AlliesMenu.OpenFriendsList");
-			FriendItemScript row = Object.FindObjectsOfType<FriendItemScript>().First(r => r.gameObject.activeInHierarchy && r.allyCode == Code(bravo));
+			FriendItemScript row = Row(bravo);
 			Assert.Equal("1", row.notifTchatCount.text);
 			TapRow(bravo, "OnTchat");
 			Assert.Contains("MESSAGE = Fight at noon?", Game.Show());
