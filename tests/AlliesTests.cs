@@ -399,10 +399,14 @@ namespace Tests
 			MakeAllies(me, bravo);
 			me.Email = "me@example.com";
 			me.Password = "secret";
+			// The world chat's client is left behind with its page.
+			Tap("HomeMenu.OpenPhotonTchat");
+			Tap("PagePhotonTchat.BackTrigger");
 			Tap("Header.OpenMenu");
 			Tap("GeneralMenu.Logout");
 
-			// Sent while I am logged out: it reaches me when I log in again, unread.
+			// Sent while I am logged out, 11 s later: it reaches me when I log in again, unread.
+			Game.Frames(11 * 30);
 			new OtherChat(bravo).Client.SendPrivateMessage(me.GamerId, OtherChat.Message(bravo, "Fight at noon?"));
 			Game.Type("Login.email", "me@example.com");
 			Game.Type("Login.password", "secret");

@@ -1,9 +1,11 @@
 // Stand-in for Photon Chat (namespace ExitGames.Client.Photon.Chat). One in-process chat server is
 // shared by every ChatClient of the process: it keeps each channel's history and who is subscribed.
-// As over a network, answers and messages reach a client's listener on its next Service() call.
+// As over a network, answers and messages reach a client's listener on its next Service() call; a client whose
+// Service() has not run for DisconnectTimeout seconds (a page that is gone) is dropped as a peer that stopped answering.
 using System;
 using System.Collections.Generic;
 using ExitGames.Client.Photon;
+using UnityEngine;
 
 namespace ExitGames.Client.Photon.Chat
 {
@@ -81,6 +83,15 @@ namespace ExitGames.Client.Photon.Chat
 			// Private lines whose addressee was not connected: addressee, sender, message as sent.
 			public static readonly List<Tuple<string, string, object>> Kept = new List<Tuple<string, string, object>>();
 
+			public const float DisconnectTimeout = 10f;
+
+			// The clients still answering: the others are dropped.
+			public static List<ChatClient> Live()
+			{
+				Clients.RemoveAll(c => Time.realtimeSinceStartup - c.lastService > DisconnectTimeout);
+				return Clients;
+			}
+
 			public static List<KeyValuePair<string, object>> Channel(string name)
 			{
 				List<KeyValuePair<string, object>> history;
@@ -94,6 +105,7 @@ namespace ExitGames.Client.Photon.Chat
 		readonly Queue<Action> incoming = new Queue<Action>();
 		readonly HashSet<string> subscriptions = new HashSet<string>();
 		ChatState state = ChatState.Uninitialized;
+		float lastService;
 
 		public readonly Dictionary<string, ChatChannel> PublicChannels = new Dictionary<string, ChatChannel>();
 		public readonly Dictionary<string, ChatChannel> PrivateChannels = new Dictionary<string, ChatChannel>();
@@ -116,6 +128,7 @@ namespace ExitGames.Client.Photon.Chat
 		{
 			UserId = authValues != null && !string.IsNullOrEmpty(authValues.UserId) ? authValues.UserId : Guid.NewGuid().ToString();
 			State = ChatState.ConnectingToFrontEnd;
+			lastService = Time.realtimeSinceStartup;
 			incoming.Enqueue(() =>
 			{
 				if (!Server.Clients.Contains(this))
@@ -132,6 +145,7 @@ namespace ExitGames.Client.Photon.Chat
 
 		public void Service()
 		{
+			lastService = Time.realtimeSinceStartup;
 			// Only what had arrived before this call; answers to calls made meanwhile wait for the next one.
 			for (int n = incoming.Count; n > 0 && incoming.Count > 0; n--)
 				incoming.Dequeue()();
@@ -204,7 +218,7 @@ namespace ExitGames.Client.Photon.Chat
 			}
 			KeyValuePair<string, object> sent = new KeyValuePair<string, object>(UserId, PhotonPeer.ToWire(message));
 			Server.Channel(channelName).Add(sent);
-			foreach (ChatClient client in Server.Clients)
+			foreach (ChatClient client in Server.Live())
 				if (client.subscriptions.Contains(channelName))
 					client.Receive(channelName, new List<KeyValuePair<string, object>> { sent });
 			return true;
@@ -215,7 +229,7 @@ namespace ExitGames.Client.Photon.Chat
 			if (!CanChat || string.IsNullOrEmpty(target))
 				return false;
 			object wire = PhotonPeer.ToWire(message);
-			foreach (ChatClient client in Server.Clients)
+			foreach (ChatClient client in Server.Live())
 				if (client == this || client.UserId == target)
 					client.ReceivePrivate(UserId, client == this ? target : UserId, wire);
 			// An addressee who is not connected gets it when his client connects.
