@@ -48,17 +48,16 @@ namespace BraneBex
         }
 
         /// <summary>
-        /// Starts the thread, then checks Update every interval seconds until the job is done.
+        /// Starts the thread, then checks Update, and again every interval seconds until the job is done.
         /// </summary>
         public IEnumerator WaitFor(float interval)
         {
             new Thread(Run).Start();
 
-            do
+            while (!Update())
             {
                 yield return new WaitForSeconds(interval);
             }
-            while (!Update());
         }
 
         private void Run()

@@ -169,7 +169,7 @@ namespace I2.Loc
 			return 5;
 		}
 
-		// Null when no source knows the term.
+		// Empty when no source knows the term.
 		public static string GetTermTranslation(string Term, bool FixForRTL = true, int maxLineLengthForRTL = 0, bool ignoreRTLnumbers = true,
 			bool applyParameters = false, GameObject localParametersRoot = null, string overrideLanguage = null)
 		{
@@ -178,7 +178,7 @@ namespace I2.Loc
 			foreach (LanguageSource source in Sources)
 				if (source.TryGetTranslation(Term, language, out translation))
 					return translation;
-			return null;
+			return string.Empty;
 		}
 
 		// Re-applies translations to Localize components; the game places none (it reads terms with
