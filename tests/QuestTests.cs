@@ -91,6 +91,7 @@ namespace Tests
 			Assert.False(QuestButton(0, 0).gameObject.activeInHierarchy);
 			// The opened chapter shows its first quest, new; the next ones stay locked.
 			Tap("ChapterHeaderItem.OnPressed");
+			Assert.Contains("questTitle = The road", Show());
 			Assert.True(QuestButton(0, 0).gameObject.activeInHierarchy && QuestButton(0, 0).notification.activeSelf);
 			Assert.False(QuestButton(0, 1).gameObject.activeInHierarchy);
 			// A long press presents the chapter.
