@@ -128,7 +128,6 @@ namespace ExitGames.Client.Photon.Chat
 		{
 			UserId = authValues != null && !string.IsNullOrEmpty(authValues.UserId) ? authValues.UserId : Guid.NewGuid().ToString();
 			State = ChatState.ConnectingToFrontEnd;
-			lastService = Time.realtimeSinceStartup;
 			incoming.Enqueue(() =>
 			{
 				if (!Server.Clients.Contains(this))
