@@ -69,8 +69,18 @@ namespace Tests
 		[Fact]
 		public void LostFightsCostLivesUntilTheyAreRefilledAndGivingUpEndsTheStreak()
 		{
-			Gamer gamer = InTheArena();
-			// A swipe to the seventh band: two mercenaries two levels up, too strong for the tutorial's team.
+			Player.AtHome();
+			Gamer gamer = Player.Me;
+			// The battle made on the server before the arena opens, its seventh band's mercenaries turned into
+			// character 20 (30000 HP, 400 ATK), which beats the tutorial's team every time.
+			GameServer.Instance.RunBatch(gamer.GamerId, "createCastleBattle", Bundle.CreateObject());
+			Bundle config = Config(gamer);
+			foreach (Bundle o in config["teams"][6]["pool_opponents"].AsArray())
+				foreach (var stat in EventRun.CatalogueMerc(GameServer.Instance, 20, o["level"].AsInt()).AsDictionary()) o[stat.Key] = stat.Value;
+			gamer.Vfs["user_castle_battle_config"] = config.ToJson();
+			Tap("HomeMenu.GotoArena");
+			Tap("PopupGenericEvent.WantToStart");
+			// A swipe to the seventh band.
 			UnityEngine.Object.FindObjectOfType<CastleBattleMenu>().opponentClampSlider.Select(6);
 			Game.Wait();
 			Assert.Contains("opponentName = Mercenary band 7", Game.Show());
