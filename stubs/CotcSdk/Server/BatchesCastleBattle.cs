@@ -189,7 +189,7 @@ namespace CotcSdk.Server {
 				foreach (string unit in EventRun.Currencies) if (row[unit].AsInt() > 0) rewards[unit] = row[unit].AsInt();
 				Bundle msg = Bundle.CreateObject("type", "NEWS");
 				msg["title"] = row["name"].AsString();
-				msg["desc"] = threshold + " castle battle points.";
+				msg["desc"] = "PARTICIPATION_REWARD_DESC";
 				msg["from"] = "BraneBex";
 				msg["link"] = "";
 				msg["mercenary_id"] = InboxRules.HeldMerc(this, player, row["merc_id"].AsInt(-1));

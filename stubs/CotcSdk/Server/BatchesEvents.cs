@@ -50,7 +50,7 @@ namespace CotcSdk.Server {
 					foreach (string unit in EventRun.Currencies) if (row[unit].AsInt() > 0) rewards[unit] = row[unit].AsInt();
 				Bundle msg = Bundle.CreateObject("type", "NEWS");
 				msg["title"] = "Event rewards";
-				msg["desc"] = "Rank " + rank + ", tier " + tier + ".";
+				msg["desc"] = "EVENT_REWARDS_DESC";
 				msg["from"] = "BraneBex";
 				msg["link"] = "";
 				msg["mercenary_id"] = InboxRules.HeldMerc(this, player, ev["merc_id_tier" + tier].AsInt(-1));
