@@ -15,10 +15,12 @@ namespace Tests
 {
 	public class ArenaTests
 	{
-		static Gamer InTheArena()
+		// A new player in the arena; onServer runs on the server stand-in before the arena opens.
+		static Gamer InTheArena(System.Action<Gamer> onServer = null)
 		{
 			Player.AtHome();
 			Gamer gamer = Player.Me;
+			onServer?.Invoke(gamer);
 			Tap("HomeMenu.GotoArena");
 			Tap("PopupGenericEvent.WantToStart");
 			return gamer;
@@ -69,17 +71,16 @@ namespace Tests
 		[Fact]
 		public void LostFightsCostLivesUntilTheyAreRefilledAndGivingUpEndsTheStreak()
 		{
-			Player.AtHome();
-			Gamer gamer = Player.Me;
 			// The battle made on the server before the arena opens, its seventh band's mercenaries turned into
 			// character 20 (30000 HP, 400 ATK), which beats the tutorial's team every time.
-			GameServer.Instance.RunBatch(gamer.GamerId, "createCastleBattle", Bundle.CreateObject());
-			Bundle config = Config(gamer);
-			foreach (Bundle o in config["teams"][6]["pool_opponents"].AsArray())
-				foreach (var stat in EventRun.CatalogueMerc(GameServer.Instance, 20, o["level"].AsInt()).AsDictionary()) o[stat.Key] = stat.Value;
-			gamer.Vfs["user_castle_battle_config"] = config.ToJson();
-			Tap("HomeMenu.GotoArena");
-			Tap("PopupGenericEvent.WantToStart");
+			Gamer gamer = InTheArena(g =>
+			{
+				GameServer.Instance.RunBatch(g.GamerId, "createCastleBattle", Bundle.CreateObject());
+				Bundle config = Config(g);
+				foreach (Bundle o in config["teams"][6]["pool_opponents"].AsArray())
+					foreach (var stat in EventRun.CatalogueMerc(GameServer.Instance, 20, o["level"].AsInt()).AsDictionary()) o[stat.Key] = stat.Value;
+				g.Vfs["user_castle_battle_config"] = config.ToJson();
+			});
 			// A swipe to the seventh band.
 			UnityEngine.Object.FindObjectOfType<CastleBattleMenu>().opponentClampSlider.Select(6);
 			Game.Wait();
