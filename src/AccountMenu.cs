@@ -218,8 +218,8 @@ namespace BraneBex
 				if(user_login_network == LoginNetwork.ColdCraft && haveFacebook != 1)
 				{
 
-					// The outcome of the Link call is forwarded into this promise, but nothing
-					// reads it afterwards.
+					// This promise is not read. The outcome of the Link call is returned into
+					// the chain below instead.
 					Promise<Done> task = new Promise<Done> ();	
 					CotcFacebookIntegration cotcFB = FindObjectOfType<CotcFacebookIntegration>();
 					cotcFB.LoginToFacebook(new List<string>() { "public_profile", "email", "user_friends" })
@@ -245,7 +245,7 @@ namespace BraneBex
 					.Then (aToken => {
 						string fbId = aToken.UserId;
 						string fbToken = aToken.TokenString;
-						Singleton<CotCManager>.Instance.Gamer.Account.Link (LoginNetwork.Facebook, fbId, fbToken).ForwardTo<Done> (task);
+						return Singleton<CotCManager>.Instance.Gamer.Account.Link (LoginNetwork.Facebook, fbId, fbToken);
 					})
 						.Done(result =>
 					{
@@ -279,7 +279,7 @@ namespace BraneBex
 						.Then (aToken => {
 						string fbId = aToken.UserId;
 						string fbToken = aToken.TokenString;
-						Singleton<CotCManager>.Instance.Gamer.Account.Convert(LoginNetwork.Facebook, fbId, fbToken).ForwardTo<Done> (task);
+						return Singleton<CotCManager>.Instance.Gamer.Account.Convert(LoginNetwork.Facebook, fbId, fbToken);
 					})
 						.Done(result =>
 					{
