@@ -127,9 +127,10 @@ namespace BraneBex
 			{
 				if (AdColony.IsVideoAvailable(lPlc.zoneID))
 				{
-					// From here on, the caller's callback receives finished events instead of
-					// OnVideoFinished, and a null callback clears the handler.
-					AdColony.OnVideoFinished = callback;
+					// The caller's callback, if any, receives finished events after
+					// OnVideoFinished.
+					AdColony.OnVideoFinished = OnVideoFinished;
+					AdColony.OnVideoFinished += callback;
 					AdColony.ShowVideoAd(lPlc.zoneID);
 				}
 				else
