@@ -55,7 +55,7 @@ namespace BraneBex
             if (_inboxElem["type"] == "NEWS")
             {
                 // A NEWS link containing "http" is opened in the browser and nothing is claimed.
-                if (_inboxElem["link"].AsString(null).Contains("http"))//EN Open URL
+                if (_inboxElem["link"].AsString("").Contains("http"))//EN Open URL
                 {
                     Application.OpenURL(_inboxElem["link"]);
                     return;
