@@ -1507,7 +1507,7 @@ namespace BraneBex
 				}
 				
 				// With no currency of either kind the right button is turned into a shortcut to
-				// buying diamonds, and the popup object is set inactive before ShowPopup is
+				// buying diamonds, and that button is shown again before ShowPopup is
 				// called.
 				if (diamonds == 0 && miniDiamonds == 0)
 				{
@@ -1521,7 +1521,7 @@ namespace BraneBex
 						Singleton <MenuManager>.Instance.HidePopup (popupScript, false);
 					});
 					
-					popupScript.gameObject.SetActive (false);
+					popupScript.buttonRight.gameObject.SetActive (true);
 				}
 				else
 				{
