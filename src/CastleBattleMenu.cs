@@ -504,7 +504,7 @@ namespace BraneBex
 				slotStreakBonus.SetActive(false);
 			}
 
-			// When no retry is pending, the fight buttons are forced on here even if the current
+			// When no retry is pending, the fight buttons are turned on here unless the current
 			// opponent is defeated.
 			bool buttonGoInteractableState = fightButton.interactable;
 
@@ -527,7 +527,7 @@ namespace BraneBex
 
 				Menu footerScript = Singleton<MenuManager>.Instance.GetMenu(MenuManager.FOOTER);
 				Singleton<MenuManager>.Instance.StartCoroutine(Singleton<MenuManager>.Instance.ActiveButtonsCoroutine(footerScript));
-				buttonGoInteractableState = true;
+				buttonGoInteractableState = (Singleton<CastleBattleManager>.Instance.mCastleBattleConfig == null) || !Singleton<CastleBattleManager>.Instance.mCastleBattleConfig.teams[Singleton<CastleBattleManager>.Instance.opponentId].isDefeated;
 
 			}
 
