@@ -209,6 +209,8 @@ namespace BraneBex
 			// The owned-mercenary id is set to -1 so no owned record is used and the weapon and
 			// lock sections stay hidden.
 			mIsShowingGlobalCharacter = true;
+			mIsShowingCastleBattleOpponent = false;
+			mCBOpponent = null;
 			mGlobalCharacterID = globalCharacterID;
 			user_mercenary_id = -1;
 			maxStats = _maxStats;
