@@ -184,7 +184,7 @@ namespace BraneBex
                 }
 
                 // The walk stops at next_evo 0 or below, or at an id that cannot be found.
-                while (character.next_evo > 0)
+                while (character.next_evo > 0 && character.next_evo != character.merc_id)
                 {
                     character = Singleton<CharacterManager>.Instance.characters.Find(Item => Item.merc_id == character.next_evo);
 
@@ -225,7 +225,12 @@ namespace BraneBex
                 {
                     break;
                 }
-                character = Singleton<CharacterManager>.Instance.characters.Find(Item => Item.merc_id == character.next_evo);
+                Character nextCharacter = Singleton<CharacterManager>.Instance.characters.Find(Item => Item.merc_id == character.next_evo);
+                if (nextCharacter == null)
+                {
+                    break;
+                }
+                character = nextCharacter;
                 loopSafe--;
 				if(loopSafe <= 0)
 				{
@@ -310,6 +315,11 @@ namespace BraneBex
                 int hp = Mathf.FloorToInt((float)charStats["HP"] * 1.2f);
 
                 character = Singleton<CharacterManager>.Instance.characters.Find(Item => Item.merc_id == character.next_evo);
+
+                if (character == null)
+                {
+                    break;
+                }
 
                 charStats["ATK"] = atk + 39 * (int)Singleton <PersistentDatasManager>.Instance.mMercenaryXpLevelUpConfig["MercenaryGainPerLevelUp"][character.class_id - 1]["merc_atk_increase"];
                 charStats["HP"] = hp + 39 * (int)Singleton<PersistentDatasManager>.Instance.mMercenaryXpLevelUpConfig["MercenaryGainPerLevelUp"][character.class_id - 1]["merc_hp_increase"];
