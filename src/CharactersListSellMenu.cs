@@ -288,8 +288,42 @@ namespace BraneBex
 			mercenariesID.Remove(mercID);
 			
 			nbSelected.text = mercenariesID.Count + "/" + nbMercsFiltered;
-			// The gold total is reset to 0 rather than recomputed, even when IDs remain selected.
-			costGold.text = "0";
+			// The totals are recomputed from the IDs that remain selected.
+			bool rarePlus = false;
+			PersistentDatasManager.Mercenary merc = null;
+			CharacterManager.Character globalCharacter = null;
+			int price = 0;
+			double levelCoeff = (double)Singleton<GameManager>.Instance.mGameExpenses["LevelPrice"][0]["Level"];
+			costEmerald = 0;
+			foreach(int mercId in mercenariesID)
+			{
+				merc = Singleton<PersistentDatasManager>.Instance.mUserMercenaries.Find(Item => Item.ID == mercId);
+				if (merc != null)
+				{
+					globalCharacter = Singleton<CharacterManager>.Instance.characters.Find(Item => Item.merc_id == merc.characterID);
+
+					if (globalCharacter != null)
+					{
+						int rarityPrice = (int)Singleton<GameManager>.Instance.mGameExpenses["RarityPrice"][globalCharacter.merc_rarity-1]["Value"];
+						int evoPrice = (int)Singleton<GameManager>.Instance.mGameExpenses["EvoPrice"][Utility.evoMapping[globalCharacter.merc_evo]-1]["Value"];
+
+						double mercPrice = rarityPrice + evoPrice;
+
+						mercPrice += levelCoeff * merc.level;
+
+						price += (int)Math.Floor(mercPrice / 100 * costRecruitPack);
+						costEmerald += (int)Singleton<GameManager>.Instance.mGameExpenses["EmeraldGain"][globalCharacter.merc_rarity-1]["Emerald"];
+
+						if (globalCharacter.merc_rarity > 1)
+						{
+							rarePlus = true;
+						}
+					}
+				}
+			}
+
+			costGold.text = price.ToString("N00", Utility.GetCurrentCultureInfo());
+			containerSelectRarePlus.SetActive(rarePlus);
 
 			if (mercenariesID.Count > 0)
 			{
