@@ -433,7 +433,7 @@ namespace BraneBex
 					// index equals the number of inspector channels here, so the raid channel
 					// takes the last slot.
 					channelsToJoin[index] = "raid_guild_" + (string)Singleton<RaidBossManager>.Instance.mRaidBossConfig["teamOwnerId"];
-					this.channelToggles.Add(channelsToJoin[index], this.channelRaidGuild);
+					this.channelToggles[channelsToJoin[index]] = this.channelRaidGuild;
 					this.channelRaidGuild.gameObject.SetActive(true);
 					this.channelRaidGuild.GetComponent<ChannelSelector>().Channel = channelsToJoin[index];
 				}
