@@ -405,12 +405,17 @@ namespace BraneBex
             listContainer.GetComponent<RectTransform>().anchoredPosition = lCurrentPosition;
 
             mlastPosition = Input.mousePosition;
-            // Clamp to the page the container has at its right end; needs max of at least 1.
-            float xMax = listContainer.transform.GetChild(max - 1).localPosition.x;
+            // Clamp between the first and the last page; needs max of at least 1.
+            float xMin = -listContainer.transform.GetChild(max - 1).localPosition.x;
+            float xMax = -listContainer.transform.GetChild(0).localPosition.x;
             Vector3 lDrag = listContainer.GetComponent<RectTransform>().anchoredPosition;
             if (lDrag.x > xMax)
             {
                 listContainer.GetComponent<RectTransform>().anchoredPosition = new Vector3(xMax, lDrag.y, lDrag.z);
+            }
+            else if (lDrag.x < xMin)
+            {
+                listContainer.GetComponent<RectTransform>().anchoredPosition = new Vector3(xMin, lDrag.y, lDrag.z);
             }
         }
 
