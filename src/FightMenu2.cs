@@ -755,7 +755,6 @@ namespace BraneBex
                     {
                         StartCoroutine(mercenaries[mercIndex].UpdateLife());
                     }
-                    iSlotMerc++;
                 }
                 else
                 {
@@ -2650,6 +2649,7 @@ namespace BraneBex
             isRaidBossFight = false;
             isTowerGatesFight = true;
             isScoreAttackFight = false;
+            isTutoFight = false;
             animator.SetInteger("TransitionIndex", 1);
             Singleton<MenuManager>.Instance.ShowMenu(this);
             Singleton<SoundManager>.Instance.PlaySingle(SFXShowFight);
