@@ -358,6 +358,7 @@ namespace BraneBex
                 {
                     CotcException cotcException = (CotcException)ex;
                     Utility.LogError("Failed: " + cotcException.ErrorCode + " (" + cotcException.HttpStatusCode + ")");
+                    synchFunction = null;
                     GameManager.Instance.WaitForConnection(() => {
                         MenuManager.Instance.ShowPopup(typeof(Support).Name, false);
                     });
