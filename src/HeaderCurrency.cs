@@ -76,6 +76,12 @@ namespace BraneBex
             StartCoroutine(UpdateTimer());            
         }
 
+        private void OnDisable()
+        {
+            StopAllCoroutines();
+            timerStarted = false;
+        }
+
         /// <summary>
         /// Ticks every 0.9 s in both states; timeStep is tracked but does not change the wait used.
         /// </summary>
