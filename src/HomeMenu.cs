@@ -759,13 +759,12 @@ namespace BraneBex
                         int index =  Utility.professionMapping[EventManager.Instance.mPowerWarpsEvent["profession"]];
                         powerWarpProfessionIcon.sprite = ResourceManager.Instance.GetSprite("PICTO_JOB_" + index);
                     }
-                    // The multiplier is truncated to an int before comparison, so 1.5 counts as
-                    // not above 1 and leaves the text unchanged. When both ATK and HP are above 1,
-                    // HP overwrites ATK.
-                    if ((int)EventManager.Instance.mPowerWarpsEvent["ATK_multiplier"] > 1) {
+                    // The multiplier is compared as a float, so 1.5 counts as above 1. When both
+                    // ATK and HP are above 1, HP overwrites ATK.
+                    if (EventManager.Instance.mPowerWarpsEvent["ATK_multiplier"].AsFloat(0) > 1) {
                         powerWarpBuffText.text = "ATK x" + Utility.FloatToString(EventManager.Instance.mPowerWarpsEvent["ATK_multiplier"].AsFloat(0), 1);
                     }
-                    if ((int)EventManager.Instance.mPowerWarpsEvent["HP_multiplier"] > 1) {
+                    if (EventManager.Instance.mPowerWarpsEvent["HP_multiplier"].AsFloat(0) > 1) {
                         powerWarpBuffText.text = "HP x" + Utility.FloatToString(EventManager.Instance.mPowerWarpsEvent["HP_multiplier"].AsFloat(0), 1);
                     }
                     pw_end_date = Utility.FromUnixTime((long)EventManager.Instance.mPowerWarpsEvent["end_date"]);
