@@ -251,7 +251,7 @@ namespace BraneBex
                 {
                     // NEWS without a link, rewards, character or weapon has nothing to act on and
                     // is skipped; it is not counted in either total.
-                    if (!Singleton<PersistentDatasManager>.Instance.mUserInbox[i]["link"].AsString(null).Contains("http") &&
+                    if (!Singleton<PersistentDatasManager>.Instance.mUserInbox[i]["link"].AsString("").Contains("http") &&
                         Singleton<PersistentDatasManager>.Instance.mUserInbox[i]["rewards"].Type != Bundle.DataType.Object &&
                         Singleton<PersistentDatasManager>.Instance.mUserInbox[i]["mercenary_id"] == -1 &&
                         Singleton<PersistentDatasManager>.Instance.mUserInbox[i]["weapon_id"] == -1)
@@ -395,8 +395,8 @@ namespace BraneBex
 
         public void AcceptAll()
         {
-            // Counts type "news" in lower case, while the rest of the code uses "NEWS".
-            var nbNews = Singleton<PersistentDatasManager>.Instance.mUserInbox.FindAll(Item => Item["type"] == "news").Count;
+            // Counts messages of type "NEWS", as used in the rest of the code.
+            var nbNews = Singleton<PersistentDatasManager>.Instance.mUserInbox.FindAll(Item => Item["type"] == "NEWS").Count;
             var nbTotal = Singleton<PersistentDatasManager>.Instance.mUserInbox.Count;
             if (nbTotal == 0)
             {
@@ -435,16 +435,16 @@ namespace BraneBex
                 this.OpenPopupFullChest();
                 return;
             }
-            // With only news left, accept-all opens only if at least one has a "reward" object;
+            // With only news left, accept-all opens only if at least one has a "rewards" object;
             // otherwise it quietly does nothing.
             if (nbTotal == nbNews)
             {
-                var _lst = Singleton<PersistentDatasManager>.Instance.mUserInbox.FindAll(Item => Item["type"] == "news");
+                var _lst = Singleton<PersistentDatasManager>.Instance.mUserInbox.FindAll(Item => Item["type"] == "NEWS");
                 var _one_reward_news_available = false;
 
                 foreach (var item in _lst)
                 {
-                    if (item["reward"].Type == Bundle.DataType.Object)
+                    if (item["rewards"].Type == Bundle.DataType.Object)
                     {
                         _one_reward_news_available = true;
                     }

@@ -151,12 +151,12 @@ namespace Tests
 		public void AcceptAllDoesNothingForNewsWithoutReward()
 		{
 			AtHome();
-			Send(Message("news", null));
+			Send(Message("NEWS", null));
 			// Everything else accepted: the news comes back alone with the inbox.
 			OpenInbox();
 			Tap("InboxMenuList.AcceptAll");
 			Tap("PopupInboxAcceptAll.AcceptAll");
-			Assert.Equal("news", PlayerStore.Inbox(Me).AsArray().Single()["type"].AsString());
+			Assert.Equal("NEWS", PlayerStore.Inbox(Me).AsArray().Single()["type"].AsString());
 			Tap("InboxMenuList.AcceptAll");
 			Assert.DoesNotContain("popup: PopupInboxAcceptAll", Game.Show());
 			Assert.Equal(1, Messages());
