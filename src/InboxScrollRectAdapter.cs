@@ -380,9 +380,8 @@ namespace BraneBex
                     newOrRecycled.modelView.rarity.gameObject.SetActive(false);
 
                     // A link containing "http" wins over rewards and gives the Read style.
-                    // AsString(null) suggests a non-string link yields null, so Contains would
-                    // then throw.
-                    if ( Singleton<PersistentDatasManager>.Instance.mUserInbox[iMsg]["link"].AsString(null).Contains("http") )
+                    // A missing link reads as an empty link.
+                    if ( Singleton<PersistentDatasManager>.Instance.mUserInbox[iMsg]["link"].AsString("").Contains("http") )
                     {
                         newOrRecycled.modelView.buttonText.text = _Params.buttonTextLocRead;
                         
