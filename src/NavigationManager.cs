@@ -297,6 +297,7 @@ namespace BraneBex {
 				}
 
 				popupScript.textButtonRight.text = LocalizationManager.GetTermTranslation("UI/BTN_OK");
+				popupScript.buttonRight.gameObject.SetActive(true);
 				popupScript.buttonLeft.gameObject.SetActive(false);
 				Singleton<MenuManager>.Instance.ShowPopup(popupScript,false);
 				return;
