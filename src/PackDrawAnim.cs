@@ -77,6 +77,7 @@ namespace BraneBex
             nbTirages = buyPackMenu.characterIDWin.Count;
 
             BGAnim.SetActive(true);
+            characterFullTop.enabled = true;
 
             UpdateContent();
 
