@@ -106,8 +106,11 @@ namespace BraneBex
 				if(mercId > 0)
 				{
 					mercMax = Singleton<CharacterManager>.Instance.GetCharacterMaxEvo(mercId);
-					mercFull[clampSlider.currentIndex].enabled = true;
-					mercFull[clampSlider.currentIndex].sprite = Singleton<ResourceManager>.Instance.GetSprite("character_"+mercMax.merc_id.ToString("D5"));
+					if(mercMax != null)
+					{
+						mercFull[clampSlider.currentIndex].enabled = true;
+						mercFull[clampSlider.currentIndex].sprite = Singleton<ResourceManager>.Instance.GetSprite("character_"+mercMax.merc_id.ToString("D5"));
+					}
 				}
 
 				// Stores the shown featured pack id in the user data each time a slide is about to
