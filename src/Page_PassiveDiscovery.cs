@@ -191,11 +191,19 @@ namespace BraneBex
                     pairingItem.characterIDs[index].Add(character.merc_id);
                 }
 
+                if (characters.Count == 0)
+                {
+                    pairingItem.weaponsIcon[index].gameObject.SetActive(true);
+                    pairingItem.weaponsIcon[index].UpdateInfos(globalWeapon);
+                    ++index;
+                    continue;
+                }
+
                 pairingItem.mercsIcon[index].gameObject.SetActive(true);
                 pairingItem.weaponsIcon[index].gameObject.SetActive(true);
 
                 // Shows the first character using this weapon code; a weapon with no such
-                // character throws here.
+                // character shows only its weapon icon.
                 pairingItem.mercsIcon[index].UpdateInfos(characters[0], false, false, true);
 
                 // The icon is marked active only when the player owns that character.
