@@ -29,6 +29,7 @@ namespace BraneBex
         private void OnBatchError(Exception exception)
         {
             Utility.LogError("Failed get team");
+            gameObject.SetActive(false);
         }
 
         public void InviteAlly()
@@ -133,8 +134,8 @@ namespace BraneBex
                 buttonFriendFight.gameObject.SetActive(true);
             }
 
-			// The card is only activated when the batch succeeds; on error it stays as it was and
-			// only a log is written.
+			// The card is only activated when the batch succeeds; on error it is hidden and
+			// a log is written.
 			Bundle bundle = Bundle.CreateObject();
 			bundle["gamerId"] = gamerId;
 			// Batch API to get team
