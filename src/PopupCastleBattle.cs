@@ -120,6 +120,7 @@ public class PopupCastleBattle : Popup {
 
 		var mercInfo = CharacterManager.Instance.GetCharacterMaxEvo(cbMercId);
 		if (mercInfo != null) {
+			fullCharacterTop.gameObject.SetActive(true);
 			// Sprite ids are zero-padded to five digits, e.g. merc 42 gives "character_00042";
 			// localization keys use two digits.
 			fullCharacterTop.sprite = ResourceManager.Instance.GetSprite("character_" + mercInfo.merc_id.ToString("D5"));
@@ -173,8 +174,7 @@ public class PopupCastleBattle : Popup {
 				levitationAnimator.enabled = false;
 			}
 		} else {
-			// Only the image is hidden; it is never shown again in this method, so a later event
-			// with a valid hero still has it hidden.
+			// Only the image is hidden; a later event with a valid hero shows it again.
 			fullCharacterTop.gameObject.SetActive(false);
 		}
 
@@ -187,6 +187,7 @@ public class PopupCastleBattle : Popup {
 		}
 		
 		if (weapon != null) {
+			fullWeaponTop.gameObject.SetActive(true);
 			fullWeaponTop.sprite = ResourceManager.Instance.GetSprite("weapon_" + weaponID.ToString("D5"));
 			textWeaponName.text = LocalizationManager.GetTermTranslation("Weapons/weapon_name_" + weaponID.ToString("D2"));
 			textWeaponATK.text = Mathf.FloorToInt(weapon.w_max_atk).ToString("N00", Utility.GetCurrentCultureInfo());
