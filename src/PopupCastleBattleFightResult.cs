@@ -51,8 +51,8 @@ namespace BraneBex
         public float jaugeIncreaseSpeed = 1f;
         private float jaugeIncreaseNormalizedSpeed = 1000f;
         /// <summary>
-        /// Accumulated XP from every reward line of the fight; it is never reset in this class, so
-        /// a second Enter on the same instance adds on top of the previous total.
+        /// Accumulated XP from every reward line of the fight; it is reset at the start of each
+        /// Enter before the rewards are summed.
         /// </summary>
         private float player_xp_gained;
 
@@ -121,6 +121,7 @@ namespace BraneBex
             IsReady = true;
             slotLevelUp.SetActive(false);
             sliderXP.value = 0;
+            player_xp_gained = 0;
             Singleton<CastleBattleManager>.Instance.wantAllOut = false;
 
             // Transition 1 is used when coming from FightMenu2 or from no menu at all, 0 for any
