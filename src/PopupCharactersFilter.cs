@@ -96,6 +96,13 @@ public class PopupCharactersFilter : Popup {
 	/// Sets only the toggles and the sort id; nothing is saved until Validate.
 	/// </summary>
 	public void Reset() {
+		for (int i = 0; i < filterProp.childCount; ++i) {
+			filterProp.GetChild(i).GetComponent<Toggle>().isOn = false;
+		}
+		var f = filterProp.Find("TOGGLE_TEXT_NEW");
+		if (f != null) {
+			f.GetComponent<Toggle>().isOn = true;
+		}
 		sortActif = "NEW";
 		filterWeapon.isOn = false;
 		filterNoWeapon.isOn = false;
