@@ -231,6 +231,7 @@ public class PopupChestRewards : Popup
 			WeaponsManager.Weapon _weapon = Singleton<WeaponsManager>.Instance.weapons.Find(Item => Item.weapon_id == weaponID);
 			if(_weapon != null)
 			{
+				fullWeaponSprite.gameObject.SetActive(true);
 				fullWeaponSprite.sprite = Singleton<ResourceManager>.Instance.GetSprite("weapon_" + weaponID.ToString("D5"));
 				weaponName.text = LocalizationManager.GetTermTranslation("Weapons/weapon_name_" + weaponID.ToString("D2"));
 				weaponMaxATK.text = Mathf.FloorToInt(_weapon.w_max_atk).ToString("N00", Utility.GetCurrentCultureInfo());
@@ -497,7 +498,7 @@ public class PopupChestRewards : Popup
 		// ad.
 		if((type == "wood" && !costWoodContainer.activeSelf) || (type == "gold" && !costGoldContainer.activeSelf))
 		{
-			ConfirmOpenChest(type, true);
+			ConfirmOpenChest(type);
 		}
 		else
 		{
