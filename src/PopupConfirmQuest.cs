@@ -100,6 +100,7 @@ namespace BraneBex
                 }
 
                 bool isCurrentQuestNoPotions = false;
+                noPotionIcon.SetActive(false);
                 if (Singleton<EventManager>.Instance.mNoPotionsQuests != null && !Singleton<EventManager>.Instance.mNoPotionsQuests.IsEmpty)
                 {
                     var quests = Singleton<EventManager>.Instance.mNoPotionsQuests["quest_id"].AsArray();
