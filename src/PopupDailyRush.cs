@@ -65,8 +65,8 @@ namespace BraneBex
             // The empty placeholder is turned on here, and nothing in this class turns it off.
             nextEmpty.SetActive(true);
 
-            // An empty list leaves dr_end_date at its earlier value. UpdateContent only checks for
-            // null and then reads entry 0, so an empty list throws there.
+            // An empty list leaves dr_end_date at its earlier value. UpdateContent treats an empty
+            // list the same as a null one.
             if (Singleton<EventManager>.Instance.mDailyRush != null && Singleton<EventManager>.Instance.mDailyRush.Count != 0)
                 dr_end_date = Utility.FromUnixTime(Singleton<EventManager>.Instance.mDailyRush[0].dr_end_date);
 
@@ -76,7 +76,7 @@ namespace BraneBex
         public override void UpdateContent()
         {
             base.UpdateContent();
-            if (Singleton<EventManager>.Instance.mDailyRush == null)
+            if (Singleton<EventManager>.Instance.mDailyRush == null || Singleton<EventManager>.Instance.mDailyRush.Count == 0)
             {
                 dailyRushTimeLeft.gameObject.SetActive(false);
 
