@@ -36,10 +36,10 @@ namespace BraneBex
         {
             base.Leave();
             
-            // Leave nulls both lists while Enter only appends to them, so reopening this same
-            // instance would throw in UpdateIconCount.
-            mapping     = null;
-            qtyReward   = null;
+            // Leave resets both lists because Enter only appends to them, so reopening this same
+            // instance starts from empty totals.
+            mapping     = new List<String>();
+            qtyReward   = new List<int>();
 
 
         }
