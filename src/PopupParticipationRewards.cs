@@ -100,8 +100,8 @@ namespace BraneBex
                     nodeLoopBonus.SetActive(false);
             }
             // One win gives no bonus. Each pair of wins adds 5% attack; health trails one pair
-            // behind. Example: 4 wins gives +10% atk and +5% hp, 5 wins gives the same, 8 wins
-            // gives +20% atk and +15% hp.
+            // behind on an even count and equals attack on an odd one. Example: 4 wins gives
+            // +10% atk and +5% hp, 5 wins gives +10% and +10%, 8 wins gives +20% atk and +15% hp.
             if (nbWinStreak > 1)
             {
                 if (nbWinStreak % 2 == 0)
@@ -117,7 +117,7 @@ namespace BraneBex
                 }
                 atkBonus.text = "+" + atkBonusCalcul + "%";
                 hpBonus.text = "+" + hpBonusCalcul + "%";
-                // With 2 or 3 wins the health bonus is 0, so only the attack row is shown.
+                // With 2 wins the health bonus is 0, so only the attack row is shown.
                 if (atkBonusCalcul > 0)
                     nodeAtkBonus.SetActive(true);
                 if (hpBonusCalcul > 0)
@@ -136,6 +136,7 @@ namespace BraneBex
             int index = 1;
             reachAParticipationLevel = false;
             int parseId;
+            int lastReachedId = -1;
             int cb_reward_id = (int)Singleton<EventManager>.Instance.mCastleBattle["cb_reward_id"];
             for (parseId = 0; parseId < Singleton<CastleBattleManager>.Instance.mCastleBattleTierRewards.Count; parseId++)
             {
@@ -156,12 +157,12 @@ namespace BraneBex
                         if ((long)parameter <= LeaderboardMenu.currentScore)
                         {
                             reachAParticipationLevel = true;
+                            lastReachedId = parseId;
                         }
                         else
                         {
-                            // Stopping here leaves parseId on the first unreached level, so
-                            // parseId - 1 below is the last reached one. This relies on no entries
-                            // of other categories sitting between them.
+                            // Stopping here leaves parseId on the first unreached level;
+                            // lastReachedId holds the last reached one.
                             break;
                         }
                         index++;
@@ -190,7 +191,7 @@ namespace BraneBex
                 int j = 0;
                 // Plain quantity rewards fill slots from the front; the last two slots are kept
                 // back, and metadata keys and merc/weapon ids are excluded.
-                foreach (var item in Singleton<CastleBattleManager>.Instance.mCastleBattleTierRewards[parseId - 1].AsDictionary())
+                foreach (var item in Singleton<CastleBattleManager>.Instance.mCastleBattleTierRewards[lastReachedId].AsDictionary())
                 {
                     if (item.Key != "cb_reward_id" && item.Key != "name" && item.Key != "category" && item.Key != "requirement" && item.Key != "parameter" && item.Key != "cb_points" && j < rewards.rewards.Length - 2 && item.Key != "merc_id" && item.Key != "weapon_id")
                     {
@@ -213,7 +214,7 @@ namespace BraneBex
 
                 // Second pass handles the unit and weapon rewards, which go in their own icons
                 // rather than quantity slots.
-                foreach (var item in Singleton<CastleBattleManager>.Instance.mCastleBattleTierRewards[parseId - 1].AsDictionary())
+                foreach (var item in Singleton<CastleBattleManager>.Instance.mCastleBattleTierRewards[lastReachedId].AsDictionary())
                 {
                     if (item.Key != "cb_reward_id" && item.Key != "name" && item.Key != "category" && item.Key != "requirement" && item.Key != "parameter" && item.Key != "cb_points")
                     {
