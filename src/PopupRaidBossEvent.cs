@@ -137,6 +137,7 @@ namespace BraneBex
                 // Sprite names pad the id to five digits, so merc_id 42 gives "character_00042";
                 // the localization keys below pad to two digits instead.
                 fullCharacterTop.sprite = Singleton<ResourceManager>.Instance.GetSprite("character_" + character.merc_id.ToString("D5"));
+                fullCharacterTop.gameObject.SetActive(true);
 
                 textCharacterName.text = LocalizationManager.GetTermTranslation("Mercenaries/merc_name_" + character.merc_id.ToString("D2"));
                 Bundle bundle = Singleton<CharacterManager>.Instance.GetMaxStats(character.merc_id);
@@ -216,6 +217,7 @@ namespace BraneBex
             if (weapon != null)
             {
                 fullWeaponTop.sprite = Singleton<ResourceManager>.Instance.GetSprite("weapon_" + (weaponID).ToString("D5"));
+                fullWeaponTop.gameObject.SetActive(true);
 
                 textWeaponName.text = LocalizationManager.GetTermTranslation("Weapons/weapon_name_" + weaponID.ToString("D2"));
                 textWeaponATK.text = Mathf.FloorToInt(weapon.w_max_atk).ToString("N00", Utility.GetCurrentCultureInfo());
