@@ -125,11 +125,12 @@ namespace BraneBex
 				mercWeaponContainer.SetActive(true);
 			}
 
-			// With no character the portrait object is deactivated, and Enter never reactivates
-			// it.
+			// With no character the portrait object is deactivated, and Enter reactivates it
+			// when a character is found.
 			CharacterManager.Character character = Singleton<CharacterManager>.Instance.GetCharacterMaxEvo(mercID);
 			if (character != null)
 			{
+				fullCharacterTop.gameObject.SetActive(true);
 				// Sprite names pad the id to five digits, e.g. 7 becomes "character_00007";
 				// localization terms use two digits, "merc_name_07".
 				fullCharacterTop.sprite = Singleton<ResourceManager>.Instance.GetSprite("character_" + character.merc_id.ToString("D5"));
@@ -211,6 +212,7 @@ namespace BraneBex
 
 			if (weapon != null)
 			{
+				fullWeaponTop.gameObject.SetActive(true);
 				fullWeaponTop.sprite = Singleton<ResourceManager>.Instance.GetSprite("weapon_" + weaponID.ToString("D5"));
 				textWeaponName.text = I2.Loc.LocalizationManager.GetTermTranslation("Weapons/weapon_name_" + weaponID.ToString("D2"));
 				textWeaponATK.text = Mathf.FloorToInt(weapon.w_max_atk).ToString("N00", Utility.GetCurrentCultureInfo());
