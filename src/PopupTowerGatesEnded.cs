@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Globalization;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -83,7 +84,7 @@ namespace BraneBex
 						case "W":
 							return new Color(1f, 1f, 1f);
 						case "M":
-							float v = float.Parse(value);
+							float v = float.Parse(value, CultureInfo.InvariantCulture);
 							if (v >= 1f)
 							{
 								return new Color(1f, 1f, 0f);
@@ -241,7 +242,7 @@ namespace BraneBex
 					{
 						item.value = long.Parse(item.value).ToString(item.TypeStringParam, Utility.GetCurrentCultureInfo());
 					} else {
-						item.value = float.Parse(item.value).ToString(item.TypeStringParam, Utility.GetCurrentCultureInfo());
+						item.value = float.Parse(item.value, CultureInfo.InvariantCulture).ToString(item.TypeStringParam, Utility.GetCurrentCultureInfo());
 					}
 					linesTextBonus[i][0].text = LocalizationManager.GetTermTranslation("Arena Rewards/" + item.local);
 					linesTextBonus[i][1].text = item.TypePrefix + item.value;
