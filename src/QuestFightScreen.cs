@@ -2759,6 +2759,11 @@ namespace BraneBex
 			nbChestsType[1] = 0;
 			nbChestsType[2] = 0;
 
+			if (QuestManager.Instance.mActualQuest == null)
+			{
+				return;
+			}
+
 			if (QuestManager.Instance.mActualQuest.autoQuest == 1)
 			{
 				slotChestAutoOff.SetActive(false);
@@ -3233,11 +3238,13 @@ namespace BraneBex
 			if (actualSubQuest == -1 || actualSubQuest >= QuestManager.Instance.mActualQuest.questDescription.Count)
 			{
 				Utility.LogError ("Condition Error");
+				autoHealMercenary = null;
 				yield break ;
 			}
 
 			if (PlayerPrefs.GetInt("actualSubQuestHealSeen_" + chapterId + "_" + questId + "_" + actualSubQuest, 0) == 1)
 			{
+				autoHealMercenary = null;
 				yield break;
 			}
 
