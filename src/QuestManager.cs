@@ -600,7 +600,7 @@ namespace BraneBex
                 }
                 try
                 {
-                    _actualQuest[localChapterId].actualQuests[localQuestId] = JsonMapper.ToObject<ActualQuest>((string)result["result"][CotCUserKeysStorage.USER_ACTUAL_QUEST + string.Empty + chapterId + "_" + questId]);
+                    _actualQuest[localChapterId].actualQuests[localQuestId] = JsonMapper.ToObject<ActualQuest>((string)result["result"][CotCUserKeysStorage.USER_ACTUAL_QUEST + string.Empty + localChapterId + "_" + localQuestId]);
 
                     if (cbk != null)
                         cbk.Invoke(true);
@@ -641,7 +641,17 @@ namespace BraneBex
                     cbk.Invoke(false);
             }).Done(result =>
             {
-                _actualQuestLoots[localChapterId].actualQuestLoots[localQuestId] = JsonMapper.ToObject<ActualQuestLoots>((string)result["result"][CotCUserKeysStorage.USER_ACTUAL_QUEST_LOOTS + string.Empty + chapterId + "_" + questId]);
+                try
+                {
+                    _actualQuestLoots[localChapterId].actualQuestLoots[localQuestId] = JsonMapper.ToObject<ActualQuestLoots>((string)result["result"][CotCUserKeysStorage.USER_ACTUAL_QUEST_LOOTS + string.Empty + localChapterId + "_" + localQuestId]);
+                }
+                catch (System.Exception e)
+                {
+                    Utility.LogError("Error :" + e.Message);
+                    if (cbk != null)
+                        cbk.Invoke(false);
+                    return;
+                }
 
                 if (cbk != null)
                     cbk.Invoke(true);
@@ -1082,11 +1092,12 @@ namespace BraneBex
                                 && _actualQuest[iChapter].actualQuests[iQuest].realEndTime > GameManager.Instance.mServerTime)
                             {
                                 teamIDalt = Singleton<PersistentDatasManager>.Instance.mUserTeams.Find(Item => Item.chapterId == iChapter && Item.questId == iQuest).ID;
-                                // startTime and endTime are in milliseconds, and the delay is
-                                // their difference in whole seconds. For example, a difference of
-                                // 5 400 000 ms gives 5400 s, a TimeSpan of 1 h 30 min. The cast to
-                                // int applies to the difference before the division by 1000.
-                                timeToQuestEnds = (int)(_actualQuest[iChapter].actualQuests[iQuest].endTime - _actualQuest[iChapter].actualQuests[iQuest].startTime) / 1000;
+                                // realEndTime and the server time are in milliseconds, and the
+                                // delay is their difference in whole seconds. For example, a
+                                // difference of 5 400 000 ms gives 5400 s, a TimeSpan of 1 h 30
+                                // min. The cast to int applies to the difference before the
+                                // division by 1000.
+                                timeToQuestEnds = (int)(_actualQuest[iChapter].actualQuests[iQuest].realEndTime - GameManager.Instance.mServerTime) / 1000;
                                 ts = new System.TimeSpan(0, 0, timeToQuestEnds);
 
                                 // The notification id is 100 plus the team ID, so each team maps
@@ -1807,9 +1818,9 @@ namespace BraneBex
                 if ((int)result["code"] == 200)
                 {
                     MenuManager.Instance.HidePopup();
-                    if (_actualQuest[chapterId].actualQuests[questId] != null)
+                    if (_actualQuest[localChapterId].actualQuests[localQuestId] != null)
                     {
-                        _actualQuest[chapterId].actualQuests[questId] = null;
+                        _actualQuest[localChapterId].actualQuests[localQuestId] = null;
                     }
 
                     try
