@@ -398,7 +398,7 @@ public class QuestResultPage:Page
 			
 				// A touch only counts when the first tutorial overlay is hidden; a mouse click
 				// always counts.
-				if(Input.GetMouseButtonDown(0) || (Input.touchCount > 0 && !firstTuto.activeSelf))
+				if(Input.GetMouseButtonDown(0) || (Input.touchCount > 0 && Input.GetTouch(0).phase == TouchPhase.Began && !firstTuto.activeSelf))
 				{
 					TakeRewards();
 				}

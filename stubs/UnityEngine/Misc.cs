@@ -1,4 +1,4 @@
-// Stand-in for Unity's small engine classes: Inspector attributes, Input (no device: nothing pressed), Screen, SystemInfo,
+// Stand-in for Unity's small engine classes: Inspector attributes, Input (no device: nothing pressed, no touches), Screen, SystemInfo,
 // Caching, QualitySettings, LayerMask and their enums.
 using System;
 
@@ -35,7 +35,11 @@ namespace UnityEngine
 		public static bool GetMouseButtonDown(int button) { return button == 0 && EngineLoop.Frame == touchFrame; }
 		public static Vector3 mousePosition { get { return Vector3.zero; } }
 		public static int touchCount { get { return 0; } }
+		public static Touch GetTouch(int index) { throw new ArgumentOutOfRangeException(nameof(index)); }
 	}
+
+	public enum TouchPhase { Began, Moved, Stationary, Ended, Canceled }
+	public struct Touch { public TouchPhase phase; }
 
 	public static class Screen
 	{
