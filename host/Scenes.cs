@@ -206,9 +206,9 @@ namespace GameHost
 				BuyPackMenu packs = init.GetComponentInChildren<BuyPackMenu>(true);
 				packs.heroFeatSlider = Part<PackHeroGachaSlider>(packs, "heroFeatSlider");
 				packs.edgeFeatSlider = Part<PackEdgeGachaSlider>(packs, "edgeFeatSlider");
-				// The quest result pages show and hide the frame of each loot slot and level-up badge, not the page.
+				// The quest result pages show and hide the frame of each loot slot, level-up badge and event drop icon, not the page.
 				foreach (QuestResultPageDrop drop in init.GetComponentsInChildren<QuestResultPageDrop>(true))
-					foreach (Component part in drop.weaponsLoot.Cast<Component>().Concat(drop.levelUpMercs))
+					foreach (Component part in drop.weaponsLoot.Cast<Component>().Concat(drop.levelUpMercs).Append(drop.iconQuestDropMerc).Append(drop.iconQuestDropWeapon))
 					{
 						GameObject frame = new GameObject(part.name + "Frame") { placeholder = true };
 						frame.transform.SetParent(drop.transform);

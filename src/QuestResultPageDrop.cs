@@ -755,6 +755,8 @@ public class QuestResultPageDrop : Page
 	//Display QuestDrop Result
 	protected virtual void DisplayQuestDrop()
     {
+		iconQuestDropMerc.transform.parent.gameObject.SetActive(false);
+		iconQuestDropWeapon.transform.parent.gameObject.SetActive(false);
 		// Shows an event drop only on a win, and only when the loot's questDropID matches the
 		// running quest-drop event. A mercenary drop wins over a weapon drop, and only the first
 		// ID of each list is shown.
@@ -895,9 +897,8 @@ public class QuestResultPageDrop : Page
 				int iMercSlot = team.slots.IndexOf(merc.ID);
 				if(iMercSlot != -1 && iMercSlot < 5)
 				{
-					// Here iMerc counts every result character, even those the filter skips.
-					// DisplayMercenaries counts only filtered ones, so the two indexes line up
-					// only when no character is filtered out.
+					// Here iMerc counts only the fighters shown in a slot, the same as
+					// DisplayMercenaries, so the two indexes line up.
 					mercSlotsOrder[iMercSlot] = iMerc;
 					startXP[iMercSlot] = 0;
 					//first get xp then get levelup
@@ -907,9 +908,9 @@ public class QuestResultPageDrop : Page
 					}
 					
 					speedProgress[iMercSlot] = mercenaries[iMercSlot].info1LineLifeSlider.maxValue / displayXpSpeed;
+					iMerc ++;
 				}
 			}
-			iMerc ++;
 		}
 		
 		//display progression
@@ -921,7 +922,7 @@ public class QuestResultPageDrop : Page
 			continueUpdate = false;
 
 			//merc xp
-			for(iMerc = 0; iMerc < QuestManager.Instance.mActualQuestLoots.mercenaryRewards.Count; iMerc++)
+			for(iMerc = 0; iMerc < 5; iMerc++)
 			{
 				if(startXP[iMerc] < xpEarned[iMerc])
 				{
@@ -1704,7 +1705,7 @@ public class QuestResultPageDrop : Page
     public void GotoRaid()
     {
     	willGotoRaidBoss = true;
-    	QuestManager.Instance.TakeRewardQuest(ConfirmQuit, false);
+    	takeRewards();
     }
     
     /// <summary>
