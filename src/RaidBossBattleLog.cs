@@ -138,6 +138,7 @@ namespace BraneBex
 				List<Bundle> datas = bossObject["leaderboard"].AsArray();
 
 				int count = datas.Count;
+				maxPage = Mathf.Max(1, (count + aCount - 1) / aCount);
 				CharacterManager.Character mercenaryData = null;
 				// Page numbers start at 1: with aCount 5, page 3 shows entries 10 to 14.
 				int offset = aCount * (aPage - 1);
@@ -197,8 +198,7 @@ namespace BraneBex
 		}
 
 		/// <summary>
-		/// maxPage is never raised from 1 here, so Next stays on page 1 and only undoes its own
-		/// increment.
+		/// The page never goes past maxPage; at the last page nothing is redrawn.
 		/// </summary>
 		public void Next()
 		{
