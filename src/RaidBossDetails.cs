@@ -107,6 +107,9 @@ namespace BraneBex
 
             CharacterManager.Character character = Singleton<CharacterManager>.Instance.characters.Find(Item => Item.merc_id == bossObject["characterID"].AsInt());
 
+            if (character == null)
+                return;
+
             if (character.merc_levitation == 1)
             {
                 levitationAnimator.enabled = true;
