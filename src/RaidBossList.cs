@@ -209,8 +209,10 @@ namespace BraneBex
 					if (RaidBossManager.Instance.mRaidBossEvent != null)
 					{
 						StartCoroutine(CreateList());
+						return;
 					}
 				}
+				MenuManager.Instance.HideLoadingSprite();
 			});
 		}
 
