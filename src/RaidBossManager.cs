@@ -1438,6 +1438,7 @@ namespace BraneBex
 								// The leaderboard statics change only when the server returned a
 								// score. Otherwise rank, tier, friends count and score keep their
 								// previous values for the checks below.
+								int previousTier = LeaderboardMenu.currentTier;
 								if (result["userScore"].Has("score"))
 								{
 									LeaderboardMenu.currentRank =  result["userScore"]["rank"].AsInt(0);
@@ -1506,9 +1507,9 @@ namespace BraneBex
 								// levels 1 and 2 reached and 1 saved, 2 > 1 shows the
 								// participation popup. After Join has reset the saved value to 0,
 								// any reached level triggers it.
-								if (newTier > LeaderboardMenu.currentTier || (didICompleteANewScore && greaterTierScoreReachedIndex-1 > raidBossParticipationReward))
+								if (previousTier > newTier || (didICompleteANewScore && greaterTierScoreReachedIndex-1 > raidBossParticipationReward))
 								{
-									if(newTier >  LeaderboardMenu.currentTier)
+									if(previousTier > newTier)
 									{
 										PopupParticipationRewards.showTier = true;
 									}
