@@ -46,10 +46,9 @@ namespace BraneBex
 		{
 			base.Leave();
 
-			// The lists are set to null here, and Enter only adds to them, so a second Enter
-			// depends on the lists being rebuilt elsewhere.
-			mapping = null;
-			qtyReward = null;
+			// The lists are replaced with empty ones here, since Enter only adds to them.
+			mapping = new List<string>();
+			qtyReward = new List<int>();
 		}
 
 		public override void Enter()
