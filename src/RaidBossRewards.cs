@@ -57,7 +57,7 @@ namespace BraneBex
 			}
 
 			// Badges start hidden and are only turned on in Enter for matching reward names; Enter
-			// never hides them again.
+			// hides them again before each display.
 			MVPBonus.SetActive(false);
 			MVPJuniorBonus.SetActive(false);
 			FINISHERBonus.SetActive(false);
@@ -92,6 +92,11 @@ namespace BraneBex
 			{
 				animator.SetInteger("TransitionIndex",1);
 			}
+
+			MVPBonus.SetActive(false);
+			MVPJuniorBonus.SetActive(false);
+			FINISHERBonus.SetActive(false);
+			DISCOVEREDBonus.SetActive(false);
 
 			//Hide all rewards
 			foreach(Transform child in SlotLoots.transform)
