@@ -1003,7 +1003,8 @@ namespace BraneBex
 			{
 				// In bootstrap loading the prefab from the bundle is instantiated by name instead
 				// of the referenced one.
-				return Instantiate(GetPrefab(prefab.name));
+				GameObject bundlePrefab = GetPrefab(prefab.name);
+				return Instantiate(bundlePrefab != null ? bundlePrefab : prefab);
 			}
 			else
 			{
@@ -1059,6 +1060,11 @@ namespace BraneBex
 								StartCoroutine(job.WaitFor(0.5f));
 								if (cbk != null)
 									cbk(true);
+							}
+							else
+							{
+								PlayerPrefs.DeleteKey("locales_version");
+								loadLocalization(cbk);
 							}
 						}
 						else
