@@ -106,9 +106,9 @@ namespace BraneBex
                 animator.SetInteger("TransitionIndex", 0);
 
 
-            // teamId is read before the null check on mScoreAttackConfig below, so this line
-            // expects the config to already exist.
-            Singleton<ScoreAttackManager>.Instance.teamID = Singleton<ScoreAttackManager>.Instance.mScoreAttackConfig["teamId"].AsInt(0);
+            // teamId is only read when mScoreAttackConfig exists.
+            if (Singleton<ScoreAttackManager>.Instance.mScoreAttackConfig != null)
+                Singleton<ScoreAttackManager>.Instance.teamID = Singleton<ScoreAttackManager>.Instance.mScoreAttackConfig["teamId"].AsInt(0);
             teamSlot.UpdateInfos(Singleton<ScoreAttackManager>.Instance.teamID, false);
 
             // Each of the five potion buttons on the team slot sends its slot index back to Heal.
@@ -891,7 +891,7 @@ namespace BraneBex
                 Singleton<ScoreAttackManager>.Instance.WarningQuitScoreAttack(
                 () =>
                 {
-                    if (Singleton<CastleBattleManager>.Instance.mCastleBattleConfig != null)
+                    if (Singleton<ScoreAttackManager>.Instance.mScoreAttackConfig != null)
                     {
                         LeaderboardMenu.eventID = (int)Singleton<ScoreAttackManager>.Instance.mScoreAttackConfig["ID"];
                         LeaderboardMenu.eventType = "score_attack";
