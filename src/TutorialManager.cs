@@ -120,6 +120,7 @@ namespace BraneBex
 				CotCManager.Instance.Cloud.Game.GameVfs.GetValue( CotCGameKeysStorage.FIRST_BIG_FIGHT )
 					.Catch( ( ex ) =>
 				{
+					GameManager.Instance.WaitForConnection();
 					CotcSdk.CotcException exception = (CotcSdk.CotcException) ex;
 					Utility.LogError("Failed: " + exception.ErrorCode + " (" + exception.HttpStatusCode + ")");
 				} )
