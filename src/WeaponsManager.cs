@@ -265,7 +265,7 @@ namespace BraneBex
                     })
                 .Done((result) =>
                     {
-                        if (cbk != null)
+                        if (cbk != null && (int)result["code"] != 200)
                             cbk(result);
 
                         if ((int)result["code"] == 200 && cbk != null)
