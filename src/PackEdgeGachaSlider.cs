@@ -190,8 +190,11 @@ namespace BraneBex
 				if(mercId > 0)
 				{
 					mercMax = Singleton<CharacterManager>.Instance.GetCharacterMaxEvo(mercId);
-					mercFull[clampSlider.currentIndex].enabled = true;
-					mercFull[clampSlider.currentIndex].sprite = Singleton<ResourceManager>.Instance.GetSprite("character_"+mercMax.merc_id.ToString("D5"));
+					if(mercMax != null)
+					{
+						mercFull[clampSlider.currentIndex].enabled = true;
+						mercFull[clampSlider.currentIndex].sprite = Singleton<ResourceManager>.Instance.GetSprite("character_"+mercMax.merc_id.ToString("D5"));
+					}
 				}
 
 				clampSlider.enabled = true;
