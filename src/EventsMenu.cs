@@ -435,11 +435,11 @@ namespace BraneBex
                     }
 
 
-                    // The int cast drops the fraction, so a 1.5 multiplier counts as 1 and adds no
-                    // text; only values of 2 or more are appended, to one decimal.
-                    if ((int)Singleton<EventManager>.Instance.mPowerWarpsEvent["ATK_multiplier"] > 1)
+                    // The multiplier is compared as a float, so 1.5 counts as above 1; values
+                    // above 1 are appended, to one decimal.
+                    if (Singleton<EventManager>.Instance.mPowerWarpsEvent["ATK_multiplier"].AsFloat(0) > 1)
                         powerWarps.textEnd.text += "    ATK x" + Utility.FloatToString(Singleton<EventManager>.Instance.mPowerWarpsEvent["ATK_multiplier"].AsFloat(0),1);
-                    if ((int)Singleton<EventManager>.Instance.mPowerWarpsEvent["HP_multiplier"] > 1)
+                    if (Singleton<EventManager>.Instance.mPowerWarpsEvent["HP_multiplier"].AsFloat(0) > 1)
                         powerWarps.textEnd.text += "    HP x" + Utility.FloatToString(Singleton<EventManager>.Instance.mPowerWarpsEvent["HP_multiplier"].AsFloat(0),1);
 
                 }
