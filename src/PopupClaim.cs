@@ -319,9 +319,8 @@ namespace BraneBex
             }
             else if (msg["type"] == "NEWS")
             {
-                // This casts the link field to a string without checking, so a NEWS message must
-                // carry a link.
-                if (((string)msg["link"]).Contains("http"))
+                // A NEWS message without a link reads as an empty link.
+                if (msg["link"].AsString("").Contains("http"))
                 {
                     Application.OpenURL((string)msg["link"]);
                     return;
