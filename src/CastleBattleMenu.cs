@@ -1256,6 +1256,7 @@ namespace BraneBex
 						{
 							popupScript.textButtonRight.text = LocalizationManager.GetTermTranslation("PopUps/Diamond_Not_Enough_Content");
 							popupScript.buttonRight.interactable = true;
+							popupScript.buttonRight.gameObject.SetActive(true);
 							popupScript.buttonRight.onClick.RemoveAllListeners();
 							popupScript.buttonRight.onClick.AddListener(() => Singleton<MenuManager>.Instance.ShowPopup(typeof(BuyDiamonds).Name, false));
 							popupScript.buttonRight.onClick.AddListener(() => Singleton<MenuManager>.Instance.HidePopup(popupScript));

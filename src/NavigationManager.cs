@@ -328,6 +328,7 @@ namespace BraneBex {
 			if(numDiamonds == 0 && numMiniDiamond == 0) {
 				popupScript.textButtonRight.text = LocalizationManager.GetTermTranslation("PopUps/Diamond_Not_Enough_Content");
 				popupScript.buttonRight.interactable = true;
+				popupScript.buttonRight.gameObject.SetActive(true);
 				popupScript.buttonRight.onClick.RemoveAllListeners();
 				popupScript.buttonRight.onClick.AddListener(delegate {
 					Singleton<MenuManager>.Instance.ShowPopup(typeof(BuyDiamonds).Name,false);

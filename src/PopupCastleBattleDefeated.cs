@@ -168,6 +168,7 @@ namespace BraneBex
 				{
 					popupScript.textButtonRight.text = I2.Loc.LocalizationManager.GetTermTranslation("PopUps/Diamond_Not_Enough_Content");
 					popupScript.buttonRight.interactable = true;
+					popupScript.buttonRight.gameObject.SetActive(true);
 
 					// Old listeners are cleared first so a click only opens the shop and closes
 					// this popup, with no earlier refill callback still attached.
@@ -297,6 +298,7 @@ namespace BraneBex
 					{
 						popupScript.textButtonRight.text = I2.Loc.LocalizationManager.GetTermTranslation("PopUps/Diamond_Not_Enough_Content");
 						popupScript.buttonRight.interactable = true;
+						popupScript.buttonRight.gameObject.SetActive(true);
 
 						popupScript.buttonRight.onClick.RemoveAllListeners();
 						popupScript.buttonRight.onClick.AddListener(() => { Singleton<MenuManager>.Instance.ShowPopup(typeof(BuyDiamonds).Name); });

@@ -631,6 +631,7 @@ namespace BraneBex
                             popupScript.textButtonRight.text = LocalizationManager.GetTermTranslation("PopUps/Diamond_Not_Enough_Content");
 
                             popupScript.buttonRight.interactable = true;
+                            popupScript.buttonRight.gameObject.SetActive(true);
 
                             // Clears the earlier callback so a tap opens the diamond shop and does
                             // not try to buy a life.
