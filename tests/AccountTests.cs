@@ -108,6 +108,22 @@ namespace Tests
 		}
 
 		[Fact]
+		public void J03_AFacebookAccountThatAnotherPlayerHoldsIsNotLinked()
+		{
+			Gamer me = Home();
+			// Another player already holds the Facebook account that this machine signs in with.
+			Gamer other = GameServer.Instance.NewPlayer();
+			other.Links["facebook"] = "fb_" + System.Environment.UserName;
+			Menu("OpenAccount");
+			Tap("AccountMenu.DoFacebookLogin");
+			Assert.True(me.Links["facebook"].IsEmpty);
+			Assert.NotEqual(1, Singleton<PersistentDatasManager>.Instance.userDatas["user_havefacebook"].AsInt());
+			Assert.NotEqual(LoginNetwork.Facebook, Singleton<PersistentDatasManager>.Instance.user_login_network);
+			Menu("OpenAccount");
+			Assert.True(Object.FindObjectOfType<AccountMenu>().FacebookButton.activeSelf);
+		}
+
+		[Fact]
 		public void J04_RecoverTheAccountByShortCodeAndSetANewPassword()
 		{
 			Gamer me = Home();
