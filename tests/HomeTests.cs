@@ -194,6 +194,23 @@ namespace Tests
 		}
 
 		[Fact]
+		public void AReadyWoodChestOpensFreeAndItsTimerStartsAgain()
+		{
+			Player.AtHome();
+			CloseDailyLogin();
+			// The wood chest was last opened long ago (stored state): it is ready, so its video button opens it with no ad.
+			Me.Vfs["user_datas"]["lastTimeOpen_wood_chest"] = 1;
+			Restart();
+			Tap("HomeMenu.OpenWeaponFeatured");
+			int gold = Balance("gold");
+			Tap("PopupChestRewards.OpenChestWithAds", "wood");
+			Assert.Contains("popup: PopupFullChestReward", Game.Show());
+			Assert.Equal(gold + 200, Balance("gold"));
+			Assert.True(Me.Data["lastTimeOpen_wood_chest"].AsLong() > 1);
+			Assert.False(Me.Data.Has("lastTimeOpen_wood_ads_chest"));
+		}
+
+		[Fact]
 		public void FeaturedWeaponChestsOpenForTheirPrice()
 		{
 			Player.AtHome();
@@ -309,6 +326,14 @@ namespace Tests
 			Restart();
 			Tap("Header.OpenPopupLife");
 			Assert.Contains("textButtonRight = Get diamonds", Game.Show());
+			Tap("PopupGeneral.buttonRight");
+			Assert.Contains("popup: BuyDiamonds", Game.Show());
+			Assert.Equal(2, Balance("life"));
+
+			// The general menu's refill offers the same shortcut.
+			Restart();
+			Tap("Header.OpenMenu");
+			Tap("GeneralMenu.OpenBuyLife");
 			Tap("PopupGeneral.buttonRight");
 			Assert.Contains("popup: BuyDiamonds", Game.Show());
 			Assert.Equal(2, Balance("life"));
