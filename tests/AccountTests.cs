@@ -1,4 +1,4 @@
-// J03-J10 (issue 9): the account (name, e-mail and Facebook links), recovery by short code, logging out and a new
+// J03-J10: the account (name, e-mail and Facebook links), recovery by short code, logging out and a new
 // game, support, the referral code, legal texts and credits, the rating popup, help pages, through the screens'
 // handlers; the results checked on screen and in the server stand-in's stored state.
 using System.Linq;

@@ -1,4 +1,4 @@
-// J42-J44 (issue 19): allies (search by code, accept / decline, remove, blacklist), the daily friend fight and its
+// J42-J44: allies (search by code, accept / decline, remove, blacklist), the daily friend fight and its
 // gold, and chat (world channel, private chat with an ally, unread badges), through the screens' handlers. The
 // other players are made on the server stand-in ("other devices"); in chat a second client stands for one.
 using System.Collections.Generic;

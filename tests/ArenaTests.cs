@@ -1,4 +1,4 @@
-// J36 (issue 15): the castle battle arena through its screens' handlers: opponents, a won fight and its rewards,
+// J36: the castle battle arena through its screens' handlers: opponents, a won fight and its rewards,
 // lost fights, retries and the lives refill.
 using System.Linq;
 using BraneBex;

@@ -1,4 +1,4 @@
-// Issue 8: a new player's first start (J01: login as a guest, the data loading, the Start button), the
+// A new player's first start (J01: login as a guest, the data loading, the Start button), the
 // tutorial (J02: the starter, then on through its screens to the home screen) and the return of the same
 // device, which logs the same player in again.
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Issue 14, jobs J32-J35 of shared/jobs.md: story quests from the chapter list to the rewards.
+// J32-J35: story quests from the chapter list to the rewards.
 using System.Linq;
 using System.Reflection;
 using BraneBex;

@@ -1,4 +1,4 @@
-// J37-J39 (issue 16): joining the raid boss event and setting the raid teams, attacking a boss (basic, super,
+// J37-J39: joining the raid boss event and setting the raid teams, attacking a boss (basic, super,
 // ultra), sharing it, collecting its bonus, and the raid allies with their sharing points, through the screens'
 // handlers. The other raid players are made on the server stand-in (another device's players).
 using System.Linq;

@@ -1,4 +1,4 @@
-// J41 (issue 18): the score attack through its screens' handlers: a run with a team, its rounds and their rewards,
+// J41: the score attack through its screens' handlers: a run with a team, its rounds and their rewards,
 // potions between rounds, the final result, and giving up.
 using System.Linq;
 using BraneBex;

@@ -1,4 +1,4 @@
-// J40 (issue 17): the tower gates run through the screens' handlers: the team and a friend's leader, gate after
+// J40: the tower gates run through the screens' handlers: the team and a friend's leader, gate after
 // gate (TowerGatesFight, skipped to its result), potions, the loop's rewards taken, or the defeats that end the
 // run and its restart. The friend is another device's player made on the server stand-in.
 using System.Linq;
