@@ -218,9 +218,6 @@ namespace BraneBex
 				if(user_login_network == LoginNetwork.ColdCraft && haveFacebook != 1)
 				{
 
-					// This promise is not read. The outcome of the Link call is returned into
-					// the chain below instead.
-					Promise<Done> task = new Promise<Done> ();	
 					CotcFacebookIntegration cotcFB = FindObjectOfType<CotcFacebookIntegration>();
 					cotcFB.LoginToFacebook(new List<string>() { "public_profile", "email", "user_friends" })
 					.Catch(ex=>
@@ -256,7 +253,6 @@ namespace BraneBex
 				}else if(haveFacebook != 1)
 				{
 
-					Promise<Done> task = new Promise<Done> ();	
 					CotcFacebookIntegration cotcFB = FindObjectOfType<CotcFacebookIntegration>();
 					cotcFB.LoginToFacebook(new List<string>() { "public_profile", "email", "user_friends" })
 					.Catch(ex=>
