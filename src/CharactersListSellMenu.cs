@@ -217,41 +217,7 @@ namespace BraneBex
 				mercenariesID.Add(mercID);
 			}
 			
-			bool rarePlus = false;
-			PersistentDatasManager.Mercenary merc = null;
-			CharacterManager.Character globalCharacter = null;
-			int price = 0;
-			double levelCoeff = (double)Singleton<GameManager>.Instance.mGameExpenses["LevelPrice"][0]["Level"];
-			costEmerald = 0;
-			foreach(int mercId in mercenariesID)
-			{
-				merc = Singleton<PersistentDatasManager>.Instance.mUserMercenaries.Find(Item => Item.ID == mercId);
-				if (merc != null)
-				{
-					globalCharacter = Singleton<CharacterManager>.Instance.characters.Find(Item => Item.merc_id == merc.characterID);
-
-					if (globalCharacter != null)
-					{
-						int rarityPrice = (int)Singleton<GameManager>.Instance.mGameExpenses["RarityPrice"][globalCharacter.merc_rarity-1]["Value"];
-						int evoPrice = (int)Singleton<GameManager>.Instance.mGameExpenses["EvoPrice"][Utility.evoMapping[globalCharacter.merc_evo]-1]["Value"];
-
-						double mercPrice = rarityPrice + evoPrice;
-
-						mercPrice += levelCoeff * merc.level;
-
-						price += (int)Math.Floor(mercPrice / 100 * costRecruitPack);
-						costEmerald += (int)Singleton<GameManager>.Instance.mGameExpenses["EmeraldGain"][globalCharacter.merc_rarity-1]["Emerald"];
-
-						if (globalCharacter.merc_rarity > 1)
-						{
-							rarePlus = true;
-						}
-					}
-				}
-			}
-			
-			costGold.text = price.ToString("N00", Utility.GetCurrentCultureInfo());
-			containerSelectRarePlus.SetActive(rarePlus);
+			UpdateSellTotals();
 			nbSelected.text = mercenariesID.Count + "/" + nbMercsFiltered;
 
 			if (mercenariesID.Count > 0)
@@ -289,6 +255,24 @@ namespace BraneBex
 			
 			nbSelected.text = mercenariesID.Count + "/" + nbMercsFiltered;
 			// The totals are recomputed from the IDs that remain selected.
+			UpdateSellTotals();
+
+			if (mercenariesID.Count > 0)
+			{
+				sellButton.interactable = true;
+			}
+			else
+			{
+				sellButton.interactable = false;
+			}
+
+		}
+
+		/// <summary>
+		/// Recomputes the gold and emerald totals and the rare notice from the selected IDs.
+		/// </summary>
+		void UpdateSellTotals()
+		{
 			bool rarePlus = false;
 			PersistentDatasManager.Mercenary merc = null;
 			CharacterManager.Character globalCharacter = null;
@@ -321,19 +305,9 @@ namespace BraneBex
 					}
 				}
 			}
-
+			
 			costGold.text = price.ToString("N00", Utility.GetCurrentCultureInfo());
 			containerSelectRarePlus.SetActive(rarePlus);
-
-			if (mercenariesID.Count > 0)
-			{
-				sellButton.interactable = true;
-			}
-			else
-			{
-				sellButton.interactable = false;
-			}
-
 		}
 
 		void UpdateSelectAllButtonText()
@@ -505,41 +479,7 @@ namespace BraneBex
 			// flags.
 			StartCoroutine(ForceRefresh());
 
-			bool rarePlus = false;
-			PersistentDatasManager.Mercenary merc = null;
-			CharacterManager.Character globalCharacter = null;
-			int price = 0;
-			double levelCoeff = (double)Singleton<GameManager>.Instance.mGameExpenses["LevelPrice"][0]["Level"];
-			costEmerald = 0;
-			foreach(int mercId in mercenariesID)
-			{
-				merc = Singleton<PersistentDatasManager>.Instance.mUserMercenaries.Find(Item => Item.ID == mercId);
-				if (merc != null)
-				{
-					globalCharacter = Singleton<CharacterManager>.Instance.characters.Find(Item => Item.merc_id == merc.characterID);
-
-					if (globalCharacter != null)
-					{
-						int rarityPrice = (int)Singleton<GameManager>.Instance.mGameExpenses["RarityPrice"][globalCharacter.merc_rarity-1]["Value"];
-						int evoPrice = (int)Singleton<GameManager>.Instance.mGameExpenses["EvoPrice"][Utility.evoMapping[globalCharacter.merc_evo]-1]["Value"];
-
-						double mercPrice = rarityPrice + evoPrice;
-
-						mercPrice += levelCoeff * merc.level;
-
-						price += (int)Math.Floor(mercPrice / 100 * costRecruitPack);
-						costEmerald += (int)Singleton<GameManager>.Instance.mGameExpenses["EmeraldGain"][globalCharacter.merc_rarity-1]["Emerald"];
-
-						if (globalCharacter.merc_rarity > 1)
-						{
-							rarePlus = true;
-						}
-					}
-				}
-			}
-			
-			costGold.text = price.ToString("N00", Utility.GetCurrentCultureInfo());
-			containerSelectRarePlus.SetActive(rarePlus);
+			UpdateSellTotals();
 			nbSelected.text = mercenariesID.Count + "/" + nbMercsFiltered;
 
 			if (mercenariesID.Count > 0)
