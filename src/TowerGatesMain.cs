@@ -232,10 +232,9 @@ namespace BraneBex {
 				}
 				if (Singleton<MenuManager>.Instance.LastMenu != string.Empty && Singleton<MenuManager>.Instance.LastMenu == typeof(TowerGatesFight).Name && haveWinLastRound) {
 					// After a won fight the screen first shows the previous node, so
-					// CbkMovementFiniched can then move the marker one step forward from the
-					// reloaded round.
+					// CbkMovementFiniched, once the circles are drawn, can then move the marker
+					// one step forward from the reloaded round.
 					lastClearedNode -= 1;
-					CbkMovementFiniched();
 				}
 
 				currentLoopNumber.text = LocalizationManager.GetTermTranslation("UI/TEXT_TOWER_GATES_LOOP").Replace("XX", Singleton<TowerGatesManager>.Instance.mTowerGatesConfig["loop"].AsString());
@@ -252,6 +251,9 @@ namespace BraneBex {
 						currentBattleCircleState[i].GetComponent<Animator>().enabled = false;
 						currentBattleCircleState[i].color = color;
 					}
+				}
+				if (lastClearedNode < Mathf.Min(9, Singleton<TowerGatesManager>.Instance.mTowerGatesConfig["round"].AsInt(0) - 1)) {
+					CbkMovementFiniched();
 				}
 				// Three defeats are allowed; the count never goes below 0, even with more defeats.
 				remainingAttempts.text = Mathf.Max(0, 3 - Singleton<TowerGatesManager>.Instance.mTowerGatesConfig["teamDefeats"].AsInt(0)).ToString();

@@ -81,6 +81,9 @@ namespace Tests
 				string result = Fight();
 				Assert.Contains(Run(me)["haveWinLastRound"].AsBool() ? "popup: PopupTowerGatesVictory" : "popup: PopupTowerGatesDefeated", result);
 				Tap(Run(me)["haveWinLastRound"].AsBool() ? "PopupTowerGatesVictory.Continue" : "PopupTowerGatesDefeated.Continue");
+				// The marker stands on the gate to fight next.
+				if (Run(me)["state"].AsInt() != 4)
+					Assert.Contains("currentBattleNumber = " + Run(me)["round"].AsInt() + "\n", Game.Show());
 				// The first wounded (small potion) or fallen (revive) mercenary is cared for between two gates.
 				int slot = Run(me)["teamLife"].AsArray().FindIndex(l => l["leftHP"].AsDouble() < 1);
 				if (!healed && slot >= 0 && Run(me)["state"].AsInt() != 4)
