@@ -233,7 +233,7 @@ namespace BraneBex
 			this.userDatas = null;
 			
 			// The seen and unlocked lists are cleared and not nulled. SetUserDatas then keeps
-			// them, and skips recreating the bundle arrays for missing keys.
+			// them, and still creates the bundle arrays for missing keys.
 			if(mLastAchievementIds != null)
 				mLastAchievementIds.Clear();
 			if(mLastAlliesPending != null)
@@ -313,18 +313,16 @@ namespace BraneBex
 				}
 				
 				// The same pattern repeats for each tracked list. When the key is missing, the
-				// bundle array and the list are created only if the list is still null. When the
-				// key exists, the list is rebuilt from the stored JSON, which replaces any earlier
+				// bundle array is created, and the list too if it is still null. When the key
+				// exists, the list is rebuilt from the stored JSON, which replaces any earlier
 				// instance.
 				if (userDatas.Has("inboxSeen") == false)
 				{
-					// If the list already exists from an earlier session, the "inboxSeen" array is
-					// not added. Later calls to saveLastInboxMessageIds then index a key that does
-					// not exist in userDatas.
+					// The list may already exist, cleared, from an earlier login; the array is
+					// still added, because saveLastInboxMessageIds indexes it.
+					userDatas["inboxSeen"] = Bundle.CreateArray();
 					if(mLastInboxMessageIds==null)
 					{
-						userDatas["inboxSeen"] = Bundle.CreateArray();
-						
 						mLastInboxMessageIds = new List<int>();
 					}
 				}
@@ -340,10 +338,9 @@ namespace BraneBex
 
 				if (userDatas.Has("achievementSeen") == false)
 				{
+					userDatas["achievementSeen"] = Bundle.CreateArray();
 					if(mActiveAchievementIds==null)
 					{
-						userDatas["achievementSeen"] = Bundle.CreateArray();
-
 						mActiveAchievementIds = new List<int>();
 					}
 				}
@@ -357,10 +354,9 @@ namespace BraneBex
 
 				if (userDatas.Has("achievementUnlocked") == false)
 				{
+					userDatas["achievementUnlocked"] = Bundle.CreateArray();
 					if(mLastAchievementIds==null)
 					{
-						userDatas["achievementUnlocked"] = Bundle.CreateArray();
-						
 						mLastAchievementIds = new List<int>();
 					}
 				}
@@ -374,10 +370,9 @@ namespace BraneBex
 
 				if (userDatas.Has("mercenariesNotNew") == false)
 				{
+					userDatas["mercenariesNotNew"] = Bundle.CreateArray();
 					if(mMercenariesNotNew==null)
 					{
-						userDatas["mercenariesNotNew"] = Bundle.CreateArray();
-
 						mMercenariesNotNew = new List<int>();
 					}
 				}
@@ -391,10 +386,9 @@ namespace BraneBex
 
 				if (userDatas.Has("weaponsNotNew") == false)
 				{		
+					userDatas["weaponsNotNew"] = Bundle.CreateArray();
 					if(mWeaponsNotNew==null)
 					{
-						userDatas["weaponsNotNew"] = Bundle.CreateArray();
-						
 						mWeaponsNotNew = new List<int>();
 					}
 				}
@@ -408,10 +402,9 @@ namespace BraneBex
 				}
 				if (userDatas.Has("lastAlliesPending") == false)
 				{
+					userDatas["lastAlliesPending"] = Bundle.CreateArray();
 					if(this.mLastAlliesPending==null)
 					{
-						userDatas["lastAlliesPending"] = Bundle.CreateArray();
-						
 						mLastAlliesPending = new List<string>();
 					}
 				}

@@ -175,6 +175,24 @@ namespace Tests
 		}
 
 		[Fact]
+		public void J05_AnAccountSavedWithoutItsSeenListsStoresThemAfterALogOut()
+		{
+			Gamer me = Home();
+			LinkEmail("bob@example.com", "secret");
+			// An older save, with no list of the messages seen, logged in again on this device.
+			me.Vfs["user_datas"].AsDictionary().Remove("inboxSeen");
+			Menu("Logout");
+			Game.Type("Login.email", "bob@example.com");
+			Game.Type("Login.password", "secret");
+			Tap("Login.OnClickLogin");
+			Tap("CheckFileMenu.GotToHome");
+			Tap("PopupLegals.Accept");
+			ClosePopups();
+			Tap("HomeMenu.GotoInbox");
+			Assert.Equal(me.Data["inbox"].AsArray().Select(m => m["ID"].AsInt()), me.Vfs["user_datas"]["inboxSeen"].AsArray().Select(id => id.AsInt()));
+		}
+
+		[Fact]
 		public void J05_LogOutThenStartANewGame()
 		{
 			Gamer first = Home();
