@@ -182,12 +182,7 @@ namespace Tests
 			// An older save, with no list of the messages seen, logged in again on this device.
 			me.Vfs["user_datas"].AsDictionary().Remove("inboxSeen");
 			Menu("Logout");
-			Game.Type("Login.email", "bob@example.com");
-			Game.Type("Login.password", "secret");
-			Tap("Login.OnClickLogin");
-			Tap("CheckFileMenu.GotToHome");
-			Tap("PopupLegals.Accept");
-			ClosePopups();
+			LogInAtHome("bob@example.com", "secret");
 			Tap("HomeMenu.GotoInbox");
 			Assert.Equal(me.Data["inbox"].AsArray().Select(m => m["ID"].AsInt()), me.Vfs["user_datas"]["inboxSeen"].AsArray().Select(id => id.AsInt()));
 		}

@@ -408,12 +408,7 @@ namespace Tests
 			// Sent while I am logged out, 11 s later: it reaches me when I log in again, unread.
 			Game.Frames(11 * 30);
 			new OtherChat(bravo).Client.SendPrivateMessage(me.GamerId, OtherChat.Message(bravo, "Fight at noon?"));
-			Game.Type("Login.email", "me@example.com");
-			Game.Type("Login.password", "secret");
-			Tap("Login.OnClickLogin");
-			Tap("CheckFileMenu.GotToHome");
-			Tap("PopupLegals.Accept");
-			ClosePopups();
+			LogInAtHome("me@example.com", "secret");
 			Tap("HomeMenu.GotoAlliesMenu");
 			Assert.True(Object.FindObjectOfType<AlliesMenu>().notifFriendsMessage.activeSelf);
 			Tap("AlliesMenu.OpenFriendsList");

@@ -85,6 +85,18 @@ namespace Tests
 			return dataFolder;
 		}
 
+		// An e-mail account logged in again on the login screen (after a log out), past the terms to home, the
+		// popups home opens by itself closed.
+		public static void LogInAtHome(string email, string password)
+		{
+			Game.Type("Login.email", email);
+			Game.Type("Login.password", password);
+			Tap("Login.OnClickLogin");
+			Tap("CheckFileMenu.GotToHome");
+			Tap("PopupLegals.Accept");
+			ClosePopups();
+		}
+
 		// A new player at home (AtHome), the popups home opens by itself (daily login, events) closed.
 		public static Gamer Home()
 		{
